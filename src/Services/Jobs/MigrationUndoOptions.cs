@@ -1,0 +1,27 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using System;
+
+namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Services.Jobs;
+
+public static class MigrationUndoOptions
+{
+    public const string UndoRunIdKey = "UndoRunId";
+    public const string HardDeleteKey = "UndoHardDelete";
+
+    public static (int UndoRunId, bool HardDelete) Read(string optionsJson)
+    {
+        JObject? json = null;
+        try
+        {
+            json = string.IsNullOrWhiteSpace(optionsJson) ? null : JObject.Parse(optionsJson);
+        }
+        catch (JsonException) { }
+
+        var undoRunId = json?.Value<int?>(UndoRunIdKey);
+        if (!undoRunId.HasValue)
+            throw new InvalidOperationException(WixMigrationLocales.UndoRunMissing);
+
+        return (undoRunId.Value, json?.Value<bool?>(HardDeleteKey) == true);
+    }
+}
