@@ -32,7 +32,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit
 
         /// <summary>Watchdog scheduled task name, type and repeat interval, in seconds.</summary>
         public static (string Name, string Type, int Seconds) WatchdogTask =>
-            ($"{ResourcePrefix} {SystemName} watchdog", "Nop.Plugin.Misc.WixMigrationToolkit.Services.WatchdogTask", 300);
+            ($"{ResourcePrefix} {SystemName} watchdog", "MelveVo.Plugin.Misc.WixMigrationToolkit.Services.Jobs.MigrationWatchdogTask", 300);
 
         #endregion
 

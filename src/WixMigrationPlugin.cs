@@ -202,7 +202,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit
         /// </summary>
         public override async Task UninstallAsync()
         {
-            await _genericAttributeRepository.DeleteAsync(p => p.Key.StartsWith(CommonDefaults.NopStatisticsPrefix));
+            await _genericAttributeRepository.DeleteAsync(p => p.Key.StartsWith(WixMigrationDefaults.SystemName));
 
             await _settingService.DeleteSettingAsync<WixMigrationSettings>();
 
@@ -210,7 +210,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit
             if (task is not null)
                 await _scheduleTaskService.DeleteTaskAsync(task);
 
-            await InstallLocaleResources.UnInstallAsync(MelveVoUnuitMigrationSettingsDefaults.ResourceName);
+            await InstallLocaleResources.UnInstallAsync(WixMigrationDefaults.ResourcePrefix);
 
             await base.UninstallAsync();
         }

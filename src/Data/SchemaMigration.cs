@@ -11,9 +11,9 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Data
         MigrationProcessType.Installation)]
     public class SchemaMigration : Migration
     {
-        private const string RunTable = "ZENDATRA_WixMigration_Run", StepTable = "ZENDATRA_WixMigration_Step",
-            StagingTable = "ZENDATRA_WixMigration_Staging", MapTable = "ZENDATRA_WixMigration_Map",
-            RedirectTable = "ZENDATRA_WixMigration_Redirect", LogTable = "ZENDATRA_WixMigration_Log";
+        private const string RunTable = "fwx_MigrationRun", StepTable = "fwx_MigrationStep",
+            StagingTable = "fwx_MigrationStaging", MapTable = "fwx_MigrationMap",
+            RedirectTable = "fwx_MigrationRedirect", LogTable = "fwx_MigrationLog";
 
         private bool IndexExists(string t, string i) => Schema.Table(t).Index(i).Exists();
 
@@ -34,58 +34,58 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Data
 
             if (!IndexExists(RunTable, "IX_Run_Phase_CreatedOn"))
                 Create.Index("IX_Run_Phase_CreatedOn").OnTable(RunTable)
-                    .OnColumn(nameof(MigrationRun.Phase)).Ascending()
-                    .OnColumn(nameof(MigrationRun.CreatedOn)).Ascending()
+                    .OnColumn(nameof(MigrationRun.StatusId)).Ascending()
+                    .OnColumn(nameof(MigrationRun.CreatedOnUtc)).Ascending()
                     .WithOptions().NonClustered();
             if (!IndexExists(RunTable, "IX_Run_CreatedOn"))
                 Create.Index("IX_Run_CreatedOn").OnTable(RunTable)
-                    .OnColumn(nameof(MigrationRun.CreatedOn)).Descending()
+                    .OnColumn(nameof(MigrationRun.CreatedOnUtc)).Descending()
                     .WithOptions().NonClustered();
 
             if (!IndexExists(StepTable, "IX_Step_Run_StepKey"))
                 Create.Index("IX_Step_Run_StepKey").OnTable(StepTable)
-                    .OnColumn(nameof(MigrationStep.MigrationRunId)).Ascending()
-                    .OnColumn(nameof(MigrationStep.StepKey)).Ascending()
+                    .OnColumn(nameof(MigrationStep.RunId)).Ascending()
+                    .OnColumn(nameof(MigrationStep.StepTypeId)).Ascending()
                     .WithOptions().Unique().WithOptions().NonClustered();
 
             if (!IndexExists(StagingTable, "IX_Staging_Run_Entity_Swid_Oid"))
                 Create.Index("IX_Staging_Run_Entity_Swid_Oid").OnTable(StagingTable)
-                    .OnColumn(nameof(MigrationStaging.MigrationRunId)).Ascending()
-                    .OnColumn(nameof(MigrationStaging.Entity)).Ascending()
-                    .OnColumn(nameof(MigrationStaging.WixSwid)).Ascending()
+                    .OnColumn(nameof(MigrationStaging.RunId)).Ascending()
+                    .OnColumn(nameof(MigrationStaging.EntityTypeId)).Ascending()
+                    .OnColumn(nameof(MigrationStaging.SourceKey)).Ascending()
                     .OnColumn(nameof(MigrationStaging.Id)).Ascending()
                     .WithOptions().NonClustered();
             if (!IndexExists(StagingTable, "IX_Staging_Run_Entity_TargetId"))
                 Create.Index("IX_Staging_Run_Entity_TargetId").OnTable(StagingTable)
-                    .OnColumn(nameof(MigrationStaging.MigrationRunId)).Ascending()
-                    .OnColumn(nameof(MigrationStaging.TargetNopId)).Ascending()
+                    .OnColumn(nameof(MigrationStaging.RunId)).Ascending()
+                    .OnColumn(nameof(MigrationStaging.NopEntityId)).Ascending()
                     .WithOptions().NonClustered();
             if (!IndexExists(StagingTable, "IX_Staging_Run_Entity_MatchKey"))
                 Create.Index("IX_Staging_Run_Entity_MatchKey").OnTable(StagingTable)
-                    .OnColumn(nameof(MigrationStaging.MigrationRunId)).Ascending()
-                    .OnColumn(nameof(MigrationStaging.NormalizedMatchKey)).Ascending()
+                    .OnColumn(nameof(MigrationStaging.RunId)).Ascending()
+                    .OnColumn(nameof(MigrationStaging.ParentKey)).Ascending()
                     .WithOptions().NonClustered();
 
             if (!IndexExists(MapTable, "IX_Map_Run_Entity_Swid_Oid"))
                 Create.Index("IX_Map_Run_Entity_Swid_Oid").OnTable(MapTable)
-                    .OnColumn(nameof(MigrationMap.MigrationRunId)).Ascending()
-                    .OnColumn(nameof(MigrationMap.WixOid)).Ascending()
+                    .OnColumn(nameof(MigrationMap.RunId)).Ascending()
+                    .OnColumn(nameof(MigrationMap.SourceKey)).Ascending()
                     .WithOptions().Unique().WithOptions().NonClustered();
             if (!IndexExists(MapTable, "IX_Map_Entity_Swid"))
                 Create.Index("IX_Map_Entity_Swid").OnTable(MapTable)
-                    .OnColumn(nameof(MigrationMap.Entity)).Ascending()
-                    .OnColumn(nameof(MigrationMap.WixSwid)).Ascending()
+                    .OnColumn(nameof(MigrationMap.EntityTypeId)).Ascending()
+                    .OnColumn(nameof(MigrationMap.SourceKey)).Ascending()
                     .WithOptions().NonClustered();
             if (!IndexExists(MapTable, "IX_Map_Run_Entity_NopId"))
                 Create.Index("IX_Map_Run_Entity_NopId").OnTable(MapTable)
-                    .OnColumn(nameof(MigrationMap.MigrationRunId)).Ascending()
-                    .OnColumn(nameof(MigrationMap.Entity)).Ascending()
+                    .OnColumn(nameof(MigrationMap.RunId)).Ascending()
+                    .OnColumn(nameof(MigrationMap.EntityTypeId)).Ascending()
                     .OnColumn(nameof(MigrationMap.NopEntityId)).Ascending()
                     .WithOptions().NonClustered();
             if (!IndexExists(MapTable, "IX_Map_Run_Entity"))
                 Create.Index("IX_Map_Run_Entity").OnTable(MapTable)
-                    .OnColumn(nameof(MigrationMap.MigrationRunId)).Ascending()
-                    .OnColumn(nameof(MigrationMap.Entity)).Ascending()
+                    .OnColumn(nameof(MigrationMap.RunId)).Ascending()
+                    .OnColumn(nameof(MigrationMap.EntityTypeId)).Ascending()
                     .WithOptions().NonClustered();
             if (!IndexExists(MapTable, "IX_Map_NopId"))
                 Create.Index("IX_Map_NopId").OnTable(MapTable)
@@ -94,22 +94,22 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Data
 
             if (!IndexExists(RedirectTable, "IX_Redirect_Run_OldUrl"))
                 Create.Index("IX_Redirect_Run_OldUrl").OnTable(RedirectTable)
-                    .OnColumn(nameof(MigrationRedirect.MigrationRunId)).Ascending()
-                    .OnColumn(nameof(MigrationRedirect.OldUrl)).Ascending()
+                    .OnColumn(nameof(MigrationRedirect.RunId)).Ascending()
+                    .OnColumn(nameof(MigrationRedirect.SourcePathHash)).Ascending()
                     .WithOptions().Unique().WithOptions().NonClustered();
             if (!IndexExists(RedirectTable, "IX_Redirect_NopEntity"))
                 Create.Index("IX_Redirect_NopEntity").OnTable(RedirectTable)
-                    .OnColumn(nameof(MigrationRedirect.NopEntity)).Ascending()
+                    .OnColumn(nameof(MigrationRedirect.NopEntityName)).Ascending()
                     .WithOptions().NonClustered();
 
             if (!IndexExists(LogTable, "IX_Log_Run_Severity"))
                 Create.Index("IX_Log_Run_Severity").OnTable(LogTable)
-                    .OnColumn(nameof(MigrationLog.MigrationRunId)).Ascending()
-                    .OnColumn(nameof(MigrationLog.Severity)).Ascending()
+                    .OnColumn(nameof(MigrationLog.RunId)).Ascending()
+                    .OnColumn(nameof(MigrationLog.LogLevelId)).Ascending()
                     .WithOptions().NonClustered();
             if (!IndexExists(LogTable, "IX_Log_CreatedOn"))
                 Create.Index("IX_Log_CreatedOn").OnTable(LogTable)
-                    .OnColumn(nameof(MigrationLog.CreatedOn)).Descending()
+                    .OnColumn(nameof(MigrationLog.CreatedOnUtc)).Descending()
                     .WithOptions().NonClustered();
         }
 

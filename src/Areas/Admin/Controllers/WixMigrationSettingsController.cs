@@ -30,7 +30,7 @@ using System.Collections.Generic;
 
 namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Areas.Admin.Controllers
 {
-    public class WixMigrationSettingsController : BaseAdminController
+    public partial class WixMigrationSettingsController : BaseAdminController
     {
         #region Fields
 

@@ -20,7 +20,7 @@ using MelveVo.Plugin.Misc.WixMigrationToolkit.Services.WixExport;
 
 namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Services.Jobs.Migrators;
 
-public class OrderMigrator : EntityMigratorBase
+public partial class OrderMigrator : EntityMigratorBase
 {
     protected const string TransactionsKey = "zendatra_transactions";
     protected const string FulfillmentsKey = "zendatra_fulfillments";

@@ -1,0 +1,25 @@
+// Stand-in for nopCommerce (the host): namespaces shared by the stand-in's own files.
+global using Nop.Core;
+global using Nop.Core.Configuration;
+global using Nop.Core.Domain.Blogs;
+global using Nop.Core.Domain.Catalog;
+global using Nop.Core.Domain.Common;
+global using Nop.Core.Domain.Customers;
+global using Nop.Core.Domain.Directory;
+global using Nop.Core.Domain.Discounts;
+global using Nop.Core.Domain.Localization;
+global using Nop.Core.Domain.Media;
+global using Nop.Core.Domain.Menus;
+global using Nop.Core.Domain.Messages;
+global using Nop.Core.Domain.Orders;
+global using Nop.Core.Domain.Payments;
+global using Nop.Core.Domain.ScheduleTasks;
+global using Nop.Core.Domain.Seo;
+global using Nop.Core.Domain.Shipping;
+global using Nop.Core.Domain.Stores;
+global using Nop.Core.Domain.Tax;
+global using Nop.Core.Domain.Topics;
+global using Nop.Core.Domain.Vendors;
+global using Nop.Data;
+global using Nop.Core.Domain.Configuration;
+global using Nop.Core.Domain.Logging;
