@@ -38,14 +38,43 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit
 
         #region Endpoints
 
-        public static string ApiBaseUrl => "https://www.wixapis.com";
-        public static string MediaBaseUrl => "https://static.wixstatic.com";
+        public static string ApiBaseUrl => "https://www.wixapis.com/";
+        public static string MediaBaseUrl => "https://static.wixstatic.com/media/";
         public static string VideoBaseUrl => "https://genny.wix.com";
         public static string WixStoresAppId => "215238eb-22a5-4c36-9e7b-e7c08025e04e";
         public static string WixBlogAppId => "14bcded7-0066-7c35-14d7-466cb3f09103";
         public static string AllProductsCollectionId => "00000000-000000-000000-000000000001";
         public static string AllProductsCategoryHandle => "all-products";
         public static string CategoriesTreeNamespace => "@wix/list-items-v2-all-products-categories-tree";
+
+        #endregion
+
+        #region Wix media, weights and menus
+
+        /// <summary>Prefix of Wix image references, "wix:image://v1/{media id}/{name}#...".</summary>
+        public static string WixMediaUrlPrefix => "wix:image://";
+
+        /// <summary>Prefix of Wix video references, "wix:video://v1/{video id}/{name}#...".</summary>
+        public static string WixVideosUrlPrefix => "wix:video://";
+
+        /// <summary>Host of the files Wix Video serves.</summary>
+        public static string WixVideoHost => "https://video.wixstatic.com";
+
+        /// <summary>Path that follows a video id in the url of its high-resolution file.</summary>
+        public static string HighResThumbnail => "/1080p/mp4/file.mp4";
+
+        /// <summary>Player embed urls, to which a video id is appended.</summary>
+        public static string YoutubeEmbedBaseUrl => "https://www.youtube.com/embed/";
+        public static string VimeoEmbedBaseUrl => "https://player.vimeo.com/video/";
+
+        /// <summary>Wix name of the kilogram weight unit, and the nopCommerce system keyword of the kilogram measure.</summary>
+        public static string WeightUnitKilogram => "KG";
+        public static string KilogramSystemKeyword => "kg";
+
+        /// <summary>Extra-data keys of a menu map: the published state written, and the states before and after a run.</summary>
+        public static string ExtraMenuPublished => "menuPublished";
+        public static string ExtraBeforeRunPublished => "beforeRunPublished";
+        public static string ExtraAfterRunPublished => "afterRunPublished";
 
         #endregion
 
@@ -75,6 +104,9 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit
         public static TimeSpan RunLockExpiration => TimeSpan.FromMinutes(10);
         public static TimeSpan HeartbeatInterval => TimeSpan.FromSeconds(30);
         public static TimeSpan StartWait => TimeSpan.FromSeconds(10);
+
+        /// <summary>Message of the exceptions that stop a run at a pause or cancel request.</summary>
+        public static string PauseReason => "The run stopped at the request to pause or cancel it.";
 
         #endregion
 
@@ -106,12 +138,25 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit
         /// <summary>Generated-key prefix used for checkouts without a Wix Stores customer.</summary>
         public static string GuestKeyPrefix => "wix-guest";
 
+        /// <summary>Local-part prefix of the generated email of a customer without a usable one.</summary>
+        public static string FallbackEmailPrefix => "customer.";
+
         public static string CommentAuthorKeyPrefix => $"{SystemName}-comment-author";
         public static string ImageKeyPrefix => $"{SystemName}-image";
         public static string BrandKeyPrefix => $"{SystemName}-brand";
         public static string NopMenuKeyPrefix => $"{SystemName}-nopmenu";
         public static string PlaceholderSkuPrefix => $"{SystemName}-";
         public static string GiftCardCodePrefix => $"{SystemName.ToUpperInvariant()}-GC-";
+        /// <summary>Key prefix and nop entity name of gift card maps; the Wix card type and status the extract keeps; the once-per-run key of the gift card note.</summary>
+        public static string GiftCardsCollection => "GiftCard";
+        public static string GiftCardTypeAmount => "AMOUNT";
+        public static string ActiveGiftCardStatus => "ACTIVE";
+        public static string Warning_NoGiftCardExportEndpoint => "no-gift-card-export-endpoint";
+
+        /// <summary>Run bag key of the warehouse of the primary Wix location, and the nop entity name of location maps.</summary>
+        public static string BagDefaultWarehouseId => "default-warehouse-id";
+        public static string NopTypeWarehouse => "Warehouse";
+        public static string TermReferenceProductColor => "product-color";
 
         public static string PaymentMethodSystemName => SystemName;
         public static string PaymentMethodPrefix => $"payment{SystemName}";
@@ -121,6 +166,8 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit
         public static string ReservedSlugSuffixFormat => "__{0}_{1}";
         public static int NewSlugMaxLength => 200;
         public static string ShipmentTrackingUrlAttribute => $"{SystemName}TrackingUrl";
+        /// <summary>Nop entity name of the shipments that order fulfillments are mapped to.</summary>
+        public static string EntityTypeOrders => "Shipment";
         public static string PasswordRecoverySentAttribute => $"{SystemName}PasswordRecoveryEmailSent";
         public static string PasswordRecoveryPendingAttribute => $"{SystemName}RecoveryPending";
 
@@ -129,11 +176,14 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit
         #region Caches
 
         public static CacheKey RedirectCacheKey => new("Plugin.Misc.WixMigrationToolkit.redirect.v1.{0}");
-        public static CacheKey RedirectSlugCacheKey => new("Plugin.Misc.WixMigrationToolkit.redirect.v1.slug.{0}");
-        public static CacheKey RedirectPathCacheKey => new("Plugin.Misc.WixMigrationToolkit.redirect.v1.path.{0}");
+        public static CacheKey RedirectSlugCacheKey => new("Plugin.Misc.WixMigrationToolkit.redirect.v1.slug.{0}.{1}.{2}");
+        public static CacheKey RedirectPathCacheKey => new("Plugin.Misc.WixMigrationToolkit.redirect.v1.path.{0}.{1}");
         public static string RedirectCachePrefix => "Plugin.Misc.WixMigrationToolkit.redirect.v1.";
         public static CacheKey ConnectionCacheKey => new("Plugin.Misc.WixMigrationToolkit.connection.v1.{0}");
         public static string ConnectionCachePrefix => "Plugin.Misc.WixMigrationToolkit.connection.v1.";
+
+        /// <summary>Cache key part of the per-store redirect URL prefixes.</summary>
+        public static string BlogCategoryBaseSlugKey => "bases";
 
         #endregion
 
@@ -155,7 +205,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit
         #region Fixed paths and policy topics
 
         /// <summary>Exact-match overrides, checked in order.</summary>
-        public static IReadOnlyList<(string SourcePath, string TargetPath, bool Permanent)> FixedPaths { get; } = new[]
+        public static IReadOnlyList<(string Path, string TargetPath, bool Prefix)> FixedPaths { get; } = new[]
         {
             ("/home", "/", false), ("/homepage", "/", false),
             ("/contactus", "/contactus", false), ("/contact-us", "/contact-us", false),
@@ -167,7 +217,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit
         /// <summary>
         /// Policy page keys mapped to a shared topic system name or, failing that, an imported title file.
         /// </summary>
-        public static IReadOnlyDictionary<string, (string TopicSystemName, string TitleFileName)> PolicyPageTopics { get; } =
+        public static IReadOnlyDictionary<string, (string systemName, string fixedPath)> PolicyPageTopics { get; } =
             new Dictionary<string, (string, string)>(StringComparer.OrdinalIgnoreCase)
             {
                 ["Plugin.Misc.WixStoresDirectImporter.Page.20b15f0b689944c7500ebe01b5f24ff8"] = ("CopyrightNotice", null),
@@ -189,6 +239,27 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit
 
         /// <summary>Query keys that are dropped from stored paths.</summary>
         public static string[] DroppedQueryKeys { get; } = { "gad_source", "gbraid", "gclid", "pageName" };
+
+        /// <summary>First path segment of the Wix knowledge base pages, which are not migrated as site pages.</summary>
+        public static string KnowledgePageUrlPrefix => "knowledge-base";
+
+        /// <summary>Target of a site page redirect when no nopCommerce entity has the page's slug.</summary>
+        public static string DefaultAssetTarget => "/";
+
+        /// <summary>URL record entity names of the entities a site page can redirect to.</summary>
+        public const string EntityProduct = "Product";
+        public const string EntityCategory = "Category";
+
+        #endregion
+
+        #region Map extra JSON keys
+
+        /// <summary>Keys of the values kept in MigrationMap.ExtraJson.</summary>
+        public static class ExtraJsonKeys
+        {
+            /// <summary>The path a map row without a nop entity redirects to.</summary>
+            public const string TargetUrl = "url";
+        }
 
         #endregion
     }

@@ -9,6 +9,25 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit;
 /// </summary>
 public class WixMigrationSettings : ISettings
 {
+    #region Defaults
+
+    /// <summary>
+    /// The Wix prefix of product pages when none is set
+    /// </summary>
+    public const string DefaultProductUrlPrefix = "product-page";
+
+    /// <summary>
+    /// The Wix prefix of category pages when none is set
+    /// </summary>
+    public const string DefaultCategoryUrlPrefix = "category";
+
+    /// <summary>
+    /// The Wix prefix of blog post pages when none is set
+    /// </summary>
+    public const string DefaultBlogPostUrlPrefix = "post";
+
+    #endregion
+
     /// <summary>
     /// Gets or sets a value that determines whether migration is enabled
     /// </summary>

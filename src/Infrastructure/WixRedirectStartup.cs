@@ -1,4 +1,5 @@
 using MelveVo.Plugin.Misc.WixMigrationToolkit.Services;
+using MelveVo.Plugin.Misc.WixMigrationToolkit.Services.Jobs;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -14,6 +15,7 @@ public class WixRedirectStartup : INopStartup
 {
     public void ConfigureServices(IServiceCollection services, IConfiguration configuration)
     {
+        services.AddWixMigration();
     }
 
     public void Configure(IApplicationBuilder application)

@@ -174,7 +174,7 @@ public class ContentImageService
 					var sourcePayloadJson = JsonSerializer.Serialize(
 						new Dictionary<string, string> { ["contentType"] = first.Url });
 
-					await _mapService.SaveAsync(context.StoreId, WixEntityType.Media, first.Key, WixMediaResolver.SourceTable,
+					await _mapService.SaveAsync(context.StoreId, WixEntityType.ProductMedia, first.Key, NopEntityNames.Picture,
 						picture.Id, context.Run.Id, true, null, 0, null, null, sourcePayloadJson, null);
 
 					var url = await _pictureService.GetPictureUrlAsync(picture.Id, 0, false, "/", PictureType.Entity);

@@ -120,7 +120,7 @@ public class MigrationRedirectService
                 categoryId = productCategories.OrderBy(item => item.DisplayOrder).FirstOrDefault()?.CategoryId ?? 0;
             }
 
-            var categoryPath = categoryId > 0 ? await _urlRecordService.GetActiveSlugAsync(categoryId, nameof(ProductCategory), 0) : null;
+            var categoryPath = categoryId > 0 ? await _urlRecordService.GetActiveSlugAsync(categoryId, nameof(Category), 0) : null;
             if (!string.IsNullOrEmpty(categoryPath))
                 return $"/{categoryPath}/{slug}";
         }
@@ -290,9 +290,9 @@ public class MigrationRedirectService
 
             return new RedirectBases
             {
-                ProductPrefix = MigrationSettingsService.NormalizePrefix(settings.ProductUrlPrefix, WixMigrationDefaults.DefaultProductSeoPrefix),
-                CategoryPrefix = MigrationSettingsService.NormalizePrefix(settings.CategoryUrlPrefix, WixMigrationDefaults.DefaultCategorySeoPrefix),
-                PostPrefix = MigrationSettingsService.NormalizePrefix(settings.BlogPostUrlPrefix, WixMigrationDefaults.DefaultBlogPostSeoPrefix),
+                ProductPrefix = MigrationSettingsService.NormalizePrefix(settings.ProductUrlPrefix, WixMigrationSettings.DefaultProductUrlPrefix),
+                CategoryPrefix = MigrationSettingsService.NormalizePrefix(settings.CategoryUrlPrefix, WixMigrationSettings.DefaultCategoryUrlPrefix),
+                PostPrefix = MigrationSettingsService.NormalizePrefix(settings.BlogPostUrlPrefix, WixMigrationSettings.DefaultBlogPostUrlPrefix),
                 MapPolicyPages = settings.MapPolicyPagesToNopTopics
             };
         });
@@ -366,7 +366,7 @@ public class MigrationRedirectService
         var parent = await _urlRecordService.GetBySlugAsync(segments[0]);
         var child = await _urlRecordService.GetBySlugAsync(segments[1]);
 
-        return parent?.EntityName is nameof(ProductCategory) or nameof(Manufacturer) && child?.EntityName == nameof(Product);
+        return parent?.EntityName is nameof(Category) or nameof(Manufacturer) && child?.EntityName == nameof(Product);
     }
 
     public virtual async Task<(string path, string entityName, int entityId)?> FindByPathAsync(int storeId, string normalizedPath)
@@ -374,7 +374,7 @@ public class MigrationRedirectService
         if (string.IsNullOrEmpty(normalizedPath) || normalizedPath == "/")
             return null;
 
-        var cacheKey = _staticCacheManager.PrepareKeyForDefaultCache(WixMigrationDefaults.RedirectPathCacheKey, storeId, MigrationMapService.GetPathHash(storeId, normalizedPath));
+        var cacheKey = _staticCacheManager.PrepareKeyForDefaultCache(WixMigrationDefaults.RedirectPathCacheKey, storeId, GetPathHash(storeId, normalizedPath));
 
         var target = await _staticCacheManager.GetAsync(cacheKey, async () =>
         {

@@ -652,7 +652,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Services
             step.LastError = null;
             await SaveProgressAsync(context);
 
-            await LogAsync(context, MigrationLogLevel.Notice, $"Running the undo of {(undoRunId <= 0 ? "all runs" : $"run #{undoRunId}")}{(hardDelete ? " with hard delete" : null)}, for {step.Expected} migrated items.");
+            await LogAsync(context, MigrationLogLevel.Info, $"Running the undo of {(undoRunId <= 0 ? "all runs" : $"run #{undoRunId}")}{(hardDelete ? " with hard delete" : null)}, for {step.Expected} migrated items.");
 
             // Paused or interrupted imports of the runs being undone are cancelled, so they cannot resume.
             foreach(var undoneRun in await _runService.GetRunsByStatusAsync(MigrationRunStatus.Paused, MigrationRunStatus.Interrupted))
@@ -660,14 +660,14 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Services
                 if(undoneRun.Id != run.Id && undoneRun.Mode == MigrationRunMode.Import && undoneRun.StoreId == storeId && (undoRunId <= 0 || undoneRun.Id == undoRunId))
                 {
                     await _runService.MarkCancelledAsync(undoneRun.Id);
-                    await LogAsync(context, MigrationLogLevel.Notice, $"The {undoneRun.Status.ToString().ToLowerInvariant()} run #{undoneRun.Id} was cancelled.");
+                    await LogAsync(context, MigrationLogLevel.Info, $"The {undoneRun.Status.ToString().ToLowerInvariant()} run #{undoneRun.Id} was cancelled.");
                 }
             }
 
             var removedRedirects = await _redirectService.DeleteByRunAsync(undoRunId, storeId);
             if(removedRedirects > 0)
             {
-                await LogAsync(context, MigrationLogLevel.Notice, $"{removedRedirects} redirects removed.");
+                await LogAsync(context, MigrationLogLevel.Info, $"{removedRedirects} redirects removed.");
             }
 
             var handledTypes = new HashSet<WixEntityType>();
@@ -713,7 +713,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Services
             step.Message = $"{step.Succeeded} deleted, {step.Updated} restored, {step.Skipped} unlinked, {step.Failed} failed.";
             await SaveProgressAsync(context);
 
-            await LogAsync(context, step.Failed > 0 ? MigrationLogLevel.Warning : MigrationLogLevel.Notice, "Completed: " + step.Message);
+            await LogAsync(context, step.Failed > 0 ? MigrationLogLevel.Warning : MigrationLogLevel.Info, "Completed: " + step.Message);
 
             return step.Failed == 0;
         }

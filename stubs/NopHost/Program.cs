@@ -22,6 +22,7 @@ var dataDirectory = builder.Configuration["Nop:DataDirectory"] ?? Path.Combine(b
 
 builder.Services.AddNopStandIn(dataDirectory, pluginAssembly);
 builder.Services.AddControllersWithViews(options => options.Filters.Add<ValidationFilter>())
+    .AddJsonOptions(options => options.JsonSerializerOptions.PropertyNamingPolicy = null)
     .AddApplicationPart(pluginAssembly)
     .AddRazorRuntimeCompilation();
 foreach (var validator in pluginTypes.Where(t => t.BaseType is { IsGenericType: true } b && b.GetGenericTypeDefinition() == typeof(FluentValidation.AbstractValidator<>)

@@ -89,7 +89,7 @@ public class MenuHelper
         await _menuService.UpdateMenuAsync(menu);
 
         await _mapService.SaveAsync(storeId, WixEntityType.NopMenu, entityKey, nameof(Menu), menu.Id, runId,
-            extra: extra.ToJsonString());
+            extraJson: extra.ToJsonString());
 
         return true;
     }

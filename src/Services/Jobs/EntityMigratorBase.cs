@@ -540,7 +540,7 @@ public abstract class EntityMigratorBase : IEntityMigrator
 
         var key = hasEmail || email != null
             ? WixKey.ForGuest(email)
-            : WixKey.For(WixEntityType.CustomerGuest, "name-" + WixKey.HashId(name ?? string.Empty)[..32]);
+            : WixKey.For(WixEntityType.Guest, "name-" + WixKey.HashId(name ?? string.Empty)[..32]);
 
         var map = await _services.MapService.GetAsync(context.StoreId, key);
         var customer = map == null ? null : await _services.CustomerService.GetCustomerByIdAsync(map.NopEntityId);
@@ -580,9 +580,9 @@ public abstract class EntityMigratorBase : IEntityMigrator
             await _services.CustomerService.UpdateCustomerAsync(customer);
         }
 
-        await _services.MapService.SaveAsync(context.StoreId, WixEntityType.CustomerGuest, key,
+        await _services.MapService.SaveAsync(context.StoreId, WixEntityType.Guest, key,
             NopEntityNames.Customer, customer.Id, context.Run.Id, createdByPlugin: createdByPlugin,
-            email: hasEmail ? email : null);
+            slug: hasEmail ? email : null);
 
         return customer;
     }
@@ -836,9 +836,9 @@ public abstract class EntityMigratorBase : IEntityMigrator
 
         var picture = await InsertPictureAsync(download.bytes, download.mimeType, name, alt);
 
-        await _services.MapService.SaveAsync(context.StoreId, WixEntityType.File, key, NopEntityNames.Picture,
+        await _services.MapService.SaveAsync(context.StoreId, WixEntityType.ProductMedia, key, NopEntityNames.Picture,
             picture.Id, context.Run.Id, createdByPlugin: true,
-            data: JsonSerializer.Serialize(new Dictionary<string, string> { ["sourceUrl"] = url }));
+            extraJson: JsonSerializer.Serialize(new Dictionary<string, string> { ["sourceUrl"] = url }));
 
         return picture.Id;
     }

@@ -82,8 +82,8 @@ public class MigrationEngine
     {
         var types = Enum.GetValues<MigrationStepType>()
             .Where(type => type != MigrationStepType.Site &&
-                type != MigrationStepType.UndoProducts &&
-                type != MigrationStepType.UndoOrders &&
+                type != MigrationStepType.Undo &&
+                type != MigrationStepType.Clear &&
                 MigrationRunService.HasStep(run, type))
             .OrderBy(type => (int)type)
             .ToList();
@@ -344,7 +344,7 @@ public class MigrationEngine
 
         var resumed = run.StartedOnUtc.HasValue;
         var plannedSiteId = MigrationSettingsService.NormalizeSiteId(settings.SiteId);
-        if (resumed && !string.IsNullOrEmpty(run.SiteId) && run.Mode is MigrationRunMode.Full or MigrationRunMode.Import &&
+        if (resumed && !string.IsNullOrEmpty(run.SiteId) && run.Mode is MigrationRunMode.Import &&
             !string.Equals(run.SiteId, plannedSiteId, StringComparison.OrdinalIgnoreCase))
         {
             run.Status = MigrationRunStatus.Failed;
@@ -381,7 +381,7 @@ public class MigrationEngine
             }
 
             await LogAsync(context, MigrationLogLevel.Info,
-                resumed ? "Resuming Wix migration." : (run.Mode == MigrationRunMode.Full ? "Starting Wix" : run.Mode.ToString()) + " migration from " + run.SiteId);
+                resumed ? "Resuming Wix migration." : (run.Mode == MigrationRunMode.Import ? "Starting Wix" : run.Mode.ToString()) + " migration from " + run.SiteId);
             await PrepareContextAsync(context);
             if (resumed)
             {

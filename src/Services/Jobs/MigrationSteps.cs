@@ -40,10 +40,10 @@ public static class MigrationSteps
         {
             MigrationStepType.Locations => settings.ImportLocations,
             MigrationStepType.Categories => settings.ImportCategories,
-            MigrationStepType.Brands => settings.ImportBrands && settings.BrandMode != ManufacturerImportMode.Off,
+            MigrationStepType.Brands => settings.ImportBrands && settings.BrandMode != BrandMode.Ignore,
             MigrationStepType.Products => settings.ImportProducts,
             MigrationStepType.Inventory => settings.ImportInventory && !settings.ImportProducts,
-            MigrationStepType.Customers => settings.ImportCustomers && (settings.ImportMembers || settings.ContactsMode != CustomerRoleImportMode.Off),
+            MigrationStepType.Customers => settings.ImportCustomers && (settings.ImportMembers || settings.ContactsMode != ContactsMode.None),
             MigrationStepType.Discounts => settings.ImportDiscounts || settings.ImportDiscountRules,
             MigrationStepType.GiftCards => settings.ImportGiftCards,
             MigrationStepType.Orders => settings.ImportOrders,

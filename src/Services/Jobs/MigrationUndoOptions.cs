@@ -7,7 +7,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Services.Jobs;
 public static class MigrationUndoOptions
 {
     public const string UndoRunIdKey = "UndoRunId";
-    public const string HardDeleteKey = "UndoHardDelete";
+    public const string HardDeleteKey = "HardDelete";
 
     public static (int UndoRunId, bool HardDelete) Read(string optionsJson)
     {

@@ -41,10 +41,10 @@ public abstract class WixCatalogSourceBase
                 title = WixJson.Str(tag, "title");
             }
             else if (type == "meta"
-                && string.Equals(WixJson.Str(tag, "props:name"), "description", StringComparison.OrdinalIgnoreCase)
+                && string.Equals(WixJson.Str(tag, "props.name"), "description", StringComparison.OrdinalIgnoreCase)
                 && string.IsNullOrEmpty(description))
             {
-                description = WixJson.Str(tag, "props:content");
+                description = WixJson.Str(tag, "props.content");
             }
         }
         return new JsonObject

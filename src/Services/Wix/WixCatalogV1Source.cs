@@ -200,6 +200,7 @@ public class WixCatalogV1Source : WixCatalogSourceBase, IWixCatalogSource
             if (hasMultipleVariants || combination.Count == 0)
                 subProducts.Add(new JsonObject
                 {
+                    ["id"] = Text(WixJson.Str(variant, "id")),
                     ["sku"] = Text(WixJson.Str(variant, "sku")),
                     ["upc"] = Text(WixJson.Str(variantPriceData, "upc") ?? (hasMultipleVariants ? null : WixJson.Str(product, "upc"))),
                     ["mpn"] = null,
@@ -244,6 +245,7 @@ public class WixCatalogV1Source : WixCatalogSourceBase, IWixCatalogSource
         var wixProductType = WixJson.Str(product, "productType")?.ToUpperInvariant() == "DIGITAL" ? "DIGITAL" : "PHYSICAL";
         return new JsonObject
         {
+            ["id"] = Text(WixJson.Str(product, "id")),
             ["sku"] = Text(sku),
             ["gtin"] = null,
             ["brand"] = Text(WixJson.Str(product, "brand")),

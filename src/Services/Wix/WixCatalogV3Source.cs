@@ -51,7 +51,7 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
             await foreach (var page in _pagedReader.ReadPagesAsync(
                                context.Settings,
                                WixEndpoints.VariantsV3,
-                               body,
+                               body, null, null,
                                pageSize: WixMigrationDefaults.LargePageSize,
                                cancellationToken: cancellationToken))
             {
@@ -111,7 +111,7 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
         }
 
         var inventoryStatus = context.Site?.GetState(StepRequirement.Inventory).Status;
-        if (inventoryStatus is WixRequirementStatus.ScopeMissing or WixRequirementStatus.PermissionMissing)
+        if (inventoryStatus is WixRequirementStatus.PermissionMissing)
         {
             await context.WarnOnceAsync("wix-v3-inventory-permission", "Skipping v3 inventory read because the token lacks the WIX_STORES Inventory permission.");
             return null;
@@ -123,7 +123,7 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
         };
         try
         {
-            await foreach (var page in _pagedReader.ReadPagesAsync(context.Settings, WixEndpoints.InventoryV3, body, pageSize: WixMigrationDefaults.LargePageSize, cancellationToken: cancellationToken))
+            await foreach (var page in _pagedReader.ReadPagesAsync(context.Settings, WixEndpoints.InventoryV3, body, null, null, pageSize: WixMigrationDefaults.LargePageSize, cancellationToken: cancellationToken))
             {
                 items.AddRange(page.Items);
             }
@@ -144,8 +144,8 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
         {
             await foreach (var option in _pagedReader.ReadPagesAsync(
                                context.Settings,
-                               WixEndpoints.CategoryV3ProductsPathFormat.Replace("{CategoryId}", Uri.EscapeDataString(categoryId)),
-                               pageSize: WixMigrationDefaults.DefaultPageSize,
+                               WixEndpoints.CategoryItems(categoryId), null, null, null,
+                               pageSize: WixMigrationDefaults.MaxPageSize,
                                cancellationToken: cancellationToken))
             {
                 foreach (var item in option.Items)
@@ -279,7 +279,7 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
                 values.Add(new JsonObject { ["optionName"] = Text(WixJson.Str(choice, "optionChoiceNames.optionName")), ["value"] = Text(WixJson.Str(choice, "optionChoiceNames.choiceName")), ["colorSquareRgb"] = Text(WixJson.Str(choice, "optionChoiceNames.renderType")), ["choiceId"] = Text(WixJson.Str(choice, "optionChoiceIds.choiceId")) });
             }
 
-            var item = new JsonObject { ["code"] = Text(code), ["gtin"] = Text(WixJson.Str(variant, "gtin")), ["mpn"] = Text(WixJson.Str(variant, "mpn")), ["active"] = WixJson.Bool(variant, "visible", true), ["retailPrice"] = Number(WixJson.MoneyN(variant, "price.actualPrice.amount")), ["deliveryTimeId"] = Number(WixJson.MoneyN(variant, "price.compareAtPrice.amount")), ["productCost"] = Number(WixJson.MoneyN(variant, "revenueDetails.cost.amount")), ["overriddenWeight"] = Number(WixJson.Dec(variant, "inventoryItem.weight.value")), ["choices"] = values, ["noLongerSubscribed"] = false, ["backInStockLogId"] = 0, ["isPickupEnabled"] = WixJson.Bool(variant, "physicalProperties.isShippable", true), ["isShippingEnabled"] = WixJson.Bool(variant, "physicalProperties.isShippable", false) };
+            var item = new JsonObject { ["id"] = Text(WixJson.Str(variant, "id")), ["code"] = Text(code), ["gtin"] = Text(WixJson.Str(variant, "gtin")), ["mpn"] = Text(WixJson.Str(variant, "mpn")), ["active"] = WixJson.Bool(variant, "visible", true), ["retailPrice"] = Number(WixJson.MoneyN(variant, "price.actualPrice.amount")), ["deliveryTimeId"] = Number(WixJson.MoneyN(variant, "price.compareAtPrice.amount")), ["productCost"] = Number(WixJson.MoneyN(variant, "revenueDetails.cost.amount")), ["overriddenWeight"] = Number(WixJson.Dec(variant, "inventoryItem.weight.value")), ["choices"] = values, ["noLongerSubscribed"] = false, ["backInStockLogId"] = 0, ["isPickupEnabled"] = WixJson.Bool(variant, "physicalProperties.isShippable", true), ["isShippingEnabled"] = WixJson.Bool(variant, "physicalProperties.isShippable", false) };
             item["payloadOverride"] = Text(WixJson.Str(variant, "media.mainMedia.image.url") ?? WixJson.Str(variant, "media.mainMedia.video.url") ?? WixJson.Str(variant, "media.mainMedia.url"));
             item["pictures"] = new JsonArray();
             var mainMedia = WixJson.Get(variant, "media.mainMedia");
@@ -326,6 +326,7 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
 
         var result = new JsonObject
         {
+            ["id"] = Text(WixJson.Str(product, "id")),
             ["sku"] = Text(WixJson.Str(product, "sku")),
             ["gtin"] = Text(WixJson.Str(product, "gtin")),
             ["name"] = Text(WixJson.Str(product, "name")),
@@ -383,7 +384,7 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
             ["isSearchable"] = string.Equals(WixJson.Str(category, "entryType"), WixMigrationDefaults.AllProductsCategoryHandle, StringComparison.OrdinalIgnoreCase),
             ["descriptionHtml"] = WixCatalogSourceBase.Text(string.IsNullOrEmpty(description) ? null : $"<p>{WebUtility.HtmlEncode(description).Replace("\n", "<br />")}</p>"),
             ["seo"] = WixCatalogSourceBase.Copy(WixJson.Get(category, "seoData")),
-            ["imageMedia"] = WixCatalogSourceBase.Text(WixMedia.Url(WixJson.Str(category, "media.mainMedia.image.url") ?? WixJson.Str(category, "media.first.image.url") ?? WixJson.Str(category, "mediaItems.first.image"))),
+            ["imageMedia"] = WixCatalogSourceBase.Text(WixMedia.Url(WixJson.Str(category, "media.mainMedia.image.url") ?? WixJson.Str(category, "media[0].image.url") ?? WixJson.Str(category, "mediaItems[0].image"))),
             ["siteNavigation"] = WixCatalogSourceBase.Text(WixJson.Str(category, "navigationId")),
             ["optionLocaleName"] = WixCatalogSourceBase.Text(WixJson.Str(category, "uri")),
             ["sortOrder"] = WixJson.Int(category, "sortOrder") ?? 0,
@@ -421,7 +422,7 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
 
     public virtual async IAsyncEnumerable<WixPage> ReadBrandPagesAsync(WixCatalogContext context, string position, int pageSize, [EnumeratorCancellation] CancellationToken cancellationToken)
     {
-        await foreach (var page in _pagedReader.ReadPagesAsync(context.Settings, WixEndpoints.BrandsV3, new JsonObject { ["cursorPaging"] = new JsonObject() }, cursor: position, pageSize: pageSize, cancellationToken: cancellationToken))
+        await foreach (var page in _pagedReader.ReadPagesAsync(context.Settings, WixEndpoints.BrandsV3, new JsonObject { ["cursorPaging"] = new JsonObject() }, null, position, pageSize: pageSize, cancellationToken: cancellationToken))
         {
             var items = page.Items.Select(brand => WixCatalogSourceBase.ToElement(new JsonObject { ["id"] = WixCatalogSourceBase.Text(WixJson.Str(brand, "id")), ["name"] = WixCatalogSourceBase.Text(WixJson.Str(brand, "name")), ["slug"] = WixCatalogSourceBase.Text(WixJson.Str(brand, "link")), ["imageUrl"] = WixCatalogSourceBase.Text(WixJson.Str(brand, "imageUrl")) })).ToList();
             yield return new WixPage { Items = items, Cursor = page.Cursor, Total = page.Total, PageSize = page.PageSize };
@@ -451,7 +452,7 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
             ["includeTotalPublishedProducts"] = context.Settings.ImportHiddenCategories,
         };
 
-        await foreach (var page in _pagedReader.ReadPagesAsync(context.Settings, WixEndpoints.CategoriesV3, body, cursor: position, pageSize: pageSize, cancellationToken: cancellationToken))
+        await foreach (var page in _pagedReader.ReadPagesAsync(context.Settings, WixEndpoints.CategoriesV3, body, null, position, pageSize: pageSize, cancellationToken: cancellationToken))
         {
             var items = new List<JsonElement>();
             foreach (var category in page.Items)
@@ -484,7 +485,7 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
             var slice = productIds.Skip(index).Take(batchSize).ToList();
             var body = new JsonObject { ["fieldSet"] = new JsonObject { ["filter"] = new JsonObject { ["variant.productId"] = new JsonObject { ["$in"] = new JsonArray(slice.Select(id => (JsonNode)id).ToArray()) } } } };
             var products = new List<JsonElement>();
-            await foreach (var page in _pagedReader.ReadPagesAsync(context.Settings, WixEndpoints.InventoryV3, body, pageSize: WixMigrationDefaults.LargePageSize, cancellationToken: cancellationToken))
+            await foreach (var page in _pagedReader.ReadPagesAsync(context.Settings, WixEndpoints.InventoryV3, body, null, null, pageSize: WixMigrationDefaults.LargePageSize, cancellationToken: cancellationToken))
             {
                 products.AddRange(page.Items);
             }
@@ -515,7 +516,7 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
             ["extendedFields"] = extendedFields,
             ["fields"] = fields,
         };
-        await foreach (var page in _pagedReader.ReadPagesAsync(context.Settings, WixEndpoints.ProductsV3, body, cursor: position, pageSize: pageSize, cancellationToken: cancellationToken))
+        await foreach (var page in _pagedReader.ReadPagesAsync(context.Settings, WixEndpoints.ProductsV3, body, null, position, pageSize: pageSize, cancellationToken: cancellationToken))
         {
             var ids = page.Items.Select(item => WixJson.Str(item, "id")).Where(id => !string.IsNullOrEmpty(id)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             var variants = await ReadVariantsAsync(context, ids, cancellationToken);

@@ -20,7 +20,7 @@ public static class WixEndpoints
             "collection.productIds",
             WixPaging.Cursor,
             string.Empty,
-            PageSize: 100,
+            100,
             StepRequirement.Categories);
 
     // Blog
@@ -29,10 +29,10 @@ public static class WixEndpoints
             "blog_posts",
             HttpMethod.Post,
             $"{prefix}/posts/query",
-            dataPropertyName: "posts",
-            paging: WixPaging.Cursor,
-            queryFilter: "{}",
-            PageSize: 100,
+            "posts",
+            WixPaging.Cursor,
+            "query",
+            100,
             StepRequirement.Blog);
 
     public static WixEndpoint DraftPosts(string prefix = "blog/v3") =>
@@ -40,10 +40,10 @@ public static class WixEndpoints
             "blog_draft_posts",
             HttpMethod.Post,
             $"{prefix}/draft-posts/query",
-            dataPropertyName: "draftPosts",
-            paging: WixPaging.Cursor,
-            queryFilter: "{}",
-            PageSize: 100,
+            "draftPosts",
+            WixPaging.Cursor,
+            "query",
+            100,
             StepRequirement.Blog);
 
     public static WixEndpoint BlogCategories(string prefix = "blog/v3") =>
@@ -51,10 +51,10 @@ public static class WixEndpoints
             "blog_categories",
             HttpMethod.Post,
             $"{prefix}/categories/query",
-            dataPropertyName: "postCategories",
-            paging: WixPaging.Offset,
-            queryFilter: "{}",
-            PageSize: 100,
+            "postCategories",
+            WixPaging.Offset,
+            "query",
+            100,
             StepRequirement.Blog);
 
     public static WixEndpoint BlogTags(string prefix = "blog/v3") =>
@@ -62,10 +62,10 @@ public static class WixEndpoints
             "blog_tags",
             HttpMethod.Post,
             $"{prefix}/tags/query",
-            dataPropertyName: "tags",
-            paging: WixPaging.Offset,
-            queryFilter: "{}",
-            PageSize: 100,
+            "tags",
+            WixPaging.Offset,
+            "query",
+            100,
             StepRequirement.Blog);
 
     // Store metadata
@@ -73,40 +73,40 @@ public static class WixEndpoints
         "catalog_version",
         HttpMethod.Get,
         "stores/v1/products/category/catalogVersion",
-        dataPropertyName: null,
-        paging: WixPaging.None,
-        queryFilter: null,
-        PageSize: 0,
+        null,
+        WixPaging.None,
+        null,
+        0,
         StepRequirement.Stores);
 
     public static WixEndpoint SiteUrls { get; } = new(
         "site_urls",
         HttpMethod.Get,
         "site-urls/v1/site-urls",
-        dataPropertyName: "eCommerce",
-        paging: WixPaging.None,
-        queryFilter: null,
-        PageSize: 0,
+        "eCommerce",
+        WixPaging.None,
+        null,
+        0,
         StepRequirement.SiteUrls);
 
     public static WixEndpoint SiteProperties { get; } = new(
         "site_properties",
         HttpMethod.Get,
         "site-properties/v4/properties",
-        dataPropertyName: null,
-        paging: WixPaging.None,
-        queryFilter: null,
-        PageSize: 0,
+        null,
+        WixPaging.None,
+        null,
+        0,
         StepRequirement.None);
 
     public static WixEndpoint Locations { get; } = new(
         "locations",
         HttpMethod.Get,
         "locations/v1/locations",
-        dataPropertyName: "locations",
-        paging: WixPaging.Offset,
-        queryFilter: null,
-        PageSize: 1000,
+        "locations",
+        WixPaging.Offset,
+        null,
+        1000,
         StepRequirement.Locations);
 
     // Contact labels
@@ -114,10 +114,10 @@ public static class WixEndpoints
         "labels",
         HttpMethod.Get,
         "contacts/v2/labels",
-        dataPropertyName: "items",
-        paging: WixPaging.Offset,
-        queryFilter: null,
-        PageSize: 1000,
+        "items",
+        WixPaging.Offset,
+        null,
+        1000,
         StepRequirement.Contacts);
 
     // V1 paths
@@ -125,30 +125,30 @@ public static class WixEndpoints
         "products",
         HttpMethod.Post,
         "catalog/v1/products/query",
-        dataPropertyName: "products",
-        paging: WixPaging.Offset,
-        queryFilter: null,
-        PageSize: 100,
+        "products",
+        WixPaging.Offset,
+        null,
+        100,
         StepRequirement.Stores);
 
     public static WixEndpoint CollectionsV1 { get; } = new(
         "collections",
         HttpMethod.Post,
         "catalog/v1/collections/query",
-        dataPropertyName: "collections",
-        paging: WixPaging.Offset,
-        queryFilter: null,
-        PageSize: 100,
+        "collections",
+        WixPaging.Offset,
+        null,
+        100,
         StepRequirement.Categories);
 
     public static WixEndpoint InventoryV1 { get; } = new(
         "inventory",
         HttpMethod.Post,
         "stores/v1/inventoryItems/query",
-        dataPropertyName: "inventoryItems",
-        paging: WixPaging.Offset,
-        queryFilter: null,
-        PageSize: 100,
+        "inventoryItems",
+        WixPaging.Offset,
+        null,
+        100,
         StepRequirement.Inventory);
 
     // V3 paths
@@ -156,10 +156,10 @@ public static class WixEndpoints
         "products",
         HttpMethod.Post,
         "catalog/v3/products/query",
-        dataPropertyName: "products",
-        paging: WixPaging.Cursor,
-        queryFilter: null,
-        PageSize: 100,
+        "products",
+        WixPaging.Cursor,
+        null,
+        100,
         StepRequirement.Stores);
 
     /// <summary>
@@ -169,20 +169,20 @@ public static class WixEndpoints
         "variants",
         HttpMethod.Post,
         "catalog/v1/variants/query",
-        dataPropertyName: "variants",
-        paging: WixPaging.Cursor,
-        queryFilter: null,
-        PageSize: 1000,
+        "variants",
+        WixPaging.Cursor,
+        null,
+        1000,
         StepRequirement.Stores);
 
     public static WixEndpoint InventoryV3 { get; } = new(
         "inventory",
         HttpMethod.Post,
         "stores/v3/inventory-items/query",
-        dataPropertyName: "inventoryItems",
-        paging: WixPaging.Cursor,
-        queryFilter: null,
-        PageSize: 1000,
+        "inventoryItems",
+        WixPaging.Cursor,
+        null,
+        1000,
         StepRequirement.Inventory);
 
     /// <summary>
@@ -192,10 +192,10 @@ public static class WixEndpoints
         "categories",
         HttpMethod.Post,
         "stores/v3/categories/query",
-        dataPropertyName: "categories",
-        paging: WixPaging.Cursor,
-        queryFilter: null,
-        PageSize: 1000,
+        "categories",
+        WixPaging.Cursor,
+        null,
+        1000,
         StepRequirement.Categories);
 
     /// <summary>
@@ -205,90 +205,90 @@ public static class WixEndpoints
         "brands",
         HttpMethod.Post,
         "members/v3/brands/query",
-        dataPropertyName: "brands",
-        paging: WixPaging.Cursor,
-        queryFilter: null,
-        PageSize: 100,
+        "brands",
+        WixPaging.Cursor,
+        null,
+        100,
         StepRequirement.Brands);
 
     public static WixEndpoint Members { get; } = new(
         "members",
         HttpMethod.Post,
         "members/v1/members/query",
-        dataPropertyName: "members",
-        paging: WixPaging.Offset,
-        queryFilter: null,
-        PageSize: 100,
+        "members",
+        WixPaging.Offset,
+        null,
+        100,
         StepRequirement.Members);
 
     public static WixEndpoint Contacts { get; } = new(
         "contacts",
         HttpMethod.Post,
         "contacts/v4/contacts/query",
-        dataPropertyName: "contacts",
-        paging: WixPaging.Offset,
-        queryFilter: null,
-        PageSize: 1000,
+        "contacts",
+        WixPaging.Offset,
+        null,
+        1000,
         StepRequirement.Contacts);
 
     public static WixEndpoint Orders { get; } = new(
         "orders",
         HttpMethod.Post,
         "ecom/v1/orders/search",
-        dataPropertyName: "orders",
-        paging: WixPaging.Cursor,
-        queryFilter: "{}",
-        PageSize: 100,
+        "orders",
+        WixPaging.Cursor,
+        "query",
+        100,
         StepRequirement.Orders);
 
     public static WixEndpoint OrderTransactions { get; } = new(
         "order_transactions",
         HttpMethod.Post,
         "ecom/v1/orderTransactions/query",
-        dataPropertyName: "orderTransactions",
-        paging: WixPaging.None,
-        queryFilter: null,
-        PageSize: 100,
+        "orderTransactions",
+        WixPaging.None,
+        null,
+        100,
         StepRequirement.Orders);
 
     public static WixEndpoint OrderFulfillments { get; } = new(
         "order_fulfillments",
         HttpMethod.Post,
         "ecom/v1/fulfillments/query",
-        dataPropertyName: "orderFulfillments",
-        paging: WixPaging.None,
-        queryFilter: null,
-        PageSize: 100,
+        "orderFulfillments",
+        WixPaging.None,
+        null,
+        100,
         StepRequirement.Orders);
 
     public static WixEndpoint Coupons { get; } = new(
         "coupons",
         HttpMethod.Post,
         "coupons/v1/coupons/query",
-        dataPropertyName: "coupons",
-        paging: WixPaging.Offset,
-        queryFilter: null,
-        PageSize: 100,
+        "coupons",
+        WixPaging.Offset,
+        null,
+        100,
         StepRequirement.Coupons);
 
     public static WixEndpoint DiscountRules { get; } = new(
         "discount_rules",
         HttpMethod.Post,
         "discounts/rules/v1/discount-rules/query",
-        dataPropertyName: "discountRules",
-        paging: WixPaging.Cursor,
-        queryFilter: null,
-        PageSize: 100,
+        "discountRules",
+        WixPaging.Cursor,
+        null,
+        100,
         StepRequirement.Discounts);
 
     public static WixEndpoint GiftCards { get; } = new(
         "gift_cards",
         HttpMethod.Post,
         "gift-cards/v1/gift-cards/query",
-        dataPropertyName: "giftCards",
-        paging: WixPaging.Cursor,
-        queryFilter: null,
-        PageSize: 100,
+        "giftCards",
+        WixPaging.Cursor,
+        null,
+        100,
         StepRequirement.GiftCards);
 
     /// <summary>
@@ -298,10 +298,10 @@ public static class WixEndpoints
         "comments",
         HttpMethod.Post,
         "blog/v3/comments/query",
-        dataPropertyName: "comments",
-        paging: WixPaging.Cursor,
-        queryFilter: null,
-        PageSize: 100,
+        "comments",
+        WixPaging.Cursor,
+        null,
+        100,
         StepRequirement.Blog);
 
     /// <summary>
@@ -311,9 +311,9 @@ public static class WixEndpoints
         "redirects",
         HttpMethod.Get,
         "redirects-sitelinks-router/v1/redirects",
-        dataPropertyName: "redirects",
-        paging: WixPaging.None,
-        queryFilter: null,
-        PageSize: 0,
+        "redirects",
+        WixPaging.None,
+        null,
+        0,
         StepRequirement.Seo);
 }

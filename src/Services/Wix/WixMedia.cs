@@ -58,11 +58,11 @@ public static class WixMedia
 
         const string embedPrefix = "embed/";
         if (value.StartsWith(embedPrefix, StringComparison.Ordinal))
-            value = WixMigrationDefaults.YoutubeEmbedBaseUrl + value;
+            value = WixMigrationDefaults.YoutubeEmbedBaseUrl + value[embedPrefix.Length..];
 
         // A file hosted by Wix.
         if (value.StartsWith(WixMigrationDefaults.WixVideoHost, StringComparison.OrdinalIgnoreCase) ||
-            value.StartsWith(WixMigrationDefaults.WixMediaHost, StringComparison.OrdinalIgnoreCase))
+            value.StartsWith(WixMigrationDefaults.MediaBaseUrl, StringComparison.OrdinalIgnoreCase))
             return OriginalUrl(value);
 
         if (!IsMediaFilename(value))

@@ -148,8 +148,8 @@ public class WixPagedReader
                 return cursor;
         }
 
-        if (WixJson.TryGet(json, "nextCursor", out JsonElement root) && !string.IsNullOrEmpty(WixJson.Str(root, "nextCursor")))
-            return WixJson.Str(root, "nextCursor");
+        if (!string.IsNullOrEmpty(WixJson.Str(json, "nextCursor")))
+            return WixJson.Str(json, "nextCursor");
 
         return null;
     }

@@ -443,7 +443,7 @@ public class WixSiteReader
 
         var couponDefinitionsProbe = await ProbeAsync(info, settings, StepRequirement.Discounts, WixEndpoints.DiscountRules, new JsonObject(), cancellationToken);
         var couponsProbe = await ProbeAsync(info, settings, StepRequirement.Coupons, WixEndpoints.Coupons, new JsonObject(), cancellationToken);
-        info.Counts[MigrationStepType.Coupons] = couponDefinitionsProbe.Total is null && couponsProbe.Total is null
+        info.Counts[MigrationStepType.Discounts] = couponDefinitionsProbe.Total is null && couponsProbe.Total is null
             ? null
             : (couponDefinitionsProbe.Total ?? 0) + (couponsProbe.Total ?? 0);
         var giftCardsProbe = await ProbeAsync(info, settings, StepRequirement.GiftCards, WixEndpoints.GiftCards, new JsonObject(), cancellationToken);
@@ -480,8 +480,7 @@ public class WixSiteReader
             info.BlogCategoriesCount = (await _pagedReader.ProbeAsync(settings, WixEndpoints.BlogCategories(info.BlogPrefix), new JsonObject(), null, cancellationToken)).Total;
 
         var redirectsProbe = await ProbeAsync(info, settings, StepRequirement.Seo, WixEndpoints.Redirects, null, cancellationToken);
-        info.Counts[MigrationStepType.Seo] = redirectsProbe.Success ? redirectsProbe.ItemCount : null;
-        info.Counts[MigrationStepType.CustomEntities] = null;
+        info.Counts[MigrationStepType.Redirects] = redirectsProbe.Success ? redirectsProbe.ItemCount : null;
 
         if (string.IsNullOrEmpty(info.CurrencyCode))
         {

@@ -65,7 +65,7 @@ namespace Nop.Core
         public Task<int> GetActiveStoreScopeConfigurationAsync() => Task.FromResult(0);
 
         public Task<Customer> GetCurrentCustomerAsync() =>
-            _customerRepository.Table.Where(c => c.IsSystemAccount && c.Active).OrderBy(c => c.Id).FirstOrDefaultAsync();
+            _customerRepository.Table.Where(c => !c.IsSystemAccount && c.Active).OrderBy(c => c.Id).FirstOrDefaultAsync();
     }
 
     public static class CommonHelper

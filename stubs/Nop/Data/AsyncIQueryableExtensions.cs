@@ -1,4 +1,4 @@
-// Stand-in for nopCommerce (the host): async query helpers on IQueryable, run through linq2db.
+// Stand-in for nopCommerce (the host): async query helpers on IQueryable, run through linq2db, and on IEnumerable.
 using System.Linq.Expressions;
 using Nop.Core;
 using LinqAsync = LinqToDB.Async.AsyncExtensions;
@@ -19,6 +19,13 @@ namespace System.Linq
 
         public static Task<int> CountAsync<TSource>(this IQueryable<TSource> source, Expression<Func<TSource, bool>> predicate = null) =>
             predicate == null ? LinqAsync.CountAsync(source) : LinqAsync.CountAsync(source, predicate);
+
+        public static async IAsyncEnumerable<TResult> SelectAwait<TSource, TResult>(this IEnumerable<TSource> source,
+            Func<TSource, ValueTask<TResult>> selector)
+        {
+            foreach (var item in source)
+                yield return await selector(item);
+        }
 
         public static async Task<IPagedList<T>> ToPagedListAsync<T>(this IQueryable<T> source, int pageIndex, int pageSize)
         {

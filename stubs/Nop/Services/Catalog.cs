@@ -1,5 +1,5 @@
 // Stand-in for nopCommerce (the host): the catalog services of Nop.Services.Catalog (categories, manufacturers,
-// products, product attributes and templates).
+// products, product attributes, product tags and templates).
 using System.Net;
 using System.Xml.Linq;
 using Nop.Services.Stores;
@@ -25,6 +25,8 @@ namespace Nop.Services.Catalog
 
         /// <summary>Gets the category mappings of a product, by display order.</summary>
         Task<IList<ProductCategory>> GetProductCategoriesByProductIdAsync(int productId);
+
+        Task InsertProductCategoryAsync(ProductCategory productCategory);
 
         /// <summary>Gets the mapping of a discount to a category; null when there is none.</summary>
         Task<DiscountCategoryMapping> GetDiscountAppliedToCategoryAsync(int categoryId, int discountId);
@@ -98,6 +100,9 @@ namespace Nop.Services.Catalog
                 .ThenBy(mapping => mapping.Id)
                 .ToListAsync();
         }
+
+        public virtual Task InsertProductCategoryAsync(ProductCategory productCategory) =>
+            _productCategoryRepository.InsertAsync(productCategory);
 
         public virtual Task<DiscountCategoryMapping> GetDiscountAppliedToCategoryAsync(int categoryId, int discountId) =>
             _discountCategoryMappingRepository.Table
@@ -181,6 +186,18 @@ namespace Nop.Services.Catalog
         /// <summary>Marks a product deleted.</summary>
         Task DeleteProductAsync(Product product);
 
+        /// <summary>Gets the product that is not deleted with the SKU; null when there is none.</summary>
+        Task<Product> GetProductBySkuAsync(string sku);
+
+        /// <summary>Gets the picture mappings of a product, by display order.</summary>
+        Task<IList<ProductPicture>> GetProductPicturesByProductIdAsync(int productId);
+
+        Task InsertProductPictureAsync(ProductPicture productPicture);
+
+        Task DeleteProductPictureAsync(ProductPicture productPicture);
+
+        Task InsertProductVideoAsync(ProductVideo productVideo);
+
         /// <summary>Gets the warehouse stock records of a product.</summary>
         Task<IList<ProductWarehouseInventory>> GetAllProductWarehouseInventoryRecordsAsync(int productId);
 
@@ -210,16 +227,22 @@ namespace Nop.Services.Catalog
         protected readonly IRepository<ProductWarehouseInventory> _productWarehouseInventoryRepository;
         protected readonly IRepository<StockQuantityHistory> _stockQuantityHistoryRepository;
         protected readonly IRepository<DiscountProductMapping> _discountProductMappingRepository;
+        protected readonly IRepository<ProductPicture> _productPictureRepository;
+        protected readonly IRepository<ProductVideo> _productVideoRepository;
 
         public ProductService(IRepository<Product> productRepository,
             IRepository<ProductWarehouseInventory> productWarehouseInventoryRepository,
             IRepository<StockQuantityHistory> stockQuantityHistoryRepository,
-            IRepository<DiscountProductMapping> discountProductMappingRepository)
+            IRepository<DiscountProductMapping> discountProductMappingRepository,
+            IRepository<ProductPicture> productPictureRepository,
+            IRepository<ProductVideo> productVideoRepository)
         {
             _productRepository = productRepository;
             _productWarehouseInventoryRepository = productWarehouseInventoryRepository;
             _stockQuantityHistoryRepository = stockQuantityHistoryRepository;
             _discountProductMappingRepository = discountProductMappingRepository;
+            _productPictureRepository = productPictureRepository;
+            _productVideoRepository = productVideoRepository;
         }
 
         public virtual Task<Product> GetProductByIdAsync(int productId) => _productRepository.GetByIdAsync(productId);
@@ -235,6 +258,24 @@ namespace Nop.Services.Catalog
             product.Deleted = true;
             await _productRepository.UpdateAsync(product);
         }
+
+        public virtual Task<Product> GetProductBySkuAsync(string sku) =>
+            string.IsNullOrWhiteSpace(sku)
+                ? Task.FromResult<Product>(null)
+                : _productRepository.Table.OrderBy(product => product.Id).FirstOrDefaultAsync(product => !product.Deleted && product.Sku == sku.Trim());
+
+        public virtual async Task<IList<ProductPicture>> GetProductPicturesByProductIdAsync(int productId) =>
+            await _productPictureRepository.Table
+                .Where(mapping => mapping.ProductId == productId)
+                .OrderBy(mapping => mapping.DisplayOrder)
+                .ThenBy(mapping => mapping.Id)
+                .ToListAsync();
+
+        public virtual Task InsertProductPictureAsync(ProductPicture productPicture) => _productPictureRepository.InsertAsync(productPicture);
+
+        public virtual Task DeleteProductPictureAsync(ProductPicture productPicture) => _productPictureRepository.DeleteAsync(productPicture);
+
+        public virtual Task InsertProductVideoAsync(ProductVideo productVideo) => _productVideoRepository.InsertAsync(productVideo);
 
         public virtual async Task<IList<ProductWarehouseInventory>> GetAllProductWarehouseInventoryRecordsAsync(int productId) =>
             await _productWarehouseInventoryRepository.Table
@@ -312,15 +353,52 @@ namespace Nop.Services.Catalog
         Task<ProductAttributeCombination> GetProductAttributeCombinationByIdAsync(int productAttributeCombinationId);
 
         Task UpdateProductAttributeCombinationAsync(ProductAttributeCombination combination);
+
+        /// <summary>Gets the product attributes, by name.</summary>
+        Task<IPagedList<ProductAttribute>> GetAllProductAttributesAsync(int pageIndex = 0, int pageSize = int.MaxValue);
+
+        Task InsertProductAttributeAsync(ProductAttribute productAttribute);
+
+        /// <summary>Gets the attribute mappings of a product, by display order.</summary>
+        Task<IList<ProductAttributeMapping>> GetProductAttributeMappingsByProductIdAsync(int productId);
+
+        Task InsertProductAttributeMappingAsync(ProductAttributeMapping productAttributeMapping);
+
+        /// <summary>Gets the values of an attribute mapping, by display order.</summary>
+        Task<IList<ProductAttributeValue>> GetProductAttributeValuesAsync(int productAttributeMappingId);
+
+        Task InsertProductAttributeValueAsync(ProductAttributeValue productAttributeValue);
+
+        /// <summary>Gets the attribute combinations of a product.</summary>
+        Task<IList<ProductAttributeCombination>> GetAllProductAttributeCombinationsAsync(int productId);
+
+        Task InsertProductAttributeCombinationAsync(ProductAttributeCombination combination);
+
+        /// <summary>Gets the pictures of an attribute combination.</summary>
+        Task<IList<ProductAttributeCombinationPicture>> GetProductAttributeCombinationPicturesAsync(int combinationId);
+
+        Task InsertProductAttributeCombinationPictureAsync(ProductAttributeCombinationPicture productAttributeCombinationPicture);
     }
 
     public class ProductAttributeService : IProductAttributeService
     {
+        protected readonly IRepository<ProductAttribute> _productAttributeRepository;
+        protected readonly IRepository<ProductAttributeMapping> _productAttributeMappingRepository;
+        protected readonly IRepository<ProductAttributeValue> _productAttributeValueRepository;
         protected readonly IRepository<ProductAttributeCombination> _productAttributeCombinationRepository;
+        protected readonly IRepository<ProductAttributeCombinationPicture> _productAttributeCombinationPictureRepository;
 
-        public ProductAttributeService(IRepository<ProductAttributeCombination> productAttributeCombinationRepository)
+        public ProductAttributeService(IRepository<ProductAttribute> productAttributeRepository,
+            IRepository<ProductAttributeMapping> productAttributeMappingRepository,
+            IRepository<ProductAttributeValue> productAttributeValueRepository,
+            IRepository<ProductAttributeCombination> productAttributeCombinationRepository,
+            IRepository<ProductAttributeCombinationPicture> productAttributeCombinationPictureRepository)
         {
+            _productAttributeRepository = productAttributeRepository;
+            _productAttributeMappingRepository = productAttributeMappingRepository;
+            _productAttributeValueRepository = productAttributeValueRepository;
             _productAttributeCombinationRepository = productAttributeCombinationRepository;
+            _productAttributeCombinationPictureRepository = productAttributeCombinationPictureRepository;
         }
 
         public virtual Task<ProductAttributeCombination> GetProductAttributeCombinationByIdAsync(int productAttributeCombinationId) =>
@@ -328,6 +406,51 @@ namespace Nop.Services.Catalog
 
         public virtual Task UpdateProductAttributeCombinationAsync(ProductAttributeCombination combination) =>
             _productAttributeCombinationRepository.UpdateAsync(combination);
+
+        public virtual Task<IPagedList<ProductAttribute>> GetAllProductAttributesAsync(int pageIndex = 0, int pageSize = int.MaxValue) =>
+            _productAttributeRepository.Table.OrderBy(attribute => attribute.Name).ThenBy(attribute => attribute.Id)
+                .ToPagedListAsync(pageIndex, pageSize);
+
+        public virtual Task InsertProductAttributeAsync(ProductAttribute productAttribute) =>
+            _productAttributeRepository.InsertAsync(productAttribute);
+
+        public virtual async Task<IList<ProductAttributeMapping>> GetProductAttributeMappingsByProductIdAsync(int productId) =>
+            await _productAttributeMappingRepository.Table
+                .Where(mapping => mapping.ProductId == productId)
+                .OrderBy(mapping => mapping.DisplayOrder)
+                .ThenBy(mapping => mapping.Id)
+                .ToListAsync();
+
+        public virtual Task InsertProductAttributeMappingAsync(ProductAttributeMapping productAttributeMapping) =>
+            _productAttributeMappingRepository.InsertAsync(productAttributeMapping);
+
+        public virtual async Task<IList<ProductAttributeValue>> GetProductAttributeValuesAsync(int productAttributeMappingId) =>
+            await _productAttributeValueRepository.Table
+                .Where(value => value.ProductAttributeMappingId == productAttributeMappingId)
+                .OrderBy(value => value.DisplayOrder)
+                .ThenBy(value => value.Id)
+                .ToListAsync();
+
+        public virtual Task InsertProductAttributeValueAsync(ProductAttributeValue productAttributeValue) =>
+            _productAttributeValueRepository.InsertAsync(productAttributeValue);
+
+        public virtual async Task<IList<ProductAttributeCombination>> GetAllProductAttributeCombinationsAsync(int productId) =>
+            await _productAttributeCombinationRepository.Table
+                .Where(combination => combination.ProductId == productId)
+                .OrderBy(combination => combination.Id)
+                .ToListAsync();
+
+        public virtual Task InsertProductAttributeCombinationAsync(ProductAttributeCombination combination) =>
+            _productAttributeCombinationRepository.InsertAsync(combination);
+
+        public virtual async Task<IList<ProductAttributeCombinationPicture>> GetProductAttributeCombinationPicturesAsync(int combinationId) =>
+            await _productAttributeCombinationPictureRepository.Table
+                .Where(picture => picture.ProductAttributeCombinationId == combinationId)
+                .OrderBy(picture => picture.Id)
+                .ToListAsync();
+
+        public virtual Task InsertProductAttributeCombinationPictureAsync(ProductAttributeCombinationPicture productAttributeCombinationPicture) =>
+            _productAttributeCombinationPictureRepository.InsertAsync(productAttributeCombinationPicture);
     }
 
     /// <summary>
@@ -357,6 +480,9 @@ namespace Nop.Services.Catalog
 
     public interface IProductAttributeParser
     {
+        /// <summary>Adds a value of an attribute mapping to the attributes XML and returns the XML.</summary>
+        string AddProductAttribute(string attributesXml, ProductAttributeMapping productAttributeMapping, string value, int? quantity = null);
+
         /// <summary>Sets the gift card information of the attributes XML (replacing any there) and returns the XML.</summary>
         string AddGiftCardAttribute(string attributesXml, string recipientName, string recipientEmail,
             string senderName, string senderEmail, string giftCardMessage);
@@ -364,6 +490,27 @@ namespace Nop.Services.Catalog
 
     public class ProductAttributeParser : IProductAttributeParser
     {
+        public virtual string AddProductAttribute(string attributesXml, ProductAttributeMapping productAttributeMapping, string value, int? quantity = null)
+        {
+            ArgumentNullException.ThrowIfNull(productAttributeMapping);
+
+            var document = AttributesXml.Parse(attributesXml);
+            var id = productAttributeMapping.Id.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            var attribute = document.Root!.Elements(AttributesXml.AttributeElement).FirstOrDefault(element => (string)element.Attribute("ID") == id);
+            if (attribute == null)
+            {
+                attribute = new XElement(AttributesXml.AttributeElement, new XAttribute("ID", id));
+                document.Root.Add(attribute);
+            }
+
+            var valueElement = new XElement(AttributesXml.ValueElement, new XElement("Value", value ?? string.Empty));
+            if (quantity > 1)
+                valueElement.Add(new XElement("Quantity", quantity.Value));
+            attribute.Add(valueElement);
+
+            return document.Root.ToString(SaveOptions.DisableFormatting);
+        }
+
         public virtual string AddGiftCardAttribute(string attributesXml, string recipientName, string recipientEmail,
             string senderName, string senderEmail, string giftCardMessage)
         {
@@ -455,6 +602,65 @@ namespace Nop.Services.Catalog
             }
 
             return string.Join(Separator, lines);
+        }
+    }
+
+    #endregion
+
+    #region Product tags
+
+    public interface IProductTagService
+    {
+        /// <summary>Gets the tags of a product.</summary>
+        Task<IList<ProductTag>> GetAllProductTagsByProductIdAsync(int productId);
+
+        /// <summary>Sets the tags of a product: tags are found or created by name, and the product's other tags are unmapped.</summary>
+        Task UpdateProductTagsAsync(Product product, string[] productTags);
+    }
+
+    public class ProductTagService : IProductTagService
+    {
+        protected readonly IRepository<ProductTag> _productTagRepository;
+        protected readonly IRepository<ProductProductTagMapping> _productProductTagMappingRepository;
+
+        public ProductTagService(IRepository<ProductTag> productTagRepository,
+            IRepository<ProductProductTagMapping> productProductTagMappingRepository)
+        {
+            _productTagRepository = productTagRepository;
+            _productProductTagMappingRepository = productProductTagMappingRepository;
+        }
+
+        public virtual async Task<IList<ProductTag>> GetAllProductTagsByProductIdAsync(int productId) =>
+            await (from tag in _productTagRepository.Table
+                   join mapping in _productProductTagMappingRepository.Table on tag.Id equals mapping.ProductTagId
+                   where mapping.ProductId == productId
+                   orderby tag.Id
+                   select tag).ToListAsync();
+
+        public virtual async Task UpdateProductTagsAsync(Product product, string[] productTags)
+        {
+            ArgumentNullException.ThrowIfNull(product);
+
+            var names = (productTags ?? []).Select(name => name?.Trim()).Where(name => !string.IsNullOrEmpty(name))
+                .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            var mappings = await _productProductTagMappingRepository.Table.Where(mapping => mapping.ProductId == product.Id).ToListAsync();
+            var current = await GetAllProductTagsByProductIdAsync(product.Id);
+
+            foreach (var tag in current.Where(tag => !names.Contains(tag.Name, StringComparer.OrdinalIgnoreCase)))
+                foreach (var mapping in mappings.Where(mapping => mapping.ProductTagId == tag.Id))
+                    await _productProductTagMappingRepository.DeleteAsync(mapping);
+
+            foreach (var name in names.Where(name => !current.Any(tag => string.Equals(tag.Name, name, StringComparison.OrdinalIgnoreCase))))
+            {
+                var tag = await _productTagRepository.Table.FirstOrDefaultAsync(item => item.Name.ToLower() == name.ToLower());
+                if (tag == null)
+                {
+                    tag = new ProductTag { Name = name };
+                    await _productTagRepository.InsertAsync(tag);
+                }
+
+                await _productProductTagMappingRepository.InsertAsync(new ProductProductTagMapping { ProductId = product.Id, ProductTagId = tag.Id });
+            }
         }
     }
 

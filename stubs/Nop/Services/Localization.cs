@@ -109,11 +109,11 @@ namespace Nop.Services
         /// The values of an enum as a select list, with their localized texts.
         /// </summary>
         public static async Task<SelectList> ToSelectListAsync<TEnum>(this TEnum enumObj, bool markCurrentAsSelected = true)
-            where TEnum : struct, Enum
+            where TEnum : struct
         {
             var localizationService = EngineContext.Current.Resolve<ILocalizationService>();
             var items = new List<SelectListItem>();
-            foreach (var value in Enum.GetValues<TEnum>())
+            foreach (var value in Enum.GetValues(typeof(TEnum)).Cast<TEnum>())
                 items.Add(new SelectListItem(await localizationService.GetLocalizedEnumAsync(value), Convert.ToInt32(value).ToString()));
 
             return new SelectList(items, "Value", "Text", markCurrentAsSelected ? Convert.ToInt32(enumObj).ToString() : null);

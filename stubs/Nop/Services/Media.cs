@@ -267,6 +267,8 @@ namespace Nop.Services.Media
         /// <summary>Gets a video by id; null for 0 or a missing video.</summary>
         Task<Video> GetVideoByIdAsync(int videoId);
 
+        Task InsertVideoAsync(Video video);
+
         Task DeleteVideoAsync(Video video);
     }
 
@@ -280,6 +282,8 @@ namespace Nop.Services.Media
         }
 
         public virtual Task<Video> GetVideoByIdAsync(int videoId) => _videoRepository.GetByIdAsync(videoId);
+
+        public virtual Task InsertVideoAsync(Video video) => _videoRepository.InsertAsync(video);
 
         public virtual Task DeleteVideoAsync(Video video) => _videoRepository.DeleteAsync(video);
     }

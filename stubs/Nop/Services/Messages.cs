@@ -111,3 +111,58 @@ namespace Nop.Services.Messages
 
     #endregion
 }
+
+namespace Nop.Services.Messages
+{
+    using System.Net;
+    using Nop.Services.Common;
+
+    public interface IWorkflowMessageService
+    {
+        Task<IList<int>> SendCustomerPasswordRecoveryMessageAsync(Customer customer, int languageId);
+    }
+
+    /// <summary>
+    /// Puts the messages into the e-mail queue, from the default e-mail account.
+    /// </summary>
+    public class WorkflowMessageService : IWorkflowMessageService
+    {
+        protected readonly EmailAccountSettings _emailAccountSettings;
+        protected readonly IEmailAccountService _emailAccountService;
+        protected readonly IGenericAttributeService _genericAttributeService;
+        protected readonly IRepository<QueuedEmail> _queuedEmailRepository;
+        protected readonly IStoreContext _storeContext;
+
+        public WorkflowMessageService(EmailAccountSettings emailAccountSettings, IEmailAccountService emailAccountService,
+            IGenericAttributeService genericAttributeService, IRepository<QueuedEmail> queuedEmailRepository, IStoreContext storeContext)
+        {
+            _emailAccountSettings = emailAccountSettings;
+            _emailAccountService = emailAccountService;
+            _genericAttributeService = genericAttributeService;
+            _queuedEmailRepository = queuedEmailRepository;
+            _storeContext = storeContext;
+        }
+
+        public async Task<IList<int>> SendCustomerPasswordRecoveryMessageAsync(Customer customer, int languageId)
+        {
+            var store = await _storeContext.GetCurrentStoreAsync();
+            var account = await _emailAccountService.GetEmailAccountByIdAsync(_emailAccountSettings.DefaultEmailAccountId)
+                ?? (await _emailAccountService.GetAllEmailAccountsAsync()).FirstOrDefault();
+            var token = await _genericAttributeService.GetAttributeAsync<string>(customer, NopCustomerDefaults.PasswordRecoveryTokenAttribute);
+            var link = $"{store?.Url?.TrimEnd('/')}/passwordrecovery/confirm?token={WebUtility.UrlEncode(token)}&guid={customer.CustomerGuid}";
+            var email = new QueuedEmail
+            {
+                From = account?.Email,
+                To = customer.Email,
+                ToName = $"{customer.FirstName} {customer.LastName}".Trim(),
+                Subject = $"{store?.Name}. Password recovery",
+                Body = $"To change your password <a href=\"{link}\">click here</a>.",
+                EmailAccountId = account?.Id ?? 0,
+                CreatedOnUtc = DateTime.UtcNow
+            };
+            await _queuedEmailRepository.InsertAsync(email);
+
+            return [email.Id];
+        }
+    }
+}

@@ -1,12 +1,5 @@
 // Stand-in for nopCommerce (the host): namespaces that the plugin imports and takes no type from.
 
-namespace Nop.Core.Domain.Security
-{
-    internal static class NamespacePlaceholder
-    {
-    }
-}
-
 namespace Nop.Services.Attributes
 {
     internal static class NamespacePlaceholder

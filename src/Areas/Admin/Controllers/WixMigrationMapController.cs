@@ -4,7 +4,7 @@ using MelveVo.Plugin.Misc.WixMigrationToolkit.Domain;
 using MelveVo.Plugin.Misc.WixMigrationToolkit.Services;
 using Microsoft.AspNetCore.Mvc;
 using Nop.Core;
-using Nop.Core.Domain.Security;
+using Nop.Services.Security;
 using Nop.Services;
 using Nop.Services.Helpers;
 using Nop.Services.Localization;
@@ -108,7 +108,7 @@ public class WixMigrationMapController : BaseAdminController
         foreach (var store in await _storeService.GetAllStoresAsync())
             searchModel.AvailableStores.Add(new Microsoft.AspNetCore.Mvc.Rendering.SelectListItem(store.Name, store.Id.ToString()));
 
-        return View("Admin/Features/WixMigration/Map/List.cshtml", searchModel);
+        return View("~/Plugins/Misc.WixMigrationToolkit/Areas/Admin/Views/WixMigrationMap/List.cshtml", searchModel);
     }
 
     /// <summary>Returns migration map rows as JSON for the searchable administration grid.</summary>

@@ -92,7 +92,7 @@ public class WixMigrationRunController : BaseAdminController
     /// </summary>
     protected static bool HasEmptyOrderNumberPrefix(WixMigrationSettings settings)
     {
-        return settings.OrderNumberMode is OrderNumberMode.Prefix && string.IsNullOrWhiteSpace(settings.OrderNumberPrefix);
+        return settings.OrderNumberMode is OrderNumberMode.WixNumber && string.IsNullOrWhiteSpace(settings.OrderNumberPrefix);
     }
 
     /// <summary>
@@ -471,7 +471,7 @@ public class WixMigrationRunController : BaseAdminController
         await ApplyOrderDatesAsync(settings, model);
 
         var optionsJson = MigrationSettingsService.ToOptionsJson(settings);
-        var run = await CreateAndStartAsync(targetStoreId, model.DryRun ? MigrationRunMode.DryRun : MigrationRunMode.Import, steps, optionsJson);
+        var run = await CreateAndStartAsync(targetStoreId, model.DryRun ? MigrationRunMode.Preview : MigrationRunMode.Import, steps, optionsJson);
 
         if (run == null)
         {
@@ -772,7 +772,7 @@ public class WixMigrationRunController : BaseAdminController
 
         _notificationService.SuccessNotification(string.Format(await ResourceAsync("Dashboard.ClearStarted"), run.Id));
 
-        return RedirectToAction(nameof(View));
+        return RedirectToAction(nameof(View), new { id = run.Id });
     }
 
     /// <summary>

@@ -17,6 +17,8 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Areas.Admin.Controllers;
 
 public partial class WixMigrationSettingsController : BaseAdminController
 {
+    [HttpPost]
+    [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
     public async Task<IActionResult> Configure(ConfigurationModel model)
     {
         await SaveDebugSettingsAsync(model);

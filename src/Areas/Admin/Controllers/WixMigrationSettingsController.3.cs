@@ -1,10 +1,8 @@
 using System.Text.Json;
 using FluentValidation;
-using MelveVo.Plugin.Misc.WixMigrationToolkit.Areas.Admin.Factories;
 using MelveVo.Plugin.Misc.WixMigrationToolkit.Areas.Admin.Models;
 using MelveVo.Plugin.Misc.WixMigrationToolkit.Domain;
 using MelveVo.Plugin.Misc.WixMigrationToolkit.Logger;
-using MelveVo.Plugin.Misc.WixMigrationToolkit.Logging;
 using MelveVo.Plugin.Misc.WixMigrationToolkit.Services;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Routing;

@@ -15,6 +15,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Areas.Admin.Controllers
     public partial class WixMigrationSettingsController : BaseAdminController
     {
 
+        [HttpPost]
         public async Task Settings(ConfigurationModel model)
         {
             var wixToolkitSettings = await _migrationSettingsService.LoadAsync();

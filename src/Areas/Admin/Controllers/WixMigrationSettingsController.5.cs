@@ -48,9 +48,9 @@ public partial class WixMigrationSettingsController : BaseAdminController
 			settings.SiteUrl = originalSiteUrl;
 
 		settings.CatalogVersionMode = (CatalogVersionMode)model.CatalogVersionModeId;
-		settings.ProductUrlPrefix = MigrationSettingsService.NormalizePrefix(model.ProductUrlPrefix, MigrationSettings.DefaultProductUrlPrefix);
-		settings.CategoryUrlPrefix = MigrationSettingsService.NormalizePrefix(model.CategoryUrlPrefix, MigrationSettings.DefaultCategoryUrlPrefix);
-		settings.BlogPostUrlPrefix = MigrationSettingsService.NormalizePrefix(model.BlogPostUrlPrefix, MigrationSettings.DefaultBlogPostUrlPrefix);
+		settings.ProductUrlPrefix = MigrationSettingsService.NormalizePrefix(model.ProductUrlPrefix, WixMigrationSettings.DefaultProductUrlPrefix);
+		settings.CategoryUrlPrefix = MigrationSettingsService.NormalizePrefix(model.CategoryUrlPrefix, WixMigrationSettings.DefaultCategoryUrlPrefix);
+		settings.BlogPostUrlPrefix = MigrationSettingsService.NormalizePrefix(model.BlogPostUrlPrefix, WixMigrationSettings.DefaultBlogPostUrlPrefix);
 		settings.ReadParallelism = model.ReadParallelism;
 		settings.RequestDelayMs = model.RequestDelayMs;
 		settings.SlowResponseMs = model.SlowResponseMs;

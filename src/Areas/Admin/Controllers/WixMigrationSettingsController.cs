@@ -215,138 +215,11 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Areas.Admin.Controllers
 
             #region Debug
 
-            settings.showDebugInfo = model.ShowDebugInfo;
+            settings.showDebugInfo = model.showDebugInfo;
 
             #endregion
 
             await _migrationSettingsService.SaveAsync(settings);
-        }
-
-        protected async Task SaveSettingsAsync(ConfigurationModel model)
-        {
-            var settings = await _migrationSettingsService.LoadAsync();
-
-            #region Brand
-
-            var needClearBrandList = settings.importSmallBrand != model.ImportSmallBrand;
-
-            settings.catalogVersionMode = model.CatalogVersionModeId;
-            settings.catalogVersion = model.CatalogVersion;
-            settings.brandMode = model.BrandModeId;
-            settings.importSmallBrand = model.ImportSmallBrand;
-
-            #endregion
-
-            #region Product
-
-            settings.authToken = model.AuthToken;
-            settings.manageAccessProducts = model.ManageAccessProducts;
-            settings.publishProducts = model.PublishProductsId;
-            settings.matchExistingProductsBy = model.MatchExistingProductsById;
-            settings.updateProducts = model.UpdateProducts;
-
-            #region Attribute
-
-            settings.manageAccessProductAttributes = model.ManageAccessProductAttributes;
-            settings.importModifiersAsAttributes = model.ModifiersModeId;
-            settings.includeReadOnlyFlag = model.IncludeReadOnlyFlag;
-            settings.createAttributeCombinations = model.CreateAttributeCombinations;
-            settings.maximumAttributeMappings = model.MaximumAttributeMappings;
-
-            #endregion
-
-            #region Category
-
-            settings.manageAccessProductCategories = model.ManageAccessProductCategories;
-            settings.importCategoryNames = model.ImportCategoryNamesString;
-
-            #endregion
-
-            #region Discount - no settings
-
-            #endregion
-
-            #region Image
-
-            settings.manageAccessProductImages = model.ManageAccessProductImages;
-            settings.importImages = model.ImportImages;
-            settings.contentImages = model.ContentImagesModeId;
-
-            #endregion
-
-            #region Specification attribute
-
-            settings.manageAccessProductSpecificationAttributes = model.ManageAccessProductSpecificationAttributes;
-            settings.importModifiersAsSpecificationAttributes = model.ImportModifiersAsSpecificationAttributes;
-
-            #endregion
-
-            #endregion
-
-            #region Contact
-
-            settings.manageAccessCustomers = model.ManageAccessCustomers;
-            settings.importContacts = model.ContactsModeId;
-            settings.adminRoleNames = model.AdminRoleNamesString;
-            settings.staffRoleNames = model.StaffRoleNamesString;
-            settings.customerRoleNames = model.CustomerRoleNamesString;
-            settings.newsLetterSubscriptionStoreId = model.NewsLetterSubscriptionStoreId;
-            settings.notifyNewCustomer = model.NotifyNewCustomer;
-            settings.newCustomerPassword = model.NewCustomerPassword;
-            settings.countryMappings = model.CountryMappingsString;
-            settings.stateMappings = model.StateMappingsString;
-            settings.passwordNotification = model.PasswordModeId;
-            settings.forceCreateAccount = model.ForceCreateAccount;
-
-            #endregion
-
-            #region Order
-
-            settings.manageAccessOrders = model.ManageAccessOrders;
-            settings.orders = model.OrderNumberModeId;
-            settings.notifyNewOrder = model.NotifyNewOrder;
-            settings.forceCreateOrder = model.ForceCreateOrder;
-
-            #endregion
-
-            #region Additional
-
-            settings.pricesIncludeTax = model.PricesIncludeTaxModeId;
-            settings.warehouseStockKeepingUnitSource = model.WarehouseStockKeepingUnitSourceId;
-            settings.warehouse = model.WarehouseId;
-            settings.applyTaxCategoryToProduct = model.ApplyTaxCategoryToProduct;
-            settings.importPriceRules = model.ImportPriceRules;
-            settings.taxCategory = model.TaxCategoryId;
-            settings.weightUnits = model.ImportWeightUnits;
-            settings.unknownCurrencyMode = model.UnknownCurrencyModeId;
-
-            #region Language and price variables
-
-            settings.defaultLanguageId = model.DefaultLanguageId;
-            settings.priceCodeRules = model.PriceCodeRulesString;
-            settings.priceCodeRuleSeparator = model.PriceCodeRuleSeparator;
-            settings.modifierSeparator = model.ModifierSeparator;
-
-            #endregion
-
-            #endregion
-
-            #region Redirect
-
-            settings.manageAccessRedirects = model.ManageAccessRedirects;
-            settings.importRedirects = model.ImportRedirects;
-            settings.redirectStatusCode = model.RedirectStatusCode;
-
-            #endregion
-
-            await _migrationSettingsService.SaveAsync(settings);
-
-            #region Clear product import and order export menu lists cache - copy from MenuItemService.cs
-
-            if (needClearBrandList)
-                await _staticCacheManager.RemoveByPrefixAsync($"Misc.WixMigrationToolkit.InfoMenu:{model.LoggedCustomer.Id}");
-
-            #endregion
         }
 
         #endregion
@@ -358,54 +231,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Areas.Admin.Controllers
         [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
         public async Task<IActionResult> Configure()
         {
-            var model = (await _migrationSettingsService.LoadAsync()).ToConfigurationModel();
-
-            model.LoggedCustomer = await _workContext.GetCurrentCustomerAsync();
-
-            await PrepareListsAsync(model, 0);
-
-            model.HideSettings = 0;
-
-            //Check Connection
-            if (_checkedConnection != null)
-            {
-                model.ConnectionInfo = _checkedConnection;
-            }
-
-            return View(WixMigrationDefaults.ConfigurationViewPath, model);
-        }
-
-        [HttpPost, ActionName("Configure")]
-        [FormValueRequired("save")]
-        [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
-        public async Task<IActionResult> Configure(ConfigurationModel model)
-        {
-            await SaveDebugSettingsAsync(model);
-
-            if (!ModelState.IsValid)
-                return await Configure();
-
-            await SaveSettingsAsync(model);
-
-            _notificationService.SuccessNotification(await _localizationService.GetResourceAsync("MelveVo.Plugins.Misc.WixMigrationToolkit.Configuration.Updated"));
-
-            return await Configure();
-        }
-
-        [HttpPost, ActionName("Configure")]
-        [FormValueRequired("check-connection")]
-        [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
-        public async Task<IActionResult> CheckConnection(ConfigurationModel model)
-        {
-            model.LoggedCustomer = await _workContext.GetCurrentCustomerAsync();
-
-            await PrepareListsAsync(model, 0);
-
-            model.HideSettings = 0;
-
-            _checkedConnection = await _migrationSettingsService.CheckApiConnectionAsync();
-
-            return await Configure();
+            return await Settings();
         }
 
         [HttpPost]
@@ -419,7 +245,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Areas.Admin.Controllers
             else
                 _notificationService.ErrorNotification(string.Format(await _localizationService.GetResourceAsync("MelveVo.Plugins.Misc.WixMigrationToolkit.Notification.ClearLogFile.Error"), error));
 
-            return RedirectToAction("List", "Log", new { area = AreaNames.ADMIN });
+            return RedirectToAction(nameof(Settings));
         }
 
         [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
@@ -437,7 +263,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Areas.Admin.Controllers
             else
                 _notificationService.ErrorNotification(string.Format(await _localizationService.GetResourceAsync("MelveVo.Plugins.Misc.WixMigrationToolkit.Notification.DownloadLogFile.Error"), error));
 
-            return RedirectToAction("List", "Log", new { area = AreaNames.ADMIN });
+            return RedirectToAction(nameof(Settings));
         }
 
         #endregion

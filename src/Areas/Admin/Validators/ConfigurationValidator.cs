@@ -89,7 +89,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Areas.Admin.Validators
                 .NotEmpty()
                 .MinimumLength(6)
                 .WithMessageAwait(localizationService.GetResourceAsync("Plugins.MelveVo.WixMigrationToolkit.Fields.FixedPassword.Required"))
-                .When(model => model.PasswordModeId == (int)WixRandomPasswordMode.FixedPasswordForAll)
+                .When(model => model.PasswordModeId == (int)Domain.PasswordMode.FixedPasswordFromSetting)
                 .When(model => model.ActiveStoreScopeConfiguration == 0 || model.FixedPassword_OverrideForStore);
 
             RuleFor(model => model.OrdersToDate)

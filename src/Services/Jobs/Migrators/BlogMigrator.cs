@@ -126,7 +126,7 @@ public class BlogMigrator : EntityMigratorBase
         if (!context.Settings.EmbedCoverImageInBody || string.IsNullOrEmpty(url)) return string.Empty;
         string alt = HtmlHelper.SingleLine(WixJson.Str(json, "coverImage.altText") ??
             WixJson.Str(json, "coverImage.image.altText") ?? title);
-        if (!context.Settings.DownloadImages || context.Settings.ContentImagesMode == WixContentImagesMode.Discard)
+        if (!context.Settings.DownloadImages || context.Settings.ContentImagesMode == ContentImagesMode.Keep)
             return $"<p><img src=\"{WebUtility.HtmlEncode(url)}\" alt=\"{WebUtility.HtmlEncode(alt)}\" /></p>";
 
         string imageKey = WixKey.For("wimg", "blogcover|" + WixKey.Id(row.SourceKey));
@@ -146,7 +146,7 @@ public class BlogMigrator : EntityMigratorBase
 
             picture = picture == null ? await InsertPictureAsync(data, contentType, title, alt) :
                       await UpdatePictureAsync(picture, data, contentType, title, alt);
-            await _services.MapService.SaveAsync(context.StoreId, WixEntityType.Image, imageKey,
+            await _services.MapService.SaveAsync(context.StoreId, WixEntityType.ProductMedia, imageKey,
                 "wtype|4", picture.Id, context.Run.Id, true, extraJson: url, parentNopEntityId: postId);
         }
 
@@ -226,9 +226,9 @@ public class BlogMigrator : EntityMigratorBase
         }
 
         if (skipped > 0)
-            await LogAsync(context, MigrationLogLevel.Information,
+            await LogAsync(context, MigrationLogLevel.Info,
                 $"Skipped {skipped} blog comment(s) for {post.Title} without approved/live text.",
-                entityType: WixEntityType.BlogPost, entityKey: postKey, nopEntityId: post.Id);
+                entityType: WixEntityType.BlogPost, key: postKey, nopEntityId: post.Id);
     }
 
     protected async Task<LoadResult> LoadPostAsync(MigrationContext context,
@@ -302,9 +302,9 @@ public class BlogMigrator : EntityMigratorBase
             await _services.SlugHelper.EnsureSlugAsync(post, slug, title);
         await SaveStoreMappingAsync(context, post);
         if (!published)
-            await LogAsync(context, MigrationLogLevel.Information,
+            await LogAsync(context, MigrationLogLevel.Info,
                 $"Imported hidden blog post {title} ({(isDraft ? "draftPost.isDraft=" + WixJson.Str(json, "draftPost.isDraft") + ", draft only" : "no first publish date")}; hidden by end date).",
-                entityType: WixEntityType.BlogPost, entityKey: row.SourceKey, nopEntityId: post.Id);
+                entityType: WixEntityType.BlogPost, key: row.SourceKey, nopEntityId: post.Id);
         JsonObject extra = new()
         {
             ["wixState"] = WixJson.Str(json, "state"),
@@ -348,7 +348,7 @@ public class BlogMigrator : EntityMigratorBase
                 (WixJson.Str(term, "url.base")?.TrimEnd('/') ?? string.Empty) + wixUrl;
             JsonObject extra = new()
             {
-                ["name"] = name, ["url"] = url, ["rank"] = WixJson.Int(term, "rank"),
+                ["name"] = name, [WixMigrationDefaults.ExtraJsonKeys.TargetUrl] = url, ["rank"] = WixJson.Int(term, "rank"),
                 ["slug"] = WixJson.Str(term, "slug")
             };
             await _services.MapService.SaveAsync(context.StoreId, entityType, row.SourceKey,
@@ -388,11 +388,11 @@ public class BlogMigrator : EntityMigratorBase
                 await TryExtractAsync(context, endpoint.Name, async () =>
                 {
                     IList<JsonElement> all = await _services.PagedReader.ReadAllAsync(settings,
-                        endpoint, new JsonObject(), cancellation: context.CancellationToken);
+                        endpoint, new JsonObject(), null, context.CancellationToken);
                     await _services.StagingService.InsertBatchAsync(all
                         .Where(item => !string.IsNullOrEmpty(WixJson.Str(item, "_id")))
                         .Select((item, index) => NewRow(context, entityType,
-                            WixKey.For(family, WixJson.Str(item, "_id")), index: index,
+                            WixKey.For(family, WixJson.Str(item, "_id")), null, index,
                             json: item.GetRawText())).ToList());
                 });
         }
@@ -412,7 +412,7 @@ public class BlogMigrator : EntityMigratorBase
             };
             await ExtractPagedAsync(context, WixEndpoints.Posts(prefix), body,
                 (post, position) => RootRow(context, WixEntityType.BlogPost,
-                    WixKey.For("bpost", WixJson.Str(post, "slug")), position, post));
+                    WixKey.For("bpost", WixJson.Str(post, "id")), position, post));
             step.ExtractCursor = DraftsPrefix;
             await SaveStepAsync(context);
         }
@@ -431,10 +431,10 @@ public class BlogMigrator : EntityMigratorBase
                         json["_nopWixDraft"] = true;
                         return new List<MigrationStaging> {
                             NewRow(context, WixEntityType.BlogPost,
-                                WixKey.For("bpost", WixJson.Str(draft, "id")), index: position,
+                                WixKey.For("bpost", WixJson.Str(draft, "id")), null, position,
                                 json: json.ToJsonString())
                         };
-                    }, null, "draftPosts"));
+                    }, null, DraftsPrefix));
 
         if (!inComments)
         {
@@ -463,7 +463,7 @@ public class BlogMigrator : EntityMigratorBase
                                 WixKey.For("bpost", postKey),
                                 position, comment.GetRawText())
                         };
-                    }, null, "comments"));
+                    }, null, CommentsPrefix));
         }
 
         int extracted = await _services.StagingService.CountAsync(context.Run.Id, StepType,

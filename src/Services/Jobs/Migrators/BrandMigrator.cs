@@ -49,6 +49,33 @@ public class BrandMigrator : EntityMigratorBase
     public override MigrationStepType StepType => MigrationStepType.Brands;
 
     /// <summary>
+    /// Gets a fixed value of the brand step by its key: an entity name, a key prefix, a JSON field name, a run bag key or a message part
+    /// </summary>
+    protected static string L(string key) => key switch
+    {
+        "vendorEntity" => nameof(Vendor),
+        "manufacturerEntity" => nameof(Manufacturer),
+        "brandPrefix" => WixMigrationDefaults.BrandKeyPrefix,
+        "brandField" => "brand",
+        "brandId" or "brandIdField" or "brandCommentField" => "id",
+        "brandName" or "brandNameField" => "name",
+        "brandSlugField" => "slug",
+        "brandUpdatedDateField" => "updatedDate",
+        "brandCreatedDateField" => "createdDate",
+        "brandsPagingField" => "brands",
+        "defaultPageSizeOptions" => "6, 3, 9",
+        "vendorEmail" => "brand-vendor-email",
+        "emailFallbackCode" => "brand-vendor-email-message",
+        "vendorEmailLocal" => "vendor@",
+        "emailFallback" => "Vendors created from Wix brands get the e-mail address ",
+        "emailFallbackSuffix" => "; change it in the vendor details if needed.",
+        "brandCommentFallback" => "Migrated from a Wix brand named on the products.",
+        "brandCommentPrefix" => "Migrated from the Wix brand ",
+        "brandCommentSuffix" => ".",
+        _ => key
+    };
+
+    /// <summary>
     /// Resolves the email used for created vendors, defaulting to the store sender account.
     /// </summary>
     protected async Task<string> GetVendorEmailAsync(MigrationContext context)
@@ -258,7 +285,7 @@ public class BrandMigrator : EntityMigratorBase
     {
         await BeginExtractAsync(context);
 
-        if (context.Settings.BrandMode == BrandMode.Skip)
+        if (context.Settings.BrandMode == BrandMode.Ignore)
         {
             await EndExtractAsync(context, 0);
             return;

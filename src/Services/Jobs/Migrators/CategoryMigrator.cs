@@ -87,7 +87,7 @@ public class CategoryMigrator : EntityMigratorBase
         //the entity was created by an earlier run and the run was cancelled before the map saved
         var completing = category != null && string.IsNullOrEmpty(map!.ContentHash);
         if (completing)
-            await LogAsync(context, MigrationLogLevel.Info, "Completing a migration interrupted for category '" + name + "'", entityType: WixEntityType.Category, wixId: row.SourceKey, nopId: category!.Id);
+            await LogAsync(context, MigrationLogLevel.Info, "Completing a migration interrupted for category '" + name + "'", entityType: WixEntityType.Category, key: row.SourceKey, nopEntityId: category!.Id);
 
         var createdByPlugin = map?.CreatedByPlugin ?? true;
 
@@ -202,7 +202,7 @@ public class CategoryMigrator : EntityMigratorBase
 
         while (true)
         {
-            var maps = await _services.MapService.GetByRunAsync(context.Run.Id, context.StoreId, [WixEntityType.Category], afterId, WixMigrationDefaults.LoadBatchDefault);
+            var maps = await _services.MapService.GetForUndoAsync(context.Run.Id, context.StoreId, [WixEntityType.Category], afterId, WixMigrationDefaults.LoadBatchDefault);
             if (!maps.Any())
                 break;
 
@@ -227,7 +227,7 @@ public class CategoryMigrator : EntityMigratorBase
 
                 if (await CreatesLoopAsync(category.Id, parentMapId))
                 {
-                    await WarnAsync(context, "Could not set the parent of category '" + category.Name + "' because it would create a loop", entityType: WixEntityType.Category, wixId: map.SourceKey, nopId: category.Id);
+                    await WarnAsync(context, "Could not set the parent of category '" + category.Name + "' because it would create a loop", entityType: WixEntityType.Category, key: map.SourceKey, nopEntityId: category.Id);
                     continue;
                 }
 
@@ -240,7 +240,7 @@ public class CategoryMigrator : EntityMigratorBase
         }
 
         if (moved > 0)
-            await LogAsync(context, MigrationLogLevel.Trace, $"{moved} categories had their parent set");
+            await LogAsync(context, MigrationLogLevel.Info, $"{moved} categories had their parent set");
     }
 
     /// <summary>
@@ -259,12 +259,12 @@ public class CategoryMigrator : EntityMigratorBase
         if (categoriesMenu == null || !await _menuHelper.SetPublishedAsync(context.StoreId, context.Run.Id, categoriesMenu, true))
             return;
 
-        await LogAsync(context, MigrationLogLevel.Info, "The menu '" + categoriesMenu.Name + "' was published as the main menu", entityType: WixEntityType.NopMenu, nopId: categoriesMenu.Id);
+        await LogAsync(context, MigrationLogLevel.Info, "The menu '" + categoriesMenu.Name + "' was published as the main menu", entityType: WixEntityType.NopMenu, nopEntityId: categoriesMenu.Id);
 
         foreach (var menu in nopMenus.Where(menu => menu.Id != categoriesMenu.Id && menu.Published))
         {
             if (await _menuHelper.SetPublishedAsync(context.StoreId, context.Run.Id, menu, false))
-                await LogAsync(context, MigrationLogLevel.Trace, $"The menu '{menu.Name}' was hidden because the menu '{categoriesMenu.Name}' is published", entityType: WixEntityType.NopMenu, nopId: menu.Id);
+                await LogAsync(context, MigrationLogLevel.Info, $"The menu '{menu.Name}' was hidden because the menu '{categoriesMenu.Name}' is published", entityType: WixEntityType.NopMenu, nopEntityId: menu.Id);
         }
     }
 

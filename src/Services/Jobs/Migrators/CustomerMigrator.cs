@@ -299,9 +299,9 @@ public class CustomerMigrator : EntityMigratorBase
             var key = parts.Kind;
             var wix = parts.Address;
             var tag = parts.Tag;
-            var built = await _services.AddressHelper.BuildAsync(wix, customerFallbackHint: null, email: customer.Email,
-                contactName: $"{customer.FirstName} {customer.LastName}",
-                warning: (warningKey, message) => WarnOnceAsync(context, warningKey, message));
+            var built = await _services.AddressHelper.BuildAsync(wix, contact: null, email: customer.Email,
+                fallbackName: $"{customer.FirstName} {customer.LastName}",
+                warn: (warningKey, message) => WarnOnceAsync(context, warningKey, message));
 
             built.FirstName = CommonHelper.EnsureMaximumLength(NameHelper.OrDash(customer.FirstName), 1000);
             built.LastName = CommonHelper.EnsureMaximumLength(NameHelper.OrDash(customer.LastName), 1000);
@@ -334,8 +334,8 @@ public class CustomerMigrator : EntityMigratorBase
                 await _addressService.UpdateAddressAsync(address);
             }
 
-            await _services.MapService.SaveAsync(context.StoreId, WixEntityType.CustomerAddress, key, "address", address.Id,
-                context.Run.Id, wasCreated: map?.NopEntityId == address.Id ? map.CreatedByPlugin : createdNow, parentNopId: customer.Id);
+            await _services.MapService.SaveAsync(context.StoreId, WixEntityType.CustomerAddress, key, nameof(Address), address.Id,
+                context.Run.Id, createdByPlugin: map?.NopEntityId == address.Id ? map.CreatedByPlugin : createdNow, parentNopEntityId: customer.Id);
 
             first ??= address;
             if (string.Equals(tag, "BILLING", StringComparison.OrdinalIgnoreCase))
@@ -444,7 +444,7 @@ public class CustomerMigrator : EntityMigratorBase
                         customer = memberCustomer;
                         ownedByPlugin = linkedMap.CreatedByPlugin;
                         await LogAsync(context, MigrationLogLevel.Info, $"Linked contact {email} to the member imported separately; fields were merged from {row.SourceKey}",
-                            entityType: entityType, sourceKey: row.SourceKey, nopEntityId: memberCustomer.Id);
+                            entityType: entityType, key: row.SourceKey, nopEntityId: memberCustomer.Id);
                     }
                 }
             }
@@ -492,8 +492,8 @@ public class CustomerMigrator : EntityMigratorBase
                 LastActivityDateUtc = now
             };
             await _customerService.InsertCustomerAsync(customer);
-            await _services.MapService.SaveAsync(context.StoreId, entityType, row.SourceKey, "customer", customer.Id,
-                context.Run.Id, true, email: email, sourceHash: string.Empty);
+            await _services.MapService.SaveAsync(context.StoreId, entityType, row.SourceKey, NopEntityNames.Customer, customer.Id,
+                context.Run.Id, true, slug: email, contentHash: string.Empty);
         }
 
         var (firstName, lastName) = (HtmlHelper.SingleLine(data.FirstName), HtmlHelper.SingleLine(data.LastName));
@@ -598,13 +598,13 @@ public class CustomerMigrator : EntityMigratorBase
         if (!string.IsNullOrEmpty(linkedContactId))
             extra["memberLinkedContactId"] = linkedContactId;
 
-        await _services.MapService.SaveAsync(context.StoreId, entityType, row.SourceKey, "customer", customer.Id,
-            context.Run.Id, ownedByPlugin, email: customer.Email, updatedUtc: data.UpdatedOnUtc, sourceHash: hash,
+        await _services.MapService.SaveAsync(context.StoreId, entityType, row.SourceKey, NopEntityNames.Customer, customer.Id,
+            context.Run.Id, ownedByPlugin, slug: customer.Email, updatedAt: data.UpdatedOnUtc, contentHash: hash,
             extraJson: extra.ToJsonString());
 
         if (!string.IsNullOrEmpty(WixKey.Id(linkedContactKey)) && await _services.MapService.GetAsync(context.StoreId, linkedContactKey) == null)
-            await _services.MapService.SaveAsync(context.StoreId, WixEntityType.Contact, linkedContactKey, "customer", customer.Id,
-                context.Run.Id, false, email: customer.Email, sourceHash: string.Empty,
+            await _services.MapService.SaveAsync(context.StoreId, WixEntityType.Contact, linkedContactKey, NopEntityNames.Customer, customer.Id,
+                context.Run.Id, false, slug: customer.Email, contentHash: string.Empty,
                 extraJson: new JsonObject { ["memberLinkedContactId"] = id }.ToJsonString());
 
         return isNew ? LoadResult.Inserted(customer.Id) : hasLinkedContact ? LoadResult.Updated(customer.Id)
@@ -655,7 +655,7 @@ public class CustomerMigrator : EntityMigratorBase
         else if (!settings.ImportMembers)
             await LogAsync(context, MigrationLogLevel.Info, "Member import was turned off, so members were skipped.");
 
-        if (settings.ContactsMode != ContactsMode.Off && site?.Satisfies(StepRequirement.Contacts) != false)
+        if (settings.ContactsMode != ContactsMode.None && site?.Satisfies(StepRequirement.Contacts) != false)
             roots = await ExtractPagedAsync(context, WixEndpoints.Contacts, new JsonObject
             {
                 ["query"] = new JsonObject

@@ -76,7 +76,7 @@ public class InventoryMigrator : EntityMigratorBase
             {
                 var warehouseId = await _services.MapService.GetNopIdAsync(
                     context.StoreId,
-                    WixKey.For(nameof(WixEntityType.Location), WixJson.Str(location, "locationId")));
+                    WixKey.For("loc", WixJson.Str(location, "locationId")));
 
                 if (warehouseId == 0)
                     continue;
@@ -229,7 +229,7 @@ public class InventoryMigrator : EntityMigratorBase
                 updated++;
         }
 
-        return updated > 0 ? LoadResult.Updated() : LoadResult.Skipped("Nothing to update");
+        return updated > 0 ? LoadResult.Updated(0) : LoadResult.Skipped("Nothing to update");
     }
 
     public override MigrationStepType StepType => MigrationStepType.Inventory;

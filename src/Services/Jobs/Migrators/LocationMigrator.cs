@@ -37,7 +37,7 @@ public class LocationMigrator : EntityMigratorBase
         if (warehouse != null && isDefault)
             context.Bag[WixMigrationDefaults.BagDefaultWarehouseId] = warehouse.Id;
         if (warehouse != null && !ShouldUpdate(context, map, WixJson.Date(json, "_updatedDate"), newHash))
-            return LoadResult.Skipped(warehouseId: warehouse.Id);
+            return LoadResult.Skipped(id: warehouse.Id);
 
         var name = CommonHelper.EnsureMaximumLength(HtmlHelper.SingleLine(WixJson.Str(json, "name")) ?? row.SourceKey, 400);
         var createdByPlugin = map?.CreatedByPlugin ?? true;
@@ -132,7 +132,7 @@ public class LocationMigrator : EntityMigratorBase
             (location, position) => !WixJson.Bool(location, "isDeleted", false) && WixSiteReader.IsInventoryLocation(location)
                 ? RootRow(context, WixEntityType.Location, WixKey.For("loc", WixJson.Str(location, "id")), position, location)
                 : new List<MigrationStaging>(),
-            extraParameters: [new KeyValuePair<string, string>("fields", "ADDRESS_INFO")]);
+            query: [new KeyValuePair<string, string>("fields", "ADDRESS_INFO")]);
         await EndExtractAsync(context, count);
     }
 
@@ -143,7 +143,7 @@ public class LocationMigrator : EntityMigratorBase
     /// <returns>A task that represents the asynchronous operation.</returns>
     public override async Task LoadAsync(MigrationContext context)
     {
-        await LoadRootsAsync(context, WixEntityType.Location, WixMigrationDefaults.LoadBatchDefault, null, (row, json) => LoadLocationAsync(context, row, json));
+        await LoadRootsAsync(context, [WixEntityType.Location], WixMigrationDefaults.LoadBatchDefault, null, (row, json) => LoadLocationAsync(context, row, json));
     }
 
     #endregion

@@ -1,5 +1,4 @@
 using MelveVo.Plugin.Misc.WixMigrationToolkit.Domain;
-using MelveVo.Plugin.Misc.WixMigrationToolkit.Services.Guards;
 using MelveVo.Plugin.Misc.WixMigrationToolkit.Services.Helpers;
 using MelveVo.Plugin.Misc.WixMigrationToolkit.Services.Wix;
 using Nop.Core;
@@ -24,14 +23,14 @@ public partial class OrderMigrator : EntityMigratorBase
     {
         var wixStatus = WixJson.Str(order, "status")?.ToUpperInvariant();
 
-        if (wixStatus == WixOrderConstants.StatusCanceled)
+        if (wixStatus == WixOrderStatuses.Canceled)
             return OrderStatus.Cancelled;
 
         if ((paymentStatus == PaymentStatus.Paid || paymentStatus == PaymentStatus.PartiallyRefunded || paymentStatus == PaymentStatus.Refunded)
             && (shippingStatus == ShippingStatus.ShippingNotRequired || shippingStatus == ShippingStatus.Shipped || shippingStatus == ShippingStatus.Delivered))
             return OrderStatus.Complete;
 
-        return wixStatus != WixOrderConstants.StatusClosed ? OrderStatus.Processing : OrderStatus.Pending;
+        return wixStatus != WixOrderStatuses.Closed ? OrderStatus.Processing : OrderStatus.Pending;
     }
 
     protected static string? GetCustomOrderNumber(MigrationContext context, JsonElement order)
@@ -42,7 +41,7 @@ public partial class OrderMigrator : EntityMigratorBase
         var number = WixJson.Str(order, "number")?.Trim();
 
         if (string.IsNullOrEmpty(number))
-            number = WixKey.Id(WixKey.For("orders", WixJson.Str(order, "_id")));
+            number = WixKey.Id(WixKey.For(WixEntityType.Order, WixJson.Str(order, "id")));
 
         return context.Settings.OrderNumberPrefix?.Trim() + number;
     }
@@ -87,8 +86,8 @@ public partial class OrderMigrator : EntityMigratorBase
         var memberId = WixJson.Str(order, "buyerInfo.memberId");
         var contactId = WixJson.Str(order, "buyerInfo.contactId");
 
-        var customer = await GetMappedCustomerAsync(context, string.IsNullOrEmpty(memberId) ? null : WixKey.For("members", memberId))
-            ?? await GetMappedCustomerAsync(context, string.IsNullOrEmpty(contactId) ? null : WixKey.For("customers", contactId));
+        var customer = await GetMappedCustomerAsync(context, string.IsNullOrEmpty(memberId) ? null : WixKey.For("member", memberId))
+            ?? await GetMappedCustomerAsync(context, string.IsNullOrEmpty(contactId) ? null : WixKey.For("contact", contactId));
 
         if (customer != null)
             return customer;
@@ -106,13 +105,12 @@ public partial class OrderMigrator : EntityMigratorBase
             await WarnOnceAsync(context, "orderNoEmail",
                 "One or more orders have no buyer email address. Those orders are linked to a placeholder guest customer, so they still appear under the customer listing.");
 
-        return await GetOrCreateGuestByEmailAsync(context, email,
+        return await GetOrCreateGuestByEmailAsync(context, email, name: null,
             firstName: contact.HasValue ? WixJson.Str(contact.Value, "firstName") : null,
             lastName: contact.HasValue ? WixJson.Str(contact.Value, "lastName") : null,
-            company: contact.HasValue ? WixJson.Str(contact.Value, "company") : null,
-            createdUtc: WixJson.Date(order, "_createdDate") ?? WixJson.Date(order, "dateCreated"),
-            storeCreatedName: "Wix",
-            notes: hasEmail ? null : "Placeholder customer for a Wix order without an email address. Original contact: " + WixJson.Str(order, "number"));
+            phone: null,
+            createdOnUtc: WixJson.Date(order, "_createdDate") ?? WixJson.Date(order, "dateCreated"),
+            adminComment: hasEmail ? null : "Placeholder customer for a Wix order without an email address. Original contact: " + WixJson.Str(order, "number"));
     }
 
     protected async Task<Product?> GetPlaceholderProductAsync(MigrationContext context, JsonElement line, string currencyCode)
@@ -153,7 +151,7 @@ public partial class OrderMigrator : EntityMigratorBase
 
         await _productService.InsertProductAsync(product);
 
-        await _services.MapService.SaveAsync(context.StoreId, WixEntityType.Product, key, "deleted-product", product.Id, context.Run.Id, replace: true, wixSlug: keyPart);
+        await _services.MapService.SaveAsync(context.StoreId, WixEntityType.Product, key, "deleted-product", product.Id, context.Run.Id, slug: keyPart);
 
         return product;
     }

@@ -19,7 +19,7 @@ public partial class OrderMigrator : EntityMigratorBase
 
     public override async Task LoadAsync(MigrationContext context)
     {
-        if (context.Settings.OrderNumberMode == WixOrderNumberMode.Numeric && string.IsNullOrWhiteSpace(context.Settings.OrderNumberPrefix))
+        if (context.Settings.OrderNumberMode == OrderNumberMode.WixNumber && string.IsNullOrWhiteSpace(context.Settings.OrderNumberPrefix))
             await WarnOnceAsync(context, "order-number", "{OrderNumber} will be identical to the Wix order number, which is also a nopCommerce route paging token; enter a prefix to avoid URL conflicts.");
 
         // Order mapping resolves products, variants and members.
@@ -27,8 +27,8 @@ public partial class OrderMigrator : EntityMigratorBase
             await _services.MapService.PreloadAsync(context.StoreId, type);
 
         await LoadRootsAsync(context, [WixEntityType.Order], WixMigrationDefaults.LoadBatchOrders,
-            loadMany: batch => _services.MapService.GetManyAsync(context.StoreId, batch.Select(row => row.SourceKey)),
-            load: (row, json) => LoadOrderAsync(context, row, json));
+            prepareBatch: batch => _services.MapService.GetManyAsync(context.StoreId, batch.Select(row => row.SourceKey)),
+            loadOne: (row, json) => LoadOrderAsync(context, row, json));
     }
 
     protected static (string Name, string Sku) DescribeLine(JsonElement line)

@@ -121,7 +121,7 @@ public partial class OrderMigrator : EntityMigratorBase
                     await _services.GenericAttributeService.SaveAttributeAsync(shipment,
                         WixMigrationDefaults.ShipmentTrackingUrlAttribute, trackingUrl);
 
-                await _services.MapService.SaveAsync(context.StoreId, WixEntityType.Shipment, key,
+                await _services.MapService.SaveAsync(context.StoreId, WixEntityType.OrderFulfillment, key,
                     WixMigrationDefaults.EntityTypeOrders, shipment.Id, context.Run.Id, true, null, order.Id);
                 created++;
             }
@@ -160,7 +160,7 @@ public partial class OrderMigrator : EntityMigratorBase
                             WarehouseId = warehouseId
                         });
 
-                    await _services.MapService.SaveAsync(context.StoreId, WixEntityType.Shipment, key,
+                    await _services.MapService.SaveAsync(context.StoreId, WixEntityType.OrderFulfillment, key,
                         WixMigrationDefaults.EntityTypeOrders, shipment.Id, context.Run.Id, true, null, order.Id);
                     created++;
                 }

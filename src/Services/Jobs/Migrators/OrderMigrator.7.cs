@@ -40,7 +40,7 @@ public partial class OrderMigrator : EntityMigratorBase
                 CreatedOnUtc = DateTime.UtcNow
             });
 
-        await _services.MapService.SaveAsync(context.StoreId, WixEntityType.Order, row.SourceKey, "number", order.Id, context.Run.Id, true, WixJson.Str(json, "id"), 0, WixJson.Date(json, "updatedDate"), MigrationMapService.GetContentHash(row.Json));
+        await _services.MapService.SaveAsync(context.StoreId, WixEntityType.Order, row.SourceKey, nameof(Order), order.Id, context.Run.Id, true, WixJson.Str(json, "id"), 0, WixJson.Date(json, "updatedDate"), MigrationMapService.GetContentHash(row.Json));
         return changed ? LoadResult.Updated(order.Id) : LoadResult.Skipped(null, order.Id);
     }
 

@@ -25,8 +25,10 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Services.Jobs.Migrators;
 /// </summary>
 public partial class OrderMigrator : EntityMigratorBase
 {
-    /// <inheritdoc />
-    protected override async Task<LoadResult> UpsertAsync(MigrationContext context, JsonElement json, MigrationStaging row)
+    /// <summary>
+    /// Inserts or updates the nop order of a staged Wix order, with its items, notes, shipments and discount usage.
+    /// </summary>
+    protected async Task<LoadResult> LoadOrderAsync(MigrationContext context, MigrationStaging row, JsonElement json)
     {
         var settings = context.Settings;
         var sourceKey = WixJson.Str(json, "_id") ?? row.SourceKey;
@@ -61,12 +63,12 @@ public partial class OrderMigrator : EntityMigratorBase
         if (existedActive)
         {
             if (!ShouldUpdate(context, map, updatedDate, contentHash))
-                return LoadResult.Skipped(entityId: existed!.Id);
+                return LoadResult.Skipped(id: existed!.Id);
             if (!string.IsNullOrEmpty(map!.ContentHash))
                 return await UpdateOrderAsync(context, existed!, row, json, currencyCode);
             await LogAsync(context, MigrationLogLevel.Info,
                 $"Existing order {sourceKey} had no stored content hash; rebuilding full import.",
-                entityType: WixEntityType.Order, sourceKey: row.SourceKey, entityId: existed!.Id);
+                entityType: WixEntityType.Order, key: row.SourceKey, nopEntityId: existed!.Id);
         }
 
         var pricesIncludeTax = settings.PricesIncludeTaxMode switch
@@ -204,7 +206,7 @@ public partial class OrderMigrator : EntityMigratorBase
 
             await _orderService.InsertOrderAsync(order);
             await _services.MapService.SaveAsync(context.StoreId, WixEntityType.Order, row.SourceKey,
-                "entity", order.Id, context.Run.Id, true, sourceKey, 0, null, string.Empty, null, null);
+                nameof(Order), order.Id, context.Run.Id, true, sourceKey, 0, null, string.Empty, null, null);
 
             if (string.IsNullOrEmpty(order.CustomOrderNumber))
             {
@@ -231,7 +233,7 @@ public partial class OrderMigrator : EntityMigratorBase
                 continue;
             item.Item.OrderId = order.Id;
             await _orderService.InsertOrderItemAsync(item.Item);
-            await _services.MapService.SaveAsync(context.StoreId, WixEntityType.OrderItem, item.LineKey,
+            await _services.MapService.SaveAsync(context.StoreId, WixEntityType.OrderLineItem, item.LineKey,
                 "order-item", item.Item.Id, context.Run.Id, true, null, order.Id, null, null, null, null);
             insertedItems.Add(item.LineKey);
         }
@@ -251,7 +253,7 @@ public partial class OrderMigrator : EntityMigratorBase
                 .Where(id => !string.IsNullOrEmpty(id)).Distinct(StringComparer.OrdinalIgnoreCase);
             foreach (var wixDiscountId in discountIds)
             {
-                var discountId = await _services.MapService.GetNopIdAsync(context.StoreId, WixKey.For("discount", wixDiscountId!));
+                var discountId = await _services.MapService.GetNopIdAsync(context.StoreId, WixKey.For(WixKey.Coupon, wixDiscountId!));
                 if (discountId == 0 || await _discountService.GetDiscountByIdAsync(discountId) == null)
                     continue;
                 var anyHistory = await _discountService.GetAllDiscountUsageHistoryAsync(discountId, orderId: order.Id, pageSize: 1);
@@ -267,7 +269,7 @@ public partial class OrderMigrator : EntityMigratorBase
 
         if (settings.AdjustStockOnOrderImport && order.OrderStatus != OrderStatus.Cancelled)
         {
-            var fulfilledByLine = GetFulfillments(json).SelectMany(fulfillment => WixJson.Nodes(fulfillment, "items")).GroupBy(line => WixJson.Str(line, "lineItemId") ?? string.Empty, StringComparer.OrdinalIgnoreCase).ToDictionary(group => group.Key, group => group.Sum(line => WixJson.Int(line, "quantity").GetValueOrDefault()), StringComparer.OrdinalIgnoreCase);
+            var fulfilledByLine = GetFulfillments(json).SelectMany(fulfillment => WixJson.Nodes(fulfillment, WixProperty.LineItems)).GroupBy(line => WixJson.Str(line, WixProperty.Id) ?? string.Empty, StringComparer.OrdinalIgnoreCase).ToDictionary(group => group.Key, group => group.Sum(line => WixJson.Int(line, "quantity").GetValueOrDefault()), StringComparer.OrdinalIgnoreCase);
             var fullyFulfilled = string.Equals(WixJson.Str(json, "fulfillmentStatus"), "FULFILLED", StringComparison.OrdinalIgnoreCase);
             foreach (var item in items.Where(i => !i.IsPlaceholder && insertedItems.Contains(i.LineKey)))
             {
@@ -279,8 +281,8 @@ public partial class OrderMigrator : EntityMigratorBase
         }
         if (items.Any(item => item.IsPlaceholder))
             context.Bag["orders:placeholder"] = (context.Bag.TryGetValue("orders:placeholder", out var placeholders) && placeholders is int count ? count : 0) + 1;
-        if (!context.Bag.TryGetValue("orders:earliest", out var date) || date is not DateTime earliest || order.CreatedOnUtc < earliest)
-            context.Bag["orders:earliest"] = order.CreatedOnUtc;
+        if (!context.Bag.TryGetValue("OrdersCreated", out var date) || date is not DateTime earliest || order.CreatedOnUtc < earliest)
+            context.Bag["OrdersCreated"] = order.CreatedOnUtc;
         var evidence = new JsonObject
         {
             ["_id"] = sourceKey,
@@ -290,7 +292,7 @@ public partial class OrderMigrator : EntityMigratorBase
         };
         var deterministicNotes = !string.IsNullOrEmpty(WixJson.Str(json, "customerNote"));
         await _services.MapService.SaveAsync(context.StoreId, WixEntityType.Order, row.SourceKey,
-            "entity", order.Id, context.Run.Id, true, sourceKey, 0, updatedDate,
+            nameof(Order), order.Id, context.Run.Id, true, sourceKey, 0, updatedDate,
             deterministicNotes ? string.Empty : contentHash, evidence.ToJsonString(), null);
         return existedActive ? LoadResult.Updated(order.Id) : LoadResult.Inserted(order.Id);
     }

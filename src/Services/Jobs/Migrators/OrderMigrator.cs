@@ -12,11 +12,8 @@ using Nop.Services.Customers;
 using Nop.Services.Orders;
 using Nop.Services.Catalog;
 using Nop.Services.Discounts;
-using MelveVo.Plugin.Misc.WixMigrationToolkit.Data.Mappings;
 using MelveVo.Plugin.Misc.WixMigrationToolkit.Domain;
-using MelveVo.Plugin.Misc.WixMigrationToolkit.Domain.Dtos;
 using MelveVo.Plugin.Misc.WixMigrationToolkit.Services.Wix;
-using MelveVo.Plugin.Misc.WixMigrationToolkit.Services.WixExport;
 
 namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Services.Jobs.Migrators;
 
@@ -167,11 +164,11 @@ public partial class OrderMigrator : EntityMigratorBase
 
             var id = WixJson.Str(order, WixOrderFields.Id) ?? string.Empty;
             if (transactions.TryGetValue(id, out var transactionsNode))
-                node[WixSidecarFields.Transactions] = JsonNode.Parse(transactionsNode.GetRawText());
+                node[TransactionsKey] = JsonNode.Parse(transactionsNode.GetRawText());
             if (fulfillments.TryGetValue(id, out var fulfillmentsNode))
-                node[WixSidecarFields.Fulfillments] = JsonNode.Parse(fulfillmentsNode.GetRawText());
+                node[FulfillmentsKey] = JsonNode.Parse(fulfillmentsNode.GetRawText());
             if (childrenMissing.TryGetValue(id, out var missing))
-                node[WixSidecarFields.ChildrenMissing] = missing;
+                node[ChildrenErrorKey] = missing;
 
             enriched.Add(JsonSerializer.SerializeToElement(node));
         }
@@ -192,6 +189,12 @@ public partial class OrderMigrator : EntityMigratorBase
 
         return WixJson.Str(payment, WixPaymentFields.Status)?.ToUpperInvariant() ?? WixPaymentStates.Declined;
     }
+
+    /// <summary>
+    /// Gets the gateway transaction id of a Wix payment, or the payment id when it has none
+    /// </summary>
+    protected static string GetPaymentTransactionId(JsonElement payment)
+        => WixJson.Str(payment, WixPaymentFields.TransactionId) ?? WixJson.Str(payment, WixProperty.Id);
 
     public static PaymentStatus GetPaymentStatus(JsonElement order)
     {

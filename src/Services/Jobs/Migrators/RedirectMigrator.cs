@@ -10,7 +10,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Services.Jobs.Migrators;
 
 /// <summary>
 /// Imports the Wix site's SEO redirect rules as nopCommerce <see cref="MigrationRedirect"/> rows
-/// (optional — only when <see cref="WixStoreSettings.ImportWixRedirects"/> is on). Wix
+/// (optional — only when <see cref="WixMigrationSettings.ImportWixRedirects"/> is on). Wix
 /// redirects are already keyed by their old path, so they import directly: normalise the old
 /// path, resolve the destination path, upsert. Requires the redirect list and the SEO
 /// prerequisite. The remaining redirectable entities (blog posts, categories, tags, site pages
@@ -141,7 +141,7 @@ public class RedirectMigrator(
         }
         if (context.Site != null && !context.Site.Satisfies(StepRequirement.Seo))
         {
-            await WarnAsync(context, "Wix redirect import " + context.Site.GetMissingReason(StepRequirement.Seo) + " — step skipped");
+            await WarnAsync(context, "Wix redirect import " + context.Site.GetMissingReason([StepRequirement.Seo]) + " — step skipped");
             await EndExtractAsync(context, 0);
             return;
         }
@@ -189,7 +189,7 @@ public class RedirectMigrator(
                         RedirectKind.Manual, null, 0, 0, context.Run.Id, false, RequireTarget)).Item2) created++;
             }
 
-            created += await AddEntityRowsAsync(context, WixEntityType.BlogPost, RedirectKind.Post, "Post");
+            created += await AddEntityRowsAsync(context, WixEntityType.BlogPost, RedirectKind.Post, "BlogPost");
             created += await AddEntityRowsAsync(context, WixEntityType.BlogCategory, RedirectKind.BlogCategory);
             created += await AddEntityRowsAsync(context, WixEntityType.BlogTag, RedirectKind.BlogTag);
             created += await AddEntityRowsAsync(context, WixEntityType.SitePage, RedirectKind.Page);
@@ -212,7 +212,7 @@ public class RedirectMigrator(
     /// <summary>
     /// Inserts one redirect per mapped entity that has a source path: when entity names are
     /// given, the target is the live path of a mapped entity of those names; otherwise the target
-    /// is the slug stored with the map, replaced by the mapped entity's live path when there is
+    /// is the target path stored with the map, replaced by the mapped entity's live path when there is
     /// one. Sources that already equal the target or are live nopCommerce routes are skipped.
     /// </summary>
     protected async Task<int> AddEntityRowsAsync(MigrationContext context,
@@ -244,7 +244,7 @@ public class RedirectMigrator(
                 }
                 else if (entityNames.Length == 0)
                 {
-                    try { target = string.IsNullOrEmpty(map.ExtraJson) ? null : WixJson.Str(WixJson.Parse(map.ExtraJson), "slug"); } catch (JsonException) { target = null; }
+                    try { target = string.IsNullOrEmpty(map.ExtraJson) ? null : WixJson.Str(WixJson.Parse(map.ExtraJson), WixMigrationDefaults.ExtraJsonKeys.TargetUrl); } catch (JsonException) { target = null; }
                     if (map.NopEntityId > 0 && !string.IsNullOrEmpty(map.NopEntityName) && map.NopEntityName != "PEOPLE")
                     {
                         entityName = map.NopEntityName;

@@ -197,13 +197,13 @@ public class SiteMigrator : EntityMigratorBase
                 ["catalogVersion"] = site.CatalogVersion.ToString(),
                 ["currency"] = site.CurrencyCode,
                 ["weightUnit"] = site.WeightUnit,
-                ["productUrlPrefix"] = MigrationSettingsService.NormalizePrefix(settings.ProductUrlPrefix, MigrationSettingsService.DefaultProductPrefix),
-                ["categoryUrlPrefix"] = MigrationSettingsService.NormalizePrefix(settings.CategoryUrlPrefix, MigrationSettingsService.DefaultCategoryPrefix),
-                ["blogPostUrlPrefix"] = MigrationSettingsService.NormalizePrefix(settings.BlogPostUrlPrefix, MigrationSettingsService.DefaultBlogPrefix),
+                ["productUrlPrefix"] = MigrationSettingsService.NormalizePrefix(settings.ProductUrlPrefix, WixMigrationSettings.DefaultProductUrlPrefix),
+                ["categoryUrlPrefix"] = MigrationSettingsService.NormalizePrefix(settings.CategoryUrlPrefix, WixMigrationSettings.DefaultCategoryUrlPrefix),
+                ["blogPostUrlPrefix"] = MigrationSettingsService.NormalizePrefix(settings.BlogPostUrlPrefix, WixMigrationSettings.DefaultBlogPostUrlPrefix),
             };
 
             await _services.MapService.SaveAsync(context.StoreId, WixEntityType.Site, WixKey.SiteInfo, WixKey.SiteInfo, context.StoreId, context.Run.Id,
-                name: site.SiteName, value1: System.Text.Json.JsonSerializer.Serialize(siteInfo));
+                slug: site.SiteName, extraJson: System.Text.Json.JsonSerializer.Serialize(siteInfo));
         }
 
         context.Step.Message = site.SiteName + " / Catalog " + site.CatalogVersion + ", " + site.CurrencyCode + ", " + site.WeightUnit;

@@ -167,7 +167,7 @@ public class SitePageMigrator : EntityMigratorBase
         var extraJson = new JsonObject
         {
             ["jobId"] = WixJson.Str(json, "jobId"),
-            ["target"] = target,
+            [WixMigrationDefaults.ExtraJsonKeys.TargetUrl] = target,
             ["title"] = WixJson.Str(json, "title"),
             ["redirectId"] = redirect.Id
         };
@@ -228,7 +228,7 @@ public class SitePageMigrator : EntityMigratorBase
 
         foreach (var url in sitemaps.Distinct(StringComparer.OrdinalIgnoreCase))
         {
-            await CheckRequestsAsync(context, resetIfGap: false);
+            await CheckRequestsAsync(context, force: false);
 
             var result = await ReadSitemapAsync(context, url);
 

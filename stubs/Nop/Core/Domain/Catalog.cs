@@ -3,7 +3,7 @@ using Nop.Core.Configuration;
 
 namespace Nop.Core.Domain.Catalog;
 
-public class Product : BaseEntity
+public class Product : BaseEntity, ISlugSupported, IStoreMappingSupported
 {
     public string Name { get; set; }
 
@@ -64,6 +64,32 @@ public class Product : BaseEntity
     public int StockQuantity { get; set; }
 
     public int WarehouseId { get; set; }
+
+    public string ShortDescription { get; set; }
+
+    public string FullDescription { get; set; }
+
+    public string MetaTitle { get; set; }
+
+    public string MetaDescription { get; set; }
+
+    public string Gtin { get; set; }
+
+    public decimal OldPrice { get; set; }
+
+    public decimal Weight { get; set; }
+
+    public int TaxCategoryId { get; set; }
+
+    public bool LimitedToStores { get; set; }
+
+    public int BackorderModeId { get; set; }
+
+    public BackorderMode BackorderMode
+    {
+        get => (BackorderMode)BackorderModeId;
+        set => BackorderModeId = (int)value;
+    }
 }
 
 public class Category : BaseEntity, ISlugSupported, IStoreMappingSupported
@@ -148,6 +174,45 @@ public class ProductAttributeCombination : BaseEntity
     public int StockQuantity { get; set; }
 
     public bool AllowOutOfStockOrders { get; set; }
+
+    public decimal? OverriddenPrice { get; set; }
+}
+
+public class ProductAttributeCombinationPicture : BaseEntity
+{
+    public int ProductAttributeCombinationId { get; set; }
+
+    public int PictureId { get; set; }
+}
+
+public class ProductPicture : BaseEntity
+{
+    public int ProductId { get; set; }
+
+    public int PictureId { get; set; }
+
+    public int DisplayOrder { get; set; }
+}
+
+public class ProductVideo : BaseEntity
+{
+    public int ProductId { get; set; }
+
+    public int VideoId { get; set; }
+
+    public int DisplayOrder { get; set; }
+}
+
+public class ProductTag : BaseEntity
+{
+    public string Name { get; set; }
+}
+
+public class ProductProductTagMapping : BaseEntity
+{
+    public int ProductId { get; set; }
+
+    public int ProductTagId { get; set; }
 }
 
 public class ProductWarehouseInventory : BaseEntity
@@ -172,6 +237,16 @@ public class ProductAttributeMapping : BaseEntity
 
     public string TextPrompt { get; set; }
 
+    public bool IsRequired { get; set; }
+
+    public int AttributeControlTypeId { get; set; }
+
+    public AttributeControlType AttributeControlType
+    {
+        get => (AttributeControlType)AttributeControlTypeId;
+        set => AttributeControlTypeId = (int)value;
+    }
+
     public int DisplayOrder { get; set; }
 }
 
@@ -180,6 +255,12 @@ public class ProductAttributeValue : BaseEntity
     public int ProductAttributeMappingId { get; set; }
 
     public string Name { get; set; }
+
+    public string ColorSquaresRgb { get; set; }
+
+    public decimal PriceAdjustment { get; set; }
+
+    public int DisplayOrder { get; set; }
 }
 
 public class StockQuantityHistory : BaseEntity
@@ -232,7 +313,21 @@ public enum ProductType
 public enum ManageInventoryMethod
 {
     DontManageStock = 0,
+    ManageStockByAttributes = 2,
     ManageStock = 10
+}
+
+public enum BackorderMode
+{
+    NoBackorders = 0,
+    AllowQtyBelow0 = 1
+}
+
+public enum AttributeControlType
+{
+    DropdownList = 1,
+    TextBox = 4,
+    ColorSquares = 40
 }
 
 public enum GiftCardType

@@ -117,4 +117,8 @@ public static class NopCustomerDefaults
     public const string RegisteredRoleName = "Registered";
 
     public const string GuestsRoleName = "Guests";
+
+    public const string PasswordRecoveryTokenAttribute = "PasswordRecoveryToken";
+
+    public const string PasswordRecoveryTokenDateGeneratedAttribute = "PasswordRecoveryTokenDateGenerated";
 }

@@ -35,4 +35,5 @@ public class MediaSettings : ISettings
 
 public class Video : BaseEntity
 {
+    public string VideoUrl { get; set; }
 }

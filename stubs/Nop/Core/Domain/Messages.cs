@@ -36,3 +36,20 @@ public class NewsLetterSubscriptionType : BaseEntity
 
     public bool LimitedToStores { get; set; }
 }
+
+public class QueuedEmail : BaseEntity
+{
+    public string From { get; set; }
+
+    public string To { get; set; }
+
+    public string ToName { get; set; }
+
+    public string Subject { get; set; }
+
+    public string Body { get; set; }
+
+    public int EmailAccountId { get; set; }
+
+    public DateTime CreatedOnUtc { get; set; }
+}

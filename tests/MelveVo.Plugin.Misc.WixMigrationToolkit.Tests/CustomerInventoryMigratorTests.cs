@@ -1,0 +1,227 @@
+using MelveVo.Plugin.Misc.WixMigrationToolkit.Domain;
+using MelveVo.Plugin.Misc.WixMigrationToolkit.Services;
+using MelveVo.Plugin.Misc.WixMigrationToolkit.Services.Jobs;
+using MelveVo.Plugin.Misc.WixMigrationToolkit.Services.Jobs.Migrators;
+using MelveVo.Plugin.Misc.WixMigrationToolkit.Services.Wix;
+using Microsoft.Extensions.DependencyInjection;
+using Nop.Core.Domain.Catalog;
+using Nop.Core.Domain.Common;
+using Nop.Core.Domain.Customers;
+using Nop.Core.Domain.Messages;
+using Nop.Core.Domain.Shipping;
+using Nop.Data;
+using Nop.Services.Catalog;
+using Nop.Services.Common;
+using Nop.Services.Customers;
+using Nop.Services.Discounts;
+using Nop.Services.Messages;
+using Nop.Services.Orders;
+using Nop.Services.Shipping;
+
+namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Tests;
+
+[Collection(HostCollection.Name)]
+public class CustomerInventoryMigratorTests
+{
+    private readonly HostFixture _host;
+
+    public CustomerInventoryMigratorTests(HostFixture host)
+    {
+        _host = host;
+    }
+
+    private static string NewId() => Guid.NewGuid().ToString("N");
+
+    private static async Task<MigrationMap> MapAsync(MigratorHarness h, string key) =>
+        await h.Get<MigrationMapService>().GetAsync(h.Context.StoreId, key);
+
+    private static void AssertLoaded(MigratorHarness h, int inserted, int updated = 0, int skipped = 0)
+    {
+        Assert.Equal(0, h.Context.Step.Failed);
+        Assert.Equal((inserted, updated, skipped), (h.Context.Step.Succeeded, h.Context.Step.Updated, h.Context.Step.Skipped));
+    }
+
+    [Fact]
+    public async Task MemberAndItsContactBecomeOneCustomerWithAddressRolesNewsletterAndMaps()
+    {
+        await using var h = await MigratorHarness.CreateAsync(_host, MigrationStepType.Customers, settings =>
+        {
+            settings.ImportNewsletterSubscriptions = true;
+            settings.ImportContactLabelsAsRoles = true;
+        });
+        var types = h.Get<IRepository<NewsLetterSubscriptionType>>();
+        if (!types.Table.Any())
+            await types.InsertAsync(new NewsLetterSubscriptionType { DisplayOrder = 1 });
+        var (member, contact, address) = (NewId(), NewId(), NewId());
+        var email = $"jane.{member}@example.com";
+        await h.StageAsync(WixEntityType.Member, WixKey.For("member", member), $$$"""
+            {"id":"{{{member}}}","loginEmail":"{{{email.ToUpperInvariant()}}}","status":"APPROVED","contactId":"{{{contact}}}",
+             "profile":{"firstName":"Jane","lastName":"Doe"},
+             "contact":{"phones":["+1 555 0100"],"addresses":[{"id":"{{{address}}}","addressLine":"1 Main St","city":"Springfield","postalCode":"12345"}]}}
+            """);
+        await h.StageAsync(WixEntityType.Contact, WixKey.For("contact", contact), $$$"""
+            {"id":"{{{contact}}}","labelKeys":["custom.vip"],
+             "info":{"emails":{"items":[{"email":"{{{email}}}","subscriptionStatus":"SUBSCRIBED"}]} }}
+            """);
+
+        await h.LoadAsync(h.Create<CustomerMigrator>());
+
+        AssertLoaded(h, inserted: 1, updated: 1);
+        var memberMap = await MapAsync(h, WixKey.For("member", member));
+        Assert.Equal((NopEntityNames.Customer, email), (memberMap.NopEntityName, memberMap.Slug));
+        Assert.Equal(memberMap.Id, (await h.Get<MigrationMapService>().GetBySlugAsync(h.Context.StoreId, WixEntityType.Member, email)).Id);
+        var customers = h.Get<ICustomerService>();
+        var customer = await customers.GetCustomerByIdAsync(memberMap.NopEntityId);
+        Assert.Equal((email, "Jane", "Doe", "+1 555 0100"), (customer.Email, customer.FirstName, customer.LastName, customer.Phone));
+        Assert.True(await customers.IsRegisteredAsync(customer));
+        Assert.True(await customers.IsInCustomerRoleAsync(customer, WixMigrationDefaults.RolePrefix + "custom.vip"));
+
+        var addressMap = await MapAsync(h, WixKey.For("address", address));
+        Assert.Equal((nameof(Address), customer.Id), (addressMap.NopEntityName, addressMap.ParentNopEntityId));
+        Assert.Equal(addressMap.NopEntityId, customer.BillingAddressId);
+        var saved = await h.Get<IAddressService>().GetAddressByIdAsync(addressMap.NopEntityId);
+        Assert.Equal(("1 Main St", "Springfield", "12345"), (saved.Address1, saved.City, saved.ZipPostalCode));
+
+        var contactMap = await MapAsync(h, WixKey.For("contact", contact));
+        Assert.Equal((customer.Id, false), (contactMap.NopEntityId, contactMap.CreatedByPlugin));
+        Assert.True(CustomerMigrator.ReadNewsletterFlag(contactMap));
+        Assert.Single(await h.Get<INewsLetterSubscriptionService>().GetNewsLetterSubscriptionsByEmailAsync(email, h.Context.StoreId));
+    }
+
+    [Fact]
+    public async Task CouponAndRuleBecomeDiscountsMappedToTheirMappedProductAndCategory()
+    {
+        await using var h = await MigratorHarness.CreateAsync(_host, MigrationStepType.Discounts);
+        var (coupon, rule, product, category) = (NewId(), NewId(), NewId(), NewId());
+        var maps = h.Get<MigrationMapService>();
+        await maps.SaveAsync(h.Context.StoreId, WixEntityType.Product, WixKey.For(WixKey.Product, product), nameof(Product), 7101, h.Context.Run.Id);
+        await maps.SaveAsync(h.Context.StoreId, WixEntityType.Category, WixKey.For(WixKey.Category, category), nameof(Category), 7201, h.Context.Run.Id);
+        await h.StageAsync(WixEntityType.Coupon, WixKey.For(WixKey.Coupon, coupon), $$$"""
+            {"_id":"{{{coupon}}}","coupon":{"code":"SAVE10","name":"Spring sale","percentage":10,
+             "productDiscountScope":"products","allProductsDiscountSelection":"{{{product}}}"}}
+            """);
+        await h.StageAsync(WixEntityType.DiscountRule, WixKey.For(WixKey.DiscountRule, rule), $$$"""
+            {"_id":"{{{rule}}}","name":"Shoes deal","status":"ACTIVE",
+             "discounts":[{"type":"BUY_X_GET_Y","appliesTo":"SPECIFIC_ITEMS","discountValue":15,"conditions":[{"categories":["{{{category}}}"]}]}]}
+            """);
+
+        await h.LoadAsync(h.Create<DiscountMigrator>());
+
+        AssertLoaded(h, inserted: 2);
+        var discounts = h.Get<IDiscountService>();
+        var couponDiscount = await discounts.GetDiscountByIdAsync((await MapAsync(h, WixKey.For(WixKey.Coupon, coupon))).NopEntityId);
+        Assert.Equal(("Spring sale (SAVE10)", "SAVE10", true, 10m), (couponDiscount.Name, couponDiscount.CouponCode, couponDiscount.RequiresCouponCode, couponDiscount.DiscountPercentage));
+        Assert.NotNull(await h.Get<IProductService>().GetDiscountAppliedToProductAsync(7101, couponDiscount.Id));
+
+        var ruleMap = await MapAsync(h, WixKey.For(WixKey.DiscountRule, rule));
+        var ruleDiscount = await discounts.GetDiscountByIdAsync(ruleMap.NopEntityId);
+        Assert.Equal(("Shoes deal", false, 15m, true), (ruleDiscount.Name, ruleDiscount.RequiresCouponCode, ruleDiscount.DiscountPercentage, ruleDiscount.IsActive));
+        Assert.NotNull(await h.Get<ICategoryService>().GetDiscountAppliedToCategoryAsync(7201, ruleDiscount.Id));
+        Assert.Equal(MigrationMapService.Store, ruleMap.NopEntityName);
+    }
+
+    [Fact]
+    public async Task GiftCardIsInsertedThenSkippedWhileItsContentHashIsUnchangedAndUpdatedWhenItChanges()
+    {
+        var card = NewId();
+        var key = WixKey.For(WixMigrationDefaults.GiftCardsCollection, card);
+        string Json(int balance) => $$$"""
+            {"id":"{{{card}}}","code":"XXXX-AB12","lastCharacters":"AB12","currencyCode":"USD","balance":{"amount":"{{{balance}}}"},
+             "initialValue":50,"recipientEmail":"friend@example.com"}
+            """;
+        int giftCardId;
+        await using (var first = await MigratorHarness.CreateAsync(_host, MigrationStepType.GiftCards))
+        {
+            await first.StageAsync(WixEntityType.GiftCard, key, Json(40));
+            await first.LoadAsync(first.Create<GiftCardMigrator>());
+            AssertLoaded(first, inserted: 1);
+            var map = await MapAsync(first, key);
+            giftCardId = map.NopEntityId;
+            Assert.Equal((WixMigrationDefaults.GiftCardsCollection, true), (map.NopEntityName, map.CreatedByPlugin));
+            var giftCard = await first.Get<IGiftCardService>().GetGiftCardByIdAsync(giftCardId);
+            Assert.Equal((40m, true, "friend@example.com"), (giftCard.Amount, giftCard.IsGiftCardActivated, giftCard.RecipientEmail));
+            Assert.Equal(map.Slug, giftCard.GiftCardCouponCode);
+        }
+
+        await using var h = await MigratorHarness.CreateAsync(_host, MigrationStepType.GiftCards, settings =>
+        {
+            settings.OverwriteExisting = true;
+            settings.UpdateOnlyChanged = true;
+        });
+        var migrator = h.Create<GiftCardMigrator>();
+        await h.StageAsync(WixEntityType.GiftCard, key, Json(40));
+        await h.LoadAsync(migrator);
+        AssertLoaded(h, inserted: 0, skipped: 1);
+
+        await h.StageAsync(WixEntityType.GiftCard, key, Json(25));
+        await h.LoadAsync(migrator);
+        AssertLoaded(h, inserted: 0, updated: 1, skipped: 1);
+        Assert.Equal(25m, (await h.Get<IGiftCardService>().GetGiftCardByIdAsync(giftCardId)).Amount);
+    }
+
+    private static async Task<MigrationMap> LoadLocationAsync(HostFixture host, string location, string name, bool matchByName = false)
+    {
+        await using var h = await MigratorHarness.CreateAsync(host, MigrationStepType.Locations,
+            settings => settings.MatchExistingWarehousesByName = matchByName);
+        await h.StageAsync(WixEntityType.Location, WixKey.For("loc", location), $$$"""
+            {"id":"{{{location}}}","name":"{{{name}}}","isPrimary":true,"email":"depot@example.com",
+             "address":{"addressLine":"2 Dock Rd","city":"Harbor","postalCode":"99999"}}
+            """);
+        await h.LoadAsync(h.Create<LocationMigrator>());
+        AssertLoaded(h, inserted: 1);
+        var map = await MapAsync(h, WixKey.For("loc", location));
+        Assert.Equal(map.NopEntityId, h.Context.Bag[WixMigrationDefaults.BagDefaultWarehouseId]);
+        return map;
+    }
+
+    [Fact]
+    public async Task LocationBecomesAWarehouseWithAddressOrMatchesAnExistingWarehouseByName()
+    {
+        await using var scope = _host.CreateScope();
+        var warehouses = scope.ServiceProvider.GetRequiredService<IWarehouseService>();
+        var name = "Depot " + NewId();
+
+        var map = await LoadLocationAsync(_host, NewId(), name);
+        Assert.Equal((WixMigrationDefaults.NopTypeWarehouse, name, true), (map.NopEntityName, map.Slug, map.CreatedByPlugin));
+        var warehouse = await warehouses.GetWarehouseByIdAsync(map.NopEntityId);
+        var address = await scope.ServiceProvider.GetRequiredService<IAddressService>().GetAddressByIdAsync(warehouse.AddressId);
+        Assert.Equal((name, "2 Dock Rd", "Harbor", "depot@example.com"), (warehouse.Name, address.Address1, address.City, address.Email));
+
+        var existing = new Warehouse { Name = "Existing " + name, AdminComment = "kept" };
+        await warehouses.InsertWarehouseAsync(existing);
+        var matched = await LoadLocationAsync(_host, NewId(), existing.Name.ToUpperInvariant(), matchByName: true);
+        Assert.Equal((existing.Id, false), (matched.NopEntityId, matched.CreatedByPlugin));
+        Assert.Equal("kept", (await warehouses.GetWarehouseByIdAsync(existing.Id)).AdminComment);
+    }
+
+    [Fact]
+    public async Task InventoryReachesMappedProductsAndTheWarehousesOfMigratedLocations()
+    {
+        var location = NewId();
+        var warehouseId = (await LoadLocationAsync(_host, location, "Stock " + location)).NopEntityId;
+
+        await using var h = await MigratorHarness.CreateAsync(_host, MigrationStepType.Inventory);
+        var products = h.Get<IProductService>();
+        var single = new Product { Name = "Single", ManageInventoryMethod = ManageInventoryMethod.ManageStock };
+        var multi = new Product { Name = "Multi", ManageInventoryMethod = ManageInventoryMethod.ManageStock, UseMultipleWarehouses = true };
+        await products.InsertProductAsync(single);
+        await products.InsertProductAsync(multi);
+        foreach (var (product, variant) in new[] { (single, "v1"), (multi, "v2") })
+        {
+            var wixProduct = "p" + product.Id + NewId();
+            await h.Get<MigrationMapService>().SaveAsync(h.Context.StoreId, WixEntityType.ProductVariant, WixKey.ForVariant(wixProduct, variant),
+                nameof(Product), product.Id, h.Context.Run.Id);
+            var locations = product == multi ? $$$"""[{"locationId":"{{{location}}}","quantity":5}]""" : "[]";
+            await h.StageAsync(WixEntityType.InventoryItem, WixKey.For(nameof(WixEntityType.InventoryItem), wixProduct), $$$"""
+                {"productId":"{{{wixProduct}}}","variants":[{"variantId":"{{{variant}}}","trackQuantity":true,"inStock":true,"quantity":7,"locations":{{{locations}}}}]}
+                """);
+        }
+
+        await h.LoadAsync(h.Create<InventoryMigrator>());
+
+        AssertLoaded(h, inserted: 0, updated: 2);
+        Assert.Equal(7, (await products.GetProductByIdAsync(single.Id)).StockQuantity);
+        var record = Assert.Single(await products.GetAllProductWarehouseInventoryRecordsAsync(multi.Id));
+        Assert.Equal((warehouseId, 5), (record.WarehouseId, record.StockQuantity));
+    }
+}
