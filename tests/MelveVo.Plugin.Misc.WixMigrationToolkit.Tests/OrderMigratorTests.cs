@@ -63,7 +63,7 @@ public class OrderMigratorTests
         var key = WixKey.For(WixEntityType.Order, id);
         await h.StageAsync(WixEntityType.Order, key, OrderJson(id, $"'memberId':'{memberId}','email':'buyer@example.com'", "NOT_PAID", "NOT_FULFILLED",
             $",'appliedDiscounts':[{{'couponId':'{couponId}'}}],'zendatra_transactions':{{'payments':[{{'id':'p1'," +
-            "'regularPaymentDetails':{'status':'AUTHORIZED','gatewayTransactionId':'tx-1'}}]}"));
+            "'regularPaymentDetails':{'status':'AUTHORIZED','gatewayTransactionId':'tx-1'}}]},'priceSummary':{'total':{'amount':'12.50'},'tax':{'amount':'1.50'}}"));
 
         await h.LoadAsync(h.Create<OrderMigrator>());
 
@@ -72,6 +72,7 @@ public class OrderMigratorTests
         Assert.Equal(member.Id, order.CustomerId);
         Assert.Equal("T-" + id, order.CustomOrderNumber);
         Assert.Equal("tx-1", order.AuthorizationTransactionId);
+        Assert.Equal((12.50m, 1.50m), (order.OrderTotal, order.OrderTax));
         Assert.Equal(1, (await h.Get<IDiscountService>().GetAllDiscountUsageHistoryAsync(discount.Id, order.Id)).TotalCount);
         Assert.Equal(new DateTime(2021, 3, 4, 5, 6, 7, DateTimeKind.Utc), h.Context.Bag["OrdersCreated"]);
     }

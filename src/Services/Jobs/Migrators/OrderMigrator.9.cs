@@ -117,7 +117,7 @@ public partial class OrderMigrator : EntityMigratorBase
             var taxableDiscount = WixJson.Nodes(json, "appliedDiscounts")
                 .Where(applied => string.Equals(WixJson.Str(applied, "discountType"), "OTHER_DISCOUNT", StringComparison.OrdinalIgnoreCase))
                 .Sum(applied => WixJson.MoneyN(applied, "amount") ?? WixJson.MoneyN(applied, "discountAmount") ?? WixJson.Money(applied, "value"));
-            var discount = Math.Max(0m, WixJson.Money(json, "discount") - lineDiscount - taxableDiscount);
+            var discount = Math.Max(0m, WixJson.Money(json, "priceSummary.discount.amount") - lineDiscount - taxableDiscount);
             var taxGroups = new List<string>();
             foreach (var group in WixJson.Nodes(json, "lineItems").GroupBy(line => WixJson.Dec(line, "taxRate") ?? 0m))
             {
@@ -160,9 +160,9 @@ public partial class OrderMigrator : EntityMigratorBase
                 PaymentMethodAdditionalFeeInclTax = await ToPrimaryAsync(context, paymentFee, currencyCode),
                 PaymentMethodAdditionalFeeExclTax = await ToPrimaryAsync(context, additionalFees, currencyCode),
                 TaxRates = string.Join(string.Empty, taxGroups.Select(rate => rate + ";")),
-                OrderTax = await ToPrimaryAsync(context, WixJson.MoneyN(json, "totalTax") ?? WixJson.Money(json, "tax"), currencyCode),
+                OrderTax = await ToPrimaryAsync(context, WixJson.MoneyN(json, "priceSummary.tax.amount") ?? WixJson.Money(json, "tax"), currencyCode),
                 OrderDiscount = 0m,
-                OrderTotal = await ToPrimaryAsync(context, WixJson.Money(json, "totalPrice"), currencyCode),
+                OrderTotal = await ToPrimaryAsync(context, WixJson.Money(json, "priceSummary.total.amount"), currencyCode),
                 RewardPointsHistoryEntryId = null,
                 RedeemedRewardPointsEntryId = null,
                 CheckoutAttributeDescription = string.Join("<br />", customFields),
