@@ -20,7 +20,7 @@ public static class HtmlHelper
     private static readonly Regex _htmlAttributesRegex = new(@"\s*([^\s/>][^\s/>=]*)(?:\s*=\s*(""[^""]*""|'[^']*'|[^\s>]+))?", RegexOptions.Compiled, TimeSpan.FromSeconds(2));
     private static readonly Regex _attrFilterRegex = new(AttributeFilterPattern, RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex _htmlEntityRegex = new(@"&#(?:[xX][0-9a-fA-F]+|[0-9]+);", RegexOptions.Compiled);
-    private static readonly Regex _htmlEntityBoolRegex = new(@"&#(x[a-fA-F0-9]+|[0-9]+);", RegexOptions.Compiled);
+    private static readonly Regex _htmlEntityBoolRegex = new(@"&#(?:x([a-fA-F0-9]+)|([0-9]+));", RegexOptions.Compiled);
     private static readonly Regex _linkHrefRegex = new(@"<[a]\s.*?(href)[*]?\=[""']?.+?>.*?</[a]>", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex _htmlImgSrcRegex = new(@"<img(.*?)src\s*=\s*\""(?<src>.*?)\""", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex _htmlImgSrcDataRegex = new(@"<img(.*?)data-image-url\s*=\s*\""(?<src>.*?)\""", RegexOptions.IgnoreCase | RegexOptions.Compiled);
@@ -104,7 +104,7 @@ public static class HtmlHelper
 
         return !changed
             ? tagMatch.Value
-            : "<" + tagMatch.Groups[1].Value + newAttributes + tagMatch.Groups[3].Value;
+            : "<" + tagMatch.Groups[1].Value + newAttributes + ">";
     }
 
     public static string Sanitize(string html, bool sanitize)
