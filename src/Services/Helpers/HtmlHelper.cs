@@ -224,12 +224,12 @@ public static class HtmlHelper
             var encoded = WebUtility.HtmlEncode(full);
 
             if (dataMatch.Success)
-                tagStr = tagStr.Remove(dataMatch.Index, dataMatch.Length).Insert(dataMatch.Index, $"data-image-url=\"{encoded}\"");
+                tagStr = tagStr.Remove(dataMatch.Index, dataMatch.Length).Insert(dataMatch.Index, $"<img{dataMatch.Groups[1].Value}data-image-url=\"{encoded}\"");
 
             srcMatch = _htmlImgSrcRegex.Match(tagStr);
 
             tagStr = srcMatch.Success
-                ? tagStr.Remove(srcMatch.Index, srcMatch.Length).Insert(srcMatch.Index, $"src={srcMatch.Groups[1].Value}{encoded}{srcMatch.Groups[1].Value}")
+                ? tagStr.Remove(srcMatch.Index, srcMatch.Length).Insert(srcMatch.Index, $"<img{srcMatch.Groups[1].Value}src=\"{encoded}\"")
                 : tagStr.Insert("<img".Length, $" src=\"{encoded}\"");
 
             return _htmlStartCommentsWithCloseTag.Replace(tagStr, string.Empty);

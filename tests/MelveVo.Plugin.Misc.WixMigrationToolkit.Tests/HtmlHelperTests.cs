@@ -1,0 +1,28 @@
+using MelveVo.Plugin.Misc.WixMigrationToolkit.Services.Helpers;
+
+namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Tests;
+
+public class HtmlHelperTests
+{
+    [Fact]
+    public void SanitizeDropsEventAndStyleAttributesAndKeepsTheTagWhole()
+    {
+        Assert.Equal("<p class=\"a\">x</p><img src=\"b.png\">",
+            HtmlHelper.Sanitize("<p style=\"color:red\" class=\"a\">x</p><img src=\"b.png\" onerror=\"go()\">", true));
+        Assert.Equal("<a href=\"&#x41;&#66;\" title=\"t\">y</a>",
+            HtmlHelper.Sanitize("<a href=\"&#x41;&#66;\" onclick=\"go()\" title=\"t\">y</a>", true));
+    }
+
+    [Fact]
+    public void ContentImageUrlsAreReplacedInsideWholeTags()
+    {
+        var html = "<p><img alt=\"a\" src=\"https://static.wixstatic.com/media/x.jpg\" width=\"5\"><img class=\"c\" data-image-url=\"w.png\"></p>";
+        var replaced = HtmlHelper.ReplaceImageUrls(html, new Dictionary<string, string>
+        {
+            ["https://static.wixstatic.com/media/x.jpg"] = "/images/1.jpg",
+            ["w.png"] = "/images/2.png"
+        });
+
+        Assert.Equal("<p><img alt=\"a\" src=\"/images/1.jpg\" width=\"5\"><img src=\"/images/2.png\" class=\"c\" data-image-url=\"/images/2.png\"></p>", replaced);
+    }
+}
