@@ -1,6 +1,3 @@
-using System.Runtime.CompilerServices;
-using System.Text.Json;
-using System.Text.Json.Nodes;
 using MelveVo.Plugin.Misc.WixMigrationToolkit.Domain;
 using MelveVo.Plugin.Misc.WixMigrationToolkit.Services;
 using MelveVo.Plugin.Misc.WixMigrationToolkit.Services.Jobs;
@@ -28,37 +25,6 @@ public class ContentMigratorTests
     public ContentMigratorTests(HostFixture host)
     {
         _host = host;
-    }
-
-    /// <summary>
-    /// Stands in for Wix: every endpoint answers one page of the given items, and the positions asked for are kept
-    /// </summary>
-    private sealed class FakeReader(Dictionary<string, string> items) : WixPagedReader(null)
-    {
-        public List<(string Endpoint, string Position)> Reads { get; } = [];
-
-        private IList<JsonElement> Items(WixEndpoint endpoint) =>
-            items.TryGetValue(endpoint.Name, out var json) ? JsonDocument.Parse(json).RootElement.EnumerateArray().ToList() : [];
-
-        public override Task<IList<JsonElement>> ReadAllAsync(WixMigrationSettings settings, WixEndpoint endpoint, JsonObject body,
-            IList<KeyValuePair<string, string>> query, CancellationToken cancellationToken) => Task.FromResult(Items(endpoint));
-
-        public override async IAsyncEnumerable<WixPage> ReadPagesAsync(WixMigrationSettings settings, WixEndpoint endpoint, JsonObject body,
-            IList<KeyValuePair<string, string>> query, string position, int pageSize, [EnumeratorCancellation] CancellationToken cancellationToken)
-        {
-            Reads.Add((endpoint.Name, position));
-            await Task.Yield();
-            yield return new WixPage { Items = Items(endpoint), Cursor = EndPosition };
-        }
-    }
-
-    private static T Create<T>(MigratorHarness h, WixPagedReader reader) where T : EntityMigratorBase
-    {
-        var s = h.CreateServices();
-        return ActivatorUtilities.CreateInstance<T>(h.Services, new MigrationServices(s.AddressHelper, s.MediaSettings, s.CurrencyService,
-            s.CustomerService, s.TaxCategoryService, s.GenericAttributeService, s.LocalizationService, s.PictureService, s.StoreMappingService,
-            s.UrlRecordService, s.LogService, s.MapService, s.RunService, s.SettingsService, s.StagingService, s.ContentImageService,
-            s.RicosConverter, null, s.FileDownloader, null, reader, null, s.DimensionHelper, s.SlugHelper, s.WeightHelper));
     }
 
     private static string NewId() => Guid.NewGuid().ToString("N")[..10];
@@ -153,7 +119,7 @@ public class ContentMigratorTests
     public async Task BlogPostLoadsWithItsCommentTagAndMapsAndRedirectsFromItsWixPaths()
     {
         var id = NewId();
-        var reader = new FakeReader(new()
+        var reader = new MigratorHarness.FakeReader(new()
         {
             ["blog_tags"] = $$"""[{"_id":"t{{id}}","label":"Summer{{id}}","slug":"summer-{{id}}","url":"/hashtags/summer-{{id}}"}]""",
             ["blog_posts"] = $$"""
@@ -168,7 +134,7 @@ public class ContentMigratorTests
             settings.BlogCategoriesAsTags = true;
             settings.ImportDraftPosts = false;
         });
-        var blog = Create<BlogMigrator>(h, reader);
+        var blog = h.Create<BlogMigrator>(reader);
 
         await blog.ExtractAsync(h.Context);
         await h.LoadAsync(blog);
@@ -200,7 +166,7 @@ public class ContentMigratorTests
     [Fact]
     public async Task BlogExtractResumesTheDraftPostsAtTheirStoredCursor()
     {
-        var reader = new FakeReader([]);
+        var reader = new MigratorHarness.FakeReader([]);
         await using var h = await MigratorHarness.CreateAsync(_host, MigrationStepType.Blogs, settings =>
         {
             settings.ImportDraftPosts = true;
@@ -208,7 +174,7 @@ public class ContentMigratorTests
         });
         (h.Context.Step.Status, h.Context.Step.Extracted, h.Context.Step.ExtractCursor) = (MigrationStepStatus.Extracting, 1, "drafts|next");
 
-        await Create<BlogMigrator>(h, reader).ExtractAsync(h.Context);
+        await h.Create<BlogMigrator>(reader).ExtractAsync(h.Context);
 
         Assert.Equal([("blog_draft_posts", "next")], reader.Reads);
     }
@@ -240,13 +206,13 @@ public class ContentMigratorTests
     public async Task WixRedirectIsExtractedAndLoadedAsARedirectRowWithItsMap()
     {
         var id = NewId();
-        var reader = new FakeReader(new() { ["redirects"] = $$"""[{"id":"r{{id}}","fromUrl":"/old-{{id}}","toUrl":"/new-{{id}}"}]""" });
+        var reader = new MigratorHarness.FakeReader(new() { ["redirects"] = $$"""[{"id":"r{{id}}","fromUrl":"/old-{{id}}","toUrl":"/new-{{id}}"}]""" });
         await using var h = await MigratorHarness.CreateAsync(_host, MigrationStepType.Redirects, settings =>
         {
             settings.ImportWixRedirects = true;
             settings.ImportRedirects = false;
         });
-        var migrator = Create<RedirectMigrator>(h, reader);
+        var migrator = h.Create<RedirectMigrator>(reader);
         await h.Get<MigrationRedirectService>().ClearCacheAsync();
 
         await migrator.ExtractAsync(h.Context);

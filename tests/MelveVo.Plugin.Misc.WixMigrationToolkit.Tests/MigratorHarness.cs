@@ -1,3 +1,6 @@
+using System.Runtime.CompilerServices;
+using System.Text.Json;
+using System.Text.Json.Nodes;
 using MelveVo.Plugin.Misc.WixMigrationToolkit.Domain;
 using MelveVo.Plugin.Misc.WixMigrationToolkit.Services;
 using MelveVo.Plugin.Misc.WixMigrationToolkit.Services.Helpers;
@@ -19,7 +22,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Tests;
 
 /// <summary>
 /// Builds a migrator from the host's container as the engine gets it, except that the Wix client and the readers
-/// built on it are left empty (the Wix client cannot be constructed here), and a run context as the engine prepares it.
+/// built on it are left empty or faked (the Wix client cannot be constructed here), and a run context as the engine prepares it.
 /// </summary>
 public sealed class MigratorHarness : IAsyncDisposable
 {
@@ -62,19 +65,49 @@ public sealed class MigratorHarness : IAsyncDisposable
     }
 
     /// <summary>
-    /// The migration services with the Wix client, the paged and site readers and the catalog sources left empty
+    /// Stands in for Wix: each endpoint, by its name, answers one page of the given items; the positions asked for are kept
     /// </summary>
-    public MigrationServices CreateServices() => new(Get<AddressHelper>(), Get<MediaSettings>(), Get<ICurrencyService>(), Get<ICustomerService>(),
+    public sealed class FakeReader(Dictionary<string, string> items) : WixPagedReader(null)
+    {
+        public List<(string Endpoint, string Position)> Reads { get; } = [];
+
+        private IList<JsonElement> Items(WixEndpoint endpoint) =>
+            items.TryGetValue(endpoint.Name, out var json) ? JsonDocument.Parse(json).RootElement.EnumerateArray().ToList() : [];
+
+        public override Task<IList<JsonElement>> ReadAllAsync(WixMigrationSettings settings, WixEndpoint endpoint, JsonObject body,
+            IList<KeyValuePair<string, string>> query, CancellationToken cancellationToken) => Task.FromResult(Items(endpoint));
+
+        public override async IAsyncEnumerable<WixPage> ReadPagesAsync(WixMigrationSettings settings, WixEndpoint endpoint, JsonObject body,
+            IList<KeyValuePair<string, string>> query, string position, int pageSize, [EnumeratorCancellation] CancellationToken cancellationToken)
+        {
+            Reads.Add((endpoint.Name, position));
+            await Task.Yield();
+            yield return new WixPage { Items = Items(endpoint), Cursor = EndPosition };
+        }
+    }
+
+    /// <summary>Answers every download with the same PNG</summary>
+    public sealed class FakeDownloader() : WixFileDownloader(new HttpClient())
+    {
+        public override Task<(byte[] Bytes, string MimeType, string Error)> DownloadAsync(string url, long maxBytes, CancellationToken cancellationToken) =>
+            Task.FromResult<(byte[], string, string)>(([0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 0], "image/png", null));
+    }
+
+    /// <summary>
+    /// The migration services with the Wix client, the site reader and the catalog sources left empty, the given paged reader
+    /// and a downloader that answers every file
+    /// </summary>
+    public MigrationServices CreateServices(WixPagedReader reader = null) => new(Get<AddressHelper>(), Get<MediaSettings>(), Get<ICurrencyService>(), Get<ICustomerService>(),
         Get<ITaxCategoryService>(), Get<IGenericAttributeService>(), Get<ILocalizationService>(), Get<IPictureService>(), Get<IStoreMappingService>(),
         Get<IUrlRecordService>(), Get<MigrationLogService>(), Get<MigrationMapService>(), Get<MigrationRunService>(), Get<MigrationSettingsService>(),
-        Get<MigrationStagingService>(), Get<ContentImageService>(), Get<RicosHtmlConverter>(), null, Get<WixFileDownloader>(), null, null, null,
+        Get<MigrationStagingService>(), Get<ContentImageService>(), Get<RicosHtmlConverter>(), null, new FakeDownloader(), null, reader, null,
         Get<DimensionHelper>(), Get<SlugHelper>(), Get<WeightHelper>());
 
     /// <summary>
     /// Builds the migrator on the migration services
     /// </summary>
-    public TMigrator Create<TMigrator>() where TMigrator : EntityMigratorBase =>
-        ActivatorUtilities.CreateInstance<TMigrator>(Services, CreateServices());
+    public TMigrator Create<TMigrator>(WixPagedReader reader = null) where TMigrator : EntityMigratorBase =>
+        ActivatorUtilities.CreateInstance<TMigrator>(Services, CreateServices(reader));
 
     /// <summary>
     /// Stages a pending row for the step, as the extract would

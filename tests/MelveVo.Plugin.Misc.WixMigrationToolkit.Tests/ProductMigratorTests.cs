@@ -1,5 +1,3 @@
-using System.Runtime.CompilerServices;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using MelveVo.Plugin.Misc.WixMigrationToolkit.Domain;
 using MelveVo.Plugin.Misc.WixMigrationToolkit.Services;
@@ -27,33 +25,6 @@ public class ProductMigratorTests
         _host = host;
     }
 
-    /// <summary>Stands in for Wix: every endpoint answers one page of the given items</summary>
-    private sealed class FakeReader(string items) : WixPagedReader(null)
-    {
-        public override async IAsyncEnumerable<WixPage> ReadPagesAsync(WixMigrationSettings settings, WixEndpoint endpoint, JsonObject body,
-            IList<KeyValuePair<string, string>> query, string position, int pageSize, [EnumeratorCancellation] CancellationToken cancellationToken)
-        {
-            await Task.Yield();
-            yield return new WixPage { Items = JsonDocument.Parse(items).RootElement.EnumerateArray().ToList(), Cursor = EndPosition };
-        }
-    }
-
-    /// <summary>Answers every image download with the same PNG</summary>
-    private sealed class FakeDownloader() : WixFileDownloader(new HttpClient())
-    {
-        public override Task<(byte[] Bytes, string MimeType, string Error)> DownloadAsync(string url, long maxBytes, CancellationToken cancellationToken) =>
-            Task.FromResult<(byte[], string, string)>(([0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 0], "image/png", null));
-    }
-
-    private static T Create<T>(MigratorHarness h, WixPagedReader reader = null) where T : EntityMigratorBase
-    {
-        var s = h.CreateServices();
-        return ActivatorUtilities.CreateInstance<T>(h.Services, new MigrationServices(s.AddressHelper, s.MediaSettings, s.CurrencyService,
-            s.CustomerService, s.TaxCategoryService, s.GenericAttributeService, s.LocalizationService, s.PictureService, s.StoreMappingService,
-            s.UrlRecordService, s.LogService, s.MapService, s.RunService, s.SettingsService, s.StagingService, s.ContentImageService,
-            s.RicosConverter, null, new FakeDownloader(), null, reader, null, s.DimensionHelper, s.SlugHelper, s.WeightHelper));
-    }
-
     private static string NewId() => Guid.NewGuid().ToString("N")[..10];
 
     private static void AssertLoaded(MigratorHarness h, int inserted, int updated = 0, int skipped = 0)
@@ -74,21 +45,21 @@ public class ProductMigratorTests
             settings.UseColorSquaresForSwatches = true;
         });
         h.Context.Site = new WixSiteInfo { CatalogVersion = WixCatalogVersion.V1 };
-        h.Context.CatalogSource = new WixCatalogV1Source(new FakeReader($$$"""
+        h.Context.CatalogSource = new WixCatalogV1Source(new MigratorHarness.FakeReader(new() { ["products"] = $$$"""
             [{"id":"{{{pid}}}","name":"Tee","slug":"tee-{{{id}}}","sku":"TEE-{{{id}}}","brand":"Acme {{{id}}}","description":"<p>Soft</p>",
               "priceData":{"price":20},"hasMultipleVariants":true,
               "options":[{"optionType":"color","name":"Color","choices":[{"value":"#ff0000","description":"Red"},{"value":"#0000ff","description":"Blue"}]}],
               "variants":[{"id":"red","choices":{"Color":"Red"},"sku":"TEE-R","trackQuantity":true,"stockQuantity":3,"variant":{"priceData":{"price":22} } },
                           {"id":"blue","choices":{"Color":"Blue"},"sku":"TEE-B","variant":{"priceData":{"price":20} } }],
               "media":{"items":[{"id":"m1","image":{"url":"https://static.wixstatic.com/media/tee{{{id}}}~mv2.jpg"}}]}}]
-            """), null);
-        var migrator = Create<ProductMigrator>(h);
+            """ }), null);
+        var migrator = h.Create<ProductMigrator>();
         await migrator.ExtractAsync(h.Context);
 
         //the brand step of a V1 catalog reads the brand of the staged products
         var productsStep = h.Context.Step;
         h.Context.Step = await h.Get<MigrationRunService>().GetOrCreateStepAsync(h.Context.Run.Id, MigrationStepType.Brands);
-        await Create<BrandMigrator>(h).ExtractAsync(h.Context);
+        await h.Create<BrandMigrator>().ExtractAsync(h.Context);
         var brand = Assert.Single(await h.Get<MigrationStagingService>().GetAllAsync(h.Context.Run.Id, MigrationStepType.Brands, WixEntityType.Brand));
         Assert.Equal("Acme " + id, WixJson.Str(WixJson.Parse(brand.Json), "name"));
 
@@ -157,7 +128,7 @@ public class ProductMigratorTests
                          {"id":"l","code":"MUG-L","retailPrice":11,"choices":[{"optionName":"Size","value":"L"}]}]}
             """);
 
-        await h.LoadAsync(Create<ProductMigrator>(h));
+        await h.LoadAsync(h.Create<ProductMigrator>());
 
         AssertLoaded(h, inserted: 1);
         var maps = h.Get<MigrationMapService>();
@@ -203,7 +174,7 @@ public class ProductMigratorTests
             await first.StageAsync(WixEntityType.Product, WixKey.For(WixKey.Product, "hidden" + id), Json("hidden" + id, "Hidden", visible: false));
             await first.StageAsync(WixEntityType.Product, WixKey.For(WixKey.Product, "sku" + id), Json("sku" + id, "Renamed"));
             await first.StageAsync(WixEntityType.Product, WixKey.For(WixKey.Product, "new" + id), Json("new" + id, "New"));
-            await first.LoadAsync(Create<ProductMigrator>(first));
+            await first.LoadAsync(first.Create<ProductMigrator>());
 
             AssertLoaded(first, inserted: 1, updated: 1, skipped: 1);
             var maps = first.Get<MigrationMapService>();
@@ -216,7 +187,7 @@ public class ProductMigratorTests
         }
 
         await using var h = await MigratorHarness.CreateAsync(_host, MigrationStepType.Products, Configure);
-        var migrator = Create<ProductMigrator>(h);
+        var migrator = h.Create<ProductMigrator>();
         await h.StageAsync(WixEntityType.Product, WixKey.For(WixKey.Product, "new" + id), Json("new" + id, "New"));
         await h.LoadAsync(migrator);
         AssertLoaded(h, inserted: 0, skipped: 1);
