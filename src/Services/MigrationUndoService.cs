@@ -682,7 +682,9 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Services
             await Type(new[] { WixEntityType.WixRedirect }, _ => Task.FromResult(UndoAction.Unlinked));
             await Type(new[] { WixEntityType.OrderFulfillment }, map => UndoShipmentAsync(map, hardDelete));
             await Type(new[] { WixEntityType.OrderLineItem, WixEntityType.OrderPayment, WixEntityType.OrderRefund }, _ => Task.FromResult(UndoAction.Unlinked)); // Removed along with their order.
+            var succeededBeforeOrders = step.Succeeded;
             await Type(new[] { WixEntityType.Order }, map => UndoOrderAsync(map, hardDelete));
+            context.Bag["UndoDeletedOrders"] = step.Succeeded - succeededBeforeOrders;
             await Type(new[] { WixEntityType.GiftCard }, map => UndoGiftCardAsync(map));
             await Type(new[] { WixEntityType.Coupon, WixEntityType.DiscountRule }, map => UndoDiscountAsync(map));
             await Type(new[] { WixEntityType.Comment }, map => UndoCommentAsync(map));

@@ -2,15 +2,18 @@ using MelveVo.Plugin.Misc.WixMigrationToolkit.Areas.Admin.Controllers;
 using MelveVo.Plugin.Misc.WixMigrationToolkit.Domain;
 using MelveVo.Plugin.Misc.WixMigrationToolkit.Services;
 using MelveVo.Plugin.Misc.WixMigrationToolkit.Services.Jobs;
+using MelveVo.Plugin.Misc.WixMigrationToolkit.Services.Jobs.Migrators;
 using MelveVo.Plugin.Misc.WixMigrationToolkit.Services.Wix;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Logging;
 using Nop.Core.Domain.Messages;
+using Nop.Core.Domain.Orders;
 using Nop.Data;
 using Nop.Services.Common;
 using Nop.Services.Configuration;
+using Nop.Services.Directory;
 using Nop.Services.ScheduleTasks;
 using NopHost;
 
@@ -38,6 +41,57 @@ public class JobsTests
             RunId = run.Id, StepType = MigrationStepType.Categories, EntityType = WixEntityType.Category, SourceKey = "k" + run.Id, Json = "{}"
         }]);
         return run;
+    }
+
+    /// <summary>The site step, with the Wix site read left out</summary>
+    private sealed class SiteStep(MigrationServices services, ICurrencyService currencyService) : SiteMigrator(services, currencyService)
+    {
+        public override Task ExtractAsync(MigrationContext context) => EndExtractAsync(context, 1);
+    }
+
+    /// <summary>Builds the engine with the given migrators built as the harness builds them</summary>
+    private static MigrationEngine CreateEngine(MigratorHarness h, params IEntityMigrator[] migrators) =>
+        ActivatorUtilities.CreateInstance<MigrationEngine>(h.Services, (IEnumerable<IEntityMigrator>)[h.Create<SiteStep>(), .. migrators]);
+
+    [Fact]
+    public async Task StepPastTheErrorThresholdEndsTheRunWithErrorsAndSkipsTheLaterSteps()
+    {
+        await using var h = await MigratorHarness.CreateAsync(_host, MigrationStepType.Customers);
+        var runs = h.Get<MigrationRunService>();
+        var run = await runs.CreateRunAsync(h.Context.StoreId, "site", null, MigrationRunMode.Import,
+            [MigrationStepType.Customers, MigrationStepType.GiftCards], h.Context.Run.OptionsJson, 1);
+        h.Context.Run = run;
+        h.Context.Step = await runs.GetOrCreateStepAsync(run.Id, MigrationStepType.Customers);
+        for (var i = 0; i < WixMigrationDefaults.ErrorThresholdMinimumProcessed; i++)
+            await h.StageAsync(WixEntityType.Member, "broken" + i, "{");
+        await runs.UpdateStepAsync(h.Context.Step);
+
+        await CreateEngine(h, h.Create<CustomerMigrator>(), h.Create<GiftCardMigrator>()).RunAsync(run.Id, CancellationToken.None);
+
+        Assert.Equal(MigrationRunStatus.CompletedWithErrors, (await runs.GetRunByIdAsync(run.Id)).Status);
+        var steps = (await runs.GetStepsAsync(run.Id)).ToDictionary(step => step.StepType);
+        Assert.Equal((MigrationStepStatus.CompletedWithErrors, WixMigrationDefaults.ErrorThresholdMinimumProcessed),
+            (steps[MigrationStepType.Customers].Status, steps[MigrationStepType.Customers].Failed));
+        Assert.Equal(MigrationStepStatus.Pending, steps[MigrationStepType.GiftCards].Status);
+    }
+
+    [Fact]
+    public async Task UndoRunSummaryCarriesTheDeletedOrders()
+    {
+        await using var h = await MigratorHarness.CreateAsync(_host, MigrationStepType.Orders);
+        var order = new Order { OrderGuid = Guid.NewGuid(), StoreId = h.Context.StoreId, CreatedOnUtc = DateTime.UtcNow };
+        await h.Get<IRepository<Order>>().InsertAsync(order);
+        await h.Get<MigrationMapService>().SaveAsync(h.Context.StoreId, WixEntityType.Order, WixKey.For(nameof(WixEntityType.Order), "o" + order.Id),
+            nameof(Order), order.Id, h.Context.Run.Id, createdByPlugin: true);
+        var runs = h.Get<MigrationRunService>();
+        var undo = await runs.CreateRunAsync(h.Context.StoreId, "site", null, MigrationRunMode.Undo, [MigrationStepType.Undo],
+            $$"""{"{{MigrationUndoOptions.UndoRunIdKey}}":{{h.Context.Run.Id}}}""", 1);
+
+        await CreateEngine(h).RunAsync(undo.Id, CancellationToken.None);
+
+        var summary = System.Text.Json.Nodes.JsonNode.Parse((await runs.GetRunByIdAsync(undo.Id)).SummaryJson);
+        Assert.Equal((MigrationRunStatus.Completed.ToString(), 1), ((string)summary["status"], (int)summary["undoDeletedOrders"]));
+        Assert.True((await h.Get<IRepository<Order>>().GetByIdAsync(order.Id)).Deleted);
     }
 
     [Fact]

@@ -411,6 +411,15 @@ public class MigrationEngine
                     await _runService.UpdateStepAsync(step);
                     await LogAsync(context, MigrationLogLevel.Warning, $"{type} skipped: {exception.Message}");
                 }
+                catch (MigrationStepAbortedException exception)
+                {
+                    step.Status = MigrationStepStatus.CompletedWithErrors;
+                    step.Message = exception.Message;
+                    step.FinishedOnUtc = DateTime.UtcNow;
+                    await _runService.UpdateStepAsync(step);
+                    await LogAsync(context, MigrationLogLevel.Error, $"{type} aborted, the remaining steps are skipped: {exception.Message}");
+                    break;
+                }
                 catch (Exception exception) when (exception is not OperationCanceledException and not MigrationPausedException)
                 {
                     step.Status = MigrationStepStatus.Failed;
