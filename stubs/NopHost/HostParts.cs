@@ -74,8 +74,9 @@ public class PluginManager
         return (IPlugin)ActivatorUtilities.CreateInstance(_serviceProvider, type);
     }
 
-    public async Task<IList<(PluginDescriptor Descriptor, IPlugin Plugin)>> GetInstalledPluginsAsync() =>
-        (await _pluginService.GetPluginDescriptorsAsync()).Where(d => d.Installed).Select(d => (d, CreatePlugin(d))).ToList();
+    /// <summary>Every plugin descriptor, with the plugin where it is installed</summary>
+    public async Task<IList<(PluginDescriptor Descriptor, IPlugin Plugin)>> GetPluginsAsync() =>
+        (await _pluginService.GetPluginDescriptorsAsync()).Select(d => (d, d.Installed ? CreatePlugin(d) : null)).ToList();
 
     public async Task InstallAsync(PluginDescriptor descriptor)
     {
@@ -98,13 +99,14 @@ public class PluginManager
         await _pluginService.SetInstalledAsync(descriptor, false);
     }
 
-    public async Task InstallOrUpdateAllAsync()
+    /// <summary>Updates the installed plugins whose version changed, and installs the others on the first start only</summary>
+    public async Task InstallOrUpdateAllAsync(bool firstStart = true)
     {
         foreach (var descriptor in await _pluginService.GetPluginDescriptorsAsync())
         {
-            if (!descriptor.Installed)
+            if (!descriptor.Installed && firstStart)
                 await InstallAsync(descriptor);
-            else if (descriptor.InstalledVersion != descriptor.Version)
+            else if (descriptor.Installed && descriptor.InstalledVersion != descriptor.Version)
                 await UpdateAsync(descriptor);
         }
     }

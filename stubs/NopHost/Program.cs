@@ -1,6 +1,6 @@
 // Stand-in for the nopCommerce host program: registers the stand-in services, starts the plugin's INopStartup classes,
-// installs the plugin on first start, maps the admin area and the plugin's routes, serves the plugin's views and runs
-// its schedule tasks. Listens on 127.0.0.1 only.
+// installs the plugin on first start, installs and uninstalls it from the front page, maps the admin area and the plugin's
+// routes, serves the plugin's views and runs its schedule tasks. Listens on 127.0.0.1 only.
 using FluentMigrator.Runner;
 using MelveVo.Plugin.Misc.WixMigrationToolkit;
 using Nop.Core.Infrastructure;
@@ -41,9 +41,10 @@ foreach (var startup in startups)
 
 var app = builder.Build();
 EngineContext.Current = new NopEngine(app.Services);
+var firstStart = !File.Exists(Path.Combine(dataDirectory, "plugins.json"));
 await HostData.InitializeAsync(app.Services);
 using (var scope = app.Services.CreateScope())
-    await scope.ServiceProvider.GetRequiredService<PluginManager>().InstallOrUpdateAllAsync();
+    await scope.ServiceProvider.GetRequiredService<PluginManager>().InstallOrUpdateAllAsync(firstStart);
 
 foreach (var startup in startups.Where(startup => startup.Order < 400))
     startup.Configure(app);
@@ -51,12 +52,27 @@ app.UseRouting();
 foreach (var startup in startups.Where(startup => startup.Order >= 400))
     startup.Configure(app);
 
-app.MapGet("/", async (HttpContext context, PluginManager pluginManager) =>
+app.MapGet("/", async (PluginManager pluginManager) =>
 {
-    var links = new List<string>();
-    foreach (var (descriptor, plugin) in await pluginManager.GetInstalledPluginsAsync())
-        links.Add($"<li><a href=\"{plugin.GetConfigurationPageUrl()}\">{System.Net.WebUtility.HtmlEncode(descriptor.FriendlyName)}</a></li>");
-    return Results.Content($"<!DOCTYPE html><html><head><title>Host</title></head><body><h1>Plugins</h1><ul>{string.Concat(links)}</ul></body></html>", "text/html");
+    var items = new List<string>();
+    foreach (var (descriptor, plugin) in await pluginManager.GetPluginsAsync())
+    {
+        var name = System.Net.WebUtility.HtmlEncode(descriptor.FriendlyName);
+        var action = descriptor.Installed ? "Uninstall" : "Install";
+        items.Add($"<li>{(plugin is null ? name : $"<a href=\"{plugin.GetConfigurationPageUrl()}\">{name}</a>")} " +
+            $"<form method=\"post\" action=\"/plugins/{Uri.EscapeDataString(descriptor.SystemName)}/{action.ToLowerInvariant()}\" style=\"display:inline\"><button type=\"submit\">{action}</button></form></li>");
+    }
+    return Results.Content($"<!DOCTYPE html><html><head><title>Host</title></head><body><h1>Plugins</h1><ul>{string.Concat(items)}</ul></body></html>", "text/html");
+});
+app.MapPost("/plugins/{systemName}/install", async (string systemName, PluginManager pluginManager, IPluginService pluginService) =>
+{
+    await pluginManager.InstallAsync(await pluginService.GetPluginDescriptorBySystemNameAsync<IPlugin>(systemName));
+    return Results.Redirect("/");
+});
+app.MapPost("/plugins/{systemName}/uninstall", async (string systemName, PluginManager pluginManager, IPluginService pluginService) =>
+{
+    await pluginManager.UninstallAsync(await pluginService.GetPluginDescriptorBySystemNameAsync<IPlugin>(systemName));
+    return Results.Redirect("/");
 });
 app.MapControllerRoute("areaRoute", "{area:exists}/{controller=Home}/{action=Index}/{id?}");
 foreach (var routeProvider in pluginTypes.Where(typeof(IRouteProvider).IsAssignableFrom)

@@ -1,5 +1,7 @@
+using System.Net;
 using LinqToDB;
 using LinqToDB.Data;
+using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Customers;
@@ -67,16 +69,18 @@ public class PluginLifecycleTests
     }
 
     [Fact]
-    public async Task UninstallRemovesSettingsTaskResourcesAttributesAndTables()
+    public async Task FrontPageUninstallRemovesSettingsTaskResourcesAttributesAndTablesAndInstallBringsThemBack()
     {
         await using var scope = _host.CreateScope();
         var services = scope.ServiceProvider;
         var attributes = services.GetRequiredService<IRepository<GenericAttribute>>();
         await attributes.InsertAsync(new GenericAttribute { Key = WixMigrationDefaults.PasswordRecoveryPendingAttribute, KeyGroup = nameof(Customer), EntityId = 1, Value = "1" });
         await attributes.InsertAsync(new GenericAttribute { Key = "OtherPluginKey", KeyGroup = nameof(Customer), EntityId = 1, Value = "1" });
-        var pluginManager = services.GetRequiredService<PluginManager>();
+        var client = _host.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+        var plugin = "/plugins/" + PluginLog.SystemName;
+        Assert.Contains($"action=\"{plugin}/uninstall\"", await client.GetStringAsync("/"));
 
-        await pluginManager.UninstallAsync(await GetDescriptorAsync(services));
+        Assert.Equal("/", (await client.PostAsync(plugin + "/uninstall", null)).Headers.Location?.OriginalString);
         try
         {
             Assert.False((await GetDescriptorAsync(services)).Installed);
@@ -87,14 +91,21 @@ public class PluginLifecycleTests
             Assert.Equal(resourceKey, await services.GetRequiredService<ILocalizationService>().GetResourceAsync(resourceKey));
             Assert.Equal(["OtherPluginKey"], attributes.Table.Select(a => a.Key).ToList());
             Assert.Empty(await GetPluginTablesAsync(services));
+            Assert.Contains($"action=\"{plugin}/install\"", await client.GetStringAsync("/"));
+
+            //a restart keeps the plugin uninstalled
+            await services.GetRequiredService<PluginManager>().InstallOrUpdateAllAsync(firstStart: false);
+            Assert.False((await GetDescriptorAsync(services)).Installed);
         }
         finally
         {
             await attributes.DeleteAsync(a => true);
-            await pluginManager.InstallAsync(await GetDescriptorAsync(services));
+            await client.PostAsync(plugin + "/install", null);
         }
 
         Assert.Equal(PluginTables.Order(), await GetPluginTablesAsync(services));
+        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/Admin/WixMigrationSettings/Configure")).StatusCode);
+        Assert.Contains($"action=\"{plugin}/uninstall\"", await client.GetStringAsync("/"));
     }
 
     [Fact]
