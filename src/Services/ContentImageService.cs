@@ -86,6 +86,7 @@ public class ContentImageService
 		Uri.TryCreate(siteUrl, UriKind.Absolute, out var site);
 
 		return image.Host.EndsWith(".wixsite.com", StringComparison.OrdinalIgnoreCase) ||
+		       image.Host.EndsWith("wixstatic.com", StringComparison.OrdinalIgnoreCase) ||
 		       image.Host.EndsWith(".editorx.io", StringComparison.OrdinalIgnoreCase) ||
 		       (site != null && string.Equals(Bare(image.Host), Bare(site.Host), StringComparison.OrdinalIgnoreCase));
 	}

@@ -1,3 +1,4 @@
+using System.Reflection;
 using MelveVo.Plugin.Misc.WixMigrationToolkit.Domain;
 using MelveVo.Plugin.Misc.WixMigrationToolkit.Services;
 using MelveVo.Plugin.Misc.WixMigrationToolkit.Services.Jobs;
@@ -116,15 +117,16 @@ public class ContentMigratorTests
     }
 
     [Fact]
-    public async Task BlogPostLoadsWithItsCommentTagAndMapsAndRedirectsFromItsWixPaths()
+    public async Task BlogPostLoadsWithItsCommentTagRehostedImageAndMapsAndRedirectsFromItsWixPaths()
     {
         var id = NewId();
         var reader = new MigratorHarness.FakeReader(new()
         {
-            ["blog_tags"] = $$"""[{"_id":"t{{id}}","label":"Summer{{id}}","slug":"summer-{{id}}","url":"/hashtags/summer-{{id}}"}]""",
+            ["blog_tags"] = $$"""[{"_id":"t{{id}}","label":"Summer{{id}}","slug":"summer-{{id}}","url":{"base":"https://shop.example.com","path":"/hashtags/summer-{{id}}"} }]""",
             ["blog_posts"] = $$"""
                 [{"id":"p{{id}}","slug":"hello-{{id}}","title":"Hello {{id}}","firstPublishedDate":"2024-03-01T10:00:00Z",
-                  "plainContent":"Hello world","hashtags":["t{{id}}"],"url":"/post/hello-{{id}}"}]
+                  "richContent":{"nodes":[{"type":"IMAGE","imageData":{"image":"img{{id}}.jpg"} }]},
+                  "hashtags":["#Summer{{id}}"],"url":{"base":"https://shop.example.com","path":"/post/hello-{{id}}"} }]
                 """,
             ["comments"] = $$"""[{"_id":"m{{id}}","targetId":"p{{id}}","status":"APPROVED","commentText":"Nice post","nickname":"Ann"}]"""
         });
@@ -133,7 +135,12 @@ public class ContentMigratorTests
             settings.ImportBlogComments = true;
             settings.BlogCategoriesAsTags = true;
             settings.ImportDraftPosts = false;
+            settings.SiteUrl = "https://shop.example.com";
+            settings.ContentImagesMode = ContentImagesMode.Download;
         });
+        //content images download through the fake downloader too
+        typeof(ContentImageService).GetField("_fileDownloader", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .SetValue(h.Get<ContentImageService>(), new MigratorHarness.FakeDownloader());
         var blog = h.Create<BlogMigrator>(reader);
 
         await blog.ExtractAsync(h.Context);
@@ -144,6 +151,9 @@ public class ContentMigratorTests
         Assert.Equal(("BlogPost", "hello-" + id, "/post/hello-" + id), (postMap.NopEntityName, postMap.Slug, postMap.SourcePath));
         var post = await h.Get<IBlogService>().GetBlogPostByIdAsync(postMap.NopEntityId);
         Assert.Equal(("Hello " + id, "Summer" + id), (post.Title, post.Tags));
+        var image = await maps.GetAsync(h.Context.StoreId, WixKey.ForImage("https://static.wixstatic.com/media/img" + id + ".jpg"));
+        Assert.Equal(NopEntityNames.Picture, image.NopEntityName);
+        Assert.DoesNotContain("wixstatic", post.Body);
         var commentMap = await maps.GetAsync(h.Context.StoreId, WixKey.For("bcom", "m" + id));
         Assert.Equal(post.Id, commentMap.ParentNopEntityId);
         Assert.Equal(post.Id, (await h.Get<IBlogService>().GetBlogCommentByIdAsync(commentMap.NopEntityId)).BlogPostId);
@@ -180,17 +190,25 @@ public class ContentMigratorTests
     }
 
     [Fact]
-    public async Task SitePagesBecomeRedirectsAndMapsWithTheirTargetPath()
+    public async Task SitePagesOfTheSitemapBecomeRedirectsAndMapsAndThoseWithoutTargetAreReported()
     {
         var id = NewId();
-        await using var h = await MigratorHarness.CreateAsync(_host, MigrationStepType.SitePages, settings => settings.MapPolicyPagesToNopTopics = false);
+        await using var h = await MigratorHarness.CreateAsync(_host, MigrationStepType.SitePages, settings =>
+        {
+            settings.MapPolicyPagesToNopTopics = false;
+            settings.SiteUrl = "https://shop.example.com";
+        });
         var shoes = new Category { Name = "Shoes", Published = true };
         await h.Get<ICategoryService>().InsertCategoryAsync(shoes);
         await h.Get<IUrlRecordService>().SaveSlugAsync(shoes, "shoes-" + id, 0);
-        await h.StageAsync(WixEntityType.SitePage, WixKey.ForPage("/shop/shoes-" + id), $$"""{"path":"/shop/shoes-{{id}}"}""");
-        await h.StageAsync(WixEntityType.SitePage, WixKey.ForPage("/about-" + id), $$"""{"path":"/about-{{id}}"}""");
+        var services = h.CreateServices();
+        ((MigratorHarness.FakeDownloader)services.FileDownloader).Text = $$"""
+            <urlset><url><loc>https://shop.example.com/shop/shoes-{{id}}</loc></url><url><loc>https://shop.example.com/about-{{id}}</loc></url></urlset>
+            """;
+        var migrator = ActivatorUtilities.CreateInstance<SitePageMigrator>(h.Services, services);
 
-        await h.LoadAsync(h.Create<SitePageMigrator>());
+        await migrator.ExtractAsync(h.Context);
+        await h.LoadAsync(migrator);
 
         var map = await h.Get<MigrationMapService>().GetAsync(h.Context.StoreId, WixKey.ForPage("/shop/shoes-" + id));
         Assert.Equal((nameof(Category), shoes.Id, "shoes-" + id, "/shop/shoes-" + id), (map.NopEntityName, map.NopEntityId, map.Slug, map.SourcePath));
@@ -200,6 +218,10 @@ public class ContentMigratorTests
         //a page without a nop entity is found by its path through the target stored with its map
         var target = await h.Get<MigrationRedirectService>().FindByPathAsync(h.Context.StoreId, "/about-" + id);
         Assert.Equal(WixMigrationDefaults.DefaultAssetTarget, target?.path);
+        //the post-load report lists the page that has no target
+        var report = Assert.Single(await h.Get<MigrationLogService>().GetLastAsync(h.Context.Run.Id, 50), log => log.Details?.Contains("/about-" + id) == true);
+        Assert.Equal(MigrationLogLevel.Warning, report.LogLevel);
+        Assert.DoesNotContain("/shop/shoes-" + id, report.Details);
     }
 
     [Fact]

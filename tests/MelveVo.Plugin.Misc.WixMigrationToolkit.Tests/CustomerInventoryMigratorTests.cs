@@ -91,21 +91,29 @@ public class CustomerInventoryMigratorTests
     [Fact]
     public async Task CouponAndRuleBecomeDiscountsMappedToTheirMappedProductAndCategory()
     {
-        await using var h = await MigratorHarness.CreateAsync(_host, MigrationStepType.Discounts);
+        await using var h = await MigratorHarness.CreateAsync(_host, MigrationStepType.Discounts, settings =>
+        {
+            settings.ImportDiscounts = true;
+            settings.ImportDiscountRules = true;
+        });
         var (coupon, rule, product, category) = (NewId(), NewId(), NewId(), NewId());
         var maps = h.Get<MigrationMapService>();
         await maps.SaveAsync(h.Context.StoreId, WixEntityType.Product, WixKey.For(WixKey.Product, product), nameof(Product), 7101, h.Context.Run.Id);
         await maps.SaveAsync(h.Context.StoreId, WixEntityType.Category, WixKey.For(WixKey.Category, category), nameof(Category), 7201, h.Context.Run.Id);
-        await h.StageAsync(WixEntityType.Coupon, WixKey.For(WixKey.Coupon, coupon), $$$"""
-            {"_id":"{{{coupon}}}","coupon":{"code":"SAVE10","name":"Spring sale","percentage":10,
-             "productDiscountScope":"products","allProductsDiscountSelection":"{{{product}}}"}}
-            """);
-        await h.StageAsync(WixEntityType.DiscountRule, WixKey.For(WixKey.DiscountRule, rule), $$$"""
-            {"_id":"{{{rule}}}","name":"Shoes deal","status":"ACTIVE",
-             "discounts":[{"type":"BUY_X_GET_Y","appliesTo":"SPECIFIC_ITEMS","discountValue":15,"conditions":[{"categories":["{{{category}}}"]}]}]}
-            """);
+        var migrator = h.Create<DiscountMigrator>(new MigratorHarness.FakeReader(new()
+        {
+            ["coupons"] = $$$"""
+                [{"_id":"{{{coupon}}}","coupon":{"code":"SAVE10","name":"Spring sale","percentage":10,
+                  "productDiscountScope":"products","allProductsDiscountSelection":"{{{product}}}"}}]
+                """,
+            ["discount_rules"] = $$$"""
+                [{"_id":"{{{rule}}}","name":"Shoes deal","status":"ACTIVE",
+                  "discounts":[{"type":"PERCENTAGE","appliesTo":"SPECIFIC_ITEMS","discountValue":15,"conditions":[{"categories":["{{{category}}}"]}]}]}]
+                """
+        }));
 
-        await h.LoadAsync(h.Create<DiscountMigrator>());
+        await migrator.ExtractAsync(h.Context);
+        await h.LoadAsync(migrator);
 
         AssertLoaded(h, inserted: 2);
         var discounts = h.Get<IDiscountService>();
@@ -163,11 +171,13 @@ public class CustomerInventoryMigratorTests
     {
         await using var h = await MigratorHarness.CreateAsync(host, MigrationStepType.Locations,
             settings => settings.MatchExistingWarehousesByName = matchByName);
-        await h.StageAsync(WixEntityType.Location, WixKey.For("loc", location), $$$"""
-            {"id":"{{{location}}}","name":"{{{name}}}","isPrimary":true,"email":"depot@example.com",
-             "address":{"addressLine":"2 Dock Rd","city":"Harbor","postalCode":"99999"}}
-            """);
-        await h.LoadAsync(h.Create<LocationMigrator>());
+        h.Context.Site = new WixSiteInfo { CatalogVersion = WixCatalogVersion.V3 };
+        var migrator = h.Create<LocationMigrator>(new MigratorHarness.FakeReader(new() { ["locations"] = $$$"""
+            [{"id":"{{{location}}}","name":"{{{name}}}","isPrimary":true,"pickupEnabled":true,"email":"depot@example.com",
+              "address":{"addressLine":"2 Dock Rd","city":"Harbor","postalCode":"99999"}}]
+            """ }));
+        await migrator.ExtractAsync(h.Context);
+        await h.LoadAsync(migrator);
         AssertLoaded(h, inserted: 1);
         var map = await MapAsync(h, WixKey.For("loc", location));
         Assert.Equal(map.NopEntityId, h.Context.Bag[WixMigrationDefaults.BagDefaultWarehouseId]);
@@ -183,6 +193,7 @@ public class CustomerInventoryMigratorTests
 
         var map = await LoadLocationAsync(_host, NewId(), name);
         Assert.Equal((WixMigrationDefaults.NopTypeWarehouse, name, true), (map.NopEntityName, map.Slug, map.CreatedByPlugin));
+        Assert.True(WixJson.Bool(WixJson.Parse(map.ExtraJson), WixProperty.PickupEnabled));
         var warehouse = await warehouses.GetWarehouseByIdAsync(map.NopEntityId);
         var address = await scope.ServiceProvider.GetRequiredService<IAddressService>().GetAddressByIdAsync(warehouse.AddressId);
         Assert.Equal((name, "2 Dock Rd", "Harbor", "depot@example.com"), (warehouse.Name, address.Address1, address.City, address.Email));

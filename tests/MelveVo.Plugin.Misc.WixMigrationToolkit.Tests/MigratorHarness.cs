@@ -91,6 +91,12 @@ public sealed class MigratorHarness : IAsyncDisposable
     {
         public override Task<(byte[] Bytes, string MimeType, string Error)> DownloadAsync(string url, long maxBytes, CancellationToken cancellationToken) =>
             Task.FromResult<(byte[], string, string)>(([0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 0], "image/png", null));
+
+        /// <summary>The text that every text download (a sitemap) answers with; none when null</summary>
+        public string Text { get; set; }
+
+        public override Task<(string text, string error, int status)> GetTextAsync(string url, CancellationToken cancellationToken) =>
+            Task.FromResult((Text, Text == null ? url + ": HTTP 404" : null, Text == null ? 404 : 200));
     }
 
     /// <summary>

@@ -8,6 +8,7 @@ using Nop.Core.Domain.Discounts;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
 using Nop.Core.Domain.Shipping;
+using Nop.Services.Common;
 using Nop.Services.Customers;
 using Nop.Services.Discounts;
 using Nop.Services.Orders;
@@ -46,7 +47,7 @@ public class OrderMigratorTests
     }
 
     [Fact]
-    public async Task LoadCreatesTheOrderForTheMappedMemberWithCouponUsageAndNumber()
+    public async Task LoadCreatesTheOrderForTheMappedMemberWithAddressesShippingCouponUsageAndNumber()
     {
         await using var h = await MigratorHarness.CreateAsync(_host, MigrationStepType.Orders, settings =>
         {
@@ -62,8 +63,11 @@ public class OrderMigratorTests
             MigrationMapService.Store, discount.Id, h.Context.Run.Id);
         var key = WixKey.For(WixEntityType.Order, id);
         await h.StageAsync(WixEntityType.Order, key, OrderJson(id, $"'memberId':'{memberId}','email':'buyer@example.com'", "NOT_PAID", "NOT_FULFILLED",
-            $",'appliedDiscounts':[{{'couponId':'{couponId}'}}],'zendatra_transactions':{{'payments':[{{'id':'p1'," +
-            "'regularPaymentDetails':{'status':'AUTHORIZED','gatewayTransactionId':'tx-1'}}]},'priceSummary':{'total':{'amount':'12.50'},'tax':{'amount':'1.50'}}"));
+            $",'appliedDiscounts':[{{'coupon':{{'id':'{couponId}'}}}}],'zendatra_transactions':{{'payments':[{{'id':'p1'," +
+            "'regularPaymentDetails':{'status':'AUTHORIZED','gatewayTransactionId':'tx-1'}}]},'additionalFees':[{'priceWithTax':'2.00'}]," +
+            "'billingInfo':{'address':{'addressLine':'1 Bill St','city':'Billtown'},'contactDetails':{'firstName':'Bea','phone':'555 0101'}}," +
+            "'shippingInfo':{'title':'Post'},'shippingAddress':{'addressLine':'2 Ship Rd','city':'Shipville'}," +
+            "'priceSummary':{'total':{'amount':'12.50'},'tax':{'amount':'1.50'},'shipping':{'amount':'4.00'}}"));
 
         await h.LoadAsync(h.Create<OrderMigrator>());
 
@@ -73,8 +77,29 @@ public class OrderMigratorTests
         Assert.Equal("T-" + id, order.CustomOrderNumber);
         Assert.Equal("tx-1", order.AuthorizationTransactionId);
         Assert.Equal((12.50m, 1.50m), (order.OrderTotal, order.OrderTax));
+        Assert.Equal((4m, 4m, 2m, 2m), (order.OrderShippingInclTax, order.OrderShippingExclTax,
+            order.PaymentMethodAdditionalFeeInclTax, order.PaymentMethodAdditionalFeeExclTax));
+        var billing = await h.Get<IAddressService>().GetAddressByIdAsync(order.BillingAddressId);
+        Assert.Equal(("1 Bill St", "Billtown", "Bea", "555 0101", "buyer@example.com"),
+            (billing.Address1, billing.City, billing.FirstName, billing.PhoneNumber, billing.Email));
+        var shipping = await h.Get<IAddressService>().GetAddressByIdAsync(order.ShippingAddressId!.Value);
+        Assert.Equal(("2 Ship Rd", "Shipville", "buyer@example.com"), (shipping.Address1, shipping.City, shipping.Email));
         Assert.Equal(1, (await h.Get<IDiscountService>().GetAllDiscountUsageHistoryAsync(discount.Id, order.Id)).TotalCount);
         Assert.Equal(new DateTime(2021, 3, 4, 5, 6, 7, DateTimeKind.Utc), h.Context.Bag["OrdersCreated"]);
+    }
+
+    [Fact]
+    public async Task OrderOfABuyerWithoutAnAccountGoesToAGuestThatKeepsTheOrderEmail()
+    {
+        await using var h = await MigratorHarness.CreateAsync(_host, MigrationStepType.Orders);
+        var id = Guid.NewGuid().ToString("N");
+        var key = WixKey.For(WixEntityType.Order, id);
+        await h.StageAsync(WixEntityType.Order, key, OrderJson(id, $"'email':'guest.{id}@example.com'", "PAID", "NOT_FULFILLED"));
+
+        await h.LoadAsync(h.Create<OrderMigrator>());
+
+        var order = await GetOrderAsync(h, key);
+        Assert.Equal($"guest.{id}@example.com", (await h.Get<ICustomerService>().GetCustomerByIdAsync(order.CustomerId)).Email);
     }
 
     [Fact]

@@ -566,7 +566,7 @@ public abstract class EntityMigratorBase : IEntityMigrator
                 (firstName, lastName) = NameHelper.Split(name);
 
             customer = await _services.CustomerService.InsertGuestCustomerAsync();
-            customer.Email = hasEmail || string.IsNullOrEmpty(email)
+            customer.Email = string.IsNullOrEmpty(email)
                 ? null
                 : CommonHelper.EnsureMaximumLength(email, 1000);
             customer.FirstName = CommonHelper.EnsureMaximumLength(HtmlHelper.SingleLine(firstName), 1000);

@@ -80,8 +80,7 @@ public class BlogMigrator : EntityMigratorBase
         return string.Join(",",
             WixJson.Strings(json, "categoryIds")
                 .Select(id => names.GetValueOrDefault(WixKey.For("bcat", id)))
-                .Concat(WixJson.Strings(json, "hashtags")
-                    .Select(id => names.GetValueOrDefault(WixKey.For("btag", id))))
+                .Concat(WixJson.Strings(json, "hashtags"))
                 .Concat(WixJson.Strings(json, "tags"))
                 .Where(tag => !string.IsNullOrWhiteSpace(tag))
                 .Select(tag => tag.TrimStart('#').Replace(',', ' ').Trim())
@@ -318,7 +317,7 @@ public class BlogMigrator : EntityMigratorBase
             ["likeCount"] = WixJson.Int(json, "metrics.likes"),
             ["stagedDraft"] = isDraft
         };
-        string wixUrl = WixJson.Str(json, "url");
+        string wixUrl = WixJson.Str(json, "url.path");
         string sourcePath = wixUrl == null ? null :
             (WixJson.Str(json, "url.base")?.TrimEnd('/') ?? string.Empty) + wixUrl;
         await _services.MapService.SaveAsync(context.StoreId, WixEntityType.BlogPost, row.SourceKey,
@@ -343,7 +342,7 @@ public class BlogMigrator : EntityMigratorBase
             string url = context.Settings.BlogCategoriesAsTags && name.Length > 0
                 ? "/blog/search/" + Uri.EscapeDataString(name.Replace(',', ' ').Trim())
                 : "/blog/";
-            string wixUrl = WixJson.Str(term, "url");
+            string wixUrl = WixJson.Str(term, "url.path");
             string sourcePath = wixUrl == null ? null :
                 (WixJson.Str(term, "url.base")?.TrimEnd('/') ?? string.Empty) + wixUrl;
             JsonObject extra = new()

@@ -278,7 +278,7 @@ public class DiscountMigrator : EntityMigratorBase
 
         var type = WixJson.Str(rule, "type")?.ToUpperInvariant();
 
-        if (type is not ("BUY_X_GET_Y" or "BUY_X_GET_Y_FREE") || HasCustomTrigger(logic))
+        if (type is ("BUY_X_GET_Y" or "BUY_X_GET_Y_FREE") || HasCustomTrigger(logic))
         {
             await WarnAsync(context,
                 $"Rule '{name}' used unsupported type {type}{(HasCustomTrigger(logic) ? " with a custom condition" : string.Empty)}.",

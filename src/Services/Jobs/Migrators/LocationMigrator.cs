@@ -104,7 +104,8 @@ public class LocationMigrator : EntityMigratorBase
         var enriched = new JsonObject
         {
             ["name"] = WixJson.Str(json, "name"),
-            ["isPrimary"] = isDefault
+            ["isPrimary"] = isDefault,
+            [WixProperty.PickupEnabled] = WixJson.Bool(json, WixProperty.PickupEnabled)
         };
         await _services.MapService.SaveAsync(context.StoreId, WixEntityType.Location, row.SourceKey, WixMigrationDefaults.NopTypeWarehouse,
             warehouse.Id, context.Run.Id, createdByPlugin, WixJson.Str(json, "name"), 0, WixJson.Date(json, "_updatedDate"),

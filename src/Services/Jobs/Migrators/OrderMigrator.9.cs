@@ -80,7 +80,7 @@ public partial class OrderMigrator : EntityMigratorBase
         var customer = await GetCustomerAsync(context, json);
         var items = await PrepareItemsAsync(context, json, pricesIncludeTax, currencyCode);
         var requiresShipping = RequiresShipping(json);
-        var email = WixJson.Str(json, "email")?.Trim() ?? customer.Email;
+        var email = WixJson.Str(json, "buyerInfo.email")?.Trim() ?? customer.Email;
         Order order;
         if (existedActive)
         {
@@ -92,10 +92,10 @@ public partial class OrderMigrator : EntityMigratorBase
         }
         else
         {
-            var buyer = WixJson.Get(json, "buyerInfo");
+            var buyer = WixJson.Get(json, "billingInfo.contactDetails") ?? WixJson.Get(json, "buyerInfo.contactDetails");
             var recipient = WixJson.Get(json, "recipientInfo") ?? WixJson.Get(json, "contactDetails") ?? buyer;
-            var billingData = WixJson.Get(json, "billingInfo");
-            var shippingData = WixJson.Get(json, "shippingInfo") ?? WixJson.Get(json, "shippingAddress");
+            var billingData = WixJson.Get(json, "billingInfo.address");
+            var shippingData = WixJson.Get(json, "shippingAddress");
             var billing = await SaveAddressAsync(context, billingData ?? shippingData, buyer ?? recipient, email, customer);
             var pickupData = WixJson.Get(json, "pickupAddress");
             var hasPickup = WixJson.Get(json, "pickupDetails").HasValue;
@@ -108,8 +108,7 @@ public partial class OrderMigrator : EntityMigratorBase
             {
                 shipping = await SaveAddressAsync(context, shippingData ?? billingData, recipient, email, customer);
             }
-            var subtotal = WixJson.MoneyN(json, "subtotal") ?? WixJson.MoneyN(json, "itemsSubtotal") ?? WixJson.Money(json, "itemsTotal");
-            var itemSubtotal = WixJson.MoneyN(json, "itemSubtotal") ?? subtotal;
+            var shippingAmount = WixJson.Money(json, "priceSummary.shipping.amount");
             var includedItemSubtotal = items.Sum(item => item.Item.PriceExclTax);
             var includedItemSubtotalInclTax = items.Sum(item => item.Item.PriceInclTax);
             var lineDiscount = WixJson.Nodes(json, "lineItemDiscounts").Sum(
@@ -155,9 +154,9 @@ public partial class OrderMigrator : EntityMigratorBase
                 OrderSubtotalExclTax = includedItemSubtotal,
                 OrderSubTotalDiscountInclTax = await ToPrimaryAsync(context, discount, currencyCode),
                 OrderSubTotalDiscountExclTax = await ToPrimaryAsync(context, pricesIncludeTax && includedItemSubtotalInclTax > 0 ? Math.Round(discount * includedItemSubtotal / includedItemSubtotalInclTax, 2) : discount, currencyCode),
-                OrderShippingInclTax = await ToPrimaryAsync(context, requiresShipping ? itemSubtotal : 0m, currencyCode),
-                OrderShippingExclTax = await ToPrimaryAsync(context, requiresShipping ? subtotal : 0m, currencyCode),
-                PaymentMethodAdditionalFeeInclTax = await ToPrimaryAsync(context, paymentFee, currencyCode),
+                OrderShippingInclTax = await ToPrimaryAsync(context, requiresShipping ? shippingAmount : 0m, currencyCode),
+                OrderShippingExclTax = await ToPrimaryAsync(context, requiresShipping ? shippingAmount : 0m, currencyCode),
+                PaymentMethodAdditionalFeeInclTax = await ToPrimaryAsync(context, additionalFees, currencyCode),
                 PaymentMethodAdditionalFeeExclTax = await ToPrimaryAsync(context, additionalFees, currencyCode),
                 TaxRates = string.Join(string.Empty, taxGroups.Select(rate => rate + ";")),
                 OrderTax = await ToPrimaryAsync(context, WixJson.MoneyN(json, "priceSummary.tax.amount") ?? WixJson.Money(json, "tax"), currencyCode),
@@ -249,7 +248,7 @@ public partial class OrderMigrator : EntityMigratorBase
 
         if (settings.RecordDiscountUsage)
         {
-            var discountIds = WixJson.Nodes(json, "appliedDiscounts").Select(applied => WixJson.Str(applied, "couponId"))
+            var discountIds = WixJson.Nodes(json, "appliedDiscounts").Select(applied => WixJson.Str(applied, "coupon.id"))
                 .Where(id => !string.IsNullOrEmpty(id)).Distinct(StringComparer.OrdinalIgnoreCase);
             foreach (var wixDiscountId in discountIds)
             {

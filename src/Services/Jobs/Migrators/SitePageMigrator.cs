@@ -166,9 +166,9 @@ public class SitePageMigrator : EntityMigratorBase
 
         var extraJson = new JsonObject
         {
-            ["jobId"] = WixJson.Str(json, "jobId"),
+            ["status"] = entityId > 0 ? null : "waiting_entity",
             [WixMigrationDefaults.ExtraJsonKeys.TargetUrl] = target,
-            ["title"] = WixJson.Str(json, "title"),
+            ["loc"] = WixJson.Str(json, "loc"),
             ["redirectId"] = redirect.Id
         };
 
