@@ -1,4 +1,3 @@
-using System.Reflection;
 using MelveVo.Plugin.Misc.WixMigrationToolkit.Domain;
 using MelveVo.Plugin.Misc.WixMigrationToolkit.Services;
 using MelveVo.Plugin.Misc.WixMigrationToolkit.Services.Jobs;
@@ -138,9 +137,6 @@ public class ContentMigratorTests
             settings.SiteUrl = "https://shop.example.com";
             settings.ContentImagesMode = ContentImagesMode.Download;
         });
-        //content images download through the fake downloader too
-        typeof(ContentImageService).GetField("_fileDownloader", BindingFlags.NonPublic | BindingFlags.Instance)!
-            .SetValue(h.Get<ContentImageService>(), new MigratorHarness.FakeDownloader());
         var blog = h.Create<BlogMigrator>(reader);
 
         await blog.ExtractAsync(h.Context);

@@ -101,13 +101,17 @@ public sealed class MigratorHarness : IAsyncDisposable
 
     /// <summary>
     /// The migration services with the Wix client, the site reader and the catalog sources left empty, the given paged reader
-    /// and a downloader that answers every file
+    /// and a downloader, for files and content images, that answers every file
     /// </summary>
-    public MigrationServices CreateServices(WixPagedReader reader = null) => new(Get<AddressHelper>(), Get<MediaSettings>(), Get<ICurrencyService>(), Get<ICustomerService>(),
-        Get<ITaxCategoryService>(), Get<IGenericAttributeService>(), Get<ILocalizationService>(), Get<IPictureService>(), Get<IStoreMappingService>(),
-        Get<IUrlRecordService>(), Get<MigrationLogService>(), Get<MigrationMapService>(), Get<MigrationRunService>(), Get<MigrationSettingsService>(),
-        Get<MigrationStagingService>(), Get<ContentImageService>(), Get<RicosHtmlConverter>(), null, new FakeDownloader(), null, reader, null,
-        Get<DimensionHelper>(), Get<SlugHelper>(), Get<WeightHelper>());
+    public MigrationServices CreateServices(WixPagedReader reader = null)
+    {
+        var downloader = new FakeDownloader();
+        return new(Get<AddressHelper>(), Get<MediaSettings>(), Get<ICurrencyService>(), Get<ICustomerService>(),
+            Get<ITaxCategoryService>(), Get<IGenericAttributeService>(), Get<ILocalizationService>(), Get<IPictureService>(), Get<IStoreMappingService>(),
+            Get<IUrlRecordService>(), Get<MigrationLogService>(), Get<MigrationMapService>(), Get<MigrationRunService>(), Get<MigrationSettingsService>(),
+            Get<MigrationStagingService>(), ActivatorUtilities.CreateInstance<ContentImageService>(Services, downloader), Get<RicosHtmlConverter>(), null, downloader, null, reader, null,
+            Get<DimensionHelper>(), Get<SlugHelper>(), Get<WeightHelper>());
+    }
 
     /// <summary>
     /// Builds the migrator on the migration services
