@@ -14,6 +14,7 @@ using Nop.Services.Catalog;
 using Nop.Services.Common;
 using Nop.Services.Customers;
 using Nop.Services.Discounts;
+using Nop.Services.Media;
 using Nop.Services.Messages;
 using Nop.Services.Orders;
 using Nop.Services.Shipping;
@@ -195,32 +196,58 @@ public class CustomerInventoryMigratorTests
     }
 
     [Fact]
-    public async Task InventoryReachesMappedProductsAndTheWarehousesOfMigratedLocations()
+    public async Task V3ProductsAndInventoryReadThroughTheSourceReachPicturesCombinationsProductsAndWarehouses()
     {
-        var location = NewId();
+        var (location, id) = (NewId(), NewId());
         var warehouseId = (await LoadLocationAsync(_host, location, "Stock " + location)).NopEntityId;
-
-        await using var h = await MigratorHarness.CreateAsync(_host, MigrationStepType.Inventory);
-        var products = h.Get<IProductService>();
-        var single = new Product { Name = "Single", ManageInventoryMethod = ManageInventoryMethod.ManageStock };
-        var multi = new Product { Name = "Multi", ManageInventoryMethod = ManageInventoryMethod.ManageStock, UseMultipleWarehouses = true };
-        await products.InsertProductAsync(single);
-        await products.InsertProductAsync(multi);
-        foreach (var (product, variant) in new[] { (single, "v1"), (multi, "v2") })
+        var (cap, bag, box) = ("cap" + id, "bag" + id, "box" + id);
+        var reader = new MigratorHarness.FakeReader(new()
         {
-            var wixProduct = "p" + product.Id + NewId();
-            await h.Get<MigrationMapService>().SaveAsync(h.Context.StoreId, WixEntityType.ProductVariant, WixKey.ForVariant(wixProduct, variant),
-                nameof(Product), product.Id, h.Context.Run.Id);
-            var locations = product == multi ? $$$"""[{"locationId":"{{{location}}}","quantity":5}]""" : "[]";
-            await h.StageAsync(WixEntityType.InventoryItem, WixKey.For(nameof(WixEntityType.InventoryItem), wixProduct), $$$"""
-                {"productId":"{{{wixProduct}}}","variants":[{"variantId":"{{{variant}}}","trackQuantity":true,"inStock":true,"quantity":7,"locations":{{{locations}}}}]}
-                """);
+            ["products"] = $$$"""
+                [{"id":"{{{cap}}}","name":"Cap","options":[{"name":"Size","choicesSettings":{"choices":[{"name":"S","value":"S"},{"name":"L","value":"L"}]}}],
+                  "media":{"itemsInfo":{"items":[{"id":"i1","itemType":"IMAGE","url":"https://static.wixstatic.com/media/cap{{{id}}}.jpg","altText":"Red cap"}]} } },
+                 {"id":"{{{bag}}}","name":"Bag"},{"id":"{{{box}}}","name":"Box"}]
+                """,
+            ["variants"] = $$$"""
+                [{"id":"s","productId":"{{{cap}}}","choices":[{"optionChoiceNames":{"optionName":"Size","choiceName":"S"}}]},
+                 {"id":"l","productId":"{{{cap}}}","choices":[{"optionChoiceNames":{"optionName":"Size","choiceName":"L"}}]},
+                 {"id":"b","productId":"{{{bag}}}"},{"id":"x","productId":"{{{box}}}"}]
+                """,
+            ["inventory"] = $$$"""
+                [{"productId":"{{{cap}}}","variantId":"s","trackQuantity":true,"quantity":7},{"productId":"{{{cap}}}","variantId":"l","backOrder":true},
+                 {"productId":"{{{bag}}}","variantId":"b","trackQuantity":true,"quantity":5,"locationId":"{{{location}}}"},
+                 {"productId":"{{{box}}}","variantId":"x","trackQuantity":true,"quantity":3}]
+                """
+        });
+        async Task RunAsync<TMigrator>(MigratorHarness harness) where TMigrator : EntityMigratorBase
+        {
+            harness.Context.Site = new WixSiteInfo { CatalogVersion = WixCatalogVersion.V3 };
+            harness.Context.CatalogSource = new WixCatalogV3Source(reader, null);
+            var migrator = harness.Create<TMigrator>();
+            await migrator.ExtractAsync(harness.Context);
+            await harness.LoadAsync(migrator);
         }
 
-        await h.LoadAsync(h.Create<InventoryMigrator>());
+        await using var h = await MigratorHarness.CreateAsync(_host, MigrationStepType.Inventory, settings => settings.AllowBackordersForPreorder = true);
+        var products = h.Get<IProductService>();
+        Task<int> NopIdAsync(string product) => h.Get<MigrationMapService>().GetNopIdAsync(h.Context.StoreId, WixKey.For(WixKey.Product, product));
+        await using (var catalog = await MigratorHarness.CreateAsync(_host, MigrationStepType.Products, settings => settings.DownloadImages = true))
+            await RunAsync<ProductMigrator>(catalog);
+        var capPicture = Assert.Single(await products.GetProductPicturesByProductIdAsync(await NopIdAsync(cap)));
+        Assert.Equal("Red cap", (await h.Get<IPictureService>().GetPictureByIdAsync(capPicture.PictureId)).AltAttribute);
 
-        AssertLoaded(h, inserted: 0, updated: 2);
-        Assert.Equal(7, (await products.GetProductByIdAsync(single.Id)).StockQuantity);
+        //the bag's stock is kept per warehouse
+        var multi = await products.GetProductByIdAsync(await NopIdAsync(bag));
+        multi.UseMultipleWarehouses = true;
+        await products.UpdateProductAsync(multi);
+        await RunAsync<InventoryMigrator>(h);
+
+        AssertLoaded(h, inserted: 0, updated: 3);
+        var attributes = h.Get<IProductAttributeService>();
+        var small = await attributes.GetProductAttributeCombinationByIdAsync((await MapAsync(h, WixKey.ForVariant(cap, "s"))).NopEntityId);
+        var large = await attributes.GetProductAttributeCombinationByIdAsync((await MapAsync(h, WixKey.ForVariant(cap, "l"))).NopEntityId);
+        Assert.Equal((7, true), (small.StockQuantity, large.AllowOutOfStockOrders));
+        Assert.Equal(3, (await products.GetProductByIdAsync(await NopIdAsync(box))).StockQuantity);
         var record = Assert.Single(await products.GetAllProductWarehouseInventoryRecordsAsync(multi.Id));
         Assert.Equal((warehouseId, 5), (record.WarehouseId, record.StockQuantity));
     }

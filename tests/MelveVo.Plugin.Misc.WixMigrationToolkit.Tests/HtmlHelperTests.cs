@@ -11,6 +11,7 @@ public class HtmlHelperTests
             HtmlHelper.Sanitize("<p style=\"color:red\" class=\"a\">x</p><img src=\"b.png\" onerror=\"go()\">", true));
         Assert.Equal("<a href=\"&#x41;&#66;\" title=\"t\">y</a>",
             HtmlHelper.Sanitize("<a href=\"&#x41;&#66;\" onclick=\"go()\" title=\"t\">y</a>", true));
+        Assert.Equal("<a title=\"t\">z</a>", HtmlHelper.Sanitize("<a href=\"java&#x09;script:go()\" title=\"t\">z</a>", true));
     }
 
     [Fact]

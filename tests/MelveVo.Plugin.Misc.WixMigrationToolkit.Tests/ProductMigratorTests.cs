@@ -90,14 +90,19 @@ public class ProductMigratorTests
         Assert.Equal(("TEE-R", 3, null), (combination.Sku, combination.StockQuantity, combination.OverriddenPrice));
         Assert.Equal("Color: Red", await h.Get<IProductAttributeFormatter>().FormatAttributesAsync(product, combination.AttributesXml));
 
-        //inventory reaches the untracked variant's combination through its map
+        //inventory read through the V1 source reaches the combinations through their maps: the tracked one's quantity, the other's stock state
         await using var inventory = await MigratorHarness.CreateAsync(_host, MigrationStepType.Inventory);
-        await inventory.StageAsync(WixEntityType.InventoryItem, WixKey.For(nameof(WixEntityType.InventoryItem), pid),
-            $$$"""{"productId":"{{{pid}}}","variants":[{"variantId":"blue","trackQuantity":true,"quantity":9}]}""");
-        await inventory.LoadAsync(inventory.Create<InventoryMigrator>());
+        inventory.Context.Site = h.Context.Site;
+        inventory.Context.CatalogSource = new WixCatalogV1Source(new MigratorHarness.FakeReader(new() { ["inventory"] = $$$"""
+            [{"productId":"{{{pid}}}","variants":[{"variantId":"red","quantity":7},{"variantId":"blue","trackQuantity":false,"inStock":false}]}]
+            """ }), null);
+        var inventoryMigrator = inventory.Create<InventoryMigrator>();
+        await inventoryMigrator.ExtractAsync(inventory.Context);
+        await inventory.LoadAsync(inventoryMigrator);
         var blue = await maps.GetAsync(h.Context.StoreId, WixKey.ForVariant(pid, "blue"));
         var blueCombination = await attributes.GetProductAttributeCombinationByIdAsync(blue.NopEntityId);
-        Assert.Equal((9, 20m), (blueCombination.StockQuantity, blueCombination.OverriddenPrice));
+        Assert.Equal((7, false, 20m), ((await attributes.GetProductAttributeCombinationByIdAsync(red.NopEntityId)).StockQuantity,
+            blueCombination.AllowOutOfStockOrders, blueCombination.OverriddenPrice));
     }
 
     [Fact]

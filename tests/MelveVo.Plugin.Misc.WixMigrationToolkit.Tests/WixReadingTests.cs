@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using MelveVo.Plugin.Misc.WixMigrationToolkit.Domain;
 using MelveVo.Plugin.Misc.WixMigrationToolkit.Services.Wix;
 
@@ -99,5 +100,48 @@ public class WixReadingTests
 
         Assert.Matches("^[0-9a-f]{32,}$", WixKey.HashId("a"));
         Assert.NotEqual(WixKey.HashId("a"), WixKey.HashId("b"));
+    }
+
+    /// <summary>Answers every page empty and keeps the request bodies</summary>
+    private sealed class RecordingReader() : WixPagedReader(null)
+    {
+        public List<JsonNode> Bodies { get; } = [];
+
+        protected override Task<JsonElement> ReadPageAsync(WixMigrationSettings settings, WixEndpoint endpoint, WixRequest request, CancellationToken cancellationToken)
+        {
+            Bodies.Add(JsonNode.Parse(request.Body));
+            return Task.FromResult(WixJson.Parse("{}"));
+        }
+    }
+
+    [Fact]
+    public async Task V3FilterAndSortReachTheRequestBesideItsPaging()
+    {
+        var reader = new RecordingReader();
+        var source = new WixCatalogV3Source(reader, null);
+        var context = new WixCatalogContext { Settings = new WixMigrationSettings() };
+        await foreach (var _ in source.ReadInventoryPagesAsync(context, ["p1"], null, 10, default)) { }
+        await foreach (var _ in source.ReadCategoryPagesAsync(context, null, 10, default)) { }
+
+        Assert.Equal(("p1", 1000), ((string)reader.Bodies[0]["cursorPaging"]["filter"]["variant.productId"]["$in"][0], (int)reader.Bodies[0]["cursorPaging"]["limit"]));
+        Assert.Equal(("sortOrder", 10), ((string)reader.Bodies[1]["cursorPaging"]["sort"][0]["field"], (int)reader.Bodies[1]["cursorPaging"]["limit"]));
+    }
+
+    [Fact]
+    public async Task V1MediaKeepsItsTypeAndChoiceUrlsAndTransformedImagesLeadToTheOriginal()
+    {
+        var reader = new MigratorHarness.FakeReader(new() { ["products"] = """
+            [{"id":"p1","hasMultipleVariants":true,"media":{"items":[{"mediaType":"video","video":{"url":"https://video.wixstatic.com/video/f/file.mp4"}}]},
+              "options":[{"name":"Color","choices":[{"value":"Red","media":{"items":[{"image":{"url":"https://static.wixstatic.com/media/red~mv2.jpg"}}]}}]}]}]
+            """ });
+        var context = new WixCatalogContext { Settings = new WixMigrationSettings() };
+        await foreach (var page in new WixCatalogV1Source(reader, null).ReadProductPagesAsync(context, null, 10, default))
+        {
+            Assert.Equal("VIDEO", WixJson.Str(page.Items[0], "media[0].type"));
+            Assert.Equal("https://static.wixstatic.com/media/red~mv2.jpg", WixJson.Str(page.Items[0], "options[0].choices[0].media[0]"));
+        }
+
+        Assert.Equal("https://static.wixstatic.com/media/abc~mv2.jpg",
+            WixMedia.OriginalUrl("https://static.wixstatic.com/media/abc~mv2.jpg/v1/fill/w_100,h_100/abc.jpg"));
     }
 }

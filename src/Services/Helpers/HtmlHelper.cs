@@ -42,10 +42,6 @@ public static class HtmlHelper
             return num is <= 0 or >= 0xD800 and (< 0xE000 or > 0x10FFFF) ? string.Empty : char.ConvertFromUtf32(num);
         });
 
-        html = _attrFilterRegex.Replace(html, match => match.Groups[1].Value.Equals("&", StringComparison.OrdinalIgnoreCase)
-            ? "&"
-            : "");
-
         html = WebUtility.HtmlDecode(html);
 
         return new string(html.Where(ch => ch > ' ' && !char.IsControl(ch)).ToArray()).ToLowerInvariant();

@@ -122,6 +122,7 @@ public abstract class WixCatalogSourceBase
             preOrder |= backorderable;
             details.Add(new JsonObject
             {
+                ["locationId"] = Text(WixJson.Str(di, "locationId")),
                 ["choices"] = Text(WixJson.Str(di, "choices")),
                 ["quantity"] = itemQty,
                 ["inStock"] = itemInStock,
@@ -133,7 +134,7 @@ public abstract class WixCatalogSourceBase
         variant["quantity"] = quantity;
         variant["inStock"] = stockFlag;
         variant["backorderable"] = preOrder;
-        variant["inventory"] = details;
+        variant["locations"] = details;
     }
 
 }

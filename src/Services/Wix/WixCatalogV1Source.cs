@@ -82,7 +82,7 @@ public class WixCatalogV1Source : WixCatalogSourceBase, IWixCatalogSource
         var result = new JsonArray();
         foreach (var item in WixJson.Nodes(media, "items"))
         {
-            var mediaType = WixJson.Str(item, "sku")?.ToUpperInvariant() == "VIDEO" ? "VIDEO" : "IMAGE";
+            var mediaType = WixJson.Str(item, "mediaType")?.ToUpperInvariant() == "VIDEO" ? "VIDEO" : "IMAGE";
             var source = WixJson.Get(item, "image") ?? WixJson.Get(item, "video");
             var url = source.HasValue ? WixJson.Str(source.Value, "url") : null;
             string? videoUrl = null;
@@ -139,7 +139,7 @@ public class WixCatalogV1Source : WixCatalogSourceBase, IWixCatalogSource
                 var choiceMedia = new JsonArray();
                 var mediaNode = WixJson.Get(choice, "media");
                 foreach (var media in ReadMedia(mediaNode.GetValueOrDefault()))
-                    choiceMedia.Add(media?["urlOrId"]?.GetValue<string>());
+                    choiceMedia.Add(media?["url"]?.GetValue<string>());
                 choices.Add(new JsonObject
                 {
                     ["sku"] = Text(value ?? text),
@@ -317,11 +317,12 @@ public class WixCatalogV1Source : WixCatalogSourceBase, IWixCatalogSource
         foreach (var variant in WixJson.Nodes(item, "variants"))
             variants.Add(new JsonObject
             {
+                ["variantId"] = Text(WixJson.Str(variant, "variantId")),
                 ["sku"] = Text(WixJson.Str(variant, "sku")),
                 ["hasSingleVariant"] = treatSingle,
                 ["quantity"] = WixJson.Int(variant, "quantity") ?? 0,
                 ["trackQuantity"] = WixJson.Bool(variant, "trackQuantity", true),
-                ["isInStock"] = parentDefaultInStock || WixJson.Bool(variant, "inStock", false),
+                ["inStock"] = parentDefaultInStock || WixJson.Bool(variant, "inStock", false),
                 ["customerUserGroups"] = new JsonArray()
             });
         return new JsonObject { ["productId"] = Text(WixJson.Str(item, "productId") ?? WixJson.Str(item, "catalogItemId")), ["guid"] = Text(WixJson.Str(item, "_id")), ["variants"] = variants };

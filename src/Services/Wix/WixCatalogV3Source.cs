@@ -168,10 +168,10 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
     {
         var result = new JsonArray();
 
-        var mediaNodes = WixJson.Nodes(product, "productPageUrl");
+        var mediaNodes = WixJson.Nodes(product, "media.itemsInfo.items");
         if (!mediaNodes.Any())
         {
-            var page = WixJson.Get(product, "productPageUrl");
+            var page = WixJson.Get(product, "media.mainMedia");
             if (page.HasValue)
             {
                 mediaNodes = new List<JsonElement> { page.Value };
@@ -205,7 +205,7 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
                 continue;
             }
 
-            result.Add(Media(WixJson.Str(node, "id") ?? WixJson.Str(node, "fileName"), url, width, height, WixJson.Str(node, "mediaItemType") ?? WixJson.Str(node, "mediaType"), mediaType, thumbnail));
+            result.Add(Media(WixJson.Str(node, "id") ?? WixJson.Str(node, "fileName"), url, width, height, WixJson.Str(node, "altText"), mediaType, thumbnail));
         }
 
         return result;
@@ -403,7 +403,7 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
         var variants = new JsonArray();
         foreach (var group in items.GroupBy(item => WixJson.Str(item, "variantId") ?? string.Empty, StringComparer.OrdinalIgnoreCase))
         {
-            var variant = new JsonObject { ["code"] = Text(group.Key) };
+            var variant = new JsonObject { ["variantId"] = Text(group.Key) };
             WixCatalogSourceBase.ApplyInventory(variant, group.ToList());
             variants.Add(variant);
         }
@@ -411,7 +411,7 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
         var latest = items.Select(item => WixJson.Date(item, "lastUpdated")).Where(date => date != null).DefaultIfEmpty().Max();
         var result = new JsonObject
         {
-            ["productCode"] = productId,
+            ["productId"] = productId,
             ["observedAt"] = latest?.ToString("O", System.Globalization.CultureInfo.InvariantCulture),
             ["variants"] = variants,
         };
@@ -483,7 +483,7 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
         while (index < productIds.Count)
         {
             var slice = productIds.Skip(index).Take(batchSize).ToList();
-            var body = new JsonObject { ["fieldSet"] = new JsonObject { ["filter"] = new JsonObject { ["variant.productId"] = new JsonObject { ["$in"] = new JsonArray(slice.Select(id => (JsonNode)id).ToArray()) } } } };
+            var body = new JsonObject { ["cursorPaging"] = new JsonObject { ["filter"] = new JsonObject { ["variant.productId"] = new JsonObject { ["$in"] = new JsonArray(slice.Select(id => (JsonNode)id).ToArray()) } } } };
             var products = new List<JsonElement>();
             await foreach (var page in _pagedReader.ReadPagesAsync(context.Settings, WixEndpoints.InventoryV3, body, null, null, pageSize: WixMigrationDefaults.LargePageSize, cancellationToken: cancellationToken))
             {

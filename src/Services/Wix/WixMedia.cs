@@ -102,11 +102,7 @@ public static class WixMedia
         var path = uri.AbsolutePath;
         var directive = path.IndexOf("/v1/", StringComparison.OrdinalIgnoreCase);
         if (directive >= 0)
-        {
-            var end = path.IndexOf("/", directive + 7, StringComparison.OrdinalIgnoreCase);
-            if (end > 0)
-                path = path[..end];
-        }
+            path = path[..directive];
 
         return "https://" + uri.Host.ToLowerInvariant() + path;
     }

@@ -109,10 +109,9 @@ public class WixPagedReader
             // The cursor itself only travels on "cursorPaging".
             JsonObject paging = GetContainer(page, endpoint.PagingContainer);
 
-            JsonObject cursorPaging = new()
-            {
-                ["limit"] = limit
-            };
+            // The caller's filter and sort ride on the same "cursorPaging" object and stay.
+            JsonObject cursorPaging = GetContainer(paging, "cursorPaging");
+            cursorPaging["limit"] = limit;
 
             if (!string.IsNullOrEmpty(cursor))
             {
@@ -121,8 +120,6 @@ public class WixPagedReader
 
                 cursorPaging["cursor"] = cursor;
             }
-
-            paging["cursorPaging"] = cursorPaging;
         }
 
         request.Body = page.ToJsonString();

@@ -165,8 +165,6 @@ public class InventoryMigrator : EntityMigratorBase
                 var extra = WixJson.Parse(
                     string.IsNullOrEmpty(map.ExtraJson) ? "{}" : map.ExtraJson);
 
-                var stockOnly = !WixJson.Bool(extra, "tracked");
-
                 var combinations = WixJson.Nodes(extra, "combinations")
                     .Where(id => id.ValueKind == JsonValueKind.Number)
                     .Select(id => id.GetInt32())
@@ -176,11 +174,10 @@ public class InventoryMigrator : EntityMigratorBase
 
                 var tracked = WixJson.Bool(variant, "trackQuantity");
 
-                var stock = tracked && stockOnly ? WixJson.Int(variant, "quantity") ?? 0 : 0;
+                var stock = tracked ? WixJson.Int(variant, "quantity") ?? 0 : 0;
 
-                var allowOutOfStock = stockOnly && (
-                    WixJson.Bool(variant, "preOrderEnabled") && settings.AllowBackordersForPreorder
-                    || !tracked && WixJson.Bool(variant, "inStock", true));
+                var allowOutOfStock = WixJson.Bool(variant, "backorderable") && settings.AllowBackordersForPreorder
+                    || !tracked && WixJson.Bool(variant, "inStock", true);
 
                 var variantUpdated = false;
 
