@@ -30,27 +30,6 @@ public class ContentMigratorTests
     private static string NewId() => Guid.NewGuid().ToString("N")[..10];
 
     [Fact]
-    public async Task CategoryTreeLoadsWithTheParentLinkedAndSlugMaps()
-    {
-        var id = NewId();
-        await using var h = await MigratorHarness.CreateAsync(_host, MigrationStepType.Categories);
-        h.Context.Site = new WixSiteInfo { CatalogVersion = WixCatalogVersion.V3 };
-        await h.StageAsync(WixEntityType.Category, WixKey.For(WixKey.Category, "p" + id), $$"""{"_id":"p{{id}}","name":"Shoes","slug":"shoes-{{id}}"}""");
-        await h.StageAsync(WixEntityType.Category, WixKey.For(WixKey.Category, "c" + id),
-            $$"""{"_id":"c{{id}}","name":"Boots","slug":"boots-{{id}}","parentCategoryId":"p{{id}}"}""");
-
-        await h.LoadAsync(h.Create<CategoryMigrator>());
-
-        var maps = h.Get<MigrationMapService>();
-        var parent = await maps.GetAsync(h.Context.StoreId, WixKey.For(WixKey.Category, "p" + id));
-        var child = await maps.GetAsync(h.Context.StoreId, WixKey.For(WixKey.Category, "c" + id));
-        Assert.Equal((nameof(Category), "shoes-" + id, true), (parent.NopEntityName, parent.Slug, parent.CreatedByPlugin));
-        var boots = await h.Get<ICategoryService>().GetCategoryByIdAsync(child.NopEntityId);
-        Assert.Equal(("Boots", parent.NopEntityId), (boots.Name, boots.ParentCategoryId));
-        Assert.Equal("boots-" + id, await h.Get<IUrlRecordService>().GetActiveSlugAsync(boots.Id, nameof(Category), 0));
-    }
-
-    [Fact]
     public async Task CategoryMatchesAnExistingSlugThenSkipsUnchangedAndUpdatesChangedContent()
     {
         var id = NewId();
@@ -70,7 +49,7 @@ public class ContentMigratorTests
                 settings.OverwriteExisting = true;
                 settings.UpdateOnlyChanged = true;
             });
-            await h.StageAsync(WixEntityType.Category, key, $$"""{"_id":"m{{id}}","name":"{{name}}","slug":"match-{{id}}"}""");
+            await h.StageAsync(WixEntityType.Category, key, $$"""{"id":"m{{id}}","name":"{{name}}","slug":"match-{{id}}"}""");
             await h.LoadAsync(h.Create<CategoryMigrator>());
             return (h.Context.Step, await h.Get<MigrationMapService>().GetAsync(h.Context.StoreId, key));
         }

@@ -12,8 +12,8 @@ using Nop.Services.Seo;
 namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Tests;
 
 /// <summary>
-/// The product step: extract through the V1 catalog source, load into products, attributes, combinations and pictures,
-/// and the maps that the brand, inventory and order steps read
+/// The product step: extract through the V1 and V3 catalog sources after the category and brand steps, load into products,
+/// attributes, combinations and pictures joined to their categories and brand, and the maps that the inventory and order steps read
 /// </summary>
 [Collection(HostCollection.Name)]
 public class ProductMigratorTests
@@ -33,8 +33,15 @@ public class ProductMigratorTests
         Assert.Equal((inserted, updated, skipped), (h.Context.Step.Succeeded, h.Context.Step.Updated, h.Context.Step.Skipped));
     }
 
+    private static async Task ExtractAndLoadAsync(MigratorHarness h, MigrationStepType stepType, EntityMigratorBase migrator)
+    {
+        h.Context.Step = await h.Get<MigrationRunService>().GetOrCreateStepAsync(h.Context.Run.Id, stepType);
+        await migrator.ExtractAsync(h.Context);
+        await h.LoadAsync(migrator);
+    }
+
     [Fact]
-    public async Task V1ProductIsExtractedWithItsBrandAndLoadsWithCombinationsThatInventoryAndOrdersFind()
+    public async Task V1CatalogIsExtractedThroughItsSourceAndLoadsCategoriesBrandsAndProductsWithCombinationsThatInventoryAndOrdersFind()
     {
         var id = NewId();
         var pid = "p" + id;
@@ -45,29 +52,45 @@ public class ProductMigratorTests
             settings.UseColorSquaresForSwatches = true;
         });
         h.Context.Site = new WixSiteInfo { CatalogVersion = WixCatalogVersion.V1 };
-        h.Context.CatalogSource = new WixCatalogV1Source(new MigratorHarness.FakeReader(new() { ["products"] = $$$"""
-            [{"id":"{{{pid}}}","name":"Tee","slug":"tee-{{{id}}}","sku":"TEE-{{{id}}}","brand":"Acme {{{id}}}","description":"<p>Soft</p>",
+        h.Context.CatalogSource = new WixCatalogV1Source(new MigratorHarness.FakeReader(new()
+        {
+            ["collections"] = $$$"""
+                [{"id":"c{{{id}}}","name":"Summer","slug":"summer-{{{id}}}","visible":false,"description":"Light",
+                  "media":{"url":"https://static.wixstatic.com/media/sun{{{id}}}~mv2.jpg","altText":"Sun"},"tags":[{"type":"title","title":"Summer deals"}]}]
+                """,
+            ["category_items"] = $$$"""["{{{pid}}}"]""",
+            ["products"] = $$$"""
+            [{"id":"s{{{id}}}","name":"Cap","sku":"CAP-{{{id}}}","priceData":{"price":5}},
+             {"id":"{{{pid}}}","name":"Tee","slug":"tee-{{{id}}}","sku":"TEE-{{{id}}}","brand":"Acme {{{id}}}","description":"<p>Soft</p>",
               "priceData":{"price":20},"hasMultipleVariants":true,
               "options":[{"optionType":"color","name":"Color","choices":[{"value":"#ff0000","description":"Red"},{"value":"#0000ff","description":"Blue"}]}],
               "variants":[{"id":"red","choices":{"Color":"Red"},"sku":"TEE-R","trackQuantity":true,"stockQuantity":3,"variant":{"priceData":{"price":22} } },
                           {"id":"blue","choices":{"Color":"Blue"},"sku":"TEE-B","variant":{"priceData":{"price":20} } }],
               "media":{"items":[{"id":"m1","image":{"url":"https://static.wixstatic.com/media/tee{{{id}}}~mv2.jpg"}}]}}]
-            """ }), null);
+            """
+        }), null);
+        var productsStep = h.Context.Step;
+        await ExtractAndLoadAsync(h, MigrationStepType.Categories, h.Create<CategoryMigrator>());
+        var maps = h.Get<MigrationMapService>();
+        var categoryMap = await maps.GetAsync(h.Context.StoreId, WixKey.For(WixKey.Category, "c" + id));
+        Assert.Equal(("summer-" + id, "/summer-" + id), (categoryMap.Slug, categoryMap.SourcePath));
+        var category = await h.Get<ICategoryService>().GetCategoryByIdAsync(categoryMap.NopEntityId);
+        Assert.Equal((false, "Summer deals", "<p>Light</p>"), (category.Published, category.MetaTitle, category.Description));
+        Assert.NotEqual(0, category.PictureId);
+
+        h.Context.Step = productsStep;
         var migrator = h.Create<ProductMigrator>();
         await migrator.ExtractAsync(h.Context);
 
         //the brand step of a V1 catalog reads the brand of the staged products
-        var productsStep = h.Context.Step;
-        h.Context.Step = await h.Get<MigrationRunService>().GetOrCreateStepAsync(h.Context.Run.Id, MigrationStepType.Brands);
-        await h.Create<BrandMigrator>().ExtractAsync(h.Context);
+        await ExtractAndLoadAsync(h, MigrationStepType.Brands, h.Create<BrandMigrator>());
         var brand = Assert.Single(await h.Get<MigrationStagingService>().GetAllAsync(h.Context.Run.Id, MigrationStepType.Brands, WixEntityType.Brand));
         Assert.Equal("Acme " + id, WixJson.Str(WixJson.Parse(brand.Json), "name"));
 
         h.Context.Step = productsStep;
         await h.LoadAsync(migrator);
 
-        AssertLoaded(h, inserted: 1);
-        var maps = h.Get<MigrationMapService>();
+        AssertLoaded(h, inserted: 2);
         var map = await maps.GetAsync(h.Context.StoreId, WixKey.For(WixKey.Product, pid));
         Assert.Equal((nameof(Product), true, "tee-" + id), (map.NopEntityName, map.CreatedByPlugin, map.Slug));
         Assert.EndsWith("/tee-" + id, map.SourcePath);
@@ -77,6 +100,13 @@ public class ProductMigratorTests
         Assert.Equal("tee-" + id, await h.Get<IUrlRecordService>().GetActiveSlugAsync(product.Id, nameof(Product), 0));
         Assert.Equal("/tee-" + id, ((IDictionary<string, string>)h.Context.Bag[MigrationFileService.ProductUrlLookupKey])[pid]);
         Assert.Single(await h.Get<IProductService>().GetProductPicturesByProductIdAsync(product.Id));
+        Assert.Equal(category.Id, Assert.Single(await h.Get<ICategoryService>().GetProductCategoriesByProductIdAsync(product.Id)).CategoryId);
+        Assert.Equal(await maps.GetNopIdAsync(h.Context.StoreId, WixKey.StagingKey(brand.SourceKey)),
+            Assert.Single(await h.Get<IManufacturerService>().GetProductManufacturersByProductIdAsync(product.Id)).ManufacturerId);
+
+        //a product without variants is mapped as its own default variant
+        var cap = await maps.GetAsync(h.Context.StoreId, WixKey.ForVariant("s" + id, "s" + id));
+        Assert.Equal((nameof(Product), "CAP-" + id), (cap.NopEntityName, (await h.Get<IProductService>().GetProductByIdAsync(cap.NopEntityId)).Sku));
 
         var attributes = h.Get<IProductAttributeService>();
         var mapping = Assert.Single(await attributes.GetProductAttributeMappingsByProductIdAsync(product.Id));
@@ -101,54 +131,74 @@ public class ProductMigratorTests
     }
 
     [Fact]
-    public async Task V3ProductGetsItsCategoryRibbonTagModifierVideoAndVariantImageAsCombinationPicture()
+    public async Task V3CatalogIsExtractedThroughItsSourceAndLoadsTheCategoryTreeVendorRibbonTagModifierSkuAndVariantImageAsCombinationPicture()
     {
         var id = NewId();
         var pid = "p" + id;
         await using var h = await MigratorHarness.CreateAsync(_host, MigrationStepType.Products, settings =>
         {
+            settings.BrandMode = BrandMode.Vendor;
             settings.DownloadImages = true;
             settings.ImportVariantImagesAsCombinationPictures = true;
             settings.ModifiersMode = ModifiersMode.ProductAttributes;
             settings.ImportRibbonsAsTags = true;
-            settings.ImportHostedVideosAsLinks = true;
         });
-        var category = new Category { Name = "Kitchen " + id, Published = true };
-        await h.Get<ICategoryService>().InsertCategoryAsync(category);
-        await h.Get<MigrationMapService>().SaveAsync(h.Context.StoreId, WixEntityType.Category, WixKey.For(WixKey.Category, "c" + id),
-            nameof(Category), category.Id, h.Context.Run.Id, extraJson: $$$"""{"productIds":["{{{pid}}}"]}""");
-        await h.StageAsync(WixEntityType.Product, WixKey.For(WixKey.Product, pid), $$$"""
-            {"id":"{{{pid}}}","sku":"MUG-{{{id}}}","name":"Mug","visible":true,"shortDescription":"A mug","price":{"amount":"9.50"},"ribbon":"Sale",
-             "url":{"defaultCategory":"/product-page/mug-{{{id}}}"},
-             "imageMedia":[{"id":"i1","url":"https://static.wixstatic.com/media/mug{{{id}}}.jpg","type":"image"},
-                           {"id":"v1","url":"https://static.wixstatic.com/media/poster{{{id}}}.jpg","type":"video","videoUrl":"https://video.wixstatic.com/video/{{{id}}}/file.mp4"}],
-             "options":[{"name":"Size","values":[{"name":"S"},{"name":"L"}]}],
-             "modifiers":[{"name":"Engraving","controlType":"FREE_TEXT","values":[]}],
-             "variants":[{"id":"s","code":"MUG-S","retailPrice":9.5,"choices":[{"optionName":"Size","value":"S"}],"media":{"payload":"https://static.wixstatic.com/media/mugs{{{id}}}.jpg"}},
-                         {"id":"l","code":"MUG-L","retailPrice":11,"choices":[{"optionName":"Size","value":"L"}]}]}
-            """);
+        h.Context.Site = new WixSiteInfo { CatalogVersion = WixCatalogVersion.V3 };
+        h.Context.CatalogSource = new WixCatalogV3Source(new MigratorHarness.FakeReader(new()
+        {
+            ["categories"] = $$$"""
+                [{"id":"k{{{id}}}","name":"Kitchen","description":"Pots","tags":[{"type":"title","title":"Kitchenware"}],"media":{"mainMedia":{"image":{"url":"https://static.wixstatic.com/media/kit{{{id}}}.jpg"} } } },
+                 {"id":"c{{{id}}}","name":"Cups","visible":false,"parentCategory":{"id":"k{{{id}}}"}}]
+                """,
+            ["category_items"] = $$$"""["{{{pid}}}"]""",
+            ["brands"] = $$$"""[{"id":"b{{{id}}}","name":"Acme {{{id}}}","link":"acme-{{{id}}}"}]""",
+            ["products"] = $$$"""
+                [{"id":"{{{pid}}}","name":"Mug","slug":"mug-{{{id}}}","plainDescription":"A mug","ribbon":{"text":"Sale"},"brand":{"id":"b{{{id}}}"},
+                  "productPageUrl":{"base":"https://shop.example.com/"},
+                  "options":[{"id":"o1","name":"Size","choicesSettings":{"choices":[{"choiceId":"s","value":"S"},{"choiceId":"l","value":"L"}]}}],
+                  "modifiers":[{"id":"m1","freeTextSettings":{"title":"Engraving"}}]},
+                 {"id":"s{{{id}}}","name":"Saucer","slug":"saucer-{{{id}}}"}]
+                """,
+            ["variants"] = $$$"""
+                [{"id":"s","productId":"{{{pid}}}","sku":"MUG-S","price":{"actualPrice":{"amount":"9.5"}},"choices":[{"optionChoiceNames":{"optionName":"Size","choiceName":"S"}}],
+                  "media":{"mainMedia":{"image":{"url":"https://static.wixstatic.com/media/mugs{{{id}}}.jpg"} } } },
+                 {"id":"l","productId":"{{{pid}}}","sku":"MUG-L","price":{"actualPrice":{"amount":"11"}},"choices":[{"optionChoiceNames":{"optionName":"Size","choiceName":"L"}}]},
+                 {"id":"d","productId":"s{{{id}}}","sku":"SAUCER-{{{id}}}","price":{"actualPrice":{"amount":"3"} } }]
+                """
+        }), null);
 
-        await h.LoadAsync(h.Create<ProductMigrator>());
+        await ExtractAndLoadAsync(h, MigrationStepType.Categories, h.Create<CategoryMigrator>());
+        await ExtractAndLoadAsync(h, MigrationStepType.Brands, h.Create<BrandMigrator>());
+        await ExtractAndLoadAsync(h, MigrationStepType.Products, h.Create<ProductMigrator>());
 
-        AssertLoaded(h, inserted: 1);
+        AssertLoaded(h, inserted: 2);
         var maps = h.Get<MigrationMapService>();
-        var product = await h.Get<IProductService>().GetProductByIdAsync(await maps.GetNopIdAsync(h.Context.StoreId, WixKey.For(WixKey.Product, pid)));
-        Assert.Equal(("MUG-" + id, 9.5m), (product.Sku, product.Price));
-        Assert.Equal(category.Id, Assert.Single(await h.Get<ICategoryService>().GetProductCategoriesByProductIdAsync(product.Id)).CategoryId);
+        var categories = h.Get<ICategoryService>();
+        var kitchenMap = await maps.GetAsync(h.Context.StoreId, WixKey.For(WixKey.Category, "k" + id));
+        var kitchen = await categories.GetCategoryByIdAsync(kitchenMap.NopEntityId);
+        var cups = await categories.GetCategoryByIdAsync(await maps.GetNopIdAsync(h.Context.StoreId, WixKey.For(WixKey.Category, "c" + id)));
+        Assert.Equal(("<p>Pots</p>", "Kitchenware", "/k" + id, true), (kitchen.Description, kitchen.MetaTitle, kitchenMap.SourcePath, kitchen.PictureId > 0));
+        Assert.Equal((kitchen.Id, false), (cups.ParentCategoryId, cups.Published));
+        var productMap = await maps.GetAsync(h.Context.StoreId, WixKey.For(WixKey.Product, pid));
+        var product = await h.Get<IProductService>().GetProductByIdAsync(productMap.NopEntityId);
+        Assert.Equal(("mug-" + id, "/mug-" + id), (productMap.Slug, productMap.SourcePath));
+        Assert.Equal("mug-" + id, await h.Get<IUrlRecordService>().GetActiveSlugAsync(product.Id, nameof(Product), 0));
+        Assert.Equal((9.5m, await maps.GetNopIdAsync(h.Context.StoreId, WixKey.For(WixMigrationDefaults.BrandKeyPrefix, "b" + id))), (product.Price, product.VendorId));
+        Assert.Equal([kitchen.Id, cups.Id], (await categories.GetProductCategoriesByProductIdAsync(product.Id)).Select(item => item.CategoryId).Order());
         Assert.Equal(product.Id, (await maps.GetAsync(h.Context.StoreId, WixKey.For(WixEntityType.CategoryProduct, "c" + id + "/" + pid))).ParentNopEntityId);
         Assert.Equal("Sale", Assert.Single(await h.Get<IProductTagService>().GetAllProductTagsByProductIdAsync(product.Id)).Name);
         var attributes = h.Get<IProductAttributeService>();
         Assert.Equal([AttributeControlType.DropdownList, AttributeControlType.TextBox],
             (await attributes.GetProductAttributeMappingsByProductIdAsync(product.Id)).Select(mapping => mapping.AttributeControlType));
 
-        //the video is kept as a link, the image and the variant image become pictures
-        var media = (await maps.GetByTypeAsync(h.Context.StoreId, WixEntityType.ProductMedia)).Where(map => map.ParentNopEntityId == product.Id).ToList();
-        Assert.Equal(["Picture", "Picture", "Video"], media.Select(map => map.NopEntityName).Order());
-        var pictures = await h.Get<IProductService>().GetProductPicturesByProductIdAsync(product.Id);
-        Assert.Equal(2, pictures.Count);
+        //the variant image becomes a picture of the product and of the variant's combination
+        var picture = Assert.Single(await h.Get<IProductService>().GetProductPicturesByProductIdAsync(product.Id));
         var small = await maps.GetAsync(h.Context.StoreId, WixKey.ForVariant(pid, "s"));
-        var combinationPicture = Assert.Single(await attributes.GetProductAttributeCombinationPicturesAsync(small.NopEntityId));
-        Assert.Equal(pictures[1].PictureId, combinationPicture.PictureId);
+        Assert.Equal(picture.PictureId, Assert.Single(await attributes.GetProductAttributeCombinationPicturesAsync(small.NopEntityId)).PictureId);
+
+        //a product without options takes its SKU from its one variant
+        var saucer = await maps.GetAsync(h.Context.StoreId, WixKey.ForVariant("s" + id, "d"));
+        Assert.Equal((nameof(Product), "SAUCER-" + id), (saucer.NopEntityName, (await h.Get<IProductService>().GetProductByIdAsync(saucer.NopEntityId)).Sku));
     }
 
     [Fact]

@@ -14,6 +14,34 @@ public abstract class WixCatalogSourceBase
         _client = client;
     }
 
+    /// <summary>Reads the ids of the products of a category (collection).</summary>
+    protected virtual async Task<IList<string>> ReadCategoryItemsAsync(WixCatalogContext context, string categoryId, CancellationToken cancellationToken)
+    {
+        var arranged = new List<string>();
+        if (!string.IsNullOrEmpty(categoryId))
+        {
+            await foreach (var option in _pagedReader.ReadPagesAsync(
+                               context.Settings,
+                               WixEndpoints.CategoryItems(categoryId), null, null, null,
+                               pageSize: WixMigrationDefaults.MaxPageSize,
+                               cancellationToken: cancellationToken))
+            {
+                foreach (var item in option.Items)
+                {
+                    var productId = WixJson.Str(item, null);
+                    if (string.IsNullOrEmpty(productId))
+                    {
+                        continue;
+                    }
+
+                    arranged.Add(productId);
+                }
+            }
+        }
+
+        return arranged.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+    }
+
     protected static JsonElement ToElement(JsonNode node) => JsonSerializer.SerializeToElement(node);
 
     protected static JsonNode Text(string value) => string.IsNullOrEmpty(value) ? null : JsonValue.Create(value);

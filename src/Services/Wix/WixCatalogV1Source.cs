@@ -46,9 +46,12 @@ public class WixCatalogV1Source : WixCatalogSourceBase, IWixCatalogSource
         var ordinal = position?.StartsWith("ordinal", StringComparison.Ordinal) == true && int.TryParse(position[7..], out var parsed) ? parsed : 0;
         await foreach (var page in _pagedReader.ReadPagesAsync(context.Settings, WixEndpoints.CollectionsV1, body, null, position, pageSize, cancellationToken))
         {
+            var items = new List<JsonElement>();
+            foreach (var item in page.Items)
+                items.Add(ToElement(ToCanonicalCategory(context, item, ordinal++, await ReadCategoryItemsAsync(context, WixJson.Str(item, "id"), cancellationToken))));
             yield return new WixPage
             {
-                Items = page.Items.Select(item => ToElement(ToCanonicalCategory(context, item, ordinal++))).ToList(),
+                Items = items,
                 Cursor = page.Cursor, Total = page.Total, PageSize = page.PageSize
             };
         }
@@ -221,7 +224,7 @@ public class WixCatalogV1Source : WixCatalogSourceBase, IWixCatalogSource
         if (subProducts.Count == 0)
             subProducts.Add(new JsonObject
             {
-                ["sku"] = "default", ["upc"] = Text(WixJson.Str(product, "upc")),
+                ["id"] = Text(WixJson.Str(product, "id")), ["sku"] = "default", ["upc"] = Text(WixJson.Str(product, "upc")),
                 ["mpn"] = null, ["visible"] = true, ["price"] = Number(price.Price), ["priceOld"] = Number(price.Old),
                 ["weight"] = Number(WixJson.Dec(product, "weight")), ["height"] = Number(WixJson.Dec(product, "height")),
                 ["choices"] = new JsonArray(),
@@ -284,7 +287,7 @@ public class WixCatalogV1Source : WixCatalogSourceBase, IWixCatalogSource
         };
     }
 
-    protected virtual JsonObject ToCanonicalCategory(WixCatalogContext context, JsonElement collection, int index)
+    protected virtual JsonObject ToCanonicalCategory(WixCatalogContext context, JsonElement collection, int index, IList<string> productIds)
     {
         var media = WixJson.Get(collection, "media") ?? WixJson.Get(collection, "mainMedia");
         var slug = WixJson.Str(collection, "slug");
@@ -293,19 +296,20 @@ public class WixCatalogV1Source : WixCatalogSourceBase, IWixCatalogSource
             ["id"] = Text(WixJson.Str(collection, "id")),
             ["name"] = Text(WixJson.Str(collection, "name")),
             ["slug"] = Text(slug),
-            ["visible"] = WixJson.Bool(collection, "visible", true),
+            ["visibleInStore"] = WixJson.Bool(collection, "visible", true),
             ["description"] = Text(string.IsNullOrEmpty(WixJson.Str(collection, "description")) ? null : "<p>" + WebUtility.HtmlEncode(WixJson.Str(collection, "description")).Replace("\n", "<br/>") + "</p>"),
             ["plainTextDescription"] = null,
-            ["image"] = Text(WixMedia.Url(media.HasValue ? WixJson.Str(media.Value, "url") : null)),
-            ["imageAlt"] = Text(media.HasValue ? WixJson.Str(media.Value, "altText") : null),
-            ["parentGuid"] = null,
+            ["primaryMedia"] = Text(WixMedia.Url(media.HasValue ? WixJson.Str(media.Value, "url") : null)),
+            ["primaryMediaAltText"] = Text(media.HasValue ? WixJson.Str(media.Value, "altText") : null),
+            ["parentCategoryId"] = null,
             ["displayOrder"] = index,
             ["numberOfProducts"] = (JsonNode?)WixJson.Int(collection, "numberOfProducts"),
             ["seoInformation"] = ReadSeo(collection),
             ["uri"] = Text(BuildPath(context.Settings.CategoryUrlPrefix, slug)),
             ["extendedFields"] = null,
             ["customData"] = null,
-            ["customFields"] = new JsonArray()
+            ["customFields"] = new JsonArray(),
+            ["productIds"] = new JsonArray(productIds.Select(id => (JsonNode)id).ToArray())
         };
     }
 

@@ -84,10 +84,8 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
                     new KeyValuePair<string, string>("fields", "id"),
                     new KeyValuePair<string, string>("fields", "price"),
                 };
-                foreach (var option in WixJson.Nodes(await _client.GetJsonAsync(context.Settings, path, query, cancellationToken), "product.options"))
-                {
-                    result[productId].Add(option);
-                }
+                if (WixJson.Get(await _client.GetJsonAsync(context.Settings, path, query, cancellationToken), "product") is { } product)
+                    result[productId].Add(product);
             }
             catch (WixApiException exception) when (exception.IsAuthenticationError is false)
             {
@@ -135,33 +133,6 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
             await context.WarnOnceAsync("wix-v3-inventory-permission", $"Could not read v3 inventory ({exception.Message}); stock levels will be imported by product instead.");
             return null;
         }
-    }
-
-    protected virtual async Task<IList<string>> ReadCategoryItemsAsync(WixCatalogContext context, string categoryId, CancellationToken cancellationToken)
-    {
-        var arranged = new List<string>();
-        if (!string.IsNullOrEmpty(categoryId))
-        {
-            await foreach (var option in _pagedReader.ReadPagesAsync(
-                               context.Settings,
-                               WixEndpoints.CategoryItems(categoryId), null, null, null,
-                               pageSize: WixMigrationDefaults.MaxPageSize,
-                               cancellationToken: cancellationToken))
-            {
-                foreach (var item in option.Items)
-                {
-                    var productId = WixJson.Str(item, "productId") ?? WixJson.Str(item, "id");
-                    if (string.IsNullOrEmpty(productId))
-                    {
-                        continue;
-                    }
-
-                    arranged.Add(productId);
-                }
-            }
-        }
-
-        return arranged.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
     }
 
     protected static JsonArray ReadMedia(JsonElement product)
@@ -327,7 +298,7 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
         var result = new JsonObject
         {
             ["id"] = Text(WixJson.Str(product, "id")),
-            ["sku"] = Text(WixJson.Str(product, "sku")),
+            ["sku"] = Text(WixJson.Str(product, "sku") ?? (options.Count == 0 ? variantItems.FirstOrDefault()?["code"]?.GetValue<string>() : null)),
             ["gtin"] = Text(WixJson.Str(product, "gtin")),
             ["name"] = Text(WixJson.Str(product, "name")),
             ["sortOrder"] = Text(WixJson.Str(product, "numericId")),
@@ -350,7 +321,7 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
         result["url"] = new JsonObject
         {
             ["canonicalUrl"] = Text(WixJson.Str(product, "productPageUrl.base")),
-            ["defaultCategory"] = WixCatalogSourceBase.Text(WixCatalogSourceBase.RelativePath(WixJson.Str(product, "productPageUrl.regionalUrl") ?? WixJson.Str(product, "productPageUrl.base")) ?? WixCatalogSourceBase.BuildPath(context.Settings.ProductUrlPrefix, WixJson.Str(product, "numericId"))),
+            ["defaultCategory"] = WixCatalogSourceBase.Text(WixCatalogSourceBase.RelativePath(WixJson.Str(product, "productPageUrl.regionalUrl")) ?? WixCatalogSourceBase.BuildPath(context.Settings.ProductUrlPrefix, WixJson.Str(product, "slug"))),
         };
         result["imageMedia"] = ReadMedia(product);
         result["options"] = options;
@@ -380,20 +351,20 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
             ["id"] = WixCatalogSourceBase.Text(WixJson.Str(category, "id")),
             ["name"] = WixCatalogSourceBase.Text(WixJson.Str(category, "name")),
             ["code"] = WixCatalogSourceBase.Text(id),
-            ["published"] = WixJson.Bool(category, "visible", true),
+            ["visibleInStore"] = WixJson.Bool(category, "visible", true),
             ["isSearchable"] = string.Equals(WixJson.Str(category, "entryType"), WixMigrationDefaults.AllProductsCategoryHandle, StringComparison.OrdinalIgnoreCase),
-            ["descriptionHtml"] = WixCatalogSourceBase.Text(string.IsNullOrEmpty(description) ? null : $"<p>{WebUtility.HtmlEncode(description).Replace("\n", "<br />")}</p>"),
+            ["description"] = WixCatalogSourceBase.Text(string.IsNullOrEmpty(description) ? null : $"<p>{WebUtility.HtmlEncode(description).Replace("\n", "<br />")}</p>"),
             ["seo"] = WixCatalogSourceBase.Copy(WixJson.Get(category, "seoData")),
-            ["imageMedia"] = WixCatalogSourceBase.Text(WixMedia.Url(WixJson.Str(category, "media.mainMedia.image.url") ?? WixJson.Str(category, "media[0].image.url") ?? WixJson.Str(category, "mediaItems[0].image"))),
+            ["primaryMedia"] = WixCatalogSourceBase.Text(WixMedia.Url(WixJson.Str(category, "media.mainMedia.image.url") ?? WixJson.Str(category, "media[0].image.url") ?? WixJson.Str(category, "mediaItems[0].image"))),
             ["siteNavigation"] = WixCatalogSourceBase.Text(WixJson.Str(category, "navigationId")),
             ["optionLocaleName"] = WixCatalogSourceBase.Text(WixJson.Str(category, "uri")),
             ["sortOrder"] = WixJson.Int(category, "sortOrder") ?? 0,
-            ["parentCategory"] = WixJson.Int(category, "treeReference.appNamespace"),
-            ["seoSettings"] = WixCatalogSourceBase.ReadSeo(category),
-            ["canonicalUrl"] = WixCatalogSourceBase.Text(WixCatalogSourceBase.BuildPath(context.Settings.CategoryUrlPrefix, id)),
+            ["parentCategoryId"] = WixCatalogSourceBase.Text(WixJson.Str(category, "parentCategory.id")),
+            ["seoInformation"] = WixCatalogSourceBase.ReadSeo(category),
+            ["uri"] = WixCatalogSourceBase.Text(WixCatalogSourceBase.BuildPath(context.Settings.CategoryUrlPrefix, id)),
             ["pageTitle"] = WixCatalogSourceBase.Text(WixJson.Str(category, "seoData.tags.title")),
             ["pageDescription"] = WixCatalogSourceBase.Text(WixJson.Str(category, "seoData.tags.descriptionTag")),
-            ["items"] = items,
+            ["productIds"] = items,
         };
         return result;
     }

@@ -131,15 +131,23 @@ namespace Nop.Services.Catalog
 
         /// <summary>Marks a manufacturer deleted.</summary>
         Task DeleteManufacturerAsync(Manufacturer manufacturer);
+
+        /// <summary>Gets the manufacturer mappings of a product.</summary>
+        Task<IList<ProductManufacturer>> GetProductManufacturersByProductIdAsync(int productId);
+
+        Task InsertProductManufacturerAsync(ProductManufacturer productManufacturer);
     }
 
     public class ManufacturerService : IManufacturerService
     {
         protected readonly IRepository<Manufacturer> _manufacturerRepository;
+        protected readonly IRepository<ProductManufacturer> _productManufacturerRepository;
 
-        public ManufacturerService(IRepository<Manufacturer> manufacturerRepository)
+        public ManufacturerService(IRepository<Manufacturer> manufacturerRepository,
+            IRepository<ProductManufacturer> productManufacturerRepository)
         {
             _manufacturerRepository = manufacturerRepository;
+            _productManufacturerRepository = productManufacturerRepository;
         }
 
         public virtual Task<Manufacturer> GetManufacturerByIdAsync(int manufacturerId) => _manufacturerRepository.GetByIdAsync(manufacturerId);
@@ -168,6 +176,15 @@ namespace Nop.Services.Catalog
             manufacturer.Deleted = true;
             await _manufacturerRepository.UpdateAsync(manufacturer);
         }
+
+        public virtual async Task<IList<ProductManufacturer>> GetProductManufacturersByProductIdAsync(int productId) =>
+            await _productManufacturerRepository.Table
+                .Where(mapping => mapping.ProductId == productId)
+                .OrderBy(mapping => mapping.Id)
+                .ToListAsync();
+
+        public virtual Task InsertProductManufacturerAsync(ProductManufacturer productManufacturer) =>
+            _productManufacturerRepository.InsertAsync(productManufacturer);
     }
 
     #endregion

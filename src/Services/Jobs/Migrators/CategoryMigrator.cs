@@ -61,7 +61,7 @@ public class CategoryMigrator : EntityMigratorBase
     protected async Task<LoadResult> LoadCategoryAsync(MigrationContext context, MigrationStaging row, JsonElement json)
     {
         var settings = context.Settings;
-        var id = WixJson.Str(json, "_id");
+        var id = WixJson.Str(json, "id");
         var slug = WixJson.Str(json, "slug");
         var name = HtmlHelper.SingleLine(WixJson.Str(json, "name")) ?? slug ?? row.SourceKey;
         name = CommonHelper.EnsureMaximumLength(name, 400);
@@ -144,8 +144,8 @@ public class CategoryMigrator : EntityMigratorBase
 
             category.Name = name;
             category.Description = await CleanHtmlAsync(context, description, name);
-            category.MetaTitle = CommonHelper.EnsureMaximumLength(HtmlHelper.SingleLine(WixJson.Str(json, "seoTitle")) ?? name, 400);
-            category.MetaDescription = WixJson.Str(json, "seoDescription");
+            category.MetaTitle = CommonHelper.EnsureMaximumLength(HtmlHelper.SingleLine(WixJson.Str(json, "seoInformation.title")) ?? name, 400);
+            category.MetaDescription = WixJson.Str(json, "seoInformation.description");
             category.LimitedToStores = settings.LimitToTargetStore;
         }
 
@@ -186,7 +186,7 @@ public class CategoryMigrator : EntityMigratorBase
             }
         }
 
-        await _services.MapService.SaveAsync(context.StoreId, WixEntityType.Category, row.SourceKey, nameof(Category), category.Id, context.Run.Id, createdByPlugin, slug ?? string.Empty, 0, updatedAt, hash, extra.ToJsonString(), GetSourcePath(context, WixJson.Str(json, "mediaItems")));
+        await _services.MapService.SaveAsync(context.StoreId, WixEntityType.Category, row.SourceKey, nameof(Category), category.Id, context.Run.Id, createdByPlugin, slug ?? string.Empty, 0, updatedAt, hash, extra.ToJsonString(), GetSourcePath(context, WixJson.Str(json, "uri")));
 
         return isNew || completing ? LoadResult.Inserted(category.Id) : LoadResult.Updated(category.Id);
     }
@@ -284,7 +284,7 @@ public class CategoryMigrator : EntityMigratorBase
 
         var rows = await ExtractPagedAsync(context, "categories", pageSize,
             (cursor, size) => source.ReadCategoryPagesAsync(catalogContext, cursor, size, context.CancellationToken),
-            (category, position) => RootRow(context, WixEntityType.Category, WixKey.For("category", WixJson.Str(category, "_id")), position, category));
+            (category, position) => RootRow(context, WixEntityType.Category, WixKey.For("category", WixJson.Str(category, "id")), position, category));
 
         await EndExtractAsync(context, rows);
     }

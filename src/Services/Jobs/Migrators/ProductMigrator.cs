@@ -6,6 +6,7 @@ using MelveVo.Plugin.Misc.WixMigrationToolkit.Services.Wix;
 using Nop.Core;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Media;
+using Nop.Core.Domain.Vendors;
 using Nop.Services.Catalog;
 using Nop.Services.Media;
 
@@ -14,7 +15,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Services.Jobs.Migrators;
 /// <summary>
 /// Migrates Wix products into nopCommerce products: options become attributes with a combination per variant,
 /// modifiers become attributes, media become pictures and videos, ribbons become tags, and the products join the
-/// categories that the category step mapped.
+/// categories and the brand that the category and brand steps mapped.
 /// </summary>
 public class ProductMigrator : EntityMigratorBase
 {
@@ -28,6 +29,7 @@ public class ProductMigrator : EntityMigratorBase
     protected const int ShortDescriptionLength = 300;
 
     protected readonly ICategoryService _categoryService;
+    protected readonly IManufacturerService _manufacturerService;
     protected readonly IProductAttributeParser _productAttributeParser;
     protected readonly IProductAttributeService _productAttributeService;
     protected readonly IProductService _productService;
@@ -37,6 +39,7 @@ public class ProductMigrator : EntityMigratorBase
 
     public ProductMigrator(MigrationServices services,
         ICategoryService categoryService,
+        IManufacturerService manufacturerService,
         IProductAttributeParser productAttributeParser,
         IProductAttributeService productAttributeService,
         IProductService productService,
@@ -45,6 +48,7 @@ public class ProductMigrator : EntityMigratorBase
         IVideoService videoService) : base(services)
     {
         _categoryService = categoryService;
+        _manufacturerService = manufacturerService;
         _productAttributeParser = productAttributeParser;
         _productAttributeService = productAttributeService;
         _productService = productService;
@@ -412,6 +416,27 @@ public class ProductMigrator : EntityMigratorBase
     }
 
     /// <summary>
+    /// Joins the product to the brand that the brand step mapped: as its vendor or as one of its manufacturers, as the brand mode says
+    /// </summary>
+    protected async Task SaveBrandAsync(MigrationContext context, Product product, JsonElement json)
+    {
+        var key = await BrandMigrator.GetBrandKeyAsync(_services.SlugHelper, WixJson.Get(json, "brand"));
+        var map = string.IsNullOrEmpty(key) ? null : await _services.MapService.GetAsync(context.StoreId, key);
+        if (map == null)
+            return;
+
+        if (context.Settings.BrandMode == BrandMode.Vendor && map.NopEntityName == nameof(Vendor) && product.VendorId != map.NopEntityId)
+        {
+            product.VendorId = map.NopEntityId;
+            await _productService.UpdateProductAsync(product);
+        }
+
+        if (context.Settings.BrandMode == BrandMode.Manufacturer && map.NopEntityName == nameof(Manufacturer) &&
+            (await _manufacturerService.GetProductManufacturersByProductIdAsync(product.Id)).All(item => item.ManufacturerId != map.NopEntityId))
+            await _manufacturerService.InsertProductManufacturerAsync(new ProductManufacturer { ProductId = product.Id, ManufacturerId = map.NopEntityId });
+    }
+
+    /// <summary>
     /// Loads one product
     /// </summary>
     protected async Task<LoadResult> LoadProductAsync(MigrationContext context, MigrationStaging row, JsonElement json)
@@ -537,6 +562,7 @@ public class ProductMigrator : EntityMigratorBase
 
         await SaveStoreMappingAsync(context, product);
         await SaveCategoriesAsync(context, product, productId);
+        await SaveBrandAsync(context, product, json);
 
         //ribbon
         var ribbon = HtmlHelper.SingleLine(WixJson.Str(json, "ribbon.name") ?? WixJson.Str(json, "ribbon"));

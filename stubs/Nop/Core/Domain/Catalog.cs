@@ -65,6 +65,8 @@ public class Product : BaseEntity, ISlugSupported, IStoreMappingSupported
 
     public int WarehouseId { get; set; }
 
+    public int VendorId { get; set; }
+
     public string ShortDescription { get; set; }
 
     public string FullDescription { get; set; }
@@ -161,6 +163,13 @@ public class ProductCategory : BaseEntity
     public int CategoryId { get; set; }
 
     public int DisplayOrder { get; set; }
+}
+
+public class ProductManufacturer : BaseEntity
+{
+    public int ProductId { get; set; }
+
+    public int ManufacturerId { get; set; }
 }
 
 public class ProductAttributeCombination : BaseEntity
