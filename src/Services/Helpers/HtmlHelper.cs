@@ -6,8 +6,6 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Services.Helpers;
 
 public static class HtmlHelper
 {
-    private const string AttributeFilterPattern = @"[\s/]*[^\s/>][^\s/>=]*(?:\s*=\s*(?:""[^""]*""|'[^']*'|[^\s>]+))?";
-
     private static readonly Regex _htmlCommentsRegex = new(@"<!--[\s\S]*?-->", RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.Singleline);
     private static readonly Regex _htmlCommentsTextRegex = new(@"<!--[\s\S]*?-->", RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.Singleline);
     private static readonly Regex _htmlStartComments = new(@"<!--[\s\S]*?(?:-->|/>)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
@@ -18,7 +16,6 @@ public static class HtmlHelper
     private static readonly Regex _htmlTagStripRegex = new(@"<[/]*([a-z0-9]+)([^>]*)>", RegexOptions.Compiled);
     private static readonly Regex _htmlImgTagRegex = new(@"<[/]*([a-z0-9]+)([^>]*)>", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex _htmlAttributesRegex = new(@"\s*([^\s/>][^\s/>=]*)(?:\s*=\s*(""[^""]*""|'[^']*'|[^\s>]+))?", RegexOptions.Compiled, TimeSpan.FromSeconds(2));
-    private static readonly Regex _attrFilterRegex = new(AttributeFilterPattern, RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex _htmlEntityRegex = new(@"&#(?:[xX][0-9a-fA-F]+|[0-9]+);", RegexOptions.Compiled);
     private static readonly Regex _htmlEntityBoolRegex = new(@"&#(?:x([a-fA-F0-9]+)|([0-9]+));", RegexOptions.Compiled);
     private static readonly Regex _linkHrefRegex = new(@"<[a]\s.*?(href)[*]?\=[""']?.+?>.*?</[a]>", RegexOptions.IgnoreCase | RegexOptions.Compiled);

@@ -321,8 +321,7 @@ public class ProductMigrator : EntityMigratorBase
             {
                 if (variantKey != null)
                     await _services.MapService.SaveAsync(context.StoreId, WixEntityType.ProductVariant, variantKey, nameof(Product), product.Id,
-                        context.Run.Id, createdByPlugin, parentNopEntityId: product.Id,
-                        extraJson: new JsonObject { ["tracked"] = tracked }.ToJsonString());
+                        context.Run.Id, createdByPlugin, parentNopEntityId: product.Id);
                 continue;
             }
 
@@ -384,7 +383,7 @@ public class ProductMigrator : EntityMigratorBase
             if (variantKey != null)
                 await _services.MapService.SaveAsync(context.StoreId, WixEntityType.ProductVariant, variantKey, nameof(ProductAttributeCombination),
                     combination.Id, context.Run.Id, createdByPlugin, parentNopEntityId: product.Id,
-                    extraJson: new JsonObject { ["tracked"] = tracked, ["combinations"] = new JsonArray(combination.Id) }.ToJsonString());
+                    extraJson: new JsonObject { ["combinations"] = new JsonArray(combination.Id) }.ToJsonString());
 
             if ((index + 1) % WixMigrationDefaults.CombinationsPerHeartbeat == 0)
                 await HeartbeatIfDueAsync(context);
