@@ -6,7 +6,9 @@ using MelveVo.Plugin.Misc.WixMigrationToolkit.Services.Jobs.Migrators;
 using MelveVo.Plugin.Misc.WixMigrationToolkit.Services.Wix;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Domain.Catalog;
+using Nop.Data;
 using Nop.Services.Catalog;
+using Nop.Services.Media;
 using Nop.Services.Seo;
 
 namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Tests;
@@ -147,13 +149,16 @@ public class ProductMigratorTests
             settings.ImportVariantImagesAsCombinationPictures = true;
             settings.ModifiersMode = ModifiersMode.ProductAttributes;
             settings.ImportRibbonsAsTags = true;
+            settings.SkipAllProductsCollection = true;
+            settings.ImportHostedVideosAsLinks = true;
         });
         h.Context.Site = new WixSiteInfo { CatalogVersion = WixCatalogVersion.V3 };
         h.Context.CatalogSource = new WixCatalogV3Source(new MigratorHarness.FakeReader(new()
         {
             ["categories"] = $$$"""
                 [{"id":"k{{{id}}}","name":"Kitchen","description":"Pots","tags":[{"type":"title","title":"Kitchenware"}],"media":{"mainMedia":{"image":{"url":"https://static.wixstatic.com/media/kit{{{id}}}.jpg"} } } },
-                 {"id":"c{{{id}}}","name":"Cups","visible":false,"parentCategory":{"id":"k{{{id}}}"}}]
+                 {"id":"c{{{id}}}","name":"Cups","visible":false,"parentCategory":{"id":"k{{{id}}}"}},
+                 {"id":"a{{{id}}}","name":"All Products","entryType":"all-products"}]
                 """,
             ["category_items"] = $$$"""["{{{pid}}}"]""",
             ["brands"] = $$$"""[{"id":"b{{{id}}}","name":"Acme {{{id}}}","link":"acme-{{{id}}}"}]""",
@@ -162,7 +167,7 @@ public class ProductMigratorTests
                   "productPageUrl":{"base":"https://shop.example.com/"},
                   "options":[{"id":"o1","name":"Size","choicesSettings":{"choices":[{"choiceId":"s","value":"S"},{"choiceId":"l","value":"L"}]}}],
                   "modifiers":[{"id":"m1","freeTextSettings":{"title":"Engraving"}}]},
-                 {"id":"s{{{id}}}","name":"Saucer","slug":"saucer-{{{id}}}"}]
+                 {"id":"s{{{id}}}","name":"Saucer","slug":"saucer-{{{id}}}","media":{"itemsInfo":{"items":[{"id":"v","itemType":"VIDEO","url":"https://video.wixstatic.com/video/v{{{id}}}/file"}] } } }]
                 """,
             ["variants"] = $$$"""
                 [{"id":"s","productId":"{{{pid}}}","sku":"MUG-S","price":{"actualPrice":{"amount":"9.5"}},"choices":[{"optionChoiceNames":{"optionName":"Size","choiceName":"S"}}],
@@ -184,6 +189,7 @@ public class ProductMigratorTests
         var cups = await categories.GetCategoryByIdAsync(await maps.GetNopIdAsync(h.Context.StoreId, WixKey.For(WixKey.Category, "c" + id)));
         Assert.Equal(("<p>Pots</p>", "Kitchenware", "/k" + id, true), (kitchen.Description, kitchen.MetaTitle, kitchenMap.SourcePath, kitchen.PictureId > 0));
         Assert.Equal((kitchen.Id, false), (cups.ParentCategoryId, cups.Published));
+        Assert.Null(await maps.GetAsync(h.Context.StoreId, WixKey.For(WixKey.Category, "a" + id)));
         var productMap = await maps.GetAsync(h.Context.StoreId, WixKey.For(WixKey.Product, pid));
         var product = await h.Get<IProductService>().GetProductByIdAsync(productMap.NopEntityId);
         Assert.Equal(("mug-" + id, "/mug-" + id), (productMap.Slug, productMap.SourcePath));
@@ -204,6 +210,10 @@ public class ProductMigratorTests
         //a product without options takes its SKU from its one variant
         var saucer = await maps.GetAsync(h.Context.StoreId, WixKey.ForVariant("s" + id, "d"));
         Assert.Equal((nameof(Product), "SAUCER-" + id), (saucer.NopEntityName, (await h.Get<IProductService>().GetProductByIdAsync(saucer.NopEntityId)).Sku));
+
+        //a hosted video becomes a video link of its product
+        var productVideo = Assert.Single(h.Get<IRepository<ProductVideo>>().Table.Where(item => item.ProductId == saucer.NopEntityId));
+        Assert.Equal("https://video.wixstatic.com/video/v" + id + "/file", (await h.Get<IVideoService>().GetVideoByIdAsync(productVideo.VideoId)).VideoUrl);
     }
 
     [Fact]

@@ -154,6 +154,7 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
             var mediaType = string.Equals(WixJson.Str(node, "itemType"), "IMAGE", StringComparison.OrdinalIgnoreCase) || WixJson.Get(node, "image") != null ? "image" : "video";
             string url;
             string thumbnail = null;
+            string videoUrl = null;
             int? width;
             int? height;
             if (mediaType == "image")
@@ -166,17 +167,18 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
             }
             else
             {
-                url = WixJson.Str(node, "videoUrl") ?? WixJson.Str(node, "url") ?? WixMedia.Url(WixJson.Str(node, "thumbnailUrl") ?? WixJson.Str(node, "thumbnail"));
+                videoUrl = WixJson.Str(node, "videoUrl") ?? WixJson.Str(node, "url");
+                url = WixMedia.Url(WixJson.Str(node, "thumbnailUrl") ?? WixJson.Str(node, "thumbnail"));
                 width = WixJson.Int(node, "widthPixels");
                 height = WixJson.Int(node, "heightPixels");
             }
 
-            if (string.IsNullOrEmpty(url) && string.IsNullOrEmpty(thumbnail))
+            if (string.IsNullOrEmpty(url) && string.IsNullOrEmpty(thumbnail) && string.IsNullOrEmpty(videoUrl))
             {
                 continue;
             }
 
-            result.Add(Media(WixJson.Str(node, "id") ?? WixJson.Str(node, "fileName"), url, width, height, WixJson.Str(node, "altText"), mediaType, thumbnail));
+            result.Add(Media(WixJson.Str(node, "id") ?? WixJson.Str(node, "fileName"), url, width, height, WixJson.Str(node, "altText"), mediaType, videoUrl ?? thumbnail));
         }
 
         return result;
@@ -352,7 +354,7 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
             ["name"] = WixCatalogSourceBase.Text(WixJson.Str(category, "name")),
             ["code"] = WixCatalogSourceBase.Text(id),
             ["visibleInStore"] = WixJson.Bool(category, "visible", true),
-            ["isSearchable"] = string.Equals(WixJson.Str(category, "entryType"), WixMigrationDefaults.AllProductsCategoryHandle, StringComparison.OrdinalIgnoreCase),
+            ["allProductsCollection"] = string.Equals(WixJson.Str(category, "entryType"), WixMigrationDefaults.AllProductsCategoryHandle, StringComparison.OrdinalIgnoreCase),
             ["description"] = WixCatalogSourceBase.Text(string.IsNullOrEmpty(description) ? null : $"<p>{WebUtility.HtmlEncode(description).Replace("\n", "<br />")}</p>"),
             ["seo"] = WixCatalogSourceBase.Copy(WixJson.Get(category, "seoData")),
             ["primaryMedia"] = WixCatalogSourceBase.Text(WixMedia.Url(WixJson.Str(category, "media.mainMedia.image.url") ?? WixJson.Str(category, "media[0].image.url") ?? WixJson.Str(category, "mediaItems[0].image"))),
