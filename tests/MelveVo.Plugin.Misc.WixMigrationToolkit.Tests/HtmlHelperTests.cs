@@ -12,6 +12,14 @@ public class HtmlHelperTests
         Assert.Equal("<a href=\"&#x41;&#66;\" title=\"t\">y</a>",
             HtmlHelper.Sanitize("<a href=\"&#x41;&#66;\" onclick=\"go()\" title=\"t\">y</a>", true));
         Assert.Equal("<a title=\"t\">z</a>", HtmlHelper.Sanitize("<a href=\"java&#x09;script:go()\" title=\"t\">z</a>", true));
+        Assert.Equal("<IMG SRC=\"b.png\"><a>d</a><img src=\"data:image/png;base64,AA\">",
+            HtmlHelper.Sanitize("<IMG SRC=\"b.png\" ONERROR=\"go()\"><a href=\"data:text/html,x\">d</a><img src=\"data:image/png;base64,AA\">", true));
+    }
+
+    [Fact]
+    public void TextFromHtmlKeepsTheTextOfLinks()
+    {
+        Assert.Equal("See our shop now", HtmlHelper.TextFromHtml("<P>See <a href=\"/shop\">our shop</a> now</P>"));
     }
 
     [Fact]

@@ -1,13 +1,16 @@
 using MelveVo.Plugin.Misc.WixMigrationToolkit.Domain;
 using MelveVo.Plugin.Misc.WixMigrationToolkit.Services;
+using MelveVo.Plugin.Misc.WixMigrationToolkit.Services.Helpers;
 using MelveVo.Plugin.Misc.WixMigrationToolkit.Services.Jobs;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Customers;
+using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Messages;
 using Nop.Data;
 using Nop.Services.Common;
 using Nop.Services.Configuration;
+using Nop.Services.Directory;
 using Nop.Services.Stores;
 
 namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Tests;
@@ -172,5 +175,18 @@ public class MigrationServicesTests
         Assert.Equal("shop", MigrationSettingsService.NormalizePrefix("/Shop/", WixMigrationSettings.DefaultProductUrlPrefix));
         Assert.Equal("product-page", MigrationSettingsService.NormalizePrefix(" ", WixMigrationSettings.DefaultProductUrlPrefix));
         Assert.False(MigrationSettingsService.HasCredentials(new WixMigrationSettings { ApiKey = "key", SiteId = " " }));
+    }
+
+    [Fact]
+    public async Task DimensionsConvertOntoAStockBaseDimension()
+    {
+        await using var scope = _host.CreateScope();
+        var dimensions = scope.ServiceProvider.GetRequiredService<IRepository<MeasureDimension>>();
+        var inches = new MeasureDimension { SystemKeyword = "inches", Ratio = 1m };
+        await dimensions.InsertAsync(inches);
+        await dimensions.InsertAsync(new MeasureDimension { SystemKeyword = "meters", Ratio = 0.0254m });
+
+        var helper = new DimensionHelper(scope.ServiceProvider.GetRequiredService<IMeasureService>(), new MeasureSettings { BaseDimensionId = inches.Id });
+        Assert.Equal((12m, true), await helper.ToBaseDimensionAsync(1, "FEET"));
     }
 }
