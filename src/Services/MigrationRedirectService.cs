@@ -309,10 +309,10 @@ public class MigrationRedirectService
             var entityId = map.NopEntityId;
 
             //such an entity resolves to the path of its parent entity
-            if (entityName == nameof(NewsItem) && map.ParentNopEntityId > 0)
+            if (entityName == nameof(NewsComment) && map.ParentNopEntityId > 0)
             {
                 entityId = map.ParentNopEntityId;
-                entityName = nameof(NewsComment);
+                entityName = nameof(NewsItem);
             }
 
             var resolvedPath = await GetEntityPathAsync(entityName, entityId);
@@ -347,7 +347,7 @@ public class MigrationRedirectService
             return NopRoutePrefixes.Contains(parts[0]) ||
                 (_seoSettings.ReservedUrlRecordSlugs ?? new List<string>()).Contains(parts[0], StringComparer.OrdinalIgnoreCase);
 
-        return NopRoutePrefixes.Contains(parts[0]) || NopRoutePaths.Contains($"/{parts[0]}/{parts[1]}");
+        return NopRoutePrefixes.Contains(parts[0]) || NopRoutePaths.Contains($"{parts[0]}/{parts[1]}");
     }
 
     /// <summary>
@@ -642,7 +642,8 @@ public class MigrationRedirectService
         if (now - state.LastFlushUtc < TimeSpan.FromSeconds(10))
             return;
 
-        _hitTracking[redirectId] = (0, now);
+        if (!_hitTracking.TryUpdate(redirectId, (0, now), state))
+            return;
 
         var redirect = await _redirectRepository.GetByIdAsync(redirectId);
         if (redirect is null)

@@ -59,7 +59,7 @@ public class WixMigrationMapController : BaseAdminController
             nameof(Nop.Core.Domain.Common.Address) => "Admin/Customer/AddressEdit",
             nameof(Nop.Core.Domain.Customers.CustomerRole) => "Admin/CustomerRole/Edit",
             nameof(Nop.Core.Domain.Orders.Order) => "Admin/Order/Edit",
-            nameof(Nop.Core.Domain.Media.Picture) => "Admin/Product/ProductUpdate",
+            nameof(Nop.Core.Domain.Media.Picture) when map.ParentNopEntityId > 0 => "Admin/Product/Edit",
             nameof(Nop.Core.Domain.Discounts.Discount) => "Admin/Discount/Edit",
             nameof(Nop.Core.Domain.Blogs.BlogPost) => "Admin/Blog/BlogPostEdit",
             nameof(Nop.Core.Domain.News.NewsItem) => "Admin/News/NewsItemEdit",
@@ -69,7 +69,7 @@ public class WixMigrationMapController : BaseAdminController
         if (path is null)
             return null;
 
-        var entityId = map.EntityType is WixEntityType.ProductVariant or WixEntityType.CustomerAddress or WixEntityType.OrderLineItem
+        var entityId = map.EntityType is WixEntityType.ProductVariant or WixEntityType.CustomerAddress or WixEntityType.OrderLineItem or WixEntityType.ProductMedia
             && map.ParentNopEntityId > 0
                 ? map.ParentNopEntityId
                 : map.NopEntityId;
@@ -96,7 +96,7 @@ public class WixMigrationMapController : BaseAdminController
     [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
     public async Task<IActionResult> List(int? runId = null)
     {
-        var allText = await _localizationService.GetResourceAsync("Admin.Catalog.Attributes.AttributeValues.Fields.Name.Aggregated");
+        var allText = await _localizationService.GetResourceAsync("Admin.MelveVo.Plugin.Misc.WixMigrationToolkit.Search.All");
 
         var searchModel = new MapSearchModel { RunId = runId > 0 ? runId : null };
         searchModel.SetGridPageSize();

@@ -102,11 +102,13 @@ public class WixMigrationRunController : BaseAdminController
     {
         var timeZone = await _dateTimeHelper.GetCurrentTimeZoneAsync();
 
-        if (model.OrdersFromDate.HasValue)
-            settings.OrdersFromDateUtc = _dateTimeHelper.ConvertToUtcTime(model.OrdersFromDate.Value, timeZone);
+        settings.OrdersFromDateUtc = model.OrdersFromDate.HasValue
+            ? _dateTimeHelper.ConvertToUtcTime(model.OrdersFromDate.Value, timeZone)
+            : null;
 
-        if (model.OrdersToDate.HasValue)
-            settings.OrdersToDateUtc = _dateTimeHelper.ConvertToUtcTime(model.OrdersToDate.Value.Date.AddDays(1), timeZone);
+        settings.OrdersToDateUtc = model.OrdersToDate.HasValue
+            ? _dateTimeHelper.ConvertToUtcTime(model.OrdersToDate.Value.Date.AddDays(1), timeZone)
+            : null;
     }
 
     /// <summary>

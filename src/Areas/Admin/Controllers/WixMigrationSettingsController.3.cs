@@ -155,7 +155,7 @@ public partial class WixMigrationSettingsController : BaseAdminController
             StagingRetentionDays = storeOverride.StagingRetentionDays,
             PasswordRecoveryBatchSize = storeOverride.PasswordRecoveryBatchSize,
             LogRetentionDays = storeOverride.LogRetentionDays,
-            showDebugInfo = storeOverride.showDebugInfo,
+            showDebugInfo = showDebugInfo || storeOverride.showDebugInfo,
         #endregion
         #region Footer
             IsConfigured = MigrationSettingsService.HasCredentials(settings),
