@@ -103,7 +103,9 @@ public class ContentMigratorTests
             ["blog_tags"] = $$"""[{"_id":"t{{id}}","label":"Summer{{id}}","slug":"summer-{{id}}","url":{"base":"https://shop.example.com","path":"/hashtags/summer-{{id}}"} }]""",
             ["blog_posts"] = $$"""
                 [{"id":"p{{id}}","slug":"hello-{{id}}","title":"Hello {{id}}","firstPublishedDate":"2024-03-01T10:00:00Z",
-                  "richContent":{"nodes":[{"type":"IMAGE","imageData":{"image":"img{{id}}.jpg"} }]},
+                  "richContent":{"nodes":[{"type":"IMAGE","imageData":{"image":"img{{id}}.jpg"} },
+                    {"type":"TABLE","headerRow":true,"rows":[{"cells":[{"nodes":[{"type":"TEXT","text":"Size"}]},{"nodes":[{"type":"TEXT","text":"Fit"}]}]},
+                      {"cells":[{"nodes":[{"type":"TEXT","text":"S"}]},{"nodes":[{"type":"TEXT","text":"Slim"}]}]}]}]},
                   "hashtags":["#Summer{{id}}"],"url":{"base":"https://shop.example.com","path":"/post/hello-{{id}}"} }]
                 """,
             ["comments"] = $$"""[{"_id":"m{{id}}","targetId":"p{{id}}","status":"APPROVED","commentText":"Nice post","nickname":"Ann"}]"""
@@ -129,6 +131,7 @@ public class ContentMigratorTests
         var image = await maps.GetAsync(h.Context.StoreId, WixKey.ForImage("https://static.wixstatic.com/media/img" + id + ".jpg"));
         Assert.Equal(NopEntityNames.Picture, image.NopEntityName);
         Assert.DoesNotContain("wixstatic", post.Body);
+        Assert.Contains("<tr><th>Size</th><th>Fit</th></tr><tr><td>S</td><td>Slim</td></tr>", post.Body);
         var commentMap = await maps.GetAsync(h.Context.StoreId, WixKey.For("bcom", "m" + id));
         Assert.Equal(post.Id, commentMap.ParentNopEntityId);
         Assert.Equal(post.Id, (await h.Get<IBlogService>().GetBlogCommentByIdAsync(commentMap.NopEntityId)).BlogPostId);

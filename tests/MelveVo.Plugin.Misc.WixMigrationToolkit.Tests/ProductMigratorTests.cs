@@ -126,7 +126,7 @@ public class ProductMigratorTests
         await using var inventory = await MigratorHarness.CreateAsync(_host, MigrationStepType.Inventory);
         inventory.Context.Site = h.Context.Site;
         inventory.Context.CatalogSource = new WixCatalogV1Source(new MigratorHarness.FakeReader(new() { ["inventory"] = $$$"""
-            [{"productId":"{{{pid}}}","variants":[{"variantId":"red","quantity":7},{"variantId":"blue","trackQuantity":false,"inStock":false}]}]
+            [{"productId":"{{{pid}}}","inStock":true,"variants":[{"variantId":"red","quantity":7},{"variantId":"blue","trackQuantity":false,"inStock":false}]}]
             """ }), null);
         var inventoryMigrator = inventory.Create<InventoryMigrator>();
         await inventoryMigrator.ExtractAsync(inventory.Context);

@@ -265,7 +265,7 @@ public partial class RicosHtmlConverter
             var cellIndex = 0;
             foreach (var cell in WixJson.Nodes(row, "cells"))
             {
-                var tag = headColumn && rowIndex == 0 || headRow && cellIndex == 0 ? "th" : "td";
+                var tag = headRow && rowIndex == 0 || headColumn && cellIndex == 0 ? "th" : "td";
                 var attrs = new StringBuilder();
                 var colspan = WixJson.Int(cell, "colspan") ?? 1;
                 var rowspan = WixJson.Int(cell, "rowspan") ?? 1;
@@ -447,10 +447,10 @@ public partial class RicosHtmlConverter
                                   ?? WixMedia.VideoUrl(video.HasValue ? WixJson.Str(video.Value, "files") : null);
                         var poster = MediaUrl(WixJson.Get(videoData, "thumbnail"));
                         if (state.Options.HostedVideosAsLinks && !string.IsNullOrEmpty(url))
-                            embed = "<video class=\"wix-video\" controls src=\"" + Encode(url) + "\"" + (string.IsNullOrEmpty(poster) ? string.Empty : " poster=\"" + Encode(poster) + "\"") + "></video>";
+                            embed = "<a class=\"wix-video\" href=\"" + Encode(url) + "\">" + (string.IsNullOrEmpty(poster) ? Encode(WixJson.Str(videoData, "title") ?? url) : ImageTag(poster, WixJson.Str(videoData, "title") ?? string.Empty, null, null)) + "</a>";
                         else
                         {
-                            state.Note("video", "Hosted Wix video re-rendered as a link to its stored URL or poster.");
+                            state.Note("video", "Hosted Wix video re-rendered as its poster image.");
                             embed = string.IsNullOrEmpty(poster) ? string.Empty : ImageTag(poster, WixJson.Str(videoData, "title") ?? string.Empty, null, null);
                         }
                     }

@@ -326,7 +326,7 @@ public class WixCatalogV1Source : WixCatalogSourceBase, IWixCatalogSource
                 ["hasSingleVariant"] = treatSingle,
                 ["quantity"] = WixJson.Int(variant, "quantity") ?? 0,
                 ["trackQuantity"] = WixJson.Bool(variant, "trackQuantity", true),
-                ["inStock"] = parentDefaultInStock || WixJson.Bool(variant, "inStock", false),
+                ["inStock"] = WixJson.Bool(variant, "inStock", parentDefaultInStock),
                 ["customerUserGroups"] = new JsonArray()
             });
         return new JsonObject { ["productId"] = Text(WixJson.Str(item, "productId") ?? WixJson.Str(item, "catalogItemId")), ["guid"] = Text(WixJson.Str(item, "_id")), ["variants"] = variants };
