@@ -51,7 +51,7 @@ public class DimensionHelper
             return perUnit;
         }
 
-        var lengthDimension = await _measureService.GetMeasureDimensionBySystemKeywordAsync("length");
+        var lengthDimension = await _measureService.GetMeasureDimensionBySystemKeywordAsync("meters");
 
         if (lengthDimension != null && lengthDimension.Ratio > 0)
         {
@@ -95,7 +95,7 @@ public class DimensionHelper
         ["CM"] = 0.01m,
         ["MM"] = 0.001m,
         ["INCH"] = 0.0254m,
-        ["FEET"] = 0.9144m
+        ["FEET"] = 0.3048m
     };
 
     private static readonly Dictionary<string, decimal> LengthBase = 

@@ -12,13 +12,13 @@ public static class HtmlHelper
     private static readonly Regex _htmlStartCommentsWithCloseTag = new(@"</?![a-z]*", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex _htmlInvalidTagsRegex = new(@"<(html|head|title|meta|body|frame|script|style|xml|link|iframe)([^>]*)(>([\s\S]*?)<\/(html|head|title|meta|body|frame|script|style|xml|link|iframe)([^>]*)>|>|(?:/>))", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex _htmlBlockTagsRegex = new(@"<(html|head|title|meta|body|frame|script|style|xml|link|iframe)([^>]*)(>([\s\S]*?)<\/(html|head|title|meta|body|frame|script|style|xml|link|iframe)([^>]*)>|>|(?:/>))", RegexOptions.Compiled);
-    private static readonly Regex _htmlTagRegex = new(@"<[/]*([a-z0-9]+)([^>]*)>", RegexOptions.Compiled, TimeSpan.FromSeconds(2));
-    private static readonly Regex _htmlTagStripRegex = new(@"<[/]*([a-z0-9]+)([^>]*)>", RegexOptions.Compiled);
+    private static readonly Regex _htmlTagRegex = new(@"<[/]*([a-z0-9]+)([^>]*)>", RegexOptions.IgnoreCase | RegexOptions.Compiled, TimeSpan.FromSeconds(2));
+    private static readonly Regex _htmlTagStripRegex = new(@"<[/]*([a-z0-9]+)([^>]*)>", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex _htmlImgTagRegex = new(@"<[/]*([a-z0-9]+)([^>]*)>", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex _htmlAttributesRegex = new(@"\s*([^\s/>][^\s/>=]*)(?:\s*=\s*(""[^""]*""|'[^']*'|[^\s>]+))?", RegexOptions.Compiled, TimeSpan.FromSeconds(2));
     private static readonly Regex _htmlEntityRegex = new(@"&#(?:[xX][0-9a-fA-F]+|[0-9]+);", RegexOptions.Compiled);
     private static readonly Regex _htmlEntityBoolRegex = new(@"&#(?:x([a-fA-F0-9]+)|([0-9]+));", RegexOptions.Compiled);
-    private static readonly Regex _linkHrefRegex = new(@"<[a]\s.*?(href)[*]?\=[""']?.+?>.*?</[a]>", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+    private static readonly Regex _linkHrefRegex = new(@"<[a]\s.*?href[*]?\=[""']?.+?>(.*?)</[a]>", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex _htmlImgSrcRegex = new(@"<img(.*?)src\s*=\s*\""(?<src>.*?)\""", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex _htmlImgSrcDataRegex = new(@"<img(.*?)data-image-url\s*=\s*\""(?<src>.*?)\""", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
@@ -49,9 +49,9 @@ public static class HtmlHelper
         return urlText.StartsWith("javascript", StringComparison.Ordinal) ||
                urlText.StartsWith("livescript", StringComparison.Ordinal) ||
                urlText.StartsWith("vbscript", StringComparison.Ordinal) ||
-               urlText.StartsWith("expression", StringComparison.Ordinal) &&
-               (!urlText.StartsWith("data", StringComparison.Ordinal) ||
-                urlText.StartsWith("data:image/", StringComparison.Ordinal));
+               urlText.StartsWith("expression", StringComparison.Ordinal) ||
+               urlText.StartsWith("data:", StringComparison.Ordinal) &&
+               !urlText.StartsWith("data:image/", StringComparison.Ordinal);
     }
 
     private static string ProcessTag(Match tagMatch)
@@ -168,6 +168,7 @@ public static class HtmlHelper
             .Replace("<code>", string.Empty)
             .Replace("</code>", string.Empty)
             .Replace("<pre>", string.Empty)
+            .Replace("</pre>", string.Empty)
             .Trim();
     }
 
