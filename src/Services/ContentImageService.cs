@@ -173,7 +173,7 @@ public class ContentImageService
 					var picture = await _pictureService.InsertPictureAsync(result.Bytes, result.MimeType, seo, null, null, true, validateBinary: !isSvg);
 
 					var sourcePayloadJson = JsonSerializer.Serialize(
-						new Dictionary<string, string> { ["contentType"] = first.Url });
+						new Dictionary<string, string> { ["sourceUrl"] = first.Url });
 
 					await _mapService.SaveAsync(context.StoreId, WixEntityType.ProductMedia, first.Key, NopEntityNames.Picture,
 						picture.Id, context.Run.Id, true, null, 0, null, null, sourcePayloadJson, null);

@@ -97,7 +97,7 @@ public class CustomerInventoryMigratorTests
             settings.ImportDiscounts = true;
             settings.ImportDiscountRules = true;
         });
-        var (coupon, rule, product, category) = (NewId(), NewId(), NewId(), NewId());
+        var (coupon, rule, fixedRule, product, category) = (NewId(), NewId(), NewId(), NewId(), NewId());
         var maps = h.Get<MigrationMapService>();
         await maps.SaveAsync(h.Context.StoreId, WixEntityType.Product, WixKey.For(WixKey.Product, product), nameof(Product), 7101, h.Context.Run.Id);
         await maps.SaveAsync(h.Context.StoreId, WixEntityType.Category, WixKey.For(WixKey.Category, category), nameof(Category), 7201, h.Context.Run.Id);
@@ -109,14 +109,15 @@ public class CustomerInventoryMigratorTests
                 """,
             ["discount_rules"] = $$$"""
                 [{"_id":"{{{rule}}}","name":"Shoes deal","status":"ACTIVE",
-                  "discounts":[{"type":"PERCENTAGE","appliesTo":"SPECIFIC_ITEMS","discountValue":15,"conditions":[{"categories":["{{{category}}}"]}]}]}]
+                  "discounts":[{"type":"PERCENTAGE","appliesTo":"SPECIFIC_ITEMS","discountValue":15,"conditions":[{"categories":["{{{category}}}"]}]}]},
+                 {"_id":"{{{fixedRule}}}","name":"Five off","status":"ACTIVE","discounts":[{"type":"FIXED_AMOUNT","discountValue":5}]}]
                 """
         }));
 
         await migrator.ExtractAsync(h.Context);
         await h.LoadAsync(migrator);
 
-        AssertLoaded(h, inserted: 2);
+        AssertLoaded(h, inserted: 3);
         var discounts = h.Get<IDiscountService>();
         var couponDiscount = await discounts.GetDiscountByIdAsync((await MapAsync(h, WixKey.For(WixKey.Coupon, coupon))).NopEntityId);
         Assert.Equal(("Spring sale (SAVE10)", "SAVE10", true, 10m), (couponDiscount.Name, couponDiscount.CouponCode, couponDiscount.RequiresCouponCode, couponDiscount.DiscountPercentage));
@@ -127,6 +128,8 @@ public class CustomerInventoryMigratorTests
         Assert.Equal(("Shoes deal", false, 15m, true), (ruleDiscount.Name, ruleDiscount.RequiresCouponCode, ruleDiscount.DiscountPercentage, ruleDiscount.IsActive));
         Assert.NotNull(await h.Get<ICategoryService>().GetDiscountAppliedToCategoryAsync(7201, ruleDiscount.Id));
         Assert.Equal(MigrationMapService.Store, ruleMap.NopEntityName);
+        var fixedDiscount = await discounts.GetDiscountByIdAsync((await MapAsync(h, WixKey.For(WixKey.DiscountRule, fixedRule))).NopEntityId);
+        Assert.Equal((false, 5m, 0m), (fixedDiscount.UsePercentage, fixedDiscount.DiscountAmount, fixedDiscount.DiscountPercentage));
     }
 
     [Fact]

@@ -253,7 +253,7 @@ public class CustomerMigrator : EntityMigratorBase
             FirstName = WixJson.Str(contact, "info.name.first"),
             LastName = WixJson.Str(contact, "info.name.last"),
             Phone = WixJson.Str(contact, "primaryInfo.phone") ?? WixJson.Str(contact, "info.phones.items[0].phone") ??
-                WixJson.Str(contact, "info.phones.items[0].countryCode") ?? FirstPhone(WixJson.Nodes(contact, "phones")),
+                FirstPhone(WixJson.Nodes(contact, "info.phones.items")) ?? FirstPhone(WixJson.Nodes(contact, "phones")),
             Company = WixJson.Str(contact, "info.company"),
             JobTitle = WixJson.Str(contact, "info.jobTitle"),
             BirthDate = WixJson.Str(contact, "info.birthdate"),

@@ -286,7 +286,7 @@ public class DiscountMigrator : EntityMigratorBase
             return LoadResult.Skipped($"{type} is not supported.", 0);
         }
 
-        if (type == "BUY_X_GET_Y_FREE" && IsCurrencyBlocked(context, context.SiteCurrency, context.Site?.CurrencyCode))
+        if (type == "FIXED_AMOUNT" && IsCurrencyBlocked(context, context.SiteCurrency, context.Site?.CurrencyCode))
             return LoadResult.Skipped("Rule amount is in a blocked currency.", 0);
 
         var hash = MigrationMapService.GetContentHash(row.Json);
@@ -334,7 +334,7 @@ public class DiscountMigrator : EntityMigratorBase
                 ? DiscountType.AssignedToCategories
                 : DiscountType.AssignedToOrderSubTotal; // The whole order, when no items are named.
 
-        if (type == "BUY_X_GET_Y_FREE")
+        if (type == "FIXED_AMOUNT")
         {
             discount.UsePercentage = false;
             discount.DiscountAmount = await ToPrimaryAsync(context, WixJson.Dec(rule, "discountValue") ?? 0);

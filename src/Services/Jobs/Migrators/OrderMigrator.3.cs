@@ -31,16 +31,16 @@ public partial class OrderMigrator : EntityMigratorBase
             loadOne: (row, json) => LoadOrderAsync(context, row, json));
     }
 
-    protected static (string Name, string Sku) DescribeLine(JsonElement line)
+    protected static (string Name, string Value) DescribeLine(JsonElement line)
     {
-        var name = WixJson.Str(line, "description")
+        var name = WixJson.Str(line, "name.original")
+                   ?? WixJson.Str(line, "description")
                    ?? WixJson.Str(line, "productName.name")
                    ?? WixJson.Str(line, "productName");
-        var sku = WixJson.Str(line, "sku") ?? WixJson.Str(line, "priceDescription.sku")
-                  ?? WixJson.Str(line, "catalogReference.productSku")
-                  ?? WixJson.Str(line, "catalogReference.sku")
-                  ?? WixJson.Str(line, "itemWeight.sku")
-                  ?? WixJson.Str(line, "productSku");
-        return (HtmlHelper.SingleLine(name), HtmlHelper.SingleLine(sku));
+        var value = WixJson.Str(line, "plainText.original")
+                    ?? WixJson.Str(line, "colorInfo.original")
+                    ?? WixJson.Str(line, "plainTextValue.original")
+                    ?? WixJson.Str(line, "color");
+        return (HtmlHelper.SingleLine(name), HtmlHelper.SingleLine(value));
     }
 }

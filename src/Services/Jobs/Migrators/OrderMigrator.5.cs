@@ -111,7 +111,8 @@ public partial class OrderMigrator : EntityMigratorBase
                 WixJson.Nodes(refund, "refundTransactions").Select(transaction => WixJson.Str(transaction, "status"))
                     .Where(status => !string.IsNullOrEmpty(status)).Distinct());
             var refundProvider = string.Join(", ",
-                WixJson.Nodes(refund, "refundTransactions").Select(transaction => WixJson.Str(transaction, "provider.name")));
+                WixJson.Nodes(refund, "refundTransactions").Select(transaction => WixJson.Str(transaction, "provider.name"))
+                    .Where(name => !string.IsNullOrEmpty(name)));
             notes.Add(
                 $"Wix refund {WixJson.Str(refund, "id")}: {FormatMoney(refundAmount)}" +
                 (string.IsNullOrEmpty(refundStatus) ? string.Empty : $" ({refundStatus})") +
