@@ -35,10 +35,14 @@ public class ContentMigratorTests
         var id = NewId();
         var key = WixKey.For(WixKey.Category, "m" + id);
         var existing = new Category { Name = "Existing", Published = true };
+        var deleted = new Category { Name = "Deleted", Deleted = true };
         await using (var scope = _host.CreateScope())
         {
             await scope.ServiceProvider.GetRequiredService<ICategoryService>().InsertCategoryAsync(existing);
+            await scope.ServiceProvider.GetRequiredService<ICategoryService>().InsertCategoryAsync(deleted);
             await scope.ServiceProvider.GetRequiredService<IUrlRecordService>().SaveSlugAsync(existing, "match-" + id, 0);
+            //the category an earlier run created for the key has been deleted since
+            await scope.ServiceProvider.GetRequiredService<MigrationMapService>().SaveAsync(1, WixEntityType.Category, key, nameof(Category), deleted.Id, 0, true);
         }
 
         async Task<(MigrationStep Step, MigrationMap Map)> LoadAsync(string name)
@@ -194,8 +198,11 @@ public class ContentMigratorTests
         var target = await h.Get<MigrationRedirectService>().FindByPathAsync(h.Context.StoreId, "/about-" + id);
         Assert.Equal(WixMigrationDefaults.DefaultAssetTarget, target?.path);
         //the post-load report lists the page that has no target
-        var report = Assert.Single(await h.Get<MigrationLogService>().GetLastAsync(h.Context.Run.Id, 50), log => log.Details?.Contains("/about-" + id) == true);
+        var logs = await h.Get<MigrationLogService>().GetLastAsync(h.Context.Run.Id, 50);
+        var report = Assert.Single(logs, log => log.Details?.Contains("/about-" + id) == true);
         Assert.Equal(MigrationLogLevel.Warning, report.LogLevel);
+        //the site's sitemap, a plain URL list, is read as such: the report is the only warning
+        Assert.Equal(report.Id, Assert.Single(logs, log => log.LogLevel == MigrationLogLevel.Warning).Id);
         Assert.DoesNotContain("/shop/shoes-" + id, report.Details);
     }
 

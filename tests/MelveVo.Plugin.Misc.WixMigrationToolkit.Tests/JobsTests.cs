@@ -5,8 +5,10 @@ using MelveVo.Plugin.Misc.WixMigrationToolkit.Services.Jobs;
 using MelveVo.Plugin.Misc.WixMigrationToolkit.Services.Jobs.Migrators;
 using MelveVo.Plugin.Misc.WixMigrationToolkit.Services.Wix;
 using Microsoft.Extensions.DependencyInjection;
+using Nop.Core.Caching;
 using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Customers;
+using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Logging;
 using Nop.Core.Domain.Messages;
 using Nop.Core.Domain.Orders;
@@ -14,7 +16,9 @@ using Nop.Data;
 using Nop.Services.Common;
 using Nop.Services.Configuration;
 using Nop.Services.Directory;
+using Nop.Services.Localization;
 using Nop.Services.ScheduleTasks;
+using Nop.Services.Stores;
 using NopHost;
 
 namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Tests;
@@ -49,6 +53,14 @@ public class JobsTests
         public override Task ExtractAsync(MigrationContext context) => EndExtractAsync(context, 1);
     }
 
+    /// <summary>The settings service, answering the Wix site read with the given site</summary>
+    private sealed class SiteSettings(WixSiteInfo site, CurrencySettings currencySettings, ICurrencyService currencyService, ILocalizationService localizationService,
+        ISettingService settingService, IStaticCacheManager staticCacheManager, IStoreService storeService)
+        : MigrationSettingsService(currencySettings, currencyService, localizationService, settingService, staticCacheManager, storeService)
+    {
+        public override Task<WixSiteInfo> GetSiteInfoAsync(WixMigrationSettings settings, CancellationToken cancellationToken) => Task.FromResult(site);
+    }
+
     /// <summary>Builds the engine with the given migrators built as the harness builds them</summary>
     private static MigrationEngine CreateEngine(MigratorHarness h, params IEntityMigrator[] migrators) =>
         ActivatorUtilities.CreateInstance<MigrationEngine>(h.Services, (IEnumerable<IEntityMigrator>)[h.Create<SiteStep>(), .. migrators]);
@@ -73,6 +85,19 @@ public class JobsTests
         Assert.Equal((MigrationStepStatus.CompletedWithErrors, WixMigrationDefaults.ErrorThresholdMinimumProcessed),
             (steps[MigrationStepType.Customers].Status, steps[MigrationStepType.Customers].Failed));
         Assert.Equal(MigrationStepStatus.Pending, steps[MigrationStepType.GiftCards].Status);
+    }
+
+    [Fact]
+    public async Task SiteStepFailsWhenTheSiteCurrencyIsUnknownInFailStepMode()
+    {
+        await using var h = await MigratorHarness.CreateAsync(_host, MigrationStepType.Orders, settings => settings.UnknownCurrencyMode = UnknownCurrencyMode.FailStep);
+        h.Context.Step = await h.Get<MigrationRunService>().GetOrCreateStepAsync(h.Context.Run.Id, MigrationStepType.Site);
+        var site = new WixSiteInfo { SiteName = "Shop", CurrencyCode = "XTS", CatalogVersion = WixCatalogVersion.V3 };
+        var migrator = ActivatorUtilities.CreateInstance<SiteMigrator>(h.Services,
+            h.CreateServices(settingsService: ActivatorUtilities.CreateInstance<SiteSettings>(h.Services, site)));
+
+        var exception = await Assert.ThrowsAsync<InvalidOperationException>(() => migrator.ExtractAsync(h.Context));
+        Assert.Contains("XTS", exception.Message);
     }
 
     [Fact]

@@ -100,16 +100,16 @@ public sealed class MigratorHarness : IAsyncDisposable
     }
 
     /// <summary>
-    /// The migration services with the Wix client, the site reader and the catalog sources left empty, the given paged reader
-    /// and a downloader, for files and content images, that answers every file
+    /// The migration services with the Wix client, the site reader and the catalog sources left empty, the given paged reader,
+    /// the given settings service if any, and a downloader, for files and content images, that answers every file
     /// </summary>
-    public MigrationServices CreateServices(WixPagedReader reader = null)
+    public MigrationServices CreateServices(WixPagedReader reader = null, MigrationSettingsService settingsService = null)
     {
         var downloader = new FakeDownloader();
         return new(Get<AddressHelper>(), Get<MediaSettings>(), Get<ICurrencyService>(), Get<ICustomerService>(),
             Get<ITaxCategoryService>(), Get<IGenericAttributeService>(), Get<ILocalizationService>(), Get<IPictureService>(), Get<IStoreMappingService>(),
-            Get<IUrlRecordService>(), Get<MigrationLogService>(), Get<MigrationMapService>(), Get<MigrationRunService>(), Get<MigrationSettingsService>(),
-            Get<MigrationStagingService>(), ActivatorUtilities.CreateInstance<ContentImageService>(Services, downloader), Get<RicosHtmlConverter>(), null, downloader, null, reader, null,
+            Get<IUrlRecordService>(), Get<MigrationLogService>(), Get<MigrationMapService>(), Get<MigrationRunService>(), settingsService ?? Get<MigrationSettingsService>(),
+            Get<MigrationStagingService>(), ActivatorUtilities.CreateInstance<ContentImageService>(Services, downloader), Get<RicosHtmlConverter>(), new WixCatalogSourceFactory(null, null), downloader, null, reader, null,
             Get<DimensionHelper>(), Get<SlugHelper>(), Get<WeightHelper>());
     }
 

@@ -101,7 +101,7 @@ public class CategoryMigrator : EntityMigratorBase
                 if (category?.Deleted == true)
                     category = null;
 
-                if (category != null && map == null)
+                if (category != null)
                     createdByPlugin = false;
             }
         }

@@ -246,11 +246,11 @@ public class InventoryMigrator : EntityMigratorBase
 
     public override async Task ExtractAsync(MigrationContext context)
     {
-        // Inventory rides on product variants; with products skipped there is nothing
-        // mapped to apply it to.
+        // Inventory brings the products imported earlier up to date; a run that migrates
+        // the products imports their stock with them.
         if (MigrationRunService.HasStep(context.Run, MigrationStepType.Products))
         {
-            throw new MigrationStepSkippedException("Products were not migrated");
+            throw new MigrationStepSkippedException("Products were migrated in this run with their stock");
         }
 
         await BeginExtractAsync(context);

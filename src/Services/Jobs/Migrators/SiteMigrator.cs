@@ -78,7 +78,7 @@ public class SiteMigrator : EntityMigratorBase
                         await WarnAsync(context, "Site currency " + site.CurrencyCode + " is not a Currency record in this nopCommerce store. "
                             + "The step fails before any data is imported - review the site Currency (Local plugins -> Wix Site Migration) "
                             + "or apply Market Listings mode excluding the Catalog in the Wix Merchant UI, which usually results in a default shop currency.");
-                        return;
+                        throw new InvalidOperationException("Site currency " + site.CurrencyCode + " is not a Currency record in this nopCommerce store.");
 
                     default:
                         await WarnAsync(context, "Site currency " + site.CurrencyCode + " is not a Currency record in this nopCommerce store; "
@@ -176,7 +176,7 @@ public class SiteMigrator : EntityMigratorBase
 
         //advise which selected steps will fail up front instead of mid-run
         var blockedSteps = MigrationSteps.GetSelectableSteps()
-            .Where(stepType => MigrationSteps.IsSelectedBySettings(settings, stepType) && !MigrationRunService.HasStep(context.Run, stepType))
+            .Where(stepType => MigrationSteps.IsSelectedBySettings(settings, stepType) && MigrationRunService.HasStep(context.Run, stepType))
             .Select(stepType => (stepType, reason: site.GetMissingReason(MigrationSteps.GetRequirements(stepType))))
             .Where(item => !string.IsNullOrEmpty(item.reason))
             .Select(item => item.stepType + " (" + item.reason + ")")

@@ -213,6 +213,11 @@ public class SitePageMigrator : EntityMigratorBase
                 .Where(location => location.Split('?')[0].EndsWith(".xml",
                     StringComparison.OrdinalIgnoreCase)));
         }
+        else if (sitemap.reason == null)
+        {
+            // Sitemap сайта — сам список страниц, а не индекс карт.
+            sitemaps.Add(siteUrl + "/sitemap.xml");
+        }
         else
         {
             await LogAsync(context, MigrationLogLevel.Warning,
