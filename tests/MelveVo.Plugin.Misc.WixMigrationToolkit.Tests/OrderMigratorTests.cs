@@ -64,7 +64,7 @@ public class OrderMigratorTests
         var key = WixKey.For(WixEntityType.Order, id);
         await h.StageAsync(WixEntityType.Order, key, OrderJson(id, $"'memberId':'{memberId}','email':'buyer@example.com'", "NOT_PAID", "NOT_FULFILLED",
             $",'appliedDiscounts':[{{'coupon':{{'id':'{couponId}'}}}}],'zendatra_transactions':{{'payments':[{{'id':'p1'," +
-            "'regularPaymentDetails':{'status':'AUTHORIZED','gatewayTransactionId':'tx-1'}}]},'additionalFees':[{'priceWithTax':'2.00'}]," +
+            "'regularPaymentDetails':{'status':'AUTHORIZED','gatewayTransactionId':'tx-1'}}]},'additionalFees':[{'priceWithTax':'2.00','priceBeforeTax':{'amount':'1.60'}}]," +
             "'billingInfo':{'address':{'addressLine':'1 Bill St','city':'Billtown'},'contactDetails':{'firstName':'Bea','phone':'555 0101'}}," +
             "'shippingInfo':{'title':'Post'},'shippingAddress':{'addressLine':'2 Ship Rd','city':'Shipville'}," +
             "'priceSummary':{'total':{'amount':'12.50'},'tax':{'amount':'1.50'},'shipping':{'amount':'4.00'}}"));
@@ -77,7 +77,7 @@ public class OrderMigratorTests
         Assert.Equal("T-" + id, order.CustomOrderNumber);
         Assert.Equal("tx-1", order.AuthorizationTransactionId);
         Assert.Equal((12.50m, 1.50m), (order.OrderTotal, order.OrderTax));
-        Assert.Equal((4m, 4m, 2m, 2m), (order.OrderShippingInclTax, order.OrderShippingExclTax,
+        Assert.Equal((4m, 4m, 2m, 1.60m), (order.OrderShippingInclTax, order.OrderShippingExclTax,
             order.PaymentMethodAdditionalFeeInclTax, order.PaymentMethodAdditionalFeeExclTax));
         var billing = await h.Get<IAddressService>().GetAddressByIdAsync(order.BillingAddressId);
         Assert.Equal(("1 Bill St", "Billtown", "Bea", "555 0101", "buyer@example.com"),

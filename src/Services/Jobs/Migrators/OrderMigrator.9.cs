@@ -128,6 +128,9 @@ public partial class OrderMigrator : EntityMigratorBase
             var additionalFees = WixJson.Nodes(json, "additionalFees").Any()
                 ? WixJson.Nodes(json, "additionalFees").Sum(fee => WixJson.MoneyN(fee, "priceWithTax") ?? WixJson.Money(fee, "totalFee"))
                 : paymentFee;
+            var additionalFeesExclTax = WixJson.Nodes(json, "additionalFees").Any()
+                ? WixJson.Nodes(json, "additionalFees").Sum(fee => WixJson.MoneyN(fee, "priceBeforeTax") ?? WixJson.MoneyN(fee, "priceWithTax") ?? WixJson.Money(fee, "totalFee"))
+                : paymentFee;
             var customStore = new CustomValues();
             customStore.Add(new CustomValue("Wix order ID", sourceKey, CustomValueDisplayLocation.All, false, null));
             customStore.Add(new CustomValue("Wix ID", WixJson.Str(json, "id") ?? string.Empty, CustomValueDisplayLocation.All, false, null));
@@ -157,7 +160,7 @@ public partial class OrderMigrator : EntityMigratorBase
                 OrderShippingInclTax = await ToPrimaryAsync(context, requiresShipping ? shippingAmount : 0m, currencyCode),
                 OrderShippingExclTax = await ToPrimaryAsync(context, requiresShipping ? shippingAmount : 0m, currencyCode),
                 PaymentMethodAdditionalFeeInclTax = await ToPrimaryAsync(context, additionalFees, currencyCode),
-                PaymentMethodAdditionalFeeExclTax = await ToPrimaryAsync(context, additionalFees, currencyCode),
+                PaymentMethodAdditionalFeeExclTax = await ToPrimaryAsync(context, additionalFeesExclTax, currencyCode),
                 TaxRates = string.Join(string.Empty, taxGroups.Select(rate => rate + ";")),
                 OrderTax = await ToPrimaryAsync(context, WixJson.MoneyN(json, "priceSummary.tax.amount") ?? WixJson.Money(json, "tax"), currencyCode),
                 OrderDiscount = 0m,
