@@ -67,7 +67,7 @@ public class OrderMigratorTests
             "'regularPaymentDetails':{'status':'AUTHORIZED','gatewayTransactionId':'tx-1'}}]},'additionalFees':[{'priceWithTax':'2.00','priceBeforeTax':{'amount':'1.60'}}]," +
             "'billingInfo':{'address':{'addressLine':'1 Bill St','city':'Billtown'},'contactDetails':{'firstName':'Bea','phone':'555 0101'}}," +
             "'shippingInfo':{'title':'Post'},'shippingAddress':{'addressLine':'2 Ship Rd','city':'Shipville'}," +
-            "'priceSummary':{'total':{'amount':'12.50'},'tax':{'amount':'1.50'},'shipping':{'amount':'4.00'}}"));
+            "'priceSummary':{'total':{'amount':'7.10'},'tax':{'amount':'1.50'},'shipping':{'amount':'4.00'}}"));
 
         await h.LoadAsync(h.Create<OrderMigrator>());
 
@@ -76,7 +76,7 @@ public class OrderMigratorTests
         Assert.Equal(member.Id, order.CustomerId);
         Assert.Equal("T-" + id, order.CustomOrderNumber);
         Assert.Equal("tx-1", order.AuthorizationTransactionId);
-        Assert.Equal((12.50m, 1.50m), (order.OrderTotal, order.OrderTax));
+        Assert.Equal((7.10m, 1.50m), (order.OrderTotal, order.OrderTax));
         Assert.Equal((4m, 4m, 2m, 1.60m), (order.OrderShippingInclTax, order.OrderShippingExclTax,
             order.PaymentMethodAdditionalFeeInclTax, order.PaymentMethodAdditionalFeeExclTax));
         var billing = await h.Get<IAddressService>().GetAddressByIdAsync(order.BillingAddressId);
@@ -86,6 +86,7 @@ public class OrderMigratorTests
         Assert.Equal(("2 Ship Rd", "Shipville", "buyer@example.com"), (shipping.Address1, shipping.City, shipping.Email));
         Assert.Equal(1, (await h.Get<IDiscountService>().GetAllDiscountUsageHistoryAsync(discount.Id, order.Id)).TotalCount);
         Assert.Equal(new DateTime(2021, 3, 4, 5, 6, 7, DateTimeKind.Utc), h.Context.Bag["OrdersCreated"]);
+        Assert.DoesNotContain(await h.Get<MigrationLogService>().GetLastAsync(h.Context.Run.Id, 50), log => log.Message.Contains("totals differ"));
     }
 
     [Fact]

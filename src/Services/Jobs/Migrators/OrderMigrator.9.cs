@@ -216,9 +216,9 @@ public partial class OrderMigrator : EntityMigratorBase
                 await _orderService.UpdateOrderAsync(order);
             }
 
-            var expected = (pricesIncludeTax ? order.OrderSubtotalInclTax + order.OrderShippingInclTax
-                    : order.OrderSubtotalExclTax + order.OrderShippingExclTax + order.OrderTax)
-                - order.OrderSubTotalDiscountInclTax + order.PaymentMethodAdditionalFeeInclTax;
+            var expected = (pricesIncludeTax ? order.OrderSubtotalInclTax + order.OrderShippingInclTax + order.PaymentMethodAdditionalFeeInclTax
+                    : order.OrderSubtotalExclTax + order.OrderShippingExclTax + order.PaymentMethodAdditionalFeeExclTax + order.OrderTax)
+                - order.OrderSubTotalDiscountInclTax;
             if (Math.Abs(expected - order.OrderTotal) > 0.05m)
                 await WarnAsync(context,
                     $"Order {sourceKey} totals differ from the imported total by {(order.OrderTotal - expected).ToString("0.00", CultureInfo.InvariantCulture)}."
