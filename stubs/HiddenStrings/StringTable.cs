@@ -1,4 +1,4 @@
-// Stand-in for the plugin's hidden-string table behind StringTable.Get("", N) in OrderMigrator.4.cs: it decodes
+// Stand-in for the plugin's hidden-string table behind StringTable.Get("", N) in OrderMigrator.ItemsAndAddresses.cs: it decodes
 // nothing and returns its first argument (the empty string). The real strings cannot be had here (see shared/DESIGN.md).
 internal static class StringTable
 {
