@@ -100,7 +100,7 @@ public class ProductMigratorTests
         Assert.Equal(("Tee", "TEE-" + id, 22m, true, ManageInventoryMethod.ManageStockByAttributes),
             (product.Name, product.Sku, product.Price, product.Published, product.ManageInventoryMethod));
         Assert.Equal("tee-" + id, await h.Get<IUrlRecordService>().GetActiveSlugAsync(product.Id, nameof(Product), 0));
-        Assert.Equal("/tee-" + id, ((IDictionary<string, string>)h.Context.Bag[MigrationFileService.ProductUrlLookupKey])[pid]);
+        Assert.Equal("/tee-" + id, ((IDictionary<string, string>)h.Context.Bag[RicosLinkKeys.ProductUrlLookupKey])[pid]);
         Assert.Single(await h.Get<IProductService>().GetProductPicturesByProductIdAsync(product.Id));
         Assert.Equal(category.Id, Assert.Single(await h.Get<ICategoryService>().GetProductCategoriesByProductIdAsync(product.Id)).CategoryId);
         Assert.Equal(await maps.GetNopIdAsync(h.Context.StoreId, WixKey.StagingKey(brand.SourceKey)),

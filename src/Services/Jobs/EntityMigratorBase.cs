@@ -604,7 +604,7 @@ public abstract class EntityMigratorBase : IEntityMigrator
         };
 
         // An optional per-run lookup (product id -> URL) lets the converter resolve product references.
-        if (context.Bag.TryGetValue(MigrationFileService.ProductUrlLookupKey, out var lookup) &&
+        if (context.Bag.TryGetValue(RicosLinkKeys.ProductUrlLookupKey, out var lookup) &&
             lookup is IDictionary<string, string> productUrls)
         {
             ricosOptions.ProductUrl = id => !string.IsNullOrEmpty(id) && productUrls.TryGetValue(id, out var url)
@@ -784,7 +784,7 @@ public abstract class EntityMigratorBase : IEntityMigrator
         if (download.bytes == null || !IsSvg(download.mimeType) || _services.MediaSettings.AllowSvgUploads)
             return download;
 
-        return (null, null, WixMediaDescriptor.SvgRejectedMessage);
+        return (null, null, WixMediaMessages.SvgRejectedMessage);
     }
 
     /// <summary>Inserts a picture; binary validation is skipped for SVG images.</summary>

@@ -16,7 +16,7 @@ public static class NopEntityNames
 /// <summary>
 /// Keys of the run bag that the file and link handling shares
 /// </summary>
-public static class MigrationFileService
+public static class RicosLinkKeys
 {
     /// <summary>The bag key of the product id (or slug) to product URL lookup that Ricos product links use</summary>
     public const string ProductUrlLookupKey = "product-url-lookup";
@@ -25,7 +25,7 @@ public static class MigrationFileService
 /// <summary>
 /// Messages about Wix media
 /// </summary>
-public static class WixMediaDescriptor
+public static class WixMediaMessages
 {
     /// <summary>The error of an SVG image when the store does not allow SVG uploads</summary>
     public const string SvgRejectedMessage = "SVG images are not allowed by the media settings (AllowSvgUploads).";
@@ -52,7 +52,7 @@ public static class MigrationCacheKeys
 /// <summary>
 /// Keys of the customer step's cached values and once-per-run messages
 /// </summary>
-public static class Statistics
+public static class CustomerBagKeys
 {
     /// <summary>The customer roles by name</summary>
     public const string RolesByName = "customer-roles-by-name";

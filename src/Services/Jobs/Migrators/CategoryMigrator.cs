@@ -270,7 +270,7 @@ public class CategoryMigrator : EntityMigratorBase
 
     #endregion
 
-    #region IMigrator
+    #region IEntityMigrator
 
     public override async Task ExtractAsync(MigrationContext context)
     {

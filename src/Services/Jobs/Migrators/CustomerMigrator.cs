@@ -51,7 +51,7 @@ public class CustomerMigrator : EntityMigratorBase
             return null;
 
         systemName = CommonHelper.EnsureMaximumLength(systemName.Trim(), 255);
-        var roles = await context.GetOrAddAsync(Statistics.RolesByName, () =>
+        var roles = await context.GetOrAddAsync(CustomerBagKeys.RolesByName, () =>
             Task.FromResult(new Dictionary<string, CustomerRole>(StringComparer.OrdinalIgnoreCase)));
         if (roles.TryGetValue(systemName, out var cached))
             return cached;
@@ -156,12 +156,12 @@ public class CustomerMigrator : EntityMigratorBase
 
     protected async Task<bool> SubscribeAsync(MigrationContext context, string email, int languageId, DateTime createdOnUtc)
     {
-        var typeId = await context.GetOrAddAsync(Statistics.NewsletterType, async () =>
+        var typeId = await context.GetOrAddAsync(CustomerBagKeys.NewsletterType, async () =>
             (await _newsLetterSubscriptionTypeService.GetAllNewsLetterSubscriptionTypesAsync(context.StoreId))
                 .OrderBy(type => type.DisplayOrder).FirstOrDefault()?.Id ?? 0);
         if (typeId == 0)
         {
-            await WarnOnceAsync(context, Statistics.NewsletterType, "No newsletter subscription type is available.");
+            await WarnOnceAsync(context, CustomerBagKeys.NewsletterType, "No newsletter subscription type is available.");
             return false;
         }
 
@@ -381,7 +381,7 @@ public class CustomerMigrator : EntityMigratorBase
         if (!settings.ImportCustomersWithoutEmail)
             return (null, true);
 
-        await WarnOnceAsync(context, Statistics.GeneratedEmails, "Some contacts had no email address; the configured fallback was used.");
+        await WarnOnceAsync(context, CustomerBagKeys.GeneratedEmails, "Some contacts had no email address; the configured fallback was used.");
         return ($"{WixMigrationDefaults.FallbackEmailPrefix}{id}@{WixMigrationDefaults.PlaceholderEmailDomain}", true);
     }
 

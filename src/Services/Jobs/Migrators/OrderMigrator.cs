@@ -125,7 +125,7 @@ public partial class OrderMigrator : EntityMigratorBase
                 {
                     transactionsRetry = true;
                     foreach (var id in chunk)
-                        childrenMissing.TryAdd(id, MigrationCheckpointPrefixes.Transactions);
+                        childrenMissing.TryAdd(id, OrderChildParts.Transactions);
                 }
             }
 
@@ -143,7 +143,7 @@ public partial class OrderMigrator : EntityMigratorBase
                 {
                     fulfillmentsRetry = true;
                     foreach (var id in chunk)
-                        childrenMissing.TryAdd(id, MigrationCheckpointPrefixes.Fulfillments);
+                        childrenMissing.TryAdd(id, OrderChildParts.Fulfillments);
                 }
             }
         }

@@ -86,7 +86,7 @@ public static class WixResultKeys
 /// <summary>
 /// The order parts whose read failed, as flagged on an order
 /// </summary>
-public static class MigrationCheckpointPrefixes
+public static class OrderChildParts
 {
     /// <summary>The order's transactions</summary>
     public const string Transactions = "transactions";

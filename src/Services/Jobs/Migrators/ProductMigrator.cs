@@ -601,7 +601,7 @@ public class ProductMigrator : EntityMigratorBase
 
     #endregion
 
-    #region IMigrator
+    #region IEntityMigrator
 
     public override async Task ExtractAsync(MigrationContext context)
     {
@@ -640,7 +640,7 @@ public class ProductMigrator : EntityMigratorBase
                 productUrls[map.Slug] = "/" + slug;
         }
 
-        context.Bag[MigrationFileService.ProductUrlLookupKey] = productUrls;
+        context.Bag[RicosLinkKeys.ProductUrlLookupKey] = productUrls;
     }
 
     #endregion
