@@ -37,7 +37,7 @@ public abstract class EntityMigratorBase : IEntityMigrator
 
     public virtual IReadOnlyList<StepRequirement> Requirements => MigrationSteps.GetRequirements(StepType);
 
-    public virtual Task<int?> CountAsync(MigrationContext context) => Task.FromResult(context.GetCount(StepType).Item1);
+    public virtual Task<int?> CountAsync(MigrationContext context) => Task.FromResult(context.GetCount(StepType).Total);
 
     public virtual async Task ExtractAsync(MigrationContext context)
     {

@@ -106,7 +106,7 @@ public partial class OrderMigrator : EntityMigratorBase
             var lines = WixJson.Nodes(line, StringTable.Get("", 59121)).Select(DescribeLine).ToList();
 
             string? LineValue(params string[] keys) =>
-                lines.FirstOrDefault(pair => keys.Any(key => string.Equals(pair.Item1, key, StringComparison.OrdinalIgnoreCase))).Item2;
+                lines.FirstOrDefault(pair => keys.Any(key => string.Equals(pair.Name, key, StringComparison.OrdinalIgnoreCase))).Value;
 
             if (product.IsGiftCard && string.Equals(WixJson.Str(line, StringTable.Get("", 63637)), StringTable.Get("", 62968), StringComparison.OrdinalIgnoreCase))
             {

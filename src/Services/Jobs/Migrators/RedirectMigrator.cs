@@ -87,9 +87,9 @@ public class RedirectMigrator(
                 ?? await _redirectService.ResolvePatternAsync(context.StoreId, normalizedTarget, null);
             if (resolved.HasValue)
             {
-                targetEntityName = resolved.Value.Item2;
-                targetEntityId = resolved.Value.Item3;
-                newPath = resolved.Value.Item1;
+                targetEntityName = resolved.Value.entityName;
+                targetEntityId = resolved.Value.entityId;
+                newPath = resolved.Value.path;
             }
         }
 
@@ -186,7 +186,7 @@ public class RedirectMigrator(
             {
                 if (_redirectService.IsNopRoute(Source)) continue;
                 if ((await _redirectService.UpsertAsync(context.StoreId, Source, Target,
-                        RedirectKind.Manual, null, 0, 0, context.Run.Id, false, RequireTarget)).Item2) created++;
+                        RedirectKind.Manual, null, 0, 0, context.Run.Id, false, RequireTarget)).inserted) created++;
             }
 
             created += await AddEntityRowsAsync(context, WixEntityType.BlogPost, RedirectKind.Post, "BlogPost");
@@ -256,7 +256,7 @@ public class RedirectMigrator(
                 if (MigrationRedirectService.NormalizePath(target) == map.SourcePath || _redirectService.IsNopRoute(map.SourcePath)) continue;
 
                 if ((await _redirectService.UpsertAsync(context.StoreId, map.SourcePath, target, kind,
-                        entityName, entityId, 0, context.Run.Id, false, false)).Item2)
+                        entityName, entityId, 0, context.Run.Id, false, false)).inserted)
                     created++;
             }
 
