@@ -175,9 +175,9 @@ public class MigrationJobRunner
     {
         using var scope = _serviceScopeFactory.CreateScope();
         var runService = scope.ServiceProvider.GetRequiredService<MigrationRunService>();
-        var storeSettings = scope.ServiceProvider.GetRequiredService<MigrationSettingsService>();
+        var settingsService = scope.ServiceProvider.GetRequiredService<MigrationSettingsService>();
 
-        var settings = await storeSettings.LoadAsync();
+        var settings = await settingsService.LoadAsync();
         var staleAfter = TimeSpan.FromMinutes(Math.Clamp(settings.StaleAfterMinutes, 1, 60));
 
         return (await runService.GetRunsByStatusAsync(MigrationRunStatus.Running))

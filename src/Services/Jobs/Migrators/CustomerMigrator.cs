@@ -296,7 +296,7 @@ public class CustomerMigrator : EntityMigratorBase
 
         foreach (var parts in data.Addresses)
         {
-            var key = parts.Kind;
+            var key = parts.Key;
             var wix = parts.Address;
             var tag = parts.Tag;
             var built = await _services.AddressHelper.BuildAsync(wix, contact: null, email: customer.Email,
@@ -703,6 +703,6 @@ public class CustomerMigrator : EntityMigratorBase
         /// <summary>
         /// One slot per address the source has, however many.
         /// </summary>
-        public IList<(string Kind, JsonElement Address, string Tag)> Addresses { get; } = [];
+        public IList<(string Key, JsonElement Address, string Tag)> Addresses { get; } = [];
     }
 }

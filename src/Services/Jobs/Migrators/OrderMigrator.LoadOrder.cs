@@ -109,8 +109,8 @@ public partial class OrderMigrator : EntityMigratorBase
                 shipping = await SaveAddressAsync(context, shippingData ?? billingData, recipient, email, customer);
             }
             var shippingAmount = WixJson.Money(json, "priceSummary.shipping.amount");
-            var includedItemSubtotal = items.Sum(item => item.Item.PriceExclTax);
-            var includedItemSubtotalInclTax = items.Sum(item => item.Item.PriceInclTax);
+            var itemSubtotalExclTax = items.Sum(item => item.Item.PriceExclTax);
+            var itemSubtotalInclTax = items.Sum(item => item.Item.PriceInclTax);
             var lineDiscount = WixJson.Nodes(json, "lineItemDiscounts").Sum(
                 line => WixJson.Money(line, "discount_per_unit"));
             var taxableDiscount = WixJson.Nodes(json, "appliedDiscounts")
@@ -131,11 +131,11 @@ public partial class OrderMigrator : EntityMigratorBase
             var additionalFeesExclTax = WixJson.Nodes(json, "additionalFees").Any()
                 ? WixJson.Nodes(json, "additionalFees").Sum(fee => WixJson.MoneyN(fee, "priceBeforeTax") ?? WixJson.MoneyN(fee, "priceWithTax") ?? WixJson.Money(fee, "totalFee"))
                 : paymentFee;
-            var customStore = new CustomValues();
-            customStore.Add(new CustomValue("Wix order ID", sourceKey, CustomValueDisplayLocation.All, false, null));
-            customStore.Add(new CustomValue("Wix ID", WixJson.Str(json, "id") ?? string.Empty, CustomValueDisplayLocation.All, false, null));
-            customStore.Add(new CustomValue("Wix order number", WixJson.Str(json, "number") ?? string.Empty, CustomValueDisplayLocation.All, false, null));
-            customStore.Add(new CustomValue("Wix payment method",
+            var customValues = new CustomValues();
+            customValues.Add(new CustomValue("Wix order ID", sourceKey, CustomValueDisplayLocation.All, false, null));
+            customValues.Add(new CustomValue("Wix ID", WixJson.Str(json, "id") ?? string.Empty, CustomValueDisplayLocation.All, false, null));
+            customValues.Add(new CustomValue("Wix order number", WixJson.Str(json, "number") ?? string.Empty, CustomValueDisplayLocation.All, false, null));
+            customValues.Add(new CustomValue("Wix payment method",
                 GetPaymentMethodSystemName(context, json), CustomValueDisplayLocation.All, false, null));
             var customFields = WixJson.Nodes(json, "customFields")
                 .Select(field => HtmlHelper.Encode(WixJson.Str(field, "label") ?? WixJson.Str(field, "name")) + ": " + HtmlHelper.Encode(WixJson.Str(field, "value")))
@@ -153,10 +153,10 @@ public partial class OrderMigrator : EntityMigratorBase
                 CurrencyRate = currency is { Rate: > 0 } && context.PrimaryCurrency?.Rate > 0 ? currency.Rate / context.PrimaryCurrency.Rate : 1m,
                 CustomerTaxDisplayType = pricesIncludeTax ? TaxDisplayType.IncludingTax : TaxDisplayType.ExcludingTax,
                 VatNumber = CommonHelper.EnsureMaximumLength(WixJson.Str(json, "taxIdNumber"), 400) ?? string.Empty,
-                OrderSubtotalInclTax = includedItemSubtotalInclTax,
-                OrderSubtotalExclTax = includedItemSubtotal,
+                OrderSubtotalInclTax = itemSubtotalInclTax,
+                OrderSubtotalExclTax = itemSubtotalExclTax,
                 OrderSubTotalDiscountInclTax = await ToPrimaryAsync(context, discount, currencyCode),
-                OrderSubTotalDiscountExclTax = await ToPrimaryAsync(context, pricesIncludeTax && includedItemSubtotalInclTax > 0 ? Math.Round(discount * includedItemSubtotal / includedItemSubtotalInclTax, 2) : discount, currencyCode),
+                OrderSubTotalDiscountExclTax = await ToPrimaryAsync(context, pricesIncludeTax && itemSubtotalInclTax > 0 ? Math.Round(discount * itemSubtotalExclTax / itemSubtotalInclTax, 2) : discount, currencyCode),
                 OrderShippingInclTax = await ToPrimaryAsync(context, requiresShipping ? shippingAmount : 0m, currencyCode),
                 OrderShippingExclTax = await ToPrimaryAsync(context, requiresShipping ? shippingAmount : 0m, currencyCode),
                 PaymentMethodAdditionalFeeInclTax = await ToPrimaryAsync(context, additionalFees, currencyCode),
@@ -176,7 +176,7 @@ public partial class OrderMigrator : EntityMigratorBase
                 PaymentMethodSystemName = GetPaymentMethodSystemName(context, json),
                 ShippingMethod = CommonHelper.EnsureMaximumLength(HtmlHelper.SingleLine(WixJson.Str(json, "shippingMethod")), 400) ?? string.Empty,
                 ShippingRateComputationMethodSystemName = WixMigrationDefaults.ShippingRateComputationMethodSystemName,
-                CustomValuesXml = customStore.SerializeToXml(),
+                CustomValuesXml = customValues.SerializeToXml(),
                 SubscriptionTransactionId = null,
                 Deleted = false,
                 CreatedOnUtc = WixJson.Date(json, "purchaseDate") ?? WixJson.Date(json, "createdDate") ?? DateTime.UtcNow
@@ -285,7 +285,7 @@ public partial class OrderMigrator : EntityMigratorBase
             context.Bag["orders:placeholder"] = (context.Bag.TryGetValue("orders:placeholder", out var placeholders) && placeholders is int count ? count : 0) + 1;
         if (!context.Bag.TryGetValue("OrdersCreated", out var date) || date is not DateTime earliest || order.CreatedOnUtc < earliest)
             context.Bag["OrdersCreated"] = order.CreatedOnUtc;
-        var evidence = new JsonObject
+        var extra = new JsonObject
         {
             ["_id"] = sourceKey,
             ["title"] = WixJson.Str(json, "buyerInfoSummary"),
@@ -295,7 +295,7 @@ public partial class OrderMigrator : EntityMigratorBase
         var deterministicNotes = !string.IsNullOrEmpty(WixJson.Str(json, "customerNote"));
         await _services.MapService.SaveAsync(context.StoreId, WixEntityType.Order, row.SourceKey,
             nameof(Order), order.Id, context.Run.Id, true, sourceKey, 0, updatedDate,
-            deterministicNotes ? string.Empty : contentHash, evidence.ToJsonString(), null);
+            deterministicNotes ? string.Empty : contentHash, extra.ToJsonString(), null);
         return existedActive ? LoadResult.Updated(order.Id) : LoadResult.Inserted(order.Id);
     }
 }

@@ -175,7 +175,7 @@ public partial class OrderMigrator : EntityMigratorBase
             notes.Add(taxBuilder.ToString());
         }
 
-        var taxableAddressLines = new List<string>();
+        var itemQuantityLines = new List<string>();
         foreach (var item in items)
         {
             var itemLines = new List<string>();
@@ -194,13 +194,13 @@ public partial class OrderMigrator : EntityMigratorBase
                     itemLines.Add($"mapped personal SKU {wixSku}");
 
             if (itemLines.Any())
-                taxableAddressLines.Add(
+                itemQuantityLines.Add(
                     $"{HtmlHelper.SingleLine(WixJson.Str(item.Line, "itemName"))}: {string.Join(", ", itemLines)}");
         }
 
-        if (taxableAddressLines.Any())
+        if (itemQuantityLines.Any())
             notes.Add("Wix item quantities:\r\n" +
-                      string.Join("\r\n", taxableAddressLines));
+                      string.Join("\r\n", itemQuantityLines));
 
         foreach (var activity in WixJson
                      .Nodes(order, "pickUpDetails.pickUpAssignmentActivity")

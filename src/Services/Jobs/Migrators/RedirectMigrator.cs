@@ -182,11 +182,11 @@ public class RedirectMigrator(
 
         if (context.Settings.ImportRedirects)
         {
-            foreach (var (Source, Target, RequireTarget) in WixMigrationDefaults.FixedPaths)
+            foreach (var (source, target, prefix) in WixMigrationDefaults.FixedPaths)
             {
-                if (_redirectService.IsNopRoute(Source)) continue;
-                if ((await _redirectService.UpsertAsync(context.StoreId, Source, Target,
-                        RedirectKind.Manual, null, 0, 0, context.Run.Id, false, RequireTarget)).inserted) created++;
+                if (_redirectService.IsNopRoute(source)) continue;
+                if ((await _redirectService.UpsertAsync(context.StoreId, source, target,
+                        RedirectKind.Manual, null, 0, 0, context.Run.Id, false, prefix)).inserted) created++;
             }
 
             created += await AddEntityRowsAsync(context, WixEntityType.BlogPost, RedirectKind.Post, "BlogPost");

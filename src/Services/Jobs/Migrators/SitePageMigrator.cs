@@ -34,7 +34,7 @@ public class SitePageMigrator : EntityMigratorBase
     }
 
     /// <summary>Читает sitemap с XML-валидацией. Возвращает (индекс ли это карт, записи <loc>, причина ошибки).</summary>
-    protected async Task<(bool ok, IList<(string Location, string LastMod)> entries, string reason)> ReadSitemapAsync(
+    protected async Task<(bool isIndex, IList<(string Location, string LastMod)> entries, string reason)> ReadSitemapAsync(
         MigrationContext context, string url)
     {
         var download = await _services.FileDownloader.GetTextAsync(url, context.CancellationToken);
@@ -206,7 +206,7 @@ public class SitePageMigrator : EntityMigratorBase
 
         var sitemap = await ReadSitemapAsync(context, siteUrl + "/sitemap.xml");
 
-        if (sitemap.ok)
+        if (sitemap.isIndex)
         {
             sitemaps.AddRange(sitemap.entries
                 .Select(entry => entry.Location)
