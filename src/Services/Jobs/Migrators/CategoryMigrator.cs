@@ -154,12 +154,11 @@ public class CategoryMigrator : EntityMigratorBase
         var extraJson = new JsonObject { ["parentCategoryId"] = WixJson.Str(json, "parentCategoryId") };
         extraJson["productIds"] = WixJson.TryGet(json, "productIds", out var products) ? JsonNode.Parse(products.GetRawText()) : new JsonArray();
         extraJson["runId"] = isNew || completing ? context.Run.Id : (map == null || string.IsNullOrEmpty(map.ExtraJson) ? null : JsonNode.Parse(map.ExtraJson)?["runId"]?.GetValue<int>()) ?? 0;
-        var extra = extraJson;
 
         if (isNew)
         {
             await _categoryService.InsertCategoryAsync(category);
-            await _services.MapService.SaveAsync(context.StoreId, WixEntityType.Category, row.SourceKey, nameof(Category), category.Id, context.Run.Id, createdByPlugin, slug ?? string.Empty, 0, null, string.Empty, extra.ToJsonString());
+            await _services.MapService.SaveAsync(context.StoreId, WixEntityType.Category, row.SourceKey, nameof(Category), category.Id, context.Run.Id, createdByPlugin, slug ?? string.Empty, 0, null, string.Empty, extraJson.ToJsonString());
         }
         else
         {
@@ -186,7 +185,7 @@ public class CategoryMigrator : EntityMigratorBase
             }
         }
 
-        await _services.MapService.SaveAsync(context.StoreId, WixEntityType.Category, row.SourceKey, nameof(Category), category.Id, context.Run.Id, createdByPlugin, slug ?? string.Empty, 0, updatedAt, hash, extra.ToJsonString(), GetSourcePath(context, WixJson.Str(json, "uri")));
+        await _services.MapService.SaveAsync(context.StoreId, WixEntityType.Category, row.SourceKey, nameof(Category), category.Id, context.Run.Id, createdByPlugin, slug ?? string.Empty, 0, updatedAt, hash, extraJson.ToJsonString(), GetSourcePath(context, WixJson.Str(json, "uri")));
 
         return isNew || completing ? LoadResult.Inserted(category.Id) : LoadResult.Updated(category.Id);
     }

@@ -237,7 +237,7 @@ public class CustomerMigrator : EntityMigratorBase
             data.Addresses.Add((
                 WixKey.For("address", WixJson.Str(address, "id") ?? WixKey.HashId(address.GetRawText())),
                 address,
-                (string)null));
+                null));
 
         return data;
     }

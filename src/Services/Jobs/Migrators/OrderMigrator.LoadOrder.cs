@@ -140,7 +140,7 @@ public partial class OrderMigrator : EntityMigratorBase
             var customFields = WixJson.Nodes(json, "customFields")
                 .Select(field => HtmlHelper.Encode(WixJson.Str(field, "label") ?? WixJson.Str(field, "name")) + ": " + HtmlHelper.Encode(WixJson.Str(field, "value")))
                 .ToList();
-            var entity = new Order
+            order = new Order
             {
                 OrderGuid = Guid.NewGuid(),
                 StoreId = context.StoreId,
@@ -181,7 +181,6 @@ public partial class OrderMigrator : EntityMigratorBase
                 Deleted = false,
                 CreatedOnUtc = WixJson.Date(json, "purchaseDate") ?? WixJson.Date(json, "createdDate") ?? DateTime.UtcNow
             };
-            order = entity;
 
             await SetStatusesAsync(context, order, json, currencyCode);
             if (!requiresShipping)
