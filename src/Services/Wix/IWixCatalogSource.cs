@@ -25,7 +25,7 @@ public interface IWixCatalogSource
     IAsyncEnumerable<WixPage> ReadInventoryPagesAsync(WixCatalogContext context, IList<string> productIds, string position, int pageSize, CancellationToken cancellationToken);
 }
 
-/// <summary>Wix catalog version for migration API (REFERENCE-stores-api-gateways.md).</summary>
+/// <summary>Wix catalog version for migration API.</summary>
 public enum WixCatalogVersion
 {
     /// <summary>
