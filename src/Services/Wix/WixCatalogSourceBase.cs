@@ -17,16 +17,16 @@ public abstract class WixCatalogSourceBase
     /// <summary>Reads the ids of the products of a category (collection).</summary>
     protected virtual async Task<IList<string>> ReadCategoryItemsAsync(WixCatalogContext context, string categoryId, CancellationToken cancellationToken)
     {
-        var arranged = new List<string>();
+        var productIds = new List<string>();
         if (!string.IsNullOrEmpty(categoryId))
         {
-            await foreach (var option in _pagedReader.ReadPagesAsync(
+            await foreach (var page in _pagedReader.ReadPagesAsync(
                                context.Settings,
                                WixEndpoints.CategoryItems(categoryId), null, null, null,
                                pageSize: WixMigrationDefaults.MaxPageSize,
                                cancellationToken: cancellationToken))
             {
-                foreach (var item in option.Items)
+                foreach (var item in page.Items)
                 {
                     var productId = WixJson.Str(item, null);
                     if (string.IsNullOrEmpty(productId))
@@ -34,12 +34,12 @@ public abstract class WixCatalogSourceBase
                         continue;
                     }
 
-                    arranged.Add(productId);
+                    productIds.Add(productId);
                 }
             }
         }
 
-        return arranged.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        return productIds.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
     }
 
     protected static JsonElement ToElement(JsonNode node) => JsonSerializer.SerializeToElement(node);
@@ -133,14 +133,14 @@ public abstract class WixCatalogSourceBase
         int quantity = 0;
         bool stockFlag = false;
         bool preOrder = false;
-        foreach (JsonElement di in items)
+        foreach (JsonElement item in items)
         {
-            bool trackItem = WixJson.Bool(di, "trackQuantity");
-            int itemQty = WixJson.Int(di, "quantity") ?? 0;
-            bool itemInStock = WixJson.BoolN(di, "inStock") ?? (trackItem
+            bool trackItem = WixJson.Bool(item, "trackQuantity");
+            int itemQty = WixJson.Int(item, "quantity") ?? 0;
+            bool itemInStock = WixJson.BoolN(item, "inStock") ?? (trackItem
                 ? itemQty > 0
-                : string.Equals(WixJson.Str(di, "stockStatus"), "IN_STOCK", StringComparison.OrdinalIgnoreCase));
-            bool backorderable = WixJson.Bool(di, "backOrder");
+                : string.Equals(WixJson.Str(item, "stockStatus"), "IN_STOCK", StringComparison.OrdinalIgnoreCase));
+            bool backorderable = WixJson.Bool(item, "backOrder");
             trackQuantity |= trackItem;
             if (trackItem)
             {
@@ -150,8 +150,8 @@ public abstract class WixCatalogSourceBase
             preOrder |= backorderable;
             details.Add(new JsonObject
             {
-                ["locationId"] = Text(WixJson.Str(di, "locationId")),
-                ["choices"] = Text(WixJson.Str(di, "choices")),
+                ["locationId"] = Text(WixJson.Str(item, "locationId")),
+                ["choices"] = Text(WixJson.Str(item, "choices")),
                 ["quantity"] = itemQty,
                 ["inStock"] = itemInStock,
                 ["trackQuantity"] = trackItem,

@@ -338,12 +338,12 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
         return result;
     }
 
-    protected virtual JsonObject ToCanonicalCategory(WixCatalogContext context, JsonElement category, IList<string> arranged)
+    protected virtual JsonObject ToCanonicalCategory(WixCatalogContext context, JsonElement category, IList<string> productIds)
     {
         var id = WixJson.Str(category, "id");
         var description = WixJson.Str(category, "description");
         var items = new JsonArray();
-        foreach (var item in arranged)
+        foreach (var item in productIds)
         {
             items.Add(item);
         }
@@ -430,8 +430,8 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
             var items = new List<JsonElement>();
             foreach (var category in page.Items)
             {
-                var arranged = await ReadCategoryItemsAsync(context, WixJson.Str(category, "id"), cancellationToken);
-                items.Add(WixCatalogSourceBase.ToElement(ToCanonicalCategory(context, category, arranged)));
+                var productIds = await ReadCategoryItemsAsync(context, WixJson.Str(category, "id"), cancellationToken);
+                items.Add(WixCatalogSourceBase.ToElement(ToCanonicalCategory(context, category, productIds)));
             }
 
             yield return new WixPage { Items = items, Cursor = page.Cursor, Total = page.Total, PageSize = page.PageSize };
