@@ -129,7 +129,7 @@ public class WixCatalogV1Source : WixCatalogSourceBase, IWixCatalogSource
     {
         var sku = WixJson.Str(product, "sku");
         var options = new JsonArray();
-        var variants = new JsonArray();
+        var modifiers = new JsonArray();
         var hasMultipleVariants = WixJson.Bool(product, "hasMultipleVariants", false);
         foreach (var option in WixJson.Nodes(product, "options"))
         {
@@ -167,12 +167,12 @@ public class WixCatalogV1Source : WixCatalogSourceBase, IWixCatalogSource
                 optionNode["isVariant"] = true;
                 optionNode["discountAmount"] = 0;
                 optionNode["priceAdjustment"] = 0;
-                variants.Add(optionNode);
+                modifiers.Add(optionNode);
             }
         }
         foreach (var textField in WixJson.Nodes(product, "customTextFields"))
         {
-            variants.Add(new JsonObject
+            modifiers.Add(new JsonObject
             {
                 ["sku"] = Text(WixJson.Str(textField, "title")),
                 ["name"] = Text(WixJson.Str(textField, "title")),
@@ -184,12 +184,12 @@ public class WixCatalogV1Source : WixCatalogSourceBase, IWixCatalogSource
             });
         }
         var price = ReadPrice(WixJson.Get(product, "priceData") ?? WixJson.Get(product, "price"));
-        JsonArray subProducts = [];
+        JsonArray variants = [];
         foreach (var variant in WixJson.Nodes(product, "variants"))
         {
-            var variantPriceNode = WixJson.Get(variant, "variant");
-            var variantPriceData = variantPriceNode ?? variant;
-            var variantPrice = ReadPrice(WixJson.Get(variantPriceData, "priceData"));
+            var variantNode = WixJson.Get(variant, "variant");
+            var variantData = variantNode ?? variant;
+            var variantPrice = ReadPrice(WixJson.Get(variantData, "priceData"));
             var combination = new JsonArray();
             if (WixJson.TryGet(variant, "choices", out var variantChoices) && variantChoices.ValueKind == JsonValueKind.Object)
                 foreach (var choice in variantChoices.EnumerateObject())
@@ -201,17 +201,17 @@ public class WixCatalogV1Source : WixCatalogSourceBase, IWixCatalogSource
                         ["value"] = choice.Value.ValueKind == JsonValueKind.String ? choice.Value.GetString() : choice.Value.GetRawText()
                     });
             if (hasMultipleVariants || combination.Count == 0)
-                subProducts.Add(new JsonObject
+                variants.Add(new JsonObject
                 {
                     ["id"] = Text(WixJson.Str(variant, "id")),
                     ["sku"] = Text(WixJson.Str(variant, "sku")),
-                    ["upc"] = Text(WixJson.Str(variantPriceData, "upc") ?? (hasMultipleVariants ? null : WixJson.Str(product, "upc"))),
+                    ["upc"] = Text(WixJson.Str(variantData, "upc") ?? (hasMultipleVariants ? null : WixJson.Str(product, "upc"))),
                     ["mpn"] = null,
-                    ["visible"] = WixJson.Bool(variantPriceData, "visible", true),
+                    ["visible"] = WixJson.Bool(variantData, "visible", true),
                     ["price"] = Number(variantPrice.Price ?? price.Price),
                     ["priceOld"] = Number(variantPrice.Price.HasValue ? variantPrice.Old : price.Old),
-                    ["weight"] = Number(WixJson.Dec(variantPriceData, "weight") ?? WixJson.Dec(product, "weight")),
-                    ["height"] = Number(WixJson.Dec(variantPriceData, "height") ?? (hasMultipleVariants ? null : WixJson.Dec(product, "height"))),
+                    ["weight"] = Number(WixJson.Dec(variantData, "weight") ?? WixJson.Dec(product, "weight")),
+                    ["height"] = Number(WixJson.Dec(variantData, "height") ?? (hasMultipleVariants ? null : WixJson.Dec(product, "height"))),
                     ["choices"] = combination,
                     ["stockTrackingIsEnabled"] = WixJson.Bool(variant, "trackQuantity", false),
                     ["stock"] = WixJson.Int(variant, "stockQuantity") ?? 0,
@@ -221,8 +221,8 @@ public class WixCatalogV1Source : WixCatalogSourceBase, IWixCatalogSource
                     ["resources"] = new JsonArray()
                 });
         }
-        if (subProducts.Count == 0)
-            subProducts.Add(new JsonObject
+        if (variants.Count == 0)
+            variants.Add(new JsonObject
             {
                 ["id"] = Text(WixJson.Str(product, "id")), ["sku"] = "default", ["upc"] = Text(WixJson.Str(product, "upc")),
                 ["mpn"] = null, ["visible"] = true, ["price"] = Number(price.Price), ["priceOld"] = Number(price.Old),
@@ -273,8 +273,8 @@ public class WixCatalogV1Source : WixCatalogSourceBase, IWixCatalogSource
             ["urlOrId"] = new JsonObject { ["linkText"] = Text(WixJson.Str(product, "pageTitle")), ["uri"] = Text(RelativePath(productUrlPath)) },
             ["media"] = ReadMedia(WixJson.Get(product, "media").GetValueOrDefault()),
             ["options"] = options,
-            ["modifiers"] = variants,
-            ["variants"] = subProducts,
+            ["modifiers"] = modifiers,
+            ["variants"] = variants,
             ["customFields"] = customFields,
             ["upgradable"] = false,
             ["digitalFileInformation"] = wixProductType != "DIGITAL" ? null : new JsonObject
@@ -316,14 +316,14 @@ public class WixCatalogV1Source : WixCatalogSourceBase, IWixCatalogSource
     protected static JsonObject ToCanonicalInventory(JsonElement item)
     {
         var variants = new JsonArray();
-        var treatSingle = WixJson.Bool(item, "hasSingleVariant", false);
+        var hasSingleVariant = WixJson.Bool(item, "hasSingleVariant", false);
         var parentDefaultInStock = WixJson.Bool(item, "inStock", false);
         foreach (var variant in WixJson.Nodes(item, "variants"))
             variants.Add(new JsonObject
             {
                 ["variantId"] = Text(WixJson.Str(variant, "variantId")),
                 ["sku"] = Text(WixJson.Str(variant, "sku")),
-                ["hasSingleVariant"] = treatSingle,
+                ["hasSingleVariant"] = hasSingleVariant,
                 ["quantity"] = WixJson.Int(variant, "quantity") ?? 0,
                 ["trackQuantity"] = WixJson.Bool(variant, "trackQuantity", true),
                 ["inStock"] = WixJson.Bool(variant, "inStock", parentDefaultInStock),
