@@ -142,10 +142,10 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
         var mediaNodes = WixJson.Nodes(product, "media.itemsInfo.items");
         if (!mediaNodes.Any())
         {
-            var page = WixJson.Get(product, "media.mainMedia");
-            if (page.HasValue)
+            var mainMedia = WixJson.Get(product, "media.mainMedia");
+            if (mainMedia.HasValue)
             {
-                mediaNodes = new List<JsonElement> { page.Value };
+                mediaNodes = new List<JsonElement> { mainMedia.Value };
             }
         }
 
@@ -286,15 +286,15 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
 
         var brandId = WixJson.Str(product, "brand.id");
         var brandName = WixJson.Str(product, "brand.name");
-        var manufacturerImage = string.Equals(WixJson.Str(product, "mediaSettings.sizeChart.sizeChartView"), "BUTTON", StringComparison.OrdinalIgnoreCase) ? "BUTTON" : "INLINE";
+        var sizeChartView = string.Equals(WixJson.Str(product, "mediaSettings.sizeChart.sizeChartView"), "BUTTON", StringComparison.OrdinalIgnoreCase) ? "BUTTON" : "INLINE";
         var ribbons = WixJson.Nodes(product, "ribbons");
-        var manufacturerImageUrl = variantItems.FirstOrDefault(item => item?["media"] != null)?["media"]?.DeepClone();
-        if (manufacturerImageUrl == null && manufacturerImage == "BUTTON")
+        var variantMedia = variantItems.FirstOrDefault(item => item?["media"] != null)?["media"]?.DeepClone();
+        if (variantMedia == null && sizeChartView == "BUTTON")
         {
             var placeholder = new JsonObject();
             placeholder["altText"] = null;
             placeholder["payload"] = null;
-            manufacturerImageUrl = placeholder;
+            variantMedia = placeholder;
         }
 
         var result = new JsonObject
@@ -306,7 +306,7 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
             ["sortOrder"] = Text(WixJson.Str(product, "numericId")),
             ["visible"] = WixJson.Bool(product, "visible", true),
             ["preventAutoVisibilityManagement"] = WixJson.BoolN(product, "manageVariants"),
-            ["productTypeId"] = manufacturerImage,
+            ["productTypeId"] = sizeChartView,
             ["shortDescription"] = Text(WixJson.Str(product, "plainDescription")),
             ["price"] = Copy(WixJson.Get(product, "price.actualPrice")),
             ["supplierName"] = Text(WixJson.Str(product, "supplierName")),
@@ -331,7 +331,7 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
         result["variants"] = variantItems;
         result["customizations"] = customizations;
         result["isDiscontinued"] = ribbons.Any() && !WixJson.Bool(product, "visible", true);
-        result["manufacturerCountryImageUrl"] = manufacturerImageUrl;
+        result["manufacturerCountryImageUrl"] = variantMedia;
         result["supplier"] = Text(WixJson.Str(product, "supplierId"));
         result["variantsUnavailable"] = variants == null;
         result["inventoryUnavailable"] = inventoryItems == null;
@@ -494,23 +494,23 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
             var ids = page.Items.Select(item => WixJson.Str(item, "id")).Where(id => !string.IsNullOrEmpty(id)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             var variants = await ReadVariantsAsync(context, ids, cancellationToken);
             var inventoryItems = await ReadInventoryItemsAsync(context, ids, cancellationToken);
-            Dictionary<string, IList<JsonElement>> byVariant;
+            Dictionary<string, IList<JsonElement>> byProduct;
             if (inventoryItems != null)
             {
-                byVariant = inventoryItems.GroupBy(item => WixJson.Str(item, "productId") ?? string.Empty, StringComparer.OrdinalIgnoreCase).ToDictionary(group => group.Key, group => (IList<JsonElement>)group.ToList(), StringComparer.OrdinalIgnoreCase);
+                byProduct = inventoryItems.GroupBy(item => WixJson.Str(item, "productId") ?? string.Empty, StringComparer.OrdinalIgnoreCase).ToDictionary(group => group.Key, group => (IList<JsonElement>)group.ToList(), StringComparer.OrdinalIgnoreCase);
             }
             else
             {
-                byVariant = null;
+                byProduct = null;
             }
 
             var items = new List<JsonElement>();
             foreach (var product in page.Items)
             {
                 var id = WixJson.Str(product, "id") ?? string.Empty;
-                var variant = variants.TryGetValue(id, out var list) && list != null && list.Count > 0 ? list : null;
-                var inventory = byVariant != null ? (byVariant.TryGetValue(id, out var list2) ? list2 : new List<JsonElement>()) : null;
-                items.Add(WixCatalogSourceBase.ToElement(ToCanonicalProduct(context, product, variant, inventory)));
+                var productVariants = variants.TryGetValue(id, out var list) && list != null && list.Count > 0 ? list : null;
+                var inventory = byProduct != null ? (byProduct.TryGetValue(id, out var list2) ? list2 : new List<JsonElement>()) : null;
+                items.Add(WixCatalogSourceBase.ToElement(ToCanonicalProduct(context, product, productVariants, inventory)));
             }
 
             yield return new WixPage { Items = items, Cursor = page.Cursor, Total = page.Total, PageSize = page.PageSize };
