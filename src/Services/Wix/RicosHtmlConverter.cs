@@ -132,7 +132,7 @@ public partial class RicosHtmlConverter
             return Encode(raw); //code blocks keep literal text
 
         var result = Encode(raw).Replace("\r\n", "<br>").Replace("\n", "<br>");
-        string? linkUrl = null;
+        string? linkTag = null;
         string? anchor = null;
         foreach (var deco in WixJson.Nodes(node, "decorations"))
         {
@@ -194,13 +194,13 @@ public partial class RicosHtmlConverter
                     break;
 
                 case "LINK":
-                    linkUrl = LinkTag(WixJson.Get(deco, "linkData"));
+                    linkTag = LinkTag(WixJson.Get(deco, "linkData"));
                     break;
             }
         }
 
-        if (!string.IsNullOrEmpty(linkUrl))
-            result = linkUrl + result + "</a>";
+        if (!string.IsNullOrEmpty(linkTag))
+            result = linkTag + result + "</a>";
         if (!string.IsNullOrEmpty(anchor))
             result = "<span id=\"" + Encode(anchor) + "\"></span>" + result;
         return result;

@@ -441,11 +441,11 @@ public class WixSiteReader
         info.Counts[MigrationStepType.Orders] = ordersProbe.Total;
         firstOrder = ordersProbe.First;
 
-        var couponDefinitionsProbe = await ProbeAsync(info, settings, StepRequirement.Discounts, WixEndpoints.DiscountRules, new JsonObject(), cancellationToken);
+        var discountRulesProbe = await ProbeAsync(info, settings, StepRequirement.Discounts, WixEndpoints.DiscountRules, new JsonObject(), cancellationToken);
         var couponsProbe = await ProbeAsync(info, settings, StepRequirement.Coupons, WixEndpoints.Coupons, new JsonObject(), cancellationToken);
-        info.Counts[MigrationStepType.Discounts] = couponDefinitionsProbe.Total is null && couponsProbe.Total is null
+        info.Counts[MigrationStepType.Discounts] = discountRulesProbe.Total is null && couponsProbe.Total is null
             ? null
-            : (couponDefinitionsProbe.Total ?? 0) + (couponsProbe.Total ?? 0);
+            : (discountRulesProbe.Total ?? 0) + (couponsProbe.Total ?? 0);
         var giftCardsProbe = await ProbeAsync(info, settings, StepRequirement.GiftCards, WixEndpoints.GiftCards, new JsonObject(), cancellationToken);
         info.Counts[MigrationStepType.GiftCards] = giftCardsProbe.Total;
 
