@@ -312,10 +312,10 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
             ["supplierName"] = Text(WixJson.Str(product, "supplierName")),
             ["ribbon"] = Text(WixJson.Str(product, "ribbon.text")),
         };
-        result["currencyCode"] = WixCatalogSourceBase.Text(WixJson.Str(product, "price.currency") ?? context.Site?.CurrencyCode);
-        result["creationTime"] = WixCatalogSourceBase.Text(WixJson.Str(product, "createdDate") ?? WixJson.Str(product, "createdTime"));
+        result["currencyCode"] = Text(WixJson.Str(product, "price.currency") ?? context.Site?.CurrencyCode);
+        result["creationTime"] = Text(WixJson.Str(product, "createdDate") ?? WixJson.Str(product, "createdTime"));
         result["brand"] = !string.IsNullOrEmpty(brandId) || !string.IsNullOrWhiteSpace(brandName)
-            ? new JsonObject { ["id"] = WixCatalogSourceBase.Text(brandId), ["name"] = WixCatalogSourceBase.Text(brandName?.Trim()) }
+            ? new JsonObject { ["id"] = Text(brandId), ["name"] = Text(brandName?.Trim()) }
             : null;
         result["tags"] = tags;
         result["localSpecs"] = specs;
@@ -323,7 +323,7 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
         result["url"] = new JsonObject
         {
             ["canonicalUrl"] = Text(WixJson.Str(product, "productPageUrl.base")),
-            ["defaultCategory"] = WixCatalogSourceBase.Text(WixCatalogSourceBase.RelativePath(WixJson.Str(product, "productPageUrl.regionalUrl")) ?? WixCatalogSourceBase.BuildPath(context.Settings.ProductUrlPrefix, WixJson.Str(product, "slug"))),
+            ["defaultCategory"] = Text(RelativePath(WixJson.Str(product, "productPageUrl.regionalUrl")) ?? BuildPath(context.Settings.ProductUrlPrefix, WixJson.Str(product, "slug"))),
         };
         result["imageMedia"] = ReadMedia(product);
         result["options"] = options;
@@ -350,22 +350,22 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
 
         var result = new JsonObject
         {
-            ["id"] = WixCatalogSourceBase.Text(WixJson.Str(category, "id")),
-            ["name"] = WixCatalogSourceBase.Text(WixJson.Str(category, "name")),
-            ["code"] = WixCatalogSourceBase.Text(id),
+            ["id"] = Text(WixJson.Str(category, "id")),
+            ["name"] = Text(WixJson.Str(category, "name")),
+            ["code"] = Text(id),
             ["visibleInStore"] = WixJson.Bool(category, "visible", true),
             ["allProductsCollection"] = string.Equals(WixJson.Str(category, "entryType"), WixMigrationDefaults.AllProductsCategoryHandle, StringComparison.OrdinalIgnoreCase),
-            ["description"] = WixCatalogSourceBase.Text(string.IsNullOrEmpty(description) ? null : $"<p>{WebUtility.HtmlEncode(description).Replace("\n", "<br />")}</p>"),
-            ["seo"] = WixCatalogSourceBase.Copy(WixJson.Get(category, "seoData")),
-            ["primaryMedia"] = WixCatalogSourceBase.Text(WixMedia.Url(WixJson.Str(category, "media.mainMedia.image.url") ?? WixJson.Str(category, "media[0].image.url") ?? WixJson.Str(category, "mediaItems[0].image"))),
-            ["siteNavigation"] = WixCatalogSourceBase.Text(WixJson.Str(category, "navigationId")),
-            ["optionLocaleName"] = WixCatalogSourceBase.Text(WixJson.Str(category, "uri")),
+            ["description"] = Text(string.IsNullOrEmpty(description) ? null : $"<p>{WebUtility.HtmlEncode(description).Replace("\n", "<br />")}</p>"),
+            ["seo"] = Copy(WixJson.Get(category, "seoData")),
+            ["primaryMedia"] = Text(WixMedia.Url(WixJson.Str(category, "media.mainMedia.image.url") ?? WixJson.Str(category, "media[0].image.url") ?? WixJson.Str(category, "mediaItems[0].image"))),
+            ["siteNavigation"] = Text(WixJson.Str(category, "navigationId")),
+            ["optionLocaleName"] = Text(WixJson.Str(category, "uri")),
             ["sortOrder"] = WixJson.Int(category, "sortOrder") ?? 0,
-            ["parentCategoryId"] = WixCatalogSourceBase.Text(WixJson.Str(category, "parentCategory.id")),
-            ["seoInformation"] = WixCatalogSourceBase.ReadSeo(category),
-            ["uri"] = WixCatalogSourceBase.Text(WixCatalogSourceBase.BuildPath(context.Settings.CategoryUrlPrefix, id)),
-            ["pageTitle"] = WixCatalogSourceBase.Text(WixJson.Str(category, "seoData.tags.title")),
-            ["pageDescription"] = WixCatalogSourceBase.Text(WixJson.Str(category, "seoData.tags.descriptionTag")),
+            ["parentCategoryId"] = Text(WixJson.Str(category, "parentCategory.id")),
+            ["seoInformation"] = ReadSeo(category),
+            ["uri"] = Text(BuildPath(context.Settings.CategoryUrlPrefix, id)),
+            ["pageTitle"] = Text(WixJson.Str(category, "seoData.tags.title")),
+            ["pageDescription"] = Text(WixJson.Str(category, "seoData.tags.descriptionTag")),
             ["productIds"] = items,
         };
         return result;
@@ -377,7 +377,7 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
         foreach (var group in items.GroupBy(item => WixJson.Str(item, "variantId") ?? string.Empty, StringComparer.OrdinalIgnoreCase))
         {
             var variant = new JsonObject { ["variantId"] = Text(group.Key) };
-            WixCatalogSourceBase.ApplyInventory(variant, group.ToList());
+            ApplyInventory(variant, group.ToList());
             variants.Add(variant);
         }
 
@@ -397,7 +397,7 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
     {
         await foreach (var page in _pagedReader.ReadPagesAsync(context.Settings, WixEndpoints.BrandsV3, new JsonObject { ["cursorPaging"] = new JsonObject() }, null, position, pageSize: pageSize, cancellationToken: cancellationToken))
         {
-            var items = page.Items.Select(brand => WixCatalogSourceBase.ToElement(new JsonObject { ["id"] = WixCatalogSourceBase.Text(WixJson.Str(brand, "id")), ["name"] = WixCatalogSourceBase.Text(WixJson.Str(brand, "name")), ["slug"] = WixCatalogSourceBase.Text(WixJson.Str(brand, "link")), ["imageUrl"] = WixCatalogSourceBase.Text(WixJson.Str(brand, "imageUrl")) })).ToList();
+            var items = page.Items.Select(brand => ToElement(new JsonObject { ["id"] = Text(WixJson.Str(brand, "id")), ["name"] = Text(WixJson.Str(brand, "name")), ["slug"] = Text(WixJson.Str(brand, "link")), ["imageUrl"] = Text(WixJson.Str(brand, "imageUrl")) })).ToList();
             yield return new WixPage { Items = items, Cursor = page.Cursor, Total = page.Total, PageSize = page.PageSize };
         }
     }
@@ -431,7 +431,7 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
             foreach (var category in page.Items)
             {
                 var productIds = await ReadCategoryItemsAsync(context, WixJson.Str(category, "id"), cancellationToken);
-                items.Add(WixCatalogSourceBase.ToElement(ToCanonicalCategory(context, category, productIds)));
+                items.Add(ToElement(ToCanonicalCategory(context, category, productIds)));
             }
 
             yield return new WixPage { Items = items, Cursor = page.Cursor, Total = page.Total, PageSize = page.PageSize };
@@ -452,7 +452,7 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
 
         int offset;
         var index = position?.StartsWith("v3-inv:", StringComparison.Ordinal) == true && int.TryParse(position.Substring(7), out offset) ? offset : 0;
-        var batchSize = System.Math.Clamp(pageSize, 1, WixMigrationDefaults.IdsPerBatchCall);
+        var batchSize = Math.Clamp(pageSize, 1, WixMigrationDefaults.IdsPerBatchCall);
         while (index < productIds.Count)
         {
             var slice = productIds.Skip(index).Take(batchSize).ToList();
@@ -465,7 +465,7 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
 
             var byProduct = products.GroupBy(item => WixJson.Str(item, "productId") ?? string.Empty, StringComparer.OrdinalIgnoreCase).ToDictionary(group => group.Key, group => (IList<JsonElement>)group.ToList(), StringComparer.OrdinalIgnoreCase);
             index += slice.Count;
-            yield return new WixPage { Items = slice.Where(byProduct.ContainsKey).Select(id => WixCatalogSourceBase.ToElement(ToCanonicalInventory(id, byProduct[id]))).ToList(), Cursor = (index >= productIds.Count) ? "done" : "v3-inv:" + index.ToString(System.Globalization.CultureInfo.InvariantCulture), Total = productIds.Count, PageSize = batchSize };
+            yield return new WixPage { Items = slice.Where(byProduct.ContainsKey).Select(id => ToElement(ToCanonicalInventory(id, byProduct[id]))).ToList(), Cursor = (index >= productIds.Count) ? "done" : "v3-inv:" + index.ToString(System.Globalization.CultureInfo.InvariantCulture), Total = productIds.Count, PageSize = batchSize };
         }
     }
 
@@ -510,7 +510,7 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
                 var id = WixJson.Str(product, "id") ?? string.Empty;
                 var productVariants = variants.TryGetValue(id, out var list) && list != null && list.Count > 0 ? list : null;
                 var inventory = byProduct != null ? (byProduct.TryGetValue(id, out var list2) ? list2 : new List<JsonElement>()) : null;
-                items.Add(WixCatalogSourceBase.ToElement(ToCanonicalProduct(context, product, productVariants, inventory)));
+                items.Add(ToElement(ToCanonicalProduct(context, product, productVariants, inventory)));
             }
 
             yield return new WixPage { Items = items, Cursor = page.Cursor, Total = page.Total, PageSize = page.PageSize };

@@ -341,7 +341,7 @@ public class WixSiteReader
                         ["hideProductFilters"] = true
                     }, null, cancellationToken);
 
-                    info.Requirements[StepRequirement.StoresAdmin] = WixSiteReader.ToState(
+                    info.Requirements[StepRequirement.StoresAdmin] = ToState(
                         v1HiddenProbe, StepRequirement.StoresAdmin);
 
                     if (v1HiddenProbe.Success)
@@ -376,7 +376,7 @@ public class WixSiteReader
                     var v3HiddenProbe = await _pagedReader.ProbeAsync(settings, WixEndpoints.ProductsV3,
                         new JsonObject { ["fields"] = new JsonArray("HIDDEN_PRODUCTS") }, null, cancellationToken);
 
-                    info.Requirements[StepRequirement.StoresAdmin] = WixSiteReader.ToState(v3HiddenProbe, StepRequirement.StoresAdmin);
+                    info.Requirements[StepRequirement.StoresAdmin] = ToState(v3HiddenProbe, StepRequirement.StoresAdmin);
                     info.HiddenProductsReadable = v3HiddenProbe.Success;
 
                     await ProbeAsync(info, settings, StepRequirement.Inventory, WixEndpoints.InventoryV3, new JsonObject(), cancellationToken);
@@ -470,7 +470,7 @@ public class WixSiteReader
             {
                 info.BlogPrefix = "blogger";
                 blogProbe = bloggerProbe;
-                info.Requirements[StepRequirement.Blog] = WixSiteReader.ToState(bloggerProbe, StepRequirement.Blog);
+                info.Requirements[StepRequirement.Blog] = ToState(bloggerProbe, StepRequirement.Blog);
             }
         }
 
