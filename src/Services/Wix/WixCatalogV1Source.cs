@@ -303,7 +303,7 @@ public class WixCatalogV1Source : WixCatalogSourceBase, IWixCatalogSource
             ["primaryMediaAltText"] = Text(media.HasValue ? WixJson.Str(media.Value, "altText") : null),
             ["parentCategoryId"] = null,
             ["displayOrder"] = index,
-            ["numberOfProducts"] = (JsonNode?)WixJson.Int(collection, "numberOfProducts"),
+            ["numberOfProducts"] = WixJson.Int(collection, "numberOfProducts"),
             ["seoInformation"] = ReadSeo(collection),
             ["uri"] = Text(BuildPath(context.Settings.CategoryUrlPrefix, slug)),
             ["extendedFields"] = null,

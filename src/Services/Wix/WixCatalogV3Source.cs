@@ -267,7 +267,7 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
             variantItems.Add(item);
         }
 
-        var tags = new JsonArray(Enumerable.Distinct(Enumerable.Where(Enumerable.Concat((IEnumerable<string>)new[] { WixJson.Str(product, "plainDescription") }, Enumerable.Select(WixJson.Nodes(product, "additionalInfoSections"), item => WixJson.Str(item, "plainContent"))), (string text) => !string.IsNullOrWhiteSpace(text)), StringComparer.OrdinalIgnoreCase).Select((string tag) => (JsonNode)tag).ToArray());
+        var tags = new JsonArray(new[] { WixJson.Str(product, "plainDescription") }.Concat(WixJson.Nodes(product, "additionalInfoSections").Select(item => WixJson.Str(item, "plainContent"))).Where(text => !string.IsNullOrWhiteSpace(text)).Distinct(StringComparer.OrdinalIgnoreCase).Select(tag => (JsonNode)tag).ToArray());
         var specs = new JsonArray();
         foreach (var attribute in WixJson.Nodes(product, "productAttributesV2"))
         {
@@ -348,7 +348,7 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
             items.Add(item);
         }
 
-        var result = new JsonObject
+        return new JsonObject
         {
             ["id"] = Text(WixJson.Str(category, "id")),
             ["name"] = Text(WixJson.Str(category, "name")),
@@ -368,7 +368,6 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
             ["pageDescription"] = Text(WixJson.Str(category, "seoData.tags.descriptionTag")),
             ["productIds"] = items,
         };
-        return result;
     }
 
     protected static JsonObject ToCanonicalInventory(string productId, IList<JsonElement> items)
@@ -382,13 +381,12 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
         }
 
         var latest = items.Select(item => WixJson.Date(item, "lastUpdated")).Where(date => date != null).DefaultIfEmpty().Max();
-        var result = new JsonObject
+        return new JsonObject
         {
             ["productId"] = productId,
             ["observedAt"] = latest?.ToString("O", System.Globalization.CultureInfo.InvariantCulture),
             ["variants"] = variants,
         };
-        return result;
     }
 
     public WixCatalogVersion Version => WixCatalogVersion.V3;
@@ -450,8 +448,7 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
             yield break;
         }
 
-        int offset;
-        var index = position?.StartsWith("v3-inv:", StringComparison.Ordinal) == true && int.TryParse(position.Substring(7), out offset) ? offset : 0;
+        var index = position?.StartsWith("v3-inv:", StringComparison.Ordinal) == true && int.TryParse(position.Substring(7), out var offset) ? offset : 0;
         var batchSize = Math.Clamp(pageSize, 1, WixMigrationDefaults.IdsPerBatchCall);
         while (index < productIds.Count)
         {
