@@ -69,15 +69,15 @@ public partial class RicosHtmlConverter
     //block-level styling - alignment and indent only
     protected static string BlockStyle(JsonElement? data)
     {
-        if (data is not { } d)
+        if (data is not { } blockData)
             return string.Empty;
 
         var styles = new List<string>();
-        var alignment = WixJson.Str(d, "textAlignment")?.ToLowerInvariant();
+        var alignment = WixJson.Str(blockData, "textAlignment")?.ToLowerInvariant();
         if (alignment is "center" or "right" or "justify" or "left")
             styles.Add("text-align:" + alignment);
 
-        var indent = WixJson.Int(d, "indentation") ?? 0;
+        var indent = WixJson.Int(blockData, "indentation") ?? 0;
         if (indent > 0)
             styles.Add("padding-inline-start:" + (indent * 40).ToString(CultureInfo.InvariantCulture) + "px");
 
@@ -212,26 +212,26 @@ public partial class RicosHtmlConverter
 
     protected static string? LinkTag(JsonElement? link)
     {
-        if (link is not { } l)
+        if (link is not { } linkData)
             return null;
 
-        var url = SafeUrl(WixJson.Str(l, "url")) ?? (string.IsNullOrEmpty(WixJson.Str(l, "anchor")) ? null : "#" + WixJson.Str(l, "anchor"));
+        var url = SafeUrl(WixJson.Str(linkData, "url")) ?? (string.IsNullOrEmpty(WixJson.Str(linkData, "anchor")) ? null : "#" + WixJson.Str(linkData, "anchor"));
         if (string.IsNullOrEmpty(url))
             return null;
 
         var tag = new StringBuilder("<a href=\"" + Encode(url) + "\"");
-        var target = WixJson.Str(l, "target")?.ToUpperInvariant();
+        var target = WixJson.Str(linkData, "target")?.ToUpperInvariant();
         if (target == "BLANK")
             tag.Append(" target=\"_blank\"");
 
         var rel = new List<string>();
-        if (WixJson.Bool(l, "rel_nofollow"))
+        if (WixJson.Bool(linkData, "rel_nofollow"))
             rel.Add("nofollow");
-        if (WixJson.Bool(l, "rel_sponsored"))
+        if (WixJson.Bool(linkData, "rel_sponsored"))
             rel.Add("sponsored");
-        if (WixJson.Bool(l, "rel_ugc"))
+        if (WixJson.Bool(linkData, "rel_ugc"))
             rel.Add("ugc");
-        if (WixJson.Bool(l, "rel_noreferrer"))
+        if (WixJson.Bool(linkData, "rel_noreferrer"))
             rel.Add("noreferrer");
         if (target == "BLANK")
             rel.Add("noopener");
