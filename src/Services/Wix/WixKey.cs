@@ -30,10 +30,10 @@ public static partial class WixKey
     public const string SiteInfo = "site-info";
 
     /// <summary>Weight unit source: the unit the site's orders carry.</summary>
-    public const string Site = "orders";
+    public const string OrdersWeightUnitSource = "orders";
 
     /// <summary>Weight unit source: none was found and the default was taken.</summary>
-    public const string Default = "default";
+    public const string DefaultWeightUnitSource = "default";
 
     #endregion
 

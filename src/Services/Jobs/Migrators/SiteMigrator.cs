@@ -151,8 +151,8 @@ public class SiteMigrator : EntityMigratorBase
         {
             var weightMessage = site.WeightUnitSource switch
             {
-                WixKey.Site => "Site weight unit " + site.WeightUnit + " was used as a fallback for migrated weights.",
-                WixKey.Default => "Site weight unit " + site.WeightUnit + " was used as default; product weight unit source was not available.",
+                WixKey.OrdersWeightUnitSource => "Site weight unit " + site.WeightUnit + " was used as a fallback for migrated weights.",
+                WixKey.DefaultWeightUnitSource => "Site weight unit " + site.WeightUnit + " was used as default; product weight unit source was not available.",
                 _ => "Product weight unit source " + site.WeightUnit + " was used for migrated weights.",
             };
 
