@@ -142,10 +142,10 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
         var mediaNodes = WixJson.Nodes(product, "media.itemsInfo.items");
         if (!mediaNodes.Any())
         {
-            var page = WixJson.Get(product, "media.mainMedia");
-            if (page.HasValue)
+            var mainMedia = WixJson.Get(product, "media.mainMedia");
+            if (mainMedia.HasValue)
             {
-                mediaNodes = new List<JsonElement> { page.Value };
+                mediaNodes = new List<JsonElement> { mainMedia.Value };
             }
         }
 
@@ -267,7 +267,7 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
             variantItems.Add(item);
         }
 
-        var tags = new JsonArray(Enumerable.Distinct(Enumerable.Where(Enumerable.Concat((IEnumerable<string>)new[] { WixJson.Str(product, "plainDescription") }, Enumerable.Select(WixJson.Nodes(product, "additionalInfoSections"), item => WixJson.Str(item, "plainContent"))), (string text) => !string.IsNullOrWhiteSpace(text)), StringComparer.OrdinalIgnoreCase).Select((string tag) => (JsonNode)tag).ToArray());
+        var tags = new JsonArray(new[] { WixJson.Str(product, "plainDescription") }.Concat(WixJson.Nodes(product, "additionalInfoSections").Select(item => WixJson.Str(item, "plainContent"))).Where(text => !string.IsNullOrWhiteSpace(text)).Distinct(StringComparer.OrdinalIgnoreCase).Select(tag => (JsonNode)tag).ToArray());
         var specs = new JsonArray();
         foreach (var attribute in WixJson.Nodes(product, "productAttributesV2"))
         {
@@ -286,15 +286,15 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
 
         var brandId = WixJson.Str(product, "brand.id");
         var brandName = WixJson.Str(product, "brand.name");
-        var manufacturerImage = string.Equals(WixJson.Str(product, "mediaSettings.sizeChart.sizeChartView"), "BUTTON", StringComparison.OrdinalIgnoreCase) ? "BUTTON" : "INLINE";
+        var sizeChartView = string.Equals(WixJson.Str(product, "mediaSettings.sizeChart.sizeChartView"), "BUTTON", StringComparison.OrdinalIgnoreCase) ? "BUTTON" : "INLINE";
         var ribbons = WixJson.Nodes(product, "ribbons");
-        var manufacturerImageUrl = variantItems.FirstOrDefault(item => item?["media"] != null)?["media"]?.DeepClone();
-        if (manufacturerImageUrl == null && manufacturerImage == "BUTTON")
+        var variantMedia = variantItems.FirstOrDefault(item => item?["media"] != null)?["media"]?.DeepClone();
+        if (variantMedia == null && sizeChartView == "BUTTON")
         {
             var placeholder = new JsonObject();
             placeholder["altText"] = null;
             placeholder["payload"] = null;
-            manufacturerImageUrl = placeholder;
+            variantMedia = placeholder;
         }
 
         var result = new JsonObject
@@ -306,16 +306,16 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
             ["sortOrder"] = Text(WixJson.Str(product, "numericId")),
             ["visible"] = WixJson.Bool(product, "visible", true),
             ["preventAutoVisibilityManagement"] = WixJson.BoolN(product, "manageVariants"),
-            ["productTypeId"] = manufacturerImage,
+            ["productTypeId"] = sizeChartView,
             ["shortDescription"] = Text(WixJson.Str(product, "plainDescription")),
             ["price"] = Copy(WixJson.Get(product, "price.actualPrice")),
             ["supplierName"] = Text(WixJson.Str(product, "supplierName")),
             ["ribbon"] = Text(WixJson.Str(product, "ribbon.text")),
         };
-        result["currencyCode"] = WixCatalogSourceBase.Text(WixJson.Str(product, "price.currency") ?? context.Site?.CurrencyCode);
-        result["creationTime"] = WixCatalogSourceBase.Text(WixJson.Str(product, "createdDate") ?? WixJson.Str(product, "createdTime"));
+        result["currencyCode"] = Text(WixJson.Str(product, "price.currency") ?? context.Site?.CurrencyCode);
+        result["creationTime"] = Text(WixJson.Str(product, "createdDate") ?? WixJson.Str(product, "createdTime"));
         result["brand"] = !string.IsNullOrEmpty(brandId) || !string.IsNullOrWhiteSpace(brandName)
-            ? new JsonObject { ["id"] = WixCatalogSourceBase.Text(brandId), ["name"] = WixCatalogSourceBase.Text(brandName?.Trim()) }
+            ? new JsonObject { ["id"] = Text(brandId), ["name"] = Text(brandName?.Trim()) }
             : null;
         result["tags"] = tags;
         result["localSpecs"] = specs;
@@ -323,7 +323,7 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
         result["url"] = new JsonObject
         {
             ["canonicalUrl"] = Text(WixJson.Str(product, "productPageUrl.base")),
-            ["defaultCategory"] = WixCatalogSourceBase.Text(WixCatalogSourceBase.RelativePath(WixJson.Str(product, "productPageUrl.regionalUrl")) ?? WixCatalogSourceBase.BuildPath(context.Settings.ProductUrlPrefix, WixJson.Str(product, "slug"))),
+            ["defaultCategory"] = Text(RelativePath(WixJson.Str(product, "productPageUrl.regionalUrl")) ?? BuildPath(context.Settings.ProductUrlPrefix, WixJson.Str(product, "slug"))),
         };
         result["imageMedia"] = ReadMedia(product);
         result["options"] = options;
@@ -331,44 +331,43 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
         result["variants"] = variantItems;
         result["customizations"] = customizations;
         result["isDiscontinued"] = ribbons.Any() && !WixJson.Bool(product, "visible", true);
-        result["manufacturerCountryImageUrl"] = manufacturerImageUrl;
+        result["manufacturerCountryImageUrl"] = variantMedia;
         result["supplier"] = Text(WixJson.Str(product, "supplierId"));
         result["variantsUnavailable"] = variants == null;
         result["inventoryUnavailable"] = inventoryItems == null;
         return result;
     }
 
-    protected virtual JsonObject ToCanonicalCategory(WixCatalogContext context, JsonElement category, IList<string> arranged)
+    protected virtual JsonObject ToCanonicalCategory(WixCatalogContext context, JsonElement category, IList<string> productIds)
     {
         var id = WixJson.Str(category, "id");
         var description = WixJson.Str(category, "description");
         var items = new JsonArray();
-        foreach (var item in arranged)
+        foreach (var item in productIds)
         {
             items.Add(item);
         }
 
-        var result = new JsonObject
+        return new JsonObject
         {
-            ["id"] = WixCatalogSourceBase.Text(WixJson.Str(category, "id")),
-            ["name"] = WixCatalogSourceBase.Text(WixJson.Str(category, "name")),
-            ["code"] = WixCatalogSourceBase.Text(id),
+            ["id"] = Text(WixJson.Str(category, "id")),
+            ["name"] = Text(WixJson.Str(category, "name")),
+            ["code"] = Text(id),
             ["visibleInStore"] = WixJson.Bool(category, "visible", true),
             ["allProductsCollection"] = string.Equals(WixJson.Str(category, "entryType"), WixMigrationDefaults.AllProductsCategoryHandle, StringComparison.OrdinalIgnoreCase),
-            ["description"] = WixCatalogSourceBase.Text(string.IsNullOrEmpty(description) ? null : $"<p>{WebUtility.HtmlEncode(description).Replace("\n", "<br />")}</p>"),
-            ["seo"] = WixCatalogSourceBase.Copy(WixJson.Get(category, "seoData")),
-            ["primaryMedia"] = WixCatalogSourceBase.Text(WixMedia.Url(WixJson.Str(category, "media.mainMedia.image.url") ?? WixJson.Str(category, "media[0].image.url") ?? WixJson.Str(category, "mediaItems[0].image"))),
-            ["siteNavigation"] = WixCatalogSourceBase.Text(WixJson.Str(category, "navigationId")),
-            ["optionLocaleName"] = WixCatalogSourceBase.Text(WixJson.Str(category, "uri")),
+            ["description"] = Text(string.IsNullOrEmpty(description) ? null : $"<p>{WebUtility.HtmlEncode(description).Replace("\n", "<br />")}</p>"),
+            ["seo"] = Copy(WixJson.Get(category, "seoData")),
+            ["primaryMedia"] = Text(WixMedia.Url(WixJson.Str(category, "media.mainMedia.image.url") ?? WixJson.Str(category, "media[0].image.url") ?? WixJson.Str(category, "mediaItems[0].image"))),
+            ["siteNavigation"] = Text(WixJson.Str(category, "navigationId")),
+            ["optionLocaleName"] = Text(WixJson.Str(category, "uri")),
             ["sortOrder"] = WixJson.Int(category, "sortOrder") ?? 0,
-            ["parentCategoryId"] = WixCatalogSourceBase.Text(WixJson.Str(category, "parentCategory.id")),
-            ["seoInformation"] = WixCatalogSourceBase.ReadSeo(category),
-            ["uri"] = WixCatalogSourceBase.Text(WixCatalogSourceBase.BuildPath(context.Settings.CategoryUrlPrefix, id)),
-            ["pageTitle"] = WixCatalogSourceBase.Text(WixJson.Str(category, "seoData.tags.title")),
-            ["pageDescription"] = WixCatalogSourceBase.Text(WixJson.Str(category, "seoData.tags.descriptionTag")),
+            ["parentCategoryId"] = Text(WixJson.Str(category, "parentCategory.id")),
+            ["seoInformation"] = ReadSeo(category),
+            ["uri"] = Text(BuildPath(context.Settings.CategoryUrlPrefix, id)),
+            ["pageTitle"] = Text(WixJson.Str(category, "seoData.tags.title")),
+            ["pageDescription"] = Text(WixJson.Str(category, "seoData.tags.descriptionTag")),
             ["productIds"] = items,
         };
-        return result;
     }
 
     protected static JsonObject ToCanonicalInventory(string productId, IList<JsonElement> items)
@@ -377,18 +376,17 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
         foreach (var group in items.GroupBy(item => WixJson.Str(item, "variantId") ?? string.Empty, StringComparer.OrdinalIgnoreCase))
         {
             var variant = new JsonObject { ["variantId"] = Text(group.Key) };
-            WixCatalogSourceBase.ApplyInventory(variant, group.ToList());
+            ApplyInventory(variant, group.ToList());
             variants.Add(variant);
         }
 
         var latest = items.Select(item => WixJson.Date(item, "lastUpdated")).Where(date => date != null).DefaultIfEmpty().Max();
-        var result = new JsonObject
+        return new JsonObject
         {
             ["productId"] = productId,
             ["observedAt"] = latest?.ToString("O", System.Globalization.CultureInfo.InvariantCulture),
             ["variants"] = variants,
         };
-        return result;
     }
 
     public WixCatalogVersion Version => WixCatalogVersion.V3;
@@ -397,7 +395,7 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
     {
         await foreach (var page in _pagedReader.ReadPagesAsync(context.Settings, WixEndpoints.BrandsV3, new JsonObject { ["cursorPaging"] = new JsonObject() }, null, position, pageSize: pageSize, cancellationToken: cancellationToken))
         {
-            var items = page.Items.Select(brand => WixCatalogSourceBase.ToElement(new JsonObject { ["id"] = WixCatalogSourceBase.Text(WixJson.Str(brand, "id")), ["name"] = WixCatalogSourceBase.Text(WixJson.Str(brand, "name")), ["slug"] = WixCatalogSourceBase.Text(WixJson.Str(brand, "link")), ["imageUrl"] = WixCatalogSourceBase.Text(WixJson.Str(brand, "imageUrl")) })).ToList();
+            var items = page.Items.Select(brand => ToElement(new JsonObject { ["id"] = Text(WixJson.Str(brand, "id")), ["name"] = Text(WixJson.Str(brand, "name")), ["slug"] = Text(WixJson.Str(brand, "link")), ["imageUrl"] = Text(WixJson.Str(brand, "imageUrl")) })).ToList();
             yield return new WixPage { Items = items, Cursor = page.Cursor, Total = page.Total, PageSize = page.PageSize };
         }
     }
@@ -430,8 +428,8 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
             var items = new List<JsonElement>();
             foreach (var category in page.Items)
             {
-                var arranged = await ReadCategoryItemsAsync(context, WixJson.Str(category, "id"), cancellationToken);
-                items.Add(WixCatalogSourceBase.ToElement(ToCanonicalCategory(context, category, arranged)));
+                var productIds = await ReadCategoryItemsAsync(context, WixJson.Str(category, "id"), cancellationToken);
+                items.Add(ToElement(ToCanonicalCategory(context, category, productIds)));
             }
 
             yield return new WixPage { Items = items, Cursor = page.Cursor, Total = page.Total, PageSize = page.PageSize };
@@ -450,9 +448,8 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
             yield break;
         }
 
-        int offset;
-        var index = position?.StartsWith("v3-inv:", StringComparison.Ordinal) == true && int.TryParse(position.Substring(7), out offset) ? offset : 0;
-        var batchSize = System.Math.Clamp(pageSize, 1, WixMigrationDefaults.IdsPerBatchCall);
+        var index = position?.StartsWith("v3-inv:", StringComparison.Ordinal) == true && int.TryParse(position.Substring(7), out var offset) ? offset : 0;
+        var batchSize = Math.Clamp(pageSize, 1, WixMigrationDefaults.IdsPerBatchCall);
         while (index < productIds.Count)
         {
             var slice = productIds.Skip(index).Take(batchSize).ToList();
@@ -465,7 +462,7 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
 
             var byProduct = products.GroupBy(item => WixJson.Str(item, "productId") ?? string.Empty, StringComparer.OrdinalIgnoreCase).ToDictionary(group => group.Key, group => (IList<JsonElement>)group.ToList(), StringComparer.OrdinalIgnoreCase);
             index += slice.Count;
-            yield return new WixPage { Items = slice.Where(byProduct.ContainsKey).Select(id => WixCatalogSourceBase.ToElement(ToCanonicalInventory(id, byProduct[id]))).ToList(), Cursor = (index >= productIds.Count) ? "done" : "v3-inv:" + index.ToString(System.Globalization.CultureInfo.InvariantCulture), Total = productIds.Count, PageSize = batchSize };
+            yield return new WixPage { Items = slice.Where(byProduct.ContainsKey).Select(id => ToElement(ToCanonicalInventory(id, byProduct[id]))).ToList(), Cursor = (index >= productIds.Count) ? "done" : "v3-inv:" + index.ToString(System.Globalization.CultureInfo.InvariantCulture), Total = productIds.Count, PageSize = batchSize };
         }
     }
 
@@ -494,23 +491,23 @@ public class WixCatalogV3Source : WixCatalogSourceBase, IWixCatalogSource
             var ids = page.Items.Select(item => WixJson.Str(item, "id")).Where(id => !string.IsNullOrEmpty(id)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             var variants = await ReadVariantsAsync(context, ids, cancellationToken);
             var inventoryItems = await ReadInventoryItemsAsync(context, ids, cancellationToken);
-            Dictionary<string, IList<JsonElement>> byVariant;
+            Dictionary<string, IList<JsonElement>> byProduct;
             if (inventoryItems != null)
             {
-                byVariant = inventoryItems.GroupBy(item => WixJson.Str(item, "productId") ?? string.Empty, StringComparer.OrdinalIgnoreCase).ToDictionary(group => group.Key, group => (IList<JsonElement>)group.ToList(), StringComparer.OrdinalIgnoreCase);
+                byProduct = inventoryItems.GroupBy(item => WixJson.Str(item, "productId") ?? string.Empty, StringComparer.OrdinalIgnoreCase).ToDictionary(group => group.Key, group => (IList<JsonElement>)group.ToList(), StringComparer.OrdinalIgnoreCase);
             }
             else
             {
-                byVariant = null;
+                byProduct = null;
             }
 
             var items = new List<JsonElement>();
             foreach (var product in page.Items)
             {
                 var id = WixJson.Str(product, "id") ?? string.Empty;
-                var variant = variants.TryGetValue(id, out var list) && list != null && list.Count > 0 ? list : null;
-                var inventory = byVariant != null ? (byVariant.TryGetValue(id, out var list2) ? list2 : new List<JsonElement>()) : null;
-                items.Add(WixCatalogSourceBase.ToElement(ToCanonicalProduct(context, product, variant, inventory)));
+                var productVariants = variants.TryGetValue(id, out var list) && list != null && list.Count > 0 ? list : null;
+                var inventory = byProduct != null ? (byProduct.TryGetValue(id, out var list2) ? list2 : new List<JsonElement>()) : null;
+                items.Add(ToElement(ToCanonicalProduct(context, product, productVariants, inventory)));
             }
 
             yield return new WixPage { Items = items, Cursor = page.Cursor, Total = page.Total, PageSize = page.PageSize };

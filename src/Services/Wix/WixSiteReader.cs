@@ -341,7 +341,7 @@ public class WixSiteReader
                         ["hideProductFilters"] = true
                     }, null, cancellationToken);
 
-                    info.Requirements[StepRequirement.StoresAdmin] = WixSiteReader.ToState(
+                    info.Requirements[StepRequirement.StoresAdmin] = ToState(
                         v1HiddenProbe, StepRequirement.StoresAdmin);
 
                     if (v1HiddenProbe.Success)
@@ -376,7 +376,7 @@ public class WixSiteReader
                     var v3HiddenProbe = await _pagedReader.ProbeAsync(settings, WixEndpoints.ProductsV3,
                         new JsonObject { ["fields"] = new JsonArray("HIDDEN_PRODUCTS") }, null, cancellationToken);
 
-                    info.Requirements[StepRequirement.StoresAdmin] = WixSiteReader.ToState(v3HiddenProbe, StepRequirement.StoresAdmin);
+                    info.Requirements[StepRequirement.StoresAdmin] = ToState(v3HiddenProbe, StepRequirement.StoresAdmin);
                     info.HiddenProductsReadable = v3HiddenProbe.Success;
 
                     await ProbeAsync(info, settings, StepRequirement.Inventory, WixEndpoints.InventoryV3, new JsonObject(), cancellationToken);
@@ -441,11 +441,11 @@ public class WixSiteReader
         info.Counts[MigrationStepType.Orders] = ordersProbe.Total;
         firstOrder = ordersProbe.First;
 
-        var couponDefinitionsProbe = await ProbeAsync(info, settings, StepRequirement.Discounts, WixEndpoints.DiscountRules, new JsonObject(), cancellationToken);
+        var discountRulesProbe = await ProbeAsync(info, settings, StepRequirement.Discounts, WixEndpoints.DiscountRules, new JsonObject(), cancellationToken);
         var couponsProbe = await ProbeAsync(info, settings, StepRequirement.Coupons, WixEndpoints.Coupons, new JsonObject(), cancellationToken);
-        info.Counts[MigrationStepType.Discounts] = couponDefinitionsProbe.Total is null && couponsProbe.Total is null
+        info.Counts[MigrationStepType.Discounts] = discountRulesProbe.Total is null && couponsProbe.Total is null
             ? null
-            : (couponDefinitionsProbe.Total ?? 0) + (couponsProbe.Total ?? 0);
+            : (discountRulesProbe.Total ?? 0) + (couponsProbe.Total ?? 0);
         var giftCardsProbe = await ProbeAsync(info, settings, StepRequirement.GiftCards, WixEndpoints.GiftCards, new JsonObject(), cancellationToken);
         info.Counts[MigrationStepType.GiftCards] = giftCardsProbe.Total;
 
@@ -470,7 +470,7 @@ public class WixSiteReader
             {
                 info.BlogPrefix = "blogger";
                 blogProbe = bloggerProbe;
-                info.Requirements[StepRequirement.Blog] = WixSiteReader.ToState(bloggerProbe, StepRequirement.Blog);
+                info.Requirements[StepRequirement.Blog] = ToState(bloggerProbe, StepRequirement.Blog);
             }
         }
 
