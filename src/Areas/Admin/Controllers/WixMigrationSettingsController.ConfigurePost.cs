@@ -28,41 +28,37 @@ public partial class WixMigrationSettingsController : BaseAdminController
 
         await SaveSettingsAsync(model);
 
-        var targetStoreId = await _storeContext.GetActiveStoreScopeConfigurationAsync();
+        var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
 
-        var availableSettings = await _migrationSettingsService.LoadAsync(targetStoreId);
+        var settings = await _migrationSettingsService.LoadAsync(storeScope);
 
-        var migrationSettingsService = _migrationSettingsService;
+        var targetStoreId = await _migrationSettingsService.GetTargetStoreIdAsync(storeScope);
 
-        var currentSettings = availableSettings;
-
-        var targetStoreId2 = await _migrationSettingsService.GetTargetStoreIdAsync(targetStoreId);
-
-        _checkedConnection = await migrationSettingsService.CheckConnectionAsync(currentSettings,
-            targetStoreId2, HttpContext.RequestAborted);
+        _checkedConnection = await _migrationSettingsService.CheckConnectionAsync(settings,
+            targetStoreId, HttpContext.RequestAborted);
 
         if (_checkedConnection.Success)
         {
             if (_checkedConnection.SiteUrlFilled)
             {
-                var overrideForStore = targetStoreId > 0
-                    && (await _settingService.SettingExistsAsync(availableSettings,
-                            (WixMigrationSettings s) => s.ApiKey, targetStoreId)
-                        || await _settingService.SettingExistsAsync(availableSettings,
-                            (WixMigrationSettings s) => s.SiteId, targetStoreId));
+                var overrideForStore = storeScope > 0
+                    && (await _settingService.SettingExistsAsync(settings,
+                            (WixMigrationSettings s) => s.ApiKey, storeScope)
+                        || await _settingService.SettingExistsAsync(settings,
+                            (WixMigrationSettings s) => s.SiteId, storeScope));
 
-                var fallbackSettings = overrideForStore
-                    ? availableSettings
+                var siteUrlSettings = overrideForStore
+                    ? settings
                     : await _migrationSettingsService.LoadAsync();
 
-                fallbackSettings.SiteUrl =
+                siteUrlSettings.SiteUrl =
                     MigrationSettingsService.NormalizeSiteUrl(_checkedConnection.SiteUrl);
 
                 if (overrideForStore)
-                    await _settingService.SaveSettingOverridablePerStoreAsync(fallbackSettings,
-                        (WixMigrationSettings s) => s.SiteUrl, true, targetStoreId);
+                    await _settingService.SaveSettingOverridablePerStoreAsync(siteUrlSettings,
+                        (WixMigrationSettings s) => s.SiteUrl, true, storeScope);
                 else
-                    await _settingService.SaveSettingAsync(fallbackSettings, (WixMigrationSettings s) => s.SiteUrl);
+                    await _settingService.SaveSettingAsync(siteUrlSettings, (WixMigrationSettings s) => s.SiteUrl);
 
                 await ClearSettingsCacheAsync();
             }
