@@ -30,7 +30,7 @@ public partial class WixMigrationSettingsController : BaseAdminController
         var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
         //load settings for a chosen store scope
         var settings = await _migrationSettingsService.LoadAsync(storeScope);
-        var storeOverride = storeScope > 0 ? await _migrationSettingsService.LoadAsync(0) : settings;
+        var allStoresSettings = storeScope > 0 ? await _migrationSettingsService.LoadAsync(0) : settings;
         var customer = await _workContext.GetCurrentCustomerAsync();
 
         var model = new ConfigurationModel
@@ -150,12 +150,12 @@ public partial class WixMigrationSettingsController : BaseAdminController
             LogModeId = (int)settings.LogMode,
         #endregion
         #region Tools
-            StaleAfterMinutes = storeOverride.StaleAfterMinutes,
-            AutoResumeAfterRestart = storeOverride.AutoResumeAfterRestart,
-            StagingRetentionDays = storeOverride.StagingRetentionDays,
-            PasswordRecoveryBatchSize = storeOverride.PasswordRecoveryBatchSize,
-            LogRetentionDays = storeOverride.LogRetentionDays,
-            showDebugInfo = showDebugInfo || storeOverride.showDebugInfo,
+            StaleAfterMinutes = allStoresSettings.StaleAfterMinutes,
+            AutoResumeAfterRestart = allStoresSettings.AutoResumeAfterRestart,
+            StagingRetentionDays = allStoresSettings.StagingRetentionDays,
+            PasswordRecoveryBatchSize = allStoresSettings.PasswordRecoveryBatchSize,
+            LogRetentionDays = allStoresSettings.LogRetentionDays,
+            showDebugInfo = showDebugInfo || allStoresSettings.showDebugInfo,
         #endregion
         #region Footer
             IsConfigured = MigrationSettingsService.HasCredentials(settings),
@@ -173,13 +173,13 @@ public partial class WixMigrationSettingsController : BaseAdminController
         //override Connection flags
         if (storeScope > 0)
         {
-            var overriddeCredentials = await _settingService.SettingExistsAsync(settings, x => x.ApiKey, storeScope)
+            var overrideCredentials = await _settingService.SettingExistsAsync(settings, x => x.ApiKey, storeScope)
                                        || await _settingService.SettingExistsAsync(settings, x => x.SiteId, storeScope)
                                        || await _settingService.SettingExistsAsync(settings, x => x.SiteUrl, storeScope);
             model.Enabled_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.Enabled, storeScope);
-            model.ApiKey_OverrideForStore = overriddeCredentials;
-            model.SiteId_OverrideForStore = overriddeCredentials;
-            model.SiteUrl_OverrideForStore = overriddeCredentials;
+            model.ApiKey_OverrideForStore = overrideCredentials;
+            model.SiteId_OverrideForStore = overrideCredentials;
+            model.SiteUrl_OverrideForStore = overrideCredentials;
             model.CatalogVersionModeId_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.CatalogVersionMode, storeScope);
             model.ProductUrlPrefix_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.ProductUrlPrefix, storeScope);
             model.CategoryUrlPrefix_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.CategoryUrlPrefix, storeScope);
