@@ -77,7 +77,7 @@ public class AdminPagesTests
         var settings = await LoadSettingsAsync();
         Assert.Equal(("7f1c2d3e-0000-4000-8000-000000000002", "WX-"), (settings.SiteId, settings.OrderNumberPrefix));
 
-        await _client.PostAsync("/Admin/WixMigrationSettings/Settings", new FormUrlEncodedContent(new Dictionary<string, string> { ["showDebugInfo"] = "true" }));
+        await _client.PostAsync("/Admin/WixMigrationSettings/Settings", new FormUrlEncodedContent(new Dictionary<string, string> { ["ShowDebugInfo"] = "true" }));
         Assert.True((await LoadSettingsAsync()).showDebugInfo);
         Assert.Equal(HttpStatusCode.Redirect, (await _client.PostAsync("/Admin/WixMigrationSettings/ClearLogFile", null)).StatusCode);
         Assert.Equal(HttpStatusCode.Redirect, (await _client.GetAsync("/Admin/WixMigrationSettings/GetLogFile")).StatusCode);

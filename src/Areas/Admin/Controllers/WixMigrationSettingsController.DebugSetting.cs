@@ -19,7 +19,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Areas.Admin.Controllers
         public async Task Settings(ConfigurationModel model)
         {
             var wixToolkitSettings = await _migrationSettingsService.LoadAsync();
-            wixToolkitSettings.showDebugInfo = model.showDebugInfo;
+            wixToolkitSettings.showDebugInfo = model.ShowDebugInfo;
             await _settingService.SaveSettingAsync(wixToolkitSettings, x => x.showDebugInfo);                        
             await ClearSettingsCacheAsync();
         }                                        

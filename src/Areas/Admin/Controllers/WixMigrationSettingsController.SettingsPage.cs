@@ -155,7 +155,7 @@ public partial class WixMigrationSettingsController : BaseAdminController
             StagingRetentionDays = allStoresSettings.StagingRetentionDays,
             PasswordRecoveryBatchSize = allStoresSettings.PasswordRecoveryBatchSize,
             LogRetentionDays = allStoresSettings.LogRetentionDays,
-            showDebugInfo = showDebugInfo || allStoresSettings.showDebugInfo,
+            ShowDebugInfo = showDebugInfo || allStoresSettings.showDebugInfo,
         #endregion
         #region Footer
             IsConfigured = MigrationSettingsService.HasCredentials(settings),

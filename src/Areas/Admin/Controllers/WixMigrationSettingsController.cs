@@ -215,7 +215,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Areas.Admin.Controllers
 
             #region Debug
 
-            settings.showDebugInfo = model.showDebugInfo;
+            settings.showDebugInfo = model.ShowDebugInfo;
 
             #endregion
 

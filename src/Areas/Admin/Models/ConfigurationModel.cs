@@ -57,7 +57,7 @@ public record ConfigurationModel : BaseNopModel
     /// override.
     /// </summary>
     [NopResourceDisplayName("Admin.MelveVo.Plugin.Misc.WixMigrationToolkit.Settings.showDebugInfo")]
-    public bool showDebugInfo { get; set; }
+    public bool ShowDebugInfo { get; set; }
 
     [NopResourceDisplayName("Admin.MelveVo.Plugin.Misc.WixMigrationToolkit.Fields.Enabled")]
     public bool Enabled { get; set; }
