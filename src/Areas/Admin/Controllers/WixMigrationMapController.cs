@@ -176,18 +176,18 @@ public class WixMigrationMapController : BaseAdminController
             builder.AppendLine(string.Join(",",
                 map.Id.ToString(CultureInfo.InvariantCulture),
                 map.StoreId.ToString(CultureInfo.InvariantCulture),
-                WriteFormattedCsvField(map.EntityType.ToString()),
-                WriteFormattedCsvField(map.SourceKey),
-                WriteFormattedCsvField(map.Slug),
-                WriteFormattedCsvField(map.SourcePath),
-                WriteFormattedCsvField(map.NopEntityName),
+                FormatCsvField(map.EntityType.ToString()),
+                FormatCsvField(map.SourceKey),
+                FormatCsvField(map.Slug),
+                FormatCsvField(map.SourcePath),
+                FormatCsvField(map.NopEntityName),
                 map.NopEntityId.ToString(CultureInfo.InvariantCulture),
                 map.ParentNopEntityId.ToString(CultureInfo.InvariantCulture),
                 map.CreatedByPlugin ? "true" : "false",
                 map.RunId.ToString(CultureInfo.InvariantCulture),
-                WriteFormattedCsvField(map.SourceModifiedUtc?.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)),
-                WriteFormattedCsvField(map.UpdatedOnUtc.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)),
-                WriteFormattedCsvField(map.ExtraJson)));
+                FormatCsvField(map.SourceModifiedUtc?.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)),
+                FormatCsvField(map.UpdatedOnUtc.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)),
+                FormatCsvField(map.ExtraJson)));
         }
 
         var csv = Encoding.UTF8.GetPreamble().Concat(Encoding.UTF8.GetBytes(builder.ToString())).ToArray();
@@ -195,7 +195,7 @@ public class WixMigrationMapController : BaseAdminController
     }
 
     /// <summary>Formats text for safe CSV output by preserving delimiters and preventing spreadsheet formulas from executing.</summary>
-    internal static string WriteFormattedCsvField(string? value)
+    internal static string FormatCsvField(string? value)
     {
         if (value is null)
             return string.Empty;
