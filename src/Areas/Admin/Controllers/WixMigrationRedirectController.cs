@@ -135,7 +135,7 @@ public class WixMigrationRedirectController : BaseAdminController
 
         //an empty target keeps the stored one, which stays the fallback of a redirect that follows its entity
         if (!string.IsNullOrWhiteSpace(model.TargetUrl))
-            redirect.TargetUrl = CommonHelper.EnsureMaximumLength(model.TargetUrl.Trim(), 2000);
+            redirect.TargetUrl = CommonHelper.EnsureMaximumLength(model.TargetUrl.Trim(), WixMigrationDefaults.PathMaxLength);
 
         //a redirect that no longer follows its entity keeps its target URL as it is
         if (!model.FollowEntity)
