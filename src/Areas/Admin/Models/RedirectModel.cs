@@ -6,7 +6,7 @@ using Nop.Web.Framework.Mvc.ModelBinding;
 
 namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Areas.Admin.Models;
 
-/// <summary>Edit model for a SEO rule.</summary>
+/// <summary>Edit model for a redirect.</summary>
 public partial record RedirectModel : BaseNopEntityModel
 {
     public RedirectModel()

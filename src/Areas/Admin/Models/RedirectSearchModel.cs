@@ -4,7 +4,7 @@ using Nop.Web.Framework.Mvc.ModelBinding;
 
 namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Areas.Admin.Models;
 
-/// <summary>Search model for the full seo_rules list.</summary>
+/// <summary>Search model for the full redirect list.</summary>
 public partial record RedirectSearchModel : BaseSearchModel
 {
     public RedirectSearchModel()
