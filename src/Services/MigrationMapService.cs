@@ -18,7 +18,7 @@ public class MigrationMapService
     /// <summary>
     /// The nop entity name of the maps of discounts
     /// </summary>
-    public const string Store = nameof(Discount);
+    public const string DiscountEntityName = nameof(Discount);
 
     #endregion
 

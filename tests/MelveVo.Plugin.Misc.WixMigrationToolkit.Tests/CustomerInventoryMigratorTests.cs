@@ -127,7 +127,7 @@ public class CustomerInventoryMigratorTests
         var ruleDiscount = await discounts.GetDiscountByIdAsync(ruleMap.NopEntityId);
         Assert.Equal(("Shoes deal", false, 15m, true), (ruleDiscount.Name, ruleDiscount.RequiresCouponCode, ruleDiscount.DiscountPercentage, ruleDiscount.IsActive));
         Assert.NotNull(await h.Get<ICategoryService>().GetDiscountAppliedToCategoryAsync(7201, ruleDiscount.Id));
-        Assert.Equal(MigrationMapService.Store, ruleMap.NopEntityName);
+        Assert.Equal(MigrationMapService.DiscountEntityName, ruleMap.NopEntityName);
         var fixedDiscount = await discounts.GetDiscountByIdAsync((await MapAsync(h, WixKey.For(WixKey.DiscountRule, fixedRule))).NopEntityId);
         Assert.Equal((false, 5m, 0m), (fixedDiscount.UsePercentage, fixedDiscount.DiscountAmount, fixedDiscount.DiscountPercentage));
     }

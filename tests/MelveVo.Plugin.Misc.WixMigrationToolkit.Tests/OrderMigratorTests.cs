@@ -60,7 +60,7 @@ public class OrderMigratorTests
         var discount = new Discount { Name = "Coupon", RequiresCouponCode = true, CouponCode = couponId, IsActive = true };
         await h.Get<IDiscountService>().InsertDiscountAsync(discount);
         await h.Get<MigrationMapService>().SaveAsync(h.Context.StoreId, WixEntityType.Coupon, WixKey.For(WixKey.Coupon, couponId),
-            MigrationMapService.Store, discount.Id, h.Context.Run.Id);
+            MigrationMapService.DiscountEntityName, discount.Id, h.Context.Run.Id);
         var key = WixKey.For(WixEntityType.Order, id);
         await h.StageAsync(WixEntityType.Order, key, OrderJson(id, $"'memberId':'{memberId}','email':'buyer@example.com'", "NOT_PAID", "NOT_FULFILLED",
             $",'appliedDiscounts':[{{'coupon':{{'id':'{couponId}'}}}}],'zendatra_transactions':{{'payments':[{{'id':'p1'," +

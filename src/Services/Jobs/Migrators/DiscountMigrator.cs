@@ -227,7 +227,7 @@ public class DiscountMigrator : EntityMigratorBase
         {
             await _discountService.InsertDiscountAsync(discount);
             await _services.MapService.SaveAsync(context.StoreId, WixEntityType.Coupon, row.SourceKey,
-                MigrationMapService.Store, discount.Id, context.Run.Id, true, code, 0,
+                MigrationMapService.DiscountEntityName, discount.Id, context.Run.Id, true, code, 0,
                 null, string.Empty);
         }
         else
@@ -256,7 +256,7 @@ public class DiscountMigrator : EntityMigratorBase
         }
 
         await _services.MapService.SaveAsync(context.StoreId, WixEntityType.Coupon, row.SourceKey,
-            MigrationMapService.Store, discount.Id, context.Run.Id, map?.CreatedByPlugin ?? true, code, 0,
+            MigrationMapService.DiscountEntityName, discount.Id, context.Run.Id, map?.CreatedByPlugin ?? true, code, 0,
             WixJson.EpochMs(json, "dateCreated"), hash);
         return inserted ? LoadResult.Inserted(discount.Id) : LoadResult.Updated(discount.Id);
     }
@@ -367,7 +367,7 @@ public class DiscountMigrator : EntityMigratorBase
         {
             await _discountService.InsertDiscountAsync(discount);
             await _services.MapService.SaveAsync(context.StoreId, WixEntityType.DiscountRule, row.SourceKey,
-                MigrationMapService.Store, discount.Id, context.Run.Id, true, name, 0,
+                MigrationMapService.DiscountEntityName, discount.Id, context.Run.Id, true, name, 0,
                 null, string.Empty);
         }
         else
@@ -391,7 +391,7 @@ public class DiscountMigrator : EntityMigratorBase
                 WixEntityType.DiscountRule, row.SourceKey, discount.Id);
 
         await _services.MapService.SaveAsync(context.StoreId, WixEntityType.DiscountRule, row.SourceKey,
-            MigrationMapService.Store, discount.Id, context.Run.Id, map?.CreatedByPlugin ?? true, name, 0,
+            MigrationMapService.DiscountEntityName, discount.Id, context.Run.Id, map?.CreatedByPlugin ?? true, name, 0,
             WixJson.Date(json, "lastUpdated"), hash);
         return inserted ? LoadResult.Inserted(discount.Id) : LoadResult.Updated(discount.Id);
     }
