@@ -61,7 +61,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit
         public static string WixVideoHost => "https://video.wixstatic.com";
 
         /// <summary>Path that follows a video id in the url of its high-resolution file.</summary>
-        public static string HighResThumbnail => "/1080p/mp4/file.mp4";
+        public static string HighResVideoPath => "/1080p/mp4/file.mp4";
 
         /// <summary>Player embed urls, to which a video id is appended.</summary>
         public static string YoutubeEmbedBaseUrl => "https://www.youtube.com/embed/";
@@ -167,7 +167,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit
         public static int NewSlugMaxLength => 200;
         public static string ShipmentTrackingUrlAttribute => $"{SystemName}TrackingUrl";
         /// <summary>Nop entity name of the shipments that order fulfillments are mapped to.</summary>
-        public static string EntityTypeOrders => "Shipment";
+        public static string NopTypeShipment => "Shipment";
         public static string PasswordRecoverySentAttribute => $"{SystemName}PasswordRecoveryEmailSent";
         public static string PasswordRecoveryPendingAttribute => $"{SystemName}RecoveryPending";
 
@@ -183,7 +183,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit
         public static string ConnectionCachePrefix => "Plugin.Misc.WixMigrationToolkit.connection.v1.";
 
         /// <summary>Cache key part of the per-store redirect URL prefixes.</summary>
-        public static string BlogCategoryBaseSlugKey => "bases";
+        public static string RedirectBasesKey => "bases";
 
         #endregion
 

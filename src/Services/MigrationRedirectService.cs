@@ -281,8 +281,8 @@ public class MigrationRedirectService
     /// </summary>
     protected async Task<RedirectBases> GetBasesAsync(int storeId)
     {
-        const int blogPostKind = 0;
-        var cacheKey = _staticCacheManager.PrepareKeyForDefaultCache(WixMigrationDefaults.RedirectSlugCacheKey, storeId, blogPostKind, WixMigrationDefaults.BlogCategoryBaseSlugKey);
+        const int noEntityType = 0;
+        var cacheKey = _staticCacheManager.PrepareKeyForDefaultCache(WixMigrationDefaults.RedirectSlugCacheKey, storeId, noEntityType, WixMigrationDefaults.RedirectBasesKey);
 
         return await _staticCacheManager.GetAsync(cacheKey, async () =>
         {

@@ -124,7 +124,7 @@ public static class WixMedia
         if (id.Contains('/'))
             return WixMigrationDefaults.VideoBaseUrl + id.TrimStart('/');
 
-        return WixMigrationDefaults.VideoBaseUrl + id + WixMigrationDefaults.HighResThumbnail;
+        return WixMigrationDefaults.VideoBaseUrl + id + WixMigrationDefaults.HighResVideoPath;
     }
 
     /// <summary>

@@ -122,7 +122,7 @@ public partial class OrderMigrator : EntityMigratorBase
                         WixMigrationDefaults.ShipmentTrackingUrlAttribute, trackingUrl);
 
                 await _services.MapService.SaveAsync(context.StoreId, WixEntityType.OrderFulfillment, key,
-                    WixMigrationDefaults.EntityTypeOrders, shipment.Id, context.Run.Id, true, null, order.Id);
+                    WixMigrationDefaults.NopTypeShipment, shipment.Id, context.Run.Id, true, null, order.Id);
                 created++;
             }
 
@@ -161,7 +161,7 @@ public partial class OrderMigrator : EntityMigratorBase
                         });
 
                     await _services.MapService.SaveAsync(context.StoreId, WixEntityType.OrderFulfillment, key,
-                        WixMigrationDefaults.EntityTypeOrders, shipment.Id, context.Run.Id, true, null, order.Id);
+                        WixMigrationDefaults.NopTypeShipment, shipment.Id, context.Run.Id, true, null, order.Id);
                     created++;
                 }
             }
