@@ -19,7 +19,7 @@ public class ZENDATRALogger
     {
         if (_logFilePath == null)
         {
-            var pluginFolder = PluginLog.SystemName.Replace("MelveVo.Plugin.", "");
+            var pluginFolder = PluginInfo.SystemName.Replace("MelveVo.Plugin.", "");
             if (pluginFolder.Length == 0) pluginFolder = "ZENDATRAPlugin";
             _logFilePath = EngineContext.Current.Resolve<Nop.Core.Infrastructure.INopFileProvider>()
                 .MapPath("Plugins/" + pluginFolder + "/log.txt");

@@ -35,7 +35,7 @@ public class PluginLifecycleTests
     }
 
     private static async Task<PluginDescriptor> GetDescriptorAsync(IServiceProvider services) =>
-        await services.GetRequiredService<IPluginService>().GetPluginDescriptorBySystemNameAsync<IPlugin>(PluginLog.SystemName);
+        await services.GetRequiredService<IPluginService>().GetPluginDescriptorBySystemNameAsync<IPlugin>(PluginInfo.SystemName);
 
     [Fact]
     public async Task HostStartInstallsSettingsTaskResourcesAndTables()
@@ -77,7 +77,7 @@ public class PluginLifecycleTests
         await attributes.InsertAsync(new GenericAttribute { Key = WixMigrationDefaults.PasswordRecoveryPendingAttribute, KeyGroup = nameof(Customer), EntityId = 1, Value = "1" });
         await attributes.InsertAsync(new GenericAttribute { Key = "OtherPluginKey", KeyGroup = nameof(Customer), EntityId = 1, Value = "1" });
         var client = _host.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
-        var plugin = "/plugins/" + PluginLog.SystemName;
+        var plugin = "/plugins/" + PluginInfo.SystemName;
         Assert.Contains($"action=\"{plugin}/uninstall\"", await client.GetStringAsync("/"));
 
         Assert.Equal("/", (await client.PostAsync(plugin + "/uninstall", null)).Headers.Location?.OriginalString);

@@ -89,7 +89,7 @@ public class MigrationWatchdogTask : IScheduleTask
 
     public async Task ExecuteAsync()
     {
-        if ((await _pluginService.GetPluginDescriptorBySystemNameAsync<Nop.Services.Plugins.IPlugin>(PluginLog.SystemName))?.Installed != true)
+        if ((await _pluginService.GetPluginDescriptorBySystemNameAsync<Nop.Services.Plugins.IPlugin>(PluginInfo.SystemName))?.Installed != true)
             return;
 
         var settings = await _settingsService.LoadAsync();

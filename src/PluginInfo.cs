@@ -4,7 +4,7 @@ using Nop.Core;
 
 namespace MelveVo.Plugin.Misc.WixMigrationToolkit;
 
-public static class PluginLog
+public static class PluginInfo
 {
     public const int ReleaseVersion = 100;
     public static string SystemName => "Misc.WixMigrationToolkit";
