@@ -185,7 +185,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit
                 PasswordRecoveryBatchSize = 200,
                 LogRetentionDays = 30,
                 showDebugInfo = false,
-                Version = 100
+                Version = PluginInfo.ReleaseVersion
             });
 
             //schedule tasks
@@ -224,9 +224,9 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit
         {
             var settings = await _settingService.LoadSettingAsync<WixMigrationSettings>();
 
-            if (settings.Version < 100)
+            if (settings.Version < PluginInfo.ReleaseVersion)
             {
-                settings.Version = 100;
+                settings.Version = PluginInfo.ReleaseVersion;
 
                 await _settingService.SaveSettingAsync(settings, s => s.Version);
                 await _settingService.ClearCacheAsync();

@@ -38,7 +38,7 @@ public class WixRedirectMiddleware
             return false;
 
         var path = request.Path.Value;
-        if (string.IsNullOrEmpty(path) || path == "/" || path.Length > 2000)
+        if (string.IsNullOrEmpty(path) || path == "/" || path.Length > WixMigrationDefaults.PathMaxLength)
             return false;
 
         var first = path.TrimStart('/').Split('/')[0];

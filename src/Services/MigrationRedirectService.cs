@@ -220,7 +220,7 @@ public class MigrationRedirectService
         if (productIdMarker.Success && productIdMarker.Index > 0)
             normalized = normalized[..productIdMarker.Index];
 
-        return string.IsNullOrEmpty(normalized) ? "/" : CommonHelper.EnsureMaximumLength(normalized, 2000);
+        return string.IsNullOrEmpty(normalized) ? "/" : CommonHelper.EnsureMaximumLength(normalized, WixMigrationDefaults.PathMaxLength);
     }
 
     //normalize like NormalizePath, but without the marker cut and the length limit
@@ -677,7 +677,7 @@ public class MigrationRedirectService
         var inserted = existing is null;
         var redirect = existing ?? new MigrationRedirect { StoreId = storeId, SourcePath = normalized, SourcePathHash = hash, IsActive = true, CreatedOnUtc = DateTime.UtcNow };
 
-        redirect.TargetUrl = CommonHelper.EnsureMaximumLength(string.IsNullOrWhiteSpace(targetUrl) ? "/" : targetUrl.Trim(), 2000);
+        redirect.TargetUrl = CommonHelper.EnsureMaximumLength(string.IsNullOrWhiteSpace(targetUrl) ? "/" : targetUrl.Trim(), WixMigrationDefaults.PathMaxLength);
         redirect.Kind = kind;
         redirect.NopEntityName = nopEntityId > 0 ? nopEntityName : null;
         redirect.NopEntityId = nopEntityId;
@@ -795,7 +795,7 @@ public class MigrationRedirectService
                 if (string.IsNullOrEmpty(target) || string.Equals(target, redirect.TargetUrl, StringComparison.Ordinal))
                     continue;
 
-                redirect.TargetUrl = CommonHelper.EnsureMaximumLength(target, 2000);
+                redirect.TargetUrl = CommonHelper.EnsureMaximumLength(target, WixMigrationDefaults.PathMaxLength);
                 await _redirectRepository.UpdateAsync(redirect);
                 updated++;
             }
