@@ -50,7 +50,7 @@ public class ContentImageService
 
 		// Wix's internal form is an indirection, not the image itself - the file behind it still
 		// has an HTTP home, and that is the only thing that can be downloaded.
-		if (url.StartsWith("wix:image://", StringComparison.OrdinalIgnoreCase))
+		if (url.StartsWith(WixMigrationDefaults.WixMediaUrlPrefix, StringComparison.OrdinalIgnoreCase))
 			url = WixMedia.Url(url);
 
 		// Protocol-relative URLs are served over the same scheme the site itself is currently on.

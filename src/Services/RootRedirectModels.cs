@@ -22,9 +22,9 @@ public class RedirectEntity
 /// </summary>
 public class RedirectBases
 {
-    public string ProductPrefix { get; set; } = "product-page";
-    public string CategoryPrefix { get; set; } = "category";
-    public string PostPrefix { get; set; } = "post";
+    public string ProductPrefix { get; set; } = WixMigrationSettings.DefaultProductUrlPrefix;
+    public string CategoryPrefix { get; set; } = WixMigrationSettings.DefaultCategoryUrlPrefix;
+    public string PostPrefix { get; set; } = WixMigrationSettings.DefaultBlogPostUrlPrefix;
     public bool MapPolicyPages { get; set; } = true;
 }
 
