@@ -172,7 +172,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Services
                     break;
                 }
 
-                var undone = new List<Int32>();
+                var undone = new List<int>();
                 foreach(var map in maps)
                 {
                     context.CancellationToken.ThrowIfCancellationRequested();
@@ -217,7 +217,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Services
             }
         }
 
-        protected async Task DeleteTracesAsync(string entityName, int entityId, Boolean hardDelete)
+        protected async Task DeleteTracesAsync(string entityName, int entityId, bool hardDelete)
         {
             await _urlRecordRepository.DeleteAsync(urlRecord => urlRecord.EntityName == entityName && urlRecord.EntityId == entityId);
 
@@ -230,10 +230,10 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Services
 
         protected static WixEntityType? GetPictureOwnerType(MigrationMap map)
         {
-            return map.SourceKey.StartsWith(WixKey.For(WixMigrationDefaults.TermReferenceProductColor, String.Empty), StringComparison.Ordinal) || map.ParentNopEntityId == 0 ? null : WixEntityType.Product;
+            return map.SourceKey.StartsWith(WixKey.For(WixMigrationDefaults.TermReferenceProductColor, string.Empty), StringComparison.Ordinal) || map.ParentNopEntityId == 0 ? null : WixEntityType.Product;
         }
 
-        protected async Task<Boolean> IsCustomerCreatedByPluginAsync(int storeId, int customerId)
+        protected async Task<bool> IsCustomerCreatedByPluginAsync(int storeId, int customerId)
         {
             foreach(var entityType in new[] { WixEntityType.Member, WixEntityType.Contact, WixEntityType.Guest })
             {
@@ -246,7 +246,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Services
             return false;
         }
 
-        protected async Task<Boolean> IsCreatedByPluginAsync(int storeId, WixEntityType entityType, int nopEntityId)
+        protected async Task<bool> IsCreatedByPluginAsync(int storeId, WixEntityType entityType, int nopEntityId)
         {
             if(nopEntityId == 0)
             {
@@ -257,7 +257,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Services
             return map?.CreatedByPlugin ?? false;
         }
 
-        protected async Task<UndoAction> UndoShipmentAsync(MigrationMap map, Boolean hardDelete)
+        protected async Task<UndoAction> UndoShipmentAsync(MigrationMap map, bool hardDelete)
         {
             if(!hardDelete || !map.CreatedByPlugin)
             {
@@ -275,7 +275,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Services
             return UndoAction.Deleted;
         }
 
-        protected async Task<UndoAction> UndoOrderAsync(MigrationMap map, Boolean hardDelete)
+        protected async Task<UndoAction> UndoOrderAsync(MigrationMap map, bool hardDelete)
         {
             if(!map.CreatedByPlugin)
             {
@@ -339,7 +339,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Services
             return UndoAction.Deleted;
         }
 
-        protected async Task<UndoAction> UndoAddressAsync(MigrationMap map, int storeId, Boolean hardDelete)
+        protected async Task<UndoAction> UndoAddressAsync(MigrationMap map, int storeId, bool hardDelete)
         {
             if(!map.CreatedByPlugin)
             {
@@ -368,7 +368,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Services
             return UndoAction.Deleted;
         }
 
-        protected async Task<UndoAction> UndoCustomerAsync(MigrationContext context, MigrationMap map, Boolean hardDelete)
+        protected async Task<UndoAction> UndoCustomerAsync(MigrationContext context, MigrationMap map, bool hardDelete)
         {
             if(!map.CreatedByPlugin || await _customerService.GetCustomerByIdAsync(map.NopEntityId) is not Customer customer || customer.IsSystemAccount)
             {
@@ -380,7 +380,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Services
 
             // The newsletter subscription goes only when the plugin marked it so – a
             // subscription the store had before stays.
-            if(!String.IsNullOrEmpty(email) && CustomerMigrator.ReadNewsletterFlag(map))
+            if(!string.IsNullOrEmpty(email) && CustomerMigrator.ReadNewsletterFlag(map))
             {
                 await _newsLetterSubscriptionRepository.DeleteAsync(subscription => subscription.Email == email && subscription.StoreId == storeId);
             }
@@ -417,7 +417,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Services
             return UndoAction.Deleted;
         }
 
-        protected async Task<UndoAction> UndoBlogPostAsync(MigrationMap map, Boolean hardDelete)
+        protected async Task<UndoAction> UndoBlogPostAsync(MigrationMap map, bool hardDelete)
         {
             if(!map.CreatedByPlugin || await _blogService.GetBlogPostByIdAsync(map.NopEntityId) is not BlogPost post)
             {
@@ -431,7 +431,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Services
             return UndoAction.Deleted;
         }
 
-        protected async Task<UndoAction> UndoMenuAsync(MigrationMap map, bool singleRun, Boolean hardDelete)
+        protected async Task<UndoAction> UndoMenuAsync(MigrationMap map, bool singleRun, bool hardDelete)
         {
             if(await _menuHelper.RestoreAsync(map, singleRun))
             {
@@ -481,7 +481,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Services
             return UndoAction.Deleted;
         }
 
-        protected async Task<UndoAction> UndoMediaAsync(MigrationMap map, int storeId, Boolean hardDelete)
+        protected async Task<UndoAction> UndoMediaAsync(MigrationMap map, int storeId, bool hardDelete)
         {
             if(!map.CreatedByPlugin)
             {
@@ -515,7 +515,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Services
             return UndoAction.Deleted;
         }
 
-        protected async Task<UndoAction> UndoProductAsync(MigrationContext context, MigrationMap map, Boolean hardDelete)
+        protected async Task<UndoAction> UndoProductAsync(MigrationContext context, MigrationMap map, bool hardDelete)
         {
             if(!map.CreatedByPlugin || map.NopEntityName != nameof(Product) || await _productService.GetProductByIdAsync(map.NopEntityId) is not Product product)
             {
@@ -546,7 +546,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Services
             return UndoAction.Deleted;
         }
 
-        protected async Task<UndoAction> UndoCategoryAsync(MigrationMap map, Boolean hardDelete)
+        protected async Task<UndoAction> UndoCategoryAsync(MigrationMap map, bool hardDelete)
         {
             if(!map.CreatedByPlugin || await _categoryService.GetCategoryByIdAsync(map.NopEntityId) is not Category category)
             {
@@ -568,7 +568,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Services
             return UndoAction.Deleted;
         }
 
-        protected async Task<UndoAction> UndoBrandAsync(MigrationMap map, Boolean hardDelete)
+        protected async Task<UndoAction> UndoBrandAsync(MigrationMap map, bool hardDelete)
         {
             if(!map.CreatedByPlugin)
             {
@@ -638,7 +638,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Services
             return UndoAction.Deleted;
         }
 
-        public virtual async Task<Boolean> UndoAsync(MigrationContext context)
+        public virtual async Task<bool> UndoAsync(MigrationContext context)
         {
             var run = context.Run;
             var storeId = run.StoreId;
