@@ -672,33 +672,33 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Services
 
             var handledTypes = new HashSet<WixEntityType>();
 
-            async Task Type(WixEntityType[] entityTypes, Func<MigrationMap, Task<UndoAction>> undo)
+            async Task HandleAsync(WixEntityType[] entityTypes, Func<MigrationMap, Task<UndoAction>> undo)
             {
                 handledTypes.UnionWith(entityTypes);
 
                 await UndoTypesAsync(context, undoRunId, entityTypes, undo);
             }
 
-            await Type(new[] { WixEntityType.WixRedirect }, _ => Task.FromResult(UndoAction.Unlinked));
-            await Type(new[] { WixEntityType.OrderFulfillment }, map => UndoShipmentAsync(map, hardDelete));
-            await Type(new[] { WixEntityType.OrderLineItem, WixEntityType.OrderPayment, WixEntityType.OrderRefund }, _ => Task.FromResult(UndoAction.Unlinked)); // Removed along with their order.
+            await HandleAsync(new[] { WixEntityType.WixRedirect }, _ => Task.FromResult(UndoAction.Unlinked));
+            await HandleAsync(new[] { WixEntityType.OrderFulfillment }, map => UndoShipmentAsync(map, hardDelete));
+            await HandleAsync(new[] { WixEntityType.OrderLineItem, WixEntityType.OrderPayment, WixEntityType.OrderRefund }, _ => Task.FromResult(UndoAction.Unlinked)); // Removed along with their order.
             var succeededBeforeOrders = step.Succeeded;
-            await Type(new[] { WixEntityType.Order }, map => UndoOrderAsync(map, hardDelete));
+            await HandleAsync(new[] { WixEntityType.Order }, map => UndoOrderAsync(map, hardDelete));
             context.Bag["UndoDeletedOrders"] = step.Succeeded - succeededBeforeOrders;
-            await Type(new[] { WixEntityType.GiftCard }, map => UndoGiftCardAsync(map));
-            await Type(new[] { WixEntityType.Coupon, WixEntityType.DiscountRule }, map => UndoDiscountAsync(map));
-            await Type(new[] { WixEntityType.Comment }, map => UndoCommentAsync(map));
-            await Type(new[] { WixEntityType.BlogPost }, map => UndoBlogPostAsync(map, hardDelete));
-            await Type(new[] { WixEntityType.BlogCategory, WixEntityType.BlogTag, WixEntityType.SitePage }, _ => Task.FromResult(UndoAction.Unlinked));
-            await Type(new[] { WixEntityType.NopMenu }, map => UndoMenuAsync(map, undoRunId > 0, hardDelete));
-            await Type(new[] { WixEntityType.CustomerAddress }, map => UndoAddressAsync(map, storeId, hardDelete));
-            await Type(new[] { WixEntityType.Guest, WixEntityType.Contact, WixEntityType.Member }, map => UndoCustomerAsync(context, map, hardDelete));
-            await Type(new[] { WixEntityType.ProductMedia }, map => UndoMediaAsync(map, storeId, hardDelete));
-            await Type(new[] { WixEntityType.ProductVariant, WixEntityType.InventoryItem, WixEntityType.CategoryProduct }, _ => Task.FromResult(UndoAction.Unlinked)); // Removed along with their product.
-            await Type(new[] { WixEntityType.Product }, map => UndoProductAsync(context, map, hardDelete));
-            await Type(new[] { WixEntityType.Category }, map => UndoCategoryAsync(map, hardDelete));
-            await Type(new[] { WixEntityType.Brand }, map => UndoBrandAsync(map, hardDelete));
-            await Type(new[] { WixEntityType.Location }, map => UndoWarehouseAsync(map));
+            await HandleAsync(new[] { WixEntityType.GiftCard }, map => UndoGiftCardAsync(map));
+            await HandleAsync(new[] { WixEntityType.Coupon, WixEntityType.DiscountRule }, map => UndoDiscountAsync(map));
+            await HandleAsync(new[] { WixEntityType.Comment }, map => UndoCommentAsync(map));
+            await HandleAsync(new[] { WixEntityType.BlogPost }, map => UndoBlogPostAsync(map, hardDelete));
+            await HandleAsync(new[] { WixEntityType.BlogCategory, WixEntityType.BlogTag, WixEntityType.SitePage }, _ => Task.FromResult(UndoAction.Unlinked));
+            await HandleAsync(new[] { WixEntityType.NopMenu }, map => UndoMenuAsync(map, undoRunId > 0, hardDelete));
+            await HandleAsync(new[] { WixEntityType.CustomerAddress }, map => UndoAddressAsync(map, storeId, hardDelete));
+            await HandleAsync(new[] { WixEntityType.Guest, WixEntityType.Contact, WixEntityType.Member }, map => UndoCustomerAsync(context, map, hardDelete));
+            await HandleAsync(new[] { WixEntityType.ProductMedia }, map => UndoMediaAsync(map, storeId, hardDelete));
+            await HandleAsync(new[] { WixEntityType.ProductVariant, WixEntityType.InventoryItem, WixEntityType.CategoryProduct }, _ => Task.FromResult(UndoAction.Unlinked)); // Removed along with their product.
+            await HandleAsync(new[] { WixEntityType.Product }, map => UndoProductAsync(context, map, hardDelete));
+            await HandleAsync(new[] { WixEntityType.Category }, map => UndoCategoryAsync(map, hardDelete));
+            await HandleAsync(new[] { WixEntityType.Brand }, map => UndoBrandAsync(map, hardDelete));
+            await HandleAsync(new[] { WixEntityType.Location }, map => UndoWarehouseAsync(map));
 
             var unhandled = Enum.GetValues<WixEntityType>().Except(handledTypes).ToArray();
             if(unhandled.Any())
