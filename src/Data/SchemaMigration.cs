@@ -15,7 +15,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Data
             StagingTable = "fwx_MigrationStaging", MapTable = "fwx_MigrationMap",
             RedirectTable = "fwx_MigrationRedirect", LogTable = "fwx_MigrationLog";
 
-        private bool IndexExists(string t, string i) => Schema.Table(t).Index(i).Exists();
+        private bool IndexExists(string tableName, string indexName) => Schema.Table(tableName).Index(indexName).Exists();
 
         public override void Up()
         {

@@ -267,8 +267,8 @@ public class MigrationRedirectService
             return (string.Empty, path);
 
         var languages = await _languageService.GetAllLanguagesAsync(false, storeId);
-        var code = languages.FirstOrDefault(item => string.Equals(item.UniqueSeoCode, segment, StringComparison.OrdinalIgnoreCase));
-        if (code is null)
+        var language = languages.FirstOrDefault(item => string.Equals(item.UniqueSeoCode, segment, StringComparison.OrdinalIgnoreCase));
+        if (language is null)
             return (string.Empty, path);
 
         var remainder = path.TrimStart('/')[segment.Length..];

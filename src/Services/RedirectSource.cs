@@ -1,7 +1,7 @@
 namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Services;
 
 /// <summary>
-/// How a child request was resolved against <see cref="Domain.MigMigrationRedirect"/>.
+/// How a child request was resolved against <see cref="Domain.MigrationRedirect"/>.
 /// </summary>
 public enum RedirectSource
 {

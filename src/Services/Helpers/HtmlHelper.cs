@@ -17,7 +17,7 @@ public static class HtmlHelper
     private static readonly Regex _htmlImgTagRegex = new(@"<[/]*([a-z0-9]+)([^>]*)>", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex _htmlAttributesRegex = new(@"\s*([^\s/>][^\s/>=]*)(?:\s*=\s*(""[^""]*""|'[^']*'|[^\s>]+))?", RegexOptions.Compiled, TimeSpan.FromSeconds(2));
     private static readonly Regex _htmlEntityRegex = new(@"&#(?:[xX][0-9a-fA-F]+|[0-9]+);", RegexOptions.Compiled);
-    private static readonly Regex _htmlEntityBoolRegex = new(@"&#(?:x([a-fA-F0-9]+)|([0-9]+));", RegexOptions.Compiled);
+    private static readonly Regex _htmlNumericEntityRegex = new(@"&#(?:x([a-fA-F0-9]+)|([0-9]+));", RegexOptions.Compiled);
     private static readonly Regex _linkHrefRegex = new(@"<[a]\s.*?href[*]?\=[""']?.+?>(.*?)</[a]>", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex _htmlImgSrcRegex = new(@"<img(.*?)src\s*=\s*\""(?<src>.*?)\""", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex _htmlImgSrcDataRegex = new(@"<img(.*?)data-image-url\s*=\s*\""(?<src>.*?)\""", RegexOptions.IgnoreCase | RegexOptions.Compiled);
@@ -31,7 +31,7 @@ public static class HtmlHelper
     private static string EvalHtmlEntities(string value)
     {
         var html = value.Trim(['"', '\'']);
-        html = _htmlEntityBoolRegex.Replace(html, match =>
+        html = _htmlNumericEntityRegex.Replace(html, match =>
         {
             var num = match.Groups[1].Success
                 ? Convert.ToInt32(match.Groups[1].Value, 16)

@@ -1,7 +1,7 @@
 using Nop.Core;
 using Nop.Core.Domain.Seo;
 using Nop.Services.Seo;
-using SlugGenerator = MelveVo.Plugin.Misc.WixMigrationToolkit.Services.Wix.WixRestClient;
+using MelveVo.Plugin.Misc.WixMigrationToolkit.Services.Wix;
 
 namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Services.Helpers;
 
@@ -74,7 +74,7 @@ public class SlugHelper
 
     /// <summary>Hash of the text cut to sixteen characters, rendered lower-case.</summary>
     protected static string GetShortHash(string text) =>
-        SlugGenerator.GetHash(text)[..16].ToLowerInvariant();
+        WixRestClient.GetHash(text)[..16].ToLowerInvariant();
 
     /// <summary>
     /// Percent-decodes a platform slug; slugs may carry UTF characters and the SE engine and URL
