@@ -1,7 +1,7 @@
 namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Domain;
 
 /// <summary>
-/// How Wix brands are stored (Decision 3).
+/// How Wix brands are stored.
 /// </summary>
 public enum BrandMode
 {

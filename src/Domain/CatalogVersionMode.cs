@@ -1,7 +1,7 @@
 namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Domain;
 
 /// <summary>
-/// Wix Stores API gateway version (REFERENCE-stores-api-gateways.md).
+/// Wix Stores API gateway version.
 /// </summary>
 public enum CatalogVersionMode
 {

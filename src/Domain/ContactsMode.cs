@@ -1,7 +1,7 @@
 namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Domain;
 
 /// <summary>
-/// Which CRM contacts to migrate (Decision 3 / Manage Contacts scope).
+/// Which CRM contacts to migrate (Manage Contacts scope).
 /// </summary>
 public enum ContactsMode
 {

@@ -1,7 +1,7 @@
 namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Domain;
 
 /// <summary>
-/// How product/category/brand images are stored in nop (Decision 7 — images are required to migrate).
+/// How product/category/brand images are stored in nop (images are required to migrate).
 /// </summary>
 public enum ContentImagesMode
 {
@@ -14,7 +14,7 @@ public enum ContentImagesMode
     /// <summary>
     /// Download each image from Wix and save to nop picture storage (disk or Azure from Azure Media).
     /// LoadOnly: disk → source DB path/URL → wix:// artifact. StepRunner: without a prepared
-    /// artifact, downloads from FileUrl. See docs/nop-azure-blob-images.md.
+    /// artifact, downloads from FileUrl.
     /// </summary>
     Download = 10
 }

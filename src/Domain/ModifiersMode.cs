@@ -1,7 +1,7 @@
 namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Domain;
 
 /// <summary>
-/// How Wix product modifiers map to nop (Decision 3 / Q-8).
+/// How Wix product modifiers map to nop.
 /// </summary>
 public enum ModifiersMode
 {

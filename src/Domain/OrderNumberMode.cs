@@ -1,7 +1,7 @@
 namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Domain;
 
 /// <summary>
-/// How nop Custom Order Number is set for imported orders (Decision 4).
+/// How nop Custom Order Number is set for imported orders.
 /// </summary>
 public enum OrderNumberMode
 {

@@ -1,7 +1,7 @@
 namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Domain;
 
 /// <summary>
-/// Credential handling for migrated users (REFERENCE-password-and-verification-modes.md).
+/// Credential handling for migrated users.
 /// Default is fully automatic: random password + queued password-recovery email.
 /// </summary>
 public enum PasswordMode

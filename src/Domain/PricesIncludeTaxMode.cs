@@ -1,7 +1,7 @@
 namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Domain;
 
 /// <summary>
-/// How to map Wix prices when NopProductPriceIncludesTax differs (Decision 5 / Q-3).
+/// How to map Wix prices when NopProductPriceIncludesTax differs.
 /// </summary>
 public enum PricesIncludeTaxMode
 {

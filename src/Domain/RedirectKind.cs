@@ -1,7 +1,7 @@
 namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Domain;
 
 /// <summary>
-/// Migrated / generated redirect surfaces (Decision 11). Also used for TargetKind on manual blocklist rows.
+/// Migrated / generated redirect surfaces. Also used for TargetKind on manual blocklist rows.
 /// </summary>
 public enum RedirectKind
 {

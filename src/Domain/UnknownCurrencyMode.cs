@@ -1,7 +1,7 @@
 namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Domain;
 
 /// <summary>
-/// Currency when Wix ISO code does not match an nop row (Decision 5).
+/// Currency when Wix ISO code does not match an nop row.
 /// </summary>
 public enum UnknownCurrencyMode
 {
