@@ -48,7 +48,7 @@ public class WixMigrationSettings : ISettings
     /// </summary>
     public string SiteUrl { get; set; }
 
-    #region 1 Source and catalog version
+    #region Source and catalog version
 
     /// <summary>
     /// Gets or sets catalog version mode
@@ -87,7 +87,7 @@ public class WixMigrationSettings : ISettings
 
     #endregion
 
-    #region 2 Scope
+    #region Scope
 
     /// <summary>
     /// Gets or sets a value indicating whether to limit the import to the store currently selected in admin
@@ -96,7 +96,7 @@ public class WixMigrationSettings : ISettings
 
     #endregion
 
-    #region 3 Locations and warehouses
+    #region Locations and warehouses
 
     /// <summary>
     /// Gets or sets a value indicating whether to import inventory locations as Warehouses
@@ -120,7 +120,7 @@ public class WixMigrationSettings : ISettings
 
     #endregion
 
-    #region 4 Categories
+    #region Categories
 
     /// <summary>
     /// Gets or sets a value indicating whether to import categories
@@ -149,7 +149,7 @@ public class WixMigrationSettings : ISettings
 
     #endregion
 
-    #region 5 Brands
+    #region Brands
 
     /// <summary>
     /// Gets or sets a value indicating whether to import brands
@@ -163,7 +163,7 @@ public class WixMigrationSettings : ISettings
 
     #endregion
 
-    #region 6 Products and variants
+    #region Products and variants
 
     /// <summary>
     /// Gets or sets a value indicating whether to import products
@@ -242,7 +242,7 @@ public class WixMigrationSettings : ISettings
 
     #endregion
 
-    #region 7 Content and images
+    #region Content and images
 
     /// <summary>
     /// Gets or sets a value indicating whether to sanitize HTML content
@@ -281,7 +281,7 @@ public class WixMigrationSettings : ISettings
 
     #endregion
 
-    #region 8 Inventory and stock
+    #region Inventory and stock
 
     /// <summary>
     /// Gets or sets a value indicating whether to import stock quantities
@@ -305,7 +305,7 @@ public class WixMigrationSettings : ISettings
 
     #endregion
 
-    #region 9 Customers
+    #region Customers
 
     /// <summary>
     /// Gets or sets a value indicating whether to import customers
@@ -364,7 +364,7 @@ public class WixMigrationSettings : ISettings
 
     #endregion
 
-    #region 10 Orders
+    #region Orders
 
     /// <summary>
     /// Gets or sets a value indicating whether to import orders
@@ -448,7 +448,7 @@ public class WixMigrationSettings : ISettings
 
     #endregion
 
-    #region 11 Discounts
+    #region Discounts
 
     /// <summary>
     /// Gets or sets a value indicating whether coupons are imported
@@ -477,7 +477,7 @@ public class WixMigrationSettings : ISettings
 
     #endregion
 
-    #region 12 Blog
+    #region Blog
 
     /// <summary>
     /// Gets or sets a value indicating whether the blog is imported
@@ -511,7 +511,7 @@ public class WixMigrationSettings : ISettings
 
     #endregion
 
-    #region 13 Site pages and redirects
+    #region Site pages and redirects
 
     /// <summary>
     /// Gets or sets a value indicating whether site pages are imported as topics
@@ -555,7 +555,7 @@ public class WixMigrationSettings : ISettings
 
     #endregion
 
-    #region 14 Log and execution
+    #region Log and execution
 
     /// <summary>
     /// Gets or sets the failure percentage at which the processing is stopped
