@@ -20,7 +20,7 @@ public static class MigrationUndoOptions
 
         var undoRunId = json?.Value<int?>(UndoRunIdKey);
         if (!undoRunId.HasValue)
-            throw new InvalidOperationException(WixMigrationLocales.UndoRunMissing);
+            throw new InvalidOperationException(WixMigrationMessages.UndoRunMissing);
 
         return (undoRunId.Value, json?.Value<bool?>(HardDeleteKey) == true);
     }

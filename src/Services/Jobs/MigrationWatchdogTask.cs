@@ -50,7 +50,7 @@ public class MigrationWatchdogTask : IScheduleTask
                 continue;
 
             run.Status = MigrationRunStatus.Interrupted;
-            run.LastError = WixMigrationLocales.ProcessInterrupted;
+            run.LastError = WixMigrationMessages.ProcessInterrupted;
             await _runService.UpdateRunAsync(run);
             await _logService.LogAsync(settings, run.Id, (MigrationStepType?)run.CurrentStepTypeId, MigrationLogLevel.Warning, run.LastError);
         }
@@ -65,7 +65,7 @@ public class MigrationWatchdogTask : IScheduleTask
 
             if (await _jobRunner.TryStartAsync(run.Id))
             {
-                await _logService.LogAsync(settings, run.Id, null, MigrationLogLevel.Info, WixMigrationLocales.RunResumed);
+                await _logService.LogAsync(settings, run.Id, null, MigrationLogLevel.Info, WixMigrationMessages.RunResumed);
                 return;
             }
         }
@@ -94,12 +94,12 @@ public class MigrationWatchdogTask : IScheduleTask
 
         var settings = await _settingsService.LoadAsync();
         try { await ResumeInterruptedRunsAsync(settings); }
-        catch (Exception ex) { await _logger.ErrorAsync(WixMigrationDefaults.SystemName + WixMigrationLocales.WatchdogResumeFailed + ex.Message, ex); }
+        catch (Exception ex) { await _logger.ErrorAsync(WixMigrationDefaults.SystemName + WixMigrationMessages.WatchdogResumeFailed + ex.Message, ex); }
 
         try { await _passwordRecoveryService.SendPendingAsync(Math.Clamp(settings.PasswordRecoveryBatchSize, 1, 10000)); }
-        catch (Exception ex) { await _logger.ErrorAsync(WixMigrationDefaults.SystemName + WixMigrationLocales.WatchdogPasswordRecoveryFailed + ex.Message, ex); }
+        catch (Exception ex) { await _logger.ErrorAsync(WixMigrationDefaults.SystemName + WixMigrationMessages.WatchdogPasswordRecoveryFailed + ex.Message, ex); }
 
         try { await DeleteOldDataAsync(settings); }
-        catch (Exception ex) { await _logger.ErrorAsync(WixMigrationDefaults.SystemName + WixMigrationLocales.WatchdogRetentionFailed + ex.Message, ex); }
+        catch (Exception ex) { await _logger.ErrorAsync(WixMigrationDefaults.SystemName + WixMigrationMessages.WatchdogRetentionFailed + ex.Message, ex); }
     }
 }

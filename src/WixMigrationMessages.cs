@@ -3,7 +3,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit
     /// <summary>
     /// Messages that the watchdog and the run options write into logs and run errors
     /// </summary>
-    public static class WixMigrationLocales
+    public static class WixMigrationMessages
     {
         /// <summary>The run error of a running run whose process stopped writing its heartbeat</summary>
         public const string ProcessInterrupted = "The migration process stopped without finishing the run; the run was marked as interrupted.";
