@@ -187,7 +187,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit
 
         #endregion
 
-        #region Permissions and marker localizations
+        #region Hidden settings blocks
 
         public static string HideConnectionBlock => "hide-connection";
         public static string HideCatalogBlock => "hide-catalog";
