@@ -220,7 +220,7 @@ public class MigrationRedirectService
         if (productIdMarker.Success && productIdMarker.Index > 0)
             normalized = normalized[..productIdMarker.Index];
 
-        return string.IsNullOrEmpty(normalized) ? "/" : CommonHelper.EnsureMaximumLength(normalized, 2000);
+        return string.IsNullOrEmpty(normalized) ? "/" : CommonHelper.EnsureMaximumLength(normalized, WixMigrationDefaults.PathMaxLength);
     }
 
     //normalize like NormalizePath, but without the marker cut and the length limit
@@ -267,8 +267,8 @@ public class MigrationRedirectService
             return (string.Empty, path);
 
         var languages = await _languageService.GetAllLanguagesAsync(false, storeId);
-        var code = languages.FirstOrDefault(item => string.Equals(item.UniqueSeoCode, segment, StringComparison.OrdinalIgnoreCase));
-        if (code is null)
+        var language = languages.FirstOrDefault(item => string.Equals(item.UniqueSeoCode, segment, StringComparison.OrdinalIgnoreCase));
+        if (language is null)
             return (string.Empty, path);
 
         var remainder = path.TrimStart('/')[segment.Length..];
@@ -281,8 +281,8 @@ public class MigrationRedirectService
     /// </summary>
     protected async Task<RedirectBases> GetBasesAsync(int storeId)
     {
-        const int blogPostKind = 0;
-        var cacheKey = _staticCacheManager.PrepareKeyForDefaultCache(WixMigrationDefaults.RedirectSlugCacheKey, storeId, blogPostKind, WixMigrationDefaults.BlogCategoryBaseSlugKey);
+        const int noEntityType = 0;
+        var cacheKey = _staticCacheManager.PrepareKeyForDefaultCache(WixMigrationDefaults.RedirectSlugCacheKey, storeId, noEntityType, WixMigrationDefaults.RedirectBasesKey);
 
         return await _staticCacheManager.GetAsync(cacheKey, async () =>
         {
@@ -677,7 +677,7 @@ public class MigrationRedirectService
         var inserted = existing is null;
         var redirect = existing ?? new MigrationRedirect { StoreId = storeId, SourcePath = normalized, SourcePathHash = hash, IsActive = true, CreatedOnUtc = DateTime.UtcNow };
 
-        redirect.TargetUrl = CommonHelper.EnsureMaximumLength(string.IsNullOrWhiteSpace(targetUrl) ? "/" : targetUrl.Trim(), 2000);
+        redirect.TargetUrl = CommonHelper.EnsureMaximumLength(string.IsNullOrWhiteSpace(targetUrl) ? "/" : targetUrl.Trim(), WixMigrationDefaults.PathMaxLength);
         redirect.Kind = kind;
         redirect.NopEntityName = nopEntityId > 0 ? nopEntityName : null;
         redirect.NopEntityId = nopEntityId;
@@ -795,7 +795,7 @@ public class MigrationRedirectService
                 if (string.IsNullOrEmpty(target) || string.Equals(target, redirect.TargetUrl, StringComparison.Ordinal))
                     continue;
 
-                redirect.TargetUrl = CommonHelper.EnsureMaximumLength(target, 2000);
+                redirect.TargetUrl = CommonHelper.EnsureMaximumLength(target, WixMigrationDefaults.PathMaxLength);
                 await _redirectRepository.UpdateAsync(redirect);
                 updated++;
             }

@@ -172,7 +172,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Services
                     break;
                 }
 
-                var undone = new List<Int32>();
+                var undone = new List<int>();
                 foreach(var map in maps)
                 {
                     context.CancellationToken.ThrowIfCancellationRequested();
@@ -217,7 +217,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Services
             }
         }
 
-        protected async Task DeleteTracesAsync(string entityName, int entityId, Boolean hardDelete)
+        protected async Task DeleteTracesAsync(string entityName, int entityId, bool hardDelete)
         {
             await _urlRecordRepository.DeleteAsync(urlRecord => urlRecord.EntityName == entityName && urlRecord.EntityId == entityId);
 
@@ -230,10 +230,10 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Services
 
         protected static WixEntityType? GetPictureOwnerType(MigrationMap map)
         {
-            return map.SourceKey.StartsWith(WixKey.For(WixMigrationDefaults.TermReferenceProductColor, String.Empty), StringComparison.Ordinal) || map.ParentNopEntityId == 0 ? null : WixEntityType.Product;
+            return map.SourceKey.StartsWith(WixKey.For(WixMigrationDefaults.TermReferenceProductColor, string.Empty), StringComparison.Ordinal) || map.ParentNopEntityId == 0 ? null : WixEntityType.Product;
         }
 
-        protected async Task<Boolean> IsCustomerCreatedByPluginAsync(int storeId, int customerId)
+        protected async Task<bool> IsCustomerCreatedByPluginAsync(int storeId, int customerId)
         {
             foreach(var entityType in new[] { WixEntityType.Member, WixEntityType.Contact, WixEntityType.Guest })
             {
@@ -246,7 +246,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Services
             return false;
         }
 
-        protected async Task<Boolean> IsCreatedByPluginAsync(int storeId, WixEntityType entityType, int nopEntityId)
+        protected async Task<bool> IsCreatedByPluginAsync(int storeId, WixEntityType entityType, int nopEntityId)
         {
             if(nopEntityId == 0)
             {
@@ -257,7 +257,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Services
             return map?.CreatedByPlugin ?? false;
         }
 
-        protected async Task<UndoAction> UndoShipmentAsync(MigrationMap map, Boolean hardDelete)
+        protected async Task<UndoAction> UndoShipmentAsync(MigrationMap map, bool hardDelete)
         {
             if(!hardDelete || !map.CreatedByPlugin)
             {
@@ -275,7 +275,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Services
             return UndoAction.Deleted;
         }
 
-        protected async Task<UndoAction> UndoOrderAsync(MigrationMap map, Boolean hardDelete)
+        protected async Task<UndoAction> UndoOrderAsync(MigrationMap map, bool hardDelete)
         {
             if(!map.CreatedByPlugin)
             {
@@ -339,7 +339,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Services
             return UndoAction.Deleted;
         }
 
-        protected async Task<UndoAction> UndoAddressAsync(MigrationMap map, int storeId, Boolean hardDelete)
+        protected async Task<UndoAction> UndoAddressAsync(MigrationMap map, int storeId, bool hardDelete)
         {
             if(!map.CreatedByPlugin)
             {
@@ -368,7 +368,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Services
             return UndoAction.Deleted;
         }
 
-        protected async Task<UndoAction> UndoCustomerAsync(MigrationContext context, MigrationMap map, Boolean hardDelete)
+        protected async Task<UndoAction> UndoCustomerAsync(MigrationContext context, MigrationMap map, bool hardDelete)
         {
             if(!map.CreatedByPlugin || await _customerService.GetCustomerByIdAsync(map.NopEntityId) is not Customer customer || customer.IsSystemAccount)
             {
@@ -380,7 +380,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Services
 
             // The newsletter subscription goes only when the plugin marked it so – a
             // subscription the store had before stays.
-            if(!String.IsNullOrEmpty(email) && CustomerMigrator.ReadNewsletterFlag(map))
+            if(!string.IsNullOrEmpty(email) && CustomerMigrator.ReadNewsletterFlag(map))
             {
                 await _newsLetterSubscriptionRepository.DeleteAsync(subscription => subscription.Email == email && subscription.StoreId == storeId);
             }
@@ -417,7 +417,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Services
             return UndoAction.Deleted;
         }
 
-        protected async Task<UndoAction> UndoBlogPostAsync(MigrationMap map, Boolean hardDelete)
+        protected async Task<UndoAction> UndoBlogPostAsync(MigrationMap map, bool hardDelete)
         {
             if(!map.CreatedByPlugin || await _blogService.GetBlogPostByIdAsync(map.NopEntityId) is not BlogPost post)
             {
@@ -431,7 +431,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Services
             return UndoAction.Deleted;
         }
 
-        protected async Task<UndoAction> UndoMenuAsync(MigrationMap map, bool singleRun, Boolean hardDelete)
+        protected async Task<UndoAction> UndoMenuAsync(MigrationMap map, bool singleRun, bool hardDelete)
         {
             if(await _menuHelper.RestoreAsync(map, singleRun))
             {
@@ -481,7 +481,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Services
             return UndoAction.Deleted;
         }
 
-        protected async Task<UndoAction> UndoMediaAsync(MigrationMap map, int storeId, Boolean hardDelete)
+        protected async Task<UndoAction> UndoMediaAsync(MigrationMap map, int storeId, bool hardDelete)
         {
             if(!map.CreatedByPlugin)
             {
@@ -515,7 +515,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Services
             return UndoAction.Deleted;
         }
 
-        protected async Task<UndoAction> UndoProductAsync(MigrationContext context, MigrationMap map, Boolean hardDelete)
+        protected async Task<UndoAction> UndoProductAsync(MigrationContext context, MigrationMap map, bool hardDelete)
         {
             if(!map.CreatedByPlugin || map.NopEntityName != nameof(Product) || await _productService.GetProductByIdAsync(map.NopEntityId) is not Product product)
             {
@@ -546,7 +546,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Services
             return UndoAction.Deleted;
         }
 
-        protected async Task<UndoAction> UndoCategoryAsync(MigrationMap map, Boolean hardDelete)
+        protected async Task<UndoAction> UndoCategoryAsync(MigrationMap map, bool hardDelete)
         {
             if(!map.CreatedByPlugin || await _categoryService.GetCategoryByIdAsync(map.NopEntityId) is not Category category)
             {
@@ -568,7 +568,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Services
             return UndoAction.Deleted;
         }
 
-        protected async Task<UndoAction> UndoBrandAsync(MigrationMap map, Boolean hardDelete)
+        protected async Task<UndoAction> UndoBrandAsync(MigrationMap map, bool hardDelete)
         {
             if(!map.CreatedByPlugin)
             {
@@ -638,7 +638,7 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Services
             return UndoAction.Deleted;
         }
 
-        public virtual async Task<Boolean> UndoAsync(MigrationContext context)
+        public virtual async Task<bool> UndoAsync(MigrationContext context)
         {
             var run = context.Run;
             var storeId = run.StoreId;
@@ -672,33 +672,33 @@ namespace MelveVo.Plugin.Misc.WixMigrationToolkit.Services
 
             var handledTypes = new HashSet<WixEntityType>();
 
-            async Task Type(WixEntityType[] entityTypes, Func<MigrationMap, Task<UndoAction>> undo)
+            async Task HandleAsync(WixEntityType[] entityTypes, Func<MigrationMap, Task<UndoAction>> undo)
             {
                 handledTypes.UnionWith(entityTypes);
 
                 await UndoTypesAsync(context, undoRunId, entityTypes, undo);
             }
 
-            await Type(new[] { WixEntityType.WixRedirect }, _ => Task.FromResult(UndoAction.Unlinked));
-            await Type(new[] { WixEntityType.OrderFulfillment }, map => UndoShipmentAsync(map, hardDelete));
-            await Type(new[] { WixEntityType.OrderLineItem, WixEntityType.OrderPayment, WixEntityType.OrderRefund }, _ => Task.FromResult(UndoAction.Unlinked)); // Removed along with their order.
+            await HandleAsync(new[] { WixEntityType.WixRedirect }, _ => Task.FromResult(UndoAction.Unlinked));
+            await HandleAsync(new[] { WixEntityType.OrderFulfillment }, map => UndoShipmentAsync(map, hardDelete));
+            await HandleAsync(new[] { WixEntityType.OrderLineItem, WixEntityType.OrderPayment, WixEntityType.OrderRefund }, _ => Task.FromResult(UndoAction.Unlinked)); // Removed along with their order.
             var succeededBeforeOrders = step.Succeeded;
-            await Type(new[] { WixEntityType.Order }, map => UndoOrderAsync(map, hardDelete));
+            await HandleAsync(new[] { WixEntityType.Order }, map => UndoOrderAsync(map, hardDelete));
             context.Bag["UndoDeletedOrders"] = step.Succeeded - succeededBeforeOrders;
-            await Type(new[] { WixEntityType.GiftCard }, map => UndoGiftCardAsync(map));
-            await Type(new[] { WixEntityType.Coupon, WixEntityType.DiscountRule }, map => UndoDiscountAsync(map));
-            await Type(new[] { WixEntityType.Comment }, map => UndoCommentAsync(map));
-            await Type(new[] { WixEntityType.BlogPost }, map => UndoBlogPostAsync(map, hardDelete));
-            await Type(new[] { WixEntityType.BlogCategory, WixEntityType.BlogTag, WixEntityType.SitePage }, _ => Task.FromResult(UndoAction.Unlinked));
-            await Type(new[] { WixEntityType.NopMenu }, map => UndoMenuAsync(map, undoRunId > 0, hardDelete));
-            await Type(new[] { WixEntityType.CustomerAddress }, map => UndoAddressAsync(map, storeId, hardDelete));
-            await Type(new[] { WixEntityType.Guest, WixEntityType.Contact, WixEntityType.Member }, map => UndoCustomerAsync(context, map, hardDelete));
-            await Type(new[] { WixEntityType.ProductMedia }, map => UndoMediaAsync(map, storeId, hardDelete));
-            await Type(new[] { WixEntityType.ProductVariant, WixEntityType.InventoryItem, WixEntityType.CategoryProduct }, _ => Task.FromResult(UndoAction.Unlinked)); // Removed along with their product.
-            await Type(new[] { WixEntityType.Product }, map => UndoProductAsync(context, map, hardDelete));
-            await Type(new[] { WixEntityType.Category }, map => UndoCategoryAsync(map, hardDelete));
-            await Type(new[] { WixEntityType.Brand }, map => UndoBrandAsync(map, hardDelete));
-            await Type(new[] { WixEntityType.Location }, map => UndoWarehouseAsync(map));
+            await HandleAsync(new[] { WixEntityType.GiftCard }, map => UndoGiftCardAsync(map));
+            await HandleAsync(new[] { WixEntityType.Coupon, WixEntityType.DiscountRule }, map => UndoDiscountAsync(map));
+            await HandleAsync(new[] { WixEntityType.Comment }, map => UndoCommentAsync(map));
+            await HandleAsync(new[] { WixEntityType.BlogPost }, map => UndoBlogPostAsync(map, hardDelete));
+            await HandleAsync(new[] { WixEntityType.BlogCategory, WixEntityType.BlogTag, WixEntityType.SitePage }, _ => Task.FromResult(UndoAction.Unlinked));
+            await HandleAsync(new[] { WixEntityType.NopMenu }, map => UndoMenuAsync(map, undoRunId > 0, hardDelete));
+            await HandleAsync(new[] { WixEntityType.CustomerAddress }, map => UndoAddressAsync(map, storeId, hardDelete));
+            await HandleAsync(new[] { WixEntityType.Guest, WixEntityType.Contact, WixEntityType.Member }, map => UndoCustomerAsync(context, map, hardDelete));
+            await HandleAsync(new[] { WixEntityType.ProductMedia }, map => UndoMediaAsync(map, storeId, hardDelete));
+            await HandleAsync(new[] { WixEntityType.ProductVariant, WixEntityType.InventoryItem, WixEntityType.CategoryProduct }, _ => Task.FromResult(UndoAction.Unlinked)); // Removed along with their product.
+            await HandleAsync(new[] { WixEntityType.Product }, map => UndoProductAsync(context, map, hardDelete));
+            await HandleAsync(new[] { WixEntityType.Category }, map => UndoCategoryAsync(map, hardDelete));
+            await HandleAsync(new[] { WixEntityType.Brand }, map => UndoBrandAsync(map, hardDelete));
+            await HandleAsync(new[] { WixEntityType.Location }, map => UndoWarehouseAsync(map));
 
             var unhandled = Enum.GetValues<WixEntityType>().Except(handledTypes).ToArray();
             if(unhandled.Any())
