@@ -51,7 +51,7 @@ public class BrandMigrator : EntityMigratorBase
     /// <summary>
     /// Gets a fixed value of the brand step by its key: an entity name, a key prefix, a JSON field name, a run bag key or a message part
     /// </summary>
-    protected static string L(string key) => key switch
+    protected static string FixedValue(string key) => key switch
     {
         "vendorEntity" => nameof(Vendor),
         "manufacturerEntity" => nameof(Manufacturer),
@@ -80,16 +80,16 @@ public class BrandMigrator : EntityMigratorBase
     /// </summary>
     protected async Task<string> GetVendorEmailAsync(MigrationContext context)
     {
-        return await context.GetOrAddAsync(L("vendorEmail"), async () =>
+        return await context.GetOrAddAsync(FixedValue("vendorEmail"), async () =>
         {
             var account = await _emailAccountService.GetEmailAccountByIdAsync(_emailAccountSettings.DefaultEmailAccountId)
                 ?? (await _emailAccountService.GetAllEmailAccountsAsync()).FirstOrDefault();
 
             var email = account?.Email;
             if (string.IsNullOrWhiteSpace(email))
-                email = L("vendorEmailLocal") + WixMigrationDefaults.PlaceholderEmailDomain;
+                email = FixedValue("vendorEmailLocal") + WixMigrationDefaults.PlaceholderEmailDomain;
 
-            await WarnOnceAsync(context, L("emailFallbackCode"), L("emailFallback") + email + L("emailFallbackSuffix"));
+            await WarnOnceAsync(context, FixedValue("emailFallbackCode"), FixedValue("emailFallback") + email + FixedValue("emailFallbackSuffix"));
             return email;
         });
     }
@@ -99,16 +99,16 @@ public class BrandMigrator : EntityMigratorBase
         if (brand is not { ValueKind: JsonValueKind.Object } value)
             return null;
 
-        var id = WixJson.Str(value, L("brandId"));
+        var id = WixJson.Str(value, FixedValue("brandId"));
         if (!string.IsNullOrEmpty(id))
-            return WixKey.For(L("brandPrefix"), id);
+            return WixKey.For(FixedValue("brandPrefix"), id);
 
-        var name = HtmlHelper.SingleLine(WixJson.Str(value, L("brandName")));
+        var name = HtmlHelper.SingleLine(WixJson.Str(value, FixedValue("brandName")));
         if (string.IsNullOrEmpty(name))
             return null;
 
         var slug = await slugHelper.ToSlugAsync(name);
-        return WixKey.For(L("brandPrefix"), slug);
+        return WixKey.For(FixedValue("brandPrefix"), slug);
     }
 
     /// <summary>
@@ -128,10 +128,10 @@ public class BrandMigrator : EntityMigratorBase
 
             foreach (var row in rows)
             {
-                var brand = WixJson.Get(WixJson.Parse(row.Json), L("brandField"));
+                var brand = WixJson.Get(WixJson.Parse(row.Json), FixedValue("brandField"));
                 var key = await GetBrandKeyAsync(_services.SlugHelper, brand);
                 if (!string.IsNullOrEmpty(key) && !brands.ContainsKey(key))
-                    brands[key] = HtmlHelper.SingleLine(brand is { } b ? WixJson.Str(b, L("brandName")) : null);
+                    brands[key] = HtmlHelper.SingleLine(brand is { } b ? WixJson.Str(b, FixedValue("brandName")) : null);
             }
 
             lastId = rows.Last().Id;
@@ -142,9 +142,9 @@ public class BrandMigrator : EntityMigratorBase
         var position = 0;
         var stagings = brands.Select(pair => NewRow(context, WixEntityType.Brand, pair.Key, null!, position++, new JsonObject
         {
-            [L("brandIdField")] = null,
-            [L("brandNameField")] = pair.Value,
-            [L("brandSlugField")] = WixKey.Id(pair.Key)
+            [FixedValue("brandIdField")] = null,
+            [FixedValue("brandNameField")] = pair.Value,
+            [FixedValue("brandSlugField")] = WixKey.Id(pair.Key)
         }.ToJsonString())).ToList();
 
         await _services.StagingService.InsertBatchAsync(stagings);
@@ -157,19 +157,19 @@ public class BrandMigrator : EntityMigratorBase
     protected async Task<LoadResult> LoadBrandAsync(MigrationContext context, MigrationStaging row, JsonElement json)
     {
         var settings = context.Settings;
-        var name = CommonHelper.EnsureMaximumLength(HtmlHelper.SingleLine(WixJson.Str(json, L("brandNameField"))) ?? row.SourceKey, 400);
-        var slug = WixJson.Str(json, L("brandSlugField")) ?? await _services.SlugHelper.ToSlugAsync(name);
+        var name = CommonHelper.EnsureMaximumLength(HtmlHelper.SingleLine(WixJson.Str(json, FixedValue("brandNameField"))) ?? row.SourceKey, 400);
+        var slug = WixJson.Str(json, FixedValue("brandSlugField")) ?? await _services.SlugHelper.ToSlugAsync(name);
         var hash = MigrationMapService.GetContentHash(row.Json);
-        var updatedAt = WixJson.Date(json, L("brandUpdatedDateField"));
+        var updatedAt = WixJson.Date(json, FixedValue("brandUpdatedDateField"));
 
         var map = await _services.MapService.GetAsync(context.StoreId, row.SourceKey);
-        var comment = string.IsNullOrEmpty(WixJson.Str(json, L("brandCommentField")))
-            ? L("brandCommentFallback")
-            : L("brandCommentPrefix") + WixJson.Str(json, L("brandCommentField")) + L("brandCommentSuffix");
+        var comment = string.IsNullOrEmpty(WixJson.Str(json, FixedValue("brandCommentField")))
+            ? FixedValue("brandCommentFallback")
+            : FixedValue("brandCommentPrefix") + WixJson.Str(json, FixedValue("brandCommentField")) + FixedValue("brandCommentSuffix");
 
         if (settings.BrandMode == BrandMode.Vendor)
         {
-            var vendor = map?.NopEntityName == L("vendorEntity") ? await _vendorService.GetVendorByIdAsync(map.NopEntityId) : null;
+            var vendor = map?.NopEntityName == FixedValue("vendorEntity") ? await _vendorService.GetVendorByIdAsync(map.NopEntityId) : null;
             if (vendor?.Deleted == true)
                 vendor = null;
 
@@ -201,7 +201,7 @@ public class BrandMigrator : EntityMigratorBase
                         MetaTitle = name,
                         PageSize = 6,
                         AllowCustomersToSelectPageSize = true,
-                        PageSizeOptions = string.IsNullOrEmpty(_vendorSettings.DefaultVendorPageSizeOptions) ? L("defaultPageSizeOptions") : _vendorSettings.DefaultVendorPageSizeOptions
+                        PageSizeOptions = string.IsNullOrEmpty(_vendorSettings.DefaultVendorPageSizeOptions) ? FixedValue("defaultPageSizeOptions") : _vendorSettings.DefaultVendorPageSizeOptions
                     };
                     await _vendorService.InsertVendorAsync(vendor);
                 }
@@ -212,17 +212,17 @@ public class BrandMigrator : EntityMigratorBase
                 await _vendorService.UpdateVendorAsync(vendor);
             }
 
-            if (isNew || string.IsNullOrEmpty(await _services.UrlRecordService.GetActiveSlugAsync(vendor.Id, L("vendorEntity"), 0)))
+            if (isNew || string.IsNullOrEmpty(await _services.UrlRecordService.GetActiveSlugAsync(vendor.Id, FixedValue("vendorEntity"), 0)))
                 await _services.SlugHelper.EnsureSlugAsync(vendor, slug, name);
 
-            await _services.MapService.SaveAsync(context.StoreId, WixEntityType.Brand, row.SourceKey, L("vendorEntity"), vendor.Id,
+            await _services.MapService.SaveAsync(context.StoreId, WixEntityType.Brand, row.SourceKey, FixedValue("vendorEntity"), vendor.Id,
                 context.Run.Id, createdByPlugin, slug, 0, updatedAt, hash);
 
             return isNew ? LoadResult.Inserted(vendor.Id) : map is null ? LoadResult.Inserted(vendor.Id) : LoadResult.Updated(vendor.Id);
         }
 
         {
-            var manufacturer = map?.NopEntityName == L("manufacturerEntity") ? await _manufacturerService.GetManufacturerByIdAsync(map.NopEntityId) : null;
+            var manufacturer = map?.NopEntityName == FixedValue("manufacturerEntity") ? await _manufacturerService.GetManufacturerByIdAsync(map.NopEntityId) : null;
             if (manufacturer?.Deleted == true)
                 manufacturer = null;
 
@@ -252,10 +252,10 @@ public class BrandMigrator : EntityMigratorBase
                         ManufacturerTemplateId = (await _manufacturerTemplateService.GetAllManufacturerTemplatesAsync()).FirstOrDefault()?.Id ?? 0,
                         PageSize = _catalogSettings.DefaultManufacturerPageSize > 0 ? _catalogSettings.DefaultManufacturerPageSize : 6,
                         AllowCustomersToSelectPageSize = true,
-                        PageSizeOptions = string.IsNullOrEmpty(_catalogSettings.DefaultManufacturerPageSizeOptions) ? L("defaultPageSizeOptions") : _catalogSettings.DefaultManufacturerPageSizeOptions,
+                        PageSizeOptions = string.IsNullOrEmpty(_catalogSettings.DefaultManufacturerPageSizeOptions) ? FixedValue("defaultPageSizeOptions") : _catalogSettings.DefaultManufacturerPageSizeOptions,
                         Published = true,
                         LimitedToStores = settings.LimitToTargetStore,
-                        CreatedOnUtc = WixJson.Date(json, L("brandCreatedDateField")) ?? DateTime.UtcNow,
+                        CreatedOnUtc = WixJson.Date(json, FixedValue("brandCreatedDateField")) ?? DateTime.UtcNow,
                         UpdatedOnUtc = DateTime.UtcNow
                     };
 
@@ -270,10 +270,10 @@ public class BrandMigrator : EntityMigratorBase
                 await _manufacturerService.UpdateManufacturerAsync(manufacturer);
             }
 
-            if (inserted || string.IsNullOrEmpty(await _services.UrlRecordService.GetActiveSlugAsync(manufacturer.Id, L("manufacturerEntity"), 0)))
+            if (inserted || string.IsNullOrEmpty(await _services.UrlRecordService.GetActiveSlugAsync(manufacturer.Id, FixedValue("manufacturerEntity"), 0)))
                 await _services.SlugHelper.EnsureSlugAsync(manufacturer, slug, name);
 
-            await _services.MapService.SaveAsync(context.StoreId, WixEntityType.Brand, row.SourceKey, L("manufacturerEntity"), manufacturer.Id,
+            await _services.MapService.SaveAsync(context.StoreId, WixEntityType.Brand, row.SourceKey, FixedValue("manufacturerEntity"), manufacturer.Id,
                 context.Run.Id, created, slug, 0, updatedAt, hash);
 
             return inserted || map is null ? LoadResult.Inserted(manufacturer.Id) : LoadResult.Updated(manufacturer.Id);
@@ -299,9 +299,9 @@ public class BrandMigrator : EntityMigratorBase
         }
 
         var catalogContext = GetCatalogContext(context);
-        var brands = await ExtractPagedAsync(context, L("brandsPagingField"), WixEndpoints.BrandsV3.MaxLimit,
+        var brands = await ExtractPagedAsync(context, FixedValue("brandsPagingField"), WixEndpoints.BrandsV3.MaxLimit,
             (cursor, pageSize) => source.ReadBrandPagesAsync(catalogContext, cursor, pageSize, context.CancellationToken),
-            (brand, position) => RootRow(context, WixEntityType.Brand, WixKey.For(L("brandPrefix"), WixJson.Str(brand, L("brandIdField"))), position, brand));
+            (brand, position) => RootRow(context, WixEntityType.Brand, WixKey.For(FixedValue("brandPrefix"), WixJson.Str(brand, FixedValue("brandIdField"))), position, brand));
 
         await EndExtractAsync(context, brands);
     }
